@@ -1,0 +1,9 @@
+namespace WinClient.API
+{
+    public enum ConnectMode
+    {
+        Domain = 0,
+
+        Ip
+    }
+}

@@ -1,0 +1,58 @@
+using System;
+
+namespace WinClient.Helpers {
+    public static class TrafficUsageUtils {
+        public const int KILOBYTE = 1000;
+        public const int MEGABYTE = KILOBYTE * 1000;
+        public const int GIGABYTE = MEGABYTE * 1000;
+
+        /// <summary>
+        /// Decimal steps of 1000, two decimals at most: 1536000 gives "1.54 MB". The loop stops at
+        /// TB, so larger values stay in TB.
+        /// </summary>
+        public static string GetBytesString(long bytes) {
+            var suffix = new[] { "B", "KB", "MB", "GB", "TB" };
+
+            int i;
+            double dblSByte = bytes;
+
+            for (i = 0; i < suffix.Length && bytes >= 1000; i++, bytes /= 1000) {
+                dblSByte = bytes / 1000.0;
+            }
+
+            return $"{dblSByte:0.##} {suffix[i]}";
+        }
+
+        public static double GetGigabytes(long bytes) {
+            return (double)bytes / GIGABYTE;
+        }
+
+        /// <summary>
+        /// Rounds the gigabytes left: a fraction of 0.6 GB or more rounds up, below that it is
+        /// dropped, and any positive remainder under 1 GB shows as 1. Example: 2.7 GB left gives 3,
+        /// 2.5 gives 2, 0.3 gives 1.
+        /// </summary>
+        public static int GetGigabytesLeft(long trafficUsage, long trafficTotal) {
+            const double mb600 = MEGABYTE * 600;
+            var diff = (trafficTotal - trafficUsage) / (double)GIGABYTE;
+            var truncated = Math.Truncate(diff * MEGABYTE) / MEGABYTE;
+            // Cut to one decimal so the 0.6 check works on tenths: 2.69 becomes 2.6.
+            var truncated0_1 = Math.Truncate(diff * 10) / 10;
+
+            var truncLeftZeros = truncated0_1 * GIGABYTE - Math.Truncate(truncated0_1) * GIGABYTE;
+
+            var gb = (int)Math.Truncate(truncated0_1);
+
+            if (truncLeftZeros - mb600 >= 0) {
+                return gb + 1;
+            }
+
+            if (gb == 0 && truncated > 0) {
+                return (int)gb + 1;
+            }
+
+            return (int)gb;
+        }
+
+    }
+}

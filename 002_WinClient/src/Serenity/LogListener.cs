@@ -1,0 +1,17 @@
+using WinClient.Common;
+using Cometd.Bayeux.Client;
+using Cometd.Bayeux;
+
+namespace WinClient.Serenity;
+
+internal class LogListener : IMessageListener
+{
+    private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+
+    /// <summary>
+    /// Messages are received and ignored; the logger field is unused here.
+    /// </summary>
+    public void OnMessage(IClientSessionChannel channel, IMessage message)
+    {
+    }
+}

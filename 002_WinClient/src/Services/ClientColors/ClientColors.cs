@@ -1,0 +1,41 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using WinClient.Common;
+using WinClient.Tiger;
+using SysColors = System.Windows.Media.Brushes;
+using Brush = System.Windows.Media.SolidColorBrush;
+
+namespace WinClient.Services.ClientColors;
+
+public class ClientColors(IDictionary resources, ITigger logger) : IClientColors
+{
+    private readonly IDictionary _resources = resources;
+    private readonly ITigger _tigger = logger;
+    private readonly Brush DefaultColor = SysColors.Gray;
+    
+    /// <summary>
+    /// Returns the brush stored under colorName; a null dictionary, empty name, missing key or
+    /// non-brush value all yield gray, and only the last two are logged.
+    /// </summary>
+    public Brush GetByName(string colorName)
+    {
+        try
+        {
+            if (_resources == null || string.IsNullOrEmpty(colorName))
+                return DefaultColor;
+
+            // A missing key becomes an exception so it is logged like a wrong-typed entry rather
+            // than silently returning gray.
+            if ((_resources[colorName] ?? throw new KeyNotFoundException(colorName)) is not Brush color)
+                throw new Exception("'" + colorName + "' resource is not of type SolidColorBrush");
+            
+            return color;
+        }
+        catch (Exception exception)
+        {
+            _tigger.Error(exception);
+            return DefaultColor;
+        }
+    }
+}

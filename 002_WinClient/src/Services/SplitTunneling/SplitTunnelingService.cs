@@ -1,0 +1,135 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using WinClient.Common.Enums;
+using WinClient.Common.Interfaces;
+using WinClient.SplitTunneling.Data;
+using WinClient.VPN;
+
+using WinClient.Common;
+using WinClient.Common.Helpers;
+using WinClient.Common.InterProcess;
+using WinClient.Helpers.Pipe;
+using WinClient.Models.Caches;
+using WinClient.Services.VPN;
+using Tigger = WinClient.Tiger.Tigger;
+
+namespace WinClient.Services.SplitTunneling
+{
+    public sealed class SplitTunnelingService : ISplitTunnelingService, IDisposable
+    {
+        private readonly IConfig _config;
+        private readonly SplitTunnelingCache _splitTunnelingSettings;
+        private readonly IPipeClient _pipeClient;
+        private readonly IPipeServer _pipeServer;
+        private readonly IServiceVPN _serviceVpn;
+        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+
+        public SplitTunnelingService(IConfig config,
+                                     SplitTunnelingCache splitTunnelingSettings,
+                                     IPipeClient pipeClient,
+                                     IPipeServer pipeServer,
+                                     IServiceVPN serviceVpn)
+        {
+            _config = config;
+            _splitTunnelingSettings = splitTunnelingSettings;
+            _pipeClient = pipeClient;
+            _pipeServer = pipeServer;
+            _serviceVpn = serviceVpn;
+        }
+
+        /// <summary>
+        /// Returns true if VPN is connected.
+        /// </summary>
+        private bool IsConnected => _serviceVpn.CurrentState == VPNState.Connected;
+
+        /// <summary>
+        /// Changes split tunneling state.
+        /// </summary>
+        /// <param name="connectionEvent">Connection event.</param>
+        /// <returns></returns>
+        public async Task<bool> ChangeState(ConnectionEvent connectionEvent)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Do nothing for some cases.
+        /// </summary>
+        /// <param name="connectionEvent"></param>
+        /// <returns></returns>
+        private bool IgnoreChangeState(ConnectionEvent connectionEvent)
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// Returns true if split tunneling enabled otherwise returns false.
+        /// </summary>
+        private bool GetSplitTunnelingState(ConnectionEvent connectionEvent)
+        {
+            return false;
+        }
+
+        /// <summary>
+        /// Returns message instance.
+        /// </summary>
+        private IPCMessageSplitTunneling GetSplitSettingsMessage(ConnectionEvent connectionEvent)
+        {
+            // IsEnabled is always false because GetSplitTunnelingState always returns false.
+            var message = new IPCMessageSplitTunneling
+            {
+                IsEnabled = GetSplitTunnelingState(connectionEvent),
+                TunnelMode = _config.TunnelMode,
+                ConnectionEvent = connectionEvent,
+            };
+
+            _splitTunnelingSettings.Execute(settings =>
+            {
+                message.Apps = GetApplications(settings.UserSelectedApps?.ToArray());
+                // Unlike GetSettings, the website list is not null-checked here, so a null list
+                // throws inside Execute.
+                message.Websites = settings.UserSelectedWebsites.ToArray();
+            });
+
+            return message;
+        }
+
+        private string[] GetApplications(string[] appPaths)
+        {
+            // A null app list is treated as empty so the current process can still be added below.
+            appPaths ??= Array.Empty<string>();
+
+            // Adding application itself to bypass tunnel.
+            if (_config.IsSplitTunnelingEnabled && _config.TunnelMode == SplitTunnelingMode.SmartExclude)
+            {
+                var applicationPath = ProcessHelper.GetProcessFilePath((uint)global::System.Diagnostics.Process.GetCurrentProcess().Id);
+                appPaths = appPaths.Union(new[] { applicationPath }).ToArray();
+            }
+
+            return appPaths;
+        }
+
+        private SplitTunnelSettings GetSettings(ConnectionEvent connectionEvent)
+        {
+            var appPaths = Array.Empty<string>();
+            var websites = Array.Empty<string>();
+
+            _splitTunnelingSettings.Execute(settings =>
+            {
+                appPaths = GetApplications(settings.UserSelectedApps?.ToArray());
+                // Websites stay null here when the cache holds no list, replacing the empty
+                // default.
+                websites = settings.UserSelectedWebsites?.ToArray();
+            });
+
+            return new SplitTunnelSettings(appPaths, websites, _config.TunnelMode, connectionEvent);
+        }
+
+        public void Dispose()
+        {
+            // Dispose blocks until the disconnected state change has completed.
+            ChangeState(ConnectionEvent.Disconnected).Wait();
+        }
+    }
+}

@@ -1,0 +1,158 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using CommunityToolkit.Mvvm.Messaging;
+using WinClient.Messages;
+using WinClient.Styles.Windows;
+using WinClient.Tiger;
+using WinClient.ViewModel;
+using Duration = System.Windows.Duration;
+
+namespace WinClient.View;
+
+public partial class SettingsWindow : AppWindow
+{
+    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+
+    /// <summary>
+    /// curr is -1 until the first selection; prev starts at 0, so selecting tab 0 first plays no
+    /// animation.
+    /// </summary>
+    private int curr = -1, prev;
+
+    public SettingsWindow()
+    {
+        DataContext = ViewModelLocator.SettingsViewModel;
+
+        InitializeComponent();
+
+        // Lets other code close this window by message; WeakReferenceMessenger keeps no strong
+        // reference to the window.
+        WeakReferenceMessenger.Default.Register<CloseSettingsWindowMessage>(this,
+            (_, _) =>
+            {
+                Close();
+            });
+
+        WeakReferenceMessenger.Default.Send(new OpenSettingsWindowMessage());
+    }
+
+    public override void OnHide()
+    {
+        base.OnHide();
+
+        AppDataFrame.Visibility = Visibility.Collapsed;
+
+        // The main window is only brought back when the hide actually took effect.
+        if (Visibility == Visibility.Hidden)
+        {
+            WeakReferenceMessenger.Default.Send(new ShowMainWindowMessage());
+        }
+    }
+
+    private void TabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        // SelectionChanged also bubbles up from nested selectors such as combo boxes; a
+        // non-TabControl sender maps to 0.
+        curr = (sender as TabControl)?.SelectedIndex ?? 0;
+
+        if (curr != -1)
+        {
+            if (prev != curr)
+            {
+                DoubleAnimation anim;
+
+                // Moving to a later tab slides content up from 400 px below; an earlier tab slides
+                // down from 400 px above.
+                if (prev <= curr)
+                {
+                    anim = new DoubleAnimation
+                    {
+                        From = 400,
+                        To = 0,
+                        Duration = TimeSpan.FromSeconds(0.3),
+                    };
+                }
+                else
+                {
+                    anim = new DoubleAnimation
+                    {
+                        From = -400,
+                        To = 0,
+                        Duration = TimeSpan.FromSeconds(0.3),
+                    };
+                }
+
+                // Indices follow the TabItem order in the XAML; reordering tabs there must be
+                // mirrored here.
+                var childToAnim = curr switch
+                {
+                    0 => TabItemVpn,
+                    1 => TabItemLocations,
+                    2 => TabItemProtocols,
+                    3 => TabItemKillSwitch,
+                    4 => TabItemApplication,
+                    5 => TabItemAccount,
+                    6 => TabItemSupport,
+                    _ => TabItemVpn,
+                };
+
+                var trsl = new TranslateTransform();
+
+                trsl.BeginAnimation(TranslateTransform.YProperty, anim);
+
+                childToAnim.RenderTransform = trsl;
+
+                prev = curr;
+            }
+        }
+    }
+
+    private void OnClosed(object sender, EventArgs e)
+    {
+        AppDataFrame.Visibility = Visibility.Collapsed;
+
+        WeakReferenceMessenger.Default.Send(new ShowMainWindowMessage());
+    }
+
+    /// <summary>
+    /// Swallows right clicks so list items are not selected by them.
+    /// </summary>
+    private void OnListViewItemPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+    {
+        e.Handled = true;
+    }
+
+    private void SmartRouteExpanded(object sender, RoutedEventArgs e)
+    {
+        var expander = (Expander)sender;
+    }
+
+    private void PreviewComboBoxKeyDown(object sender, KeyEventArgs e)
+    {
+        try
+        {
+            // Space toggles the drop-down once per press; auto-repeat is ignored so holding the
+            // key does not flicker it.
+            if (e.IsRepeat == false)
+            {
+                if (e.Key == Key.Space)
+                {
+                    var cb = (ComboBox)sender;
+
+                    if (cb != null)
+                    {
+                        cb.IsDropDownOpen = !cb.IsDropDownOpen;
+                    }
+                }
+            }
+        }
+        catch (Exception ex)
+        {
+            _tigger.Error(ex);
+        }
+    }
+}

@@ -1,0 +1,113 @@
+using System.Linq;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using WinClient.Models;
+using WinClient.Styles.Windows;
+namespace WinClient.View.SplitTunneling
+{
+  /// <summary>
+  /// Dialog for choosing a website to split-tunnel. At most one instance is tracked at a time
+  /// through the static field.
+  /// </summary>
+  public class ChooseWebsiteWindow : AppWindow, global::System.Windows.Markup.IComponentConnector
+  {
+    private static ChooseWebsiteWindow _chooseWebsiteWindow;
+    internal ChooseWebsiteWindow Window;
+    internal System.Windows.Controls.Grid Root;
+    internal System.Windows.Controls.TextBox WebsiteTextBox;
+    private bool _contentLoaded;
+
+    private ChooseWebsiteWindow()
+    {
+      this.InitializeComponent();
+      this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(this.WindowVisibilityChanged);
+    }
+
+    /// <summary>
+    /// Any change away from Visible, including closing, tells the model the window is gone. The
+    /// model is read from the static instance, not from this window's own DataContext.
+    /// </summary>
+    private void WindowVisibilityChanged(object sender, DependencyPropertyChangedEventArgs args)
+    {
+      if (this.Visibility == Visibility.Visible)
+        return;
+      (ChooseWebsiteWindow._chooseWebsiteWindow?.DataContext as ChooseWebsiteModel)?.WindowClosed();
+    }
+
+    /// <summary>
+    /// Synchronized so that two concurrent calls cannot both replace the tracked instance.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.Synchronized)]
+    public static void Show(ChooseWebsiteModel dataContext)
+    {
+      // A dialog that is already open is closed before the new one takes its place.
+      if (ChooseWebsiteWindow._chooseWebsiteWindow != null)
+        ChooseWebsiteWindow._chooseWebsiteWindow.Close();
+      ChooseWebsiteWindow chooseWebsiteWindow = new ChooseWebsiteWindow();
+      chooseWebsiteWindow.DataContext = (object) dataContext;
+      chooseWebsiteWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+      // The owner is the first open SettingsWindow, or null if none is open. The dialog then
+      // centres on that window.
+      SettingsWindow settingsWindow1 = Application.Current?.Windows?.OfType<SettingsWindow>()?.FirstOrDefault<SettingsWindow>();
+      chooseWebsiteWindow.Owner = (Window) settingsWindow1;
+      ChooseWebsiteWindow._chooseWebsiteWindow = chooseWebsiteWindow;
+      // The owner is disabled while the modal dialog runs. The finally block re-enables it even if
+      // ShowDialog throws.
+      try
+      {
+        Window owner = ChooseWebsiteWindow._chooseWebsiteWindow.Owner;
+        if (owner != null)
+          owner.IsEnabled = false;
+        // ShowDialog blocks until the dialog closes, so the Activate call only runs after that.
+        ChooseWebsiteWindow._chooseWebsiteWindow.ShowDialog();
+        ChooseWebsiteWindow._chooseWebsiteWindow.Activate();
+      }
+      finally
+      {
+        Window owner = ChooseWebsiteWindow._chooseWebsiteWindow.Owner;
+        if (owner != null)
+          owner.IsEnabled = true;
+      }
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
+    public void InitializeComponent()
+    {
+      if (this._contentLoaded)
+        return;
+      this._contentLoaded = true;
+      System.Uri resourceLocator = new System.Uri("/WinClient.ARM;component/view/splittunneling/choosewebsitewindow.xaml", System.UriKind.Relative);
+      System.Windows.Application.LoadComponent((object) this, resourceLocator);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
+    internal global::System.Delegate _CreateDelegate(global::System.Type delegateType, string handler)
+    {
+      return global::System.Delegate.CreateDelegate(delegateType, (object) this, handler);
+    }
+
+    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
+    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
+    void global::System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+    {
+      switch (connectionId)
+      {
+        case 1:
+          this.Window = (ChooseWebsiteWindow) target;
+          break;
+        case 2:
+          this.Root = (global::System.Windows.Controls.Grid) target;
+          break;
+        case 3:
+          this.WebsiteTextBox = (global::System.Windows.Controls.TextBox) target;
+          break;
+        default:
+          this._contentLoaded = true;
+          break;
+      }
+    }
+  }
+}

@@ -1,0 +1,58 @@
+using Newtonsoft.Json;
+using System;
+using System.Globalization;
+using System.Threading;
+using WinClient.Tiger;
+
+namespace WinClient.Common.Entities.Converters;
+
+/// <summary>
+/// Tolerant double reader: a null, unparsable or failing value becomes 0 instead of throwing.
+/// </summary>
+public class DoubleJsonConverter : JsonConverter
+{
+    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    public override bool CanConvert(Type objectType)
+    {
+        if (objectType == null)
+        {
+            return false;
+        }
+
+        return objectType.IsSubclassOf(typeof(double));
+    }
+
+    public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
+    {
+        try
+        {
+            if (reader == null || reader.Value == null)
+            {
+                return 0;
+            }
+
+            var serverValue = reader.Value.ToString();
+            var decimalSeparator = Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
+            // Swaps the current culture's decimal separator for a dot before parsing as en-US,
+            // e.g. "31,4" under a comma culture reads as 31.4.
+            if (double.TryParse(serverValue.Replace(decimalSeparator, "."), NumberStyles.Any, CultureInfo.GetCultureInfo("en-US"), out var parsedValue))
+            {
+                return parsedValue;
+            }
+
+            // Unparsable text gives 0, which is also a valid coordinate.
+            return 0;
+        }
+        catch (Exception e)
+        {
+            _tigger.Warn(e);
+            return 0;
+        }
+    }
+
+    public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
+    {
+        // Writes the value as a string in the current culture, not as a JSON number.
+        writer?.WriteValue($"{value}");
+    }
+}

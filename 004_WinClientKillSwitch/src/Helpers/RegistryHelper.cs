@@ -1,0 +1,24 @@
+using Microsoft.Win32;
+using WinClient.Tiger;
+
+namespace WinClient.KillSwitch.Helpers;
+internal static class RegistryHelper
+{
+    /// <summary>
+    /// Sets DisableIKENameEkuCheck to 1 under RasMan parameters; needs write access to HKLM, and
+    /// failures are only logged.
+    /// </summary>
+    internal static void AddRegistryKeyToWorkIKEv2(Tigger logger)
+    {
+        try
+        {
+            var valueName = "SYSTEM\\CurrentControlSet\\Services\\RasMan\\Parameters";
+            using var key = Registry.LocalMachine.CreateSubKey(valueName);
+            key?.SetValue("DisableIKENameEkuCheck", 1);
+        }
+        catch (Exception ex)
+        {
+            logger.Error(ex);
+        }
+    }
+}

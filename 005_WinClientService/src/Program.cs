@@ -1,0 +1,77 @@
+using System;
+using System.IO;
+using Topshelf;
+using Topshelf.Runtime;
+using WinClient.Common;
+using WinClient.Common.Helpers;
+using WinClient.Tiger;
+
+namespace WinClient.Service
+{
+    internal static class Program
+    {
+        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+
+        private static void Main()
+        {
+            AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandle;
+            string exeFolder = AboutApp.ExeFolder;
+            _tigger.Trace("Service current directory: " + exeFolder);
+            Directory.SetCurrentDirectory(exeFolder);
+
+            HostFactory.Run(x =>
+            {
+                x.DependsOnEventLog();
+                x.DependsOn("LanmanServer");
+                x.DependsOn("RpcSs");
+                var appName = "CalroNex.Service";
+                x.SetServiceName(appName);
+                x.SetDescription(appName);
+                x.SetDisplayName(appName);
+
+                x.Service<ServiceClass>(s =>
+                {
+                    s.ConstructUsing(_ => new ServiceClass());
+                    s.WhenStarted(tc => tc.Start());
+                    s.WhenStopped(tc => tc.Stop());
+                    s.WhenShutdown(tc => tc.Stop());
+                    s.WhenPowerEvent((tc, control, args) => tc.PowerEvent(control, args));
+                });
+
+                x.EnablePowerEvents();
+                x.RunAsLocalSystem();
+                x.StartAutomatically();
+
+                x.UnhandledExceptionPolicy = UnhandledExceptionPolicyCode.LogErrorAndStopService;
+                x.OnException(ex =>
+                {
+                    _tigger.Error(ex);
+                    Environment.Exit(1);
+                });
+
+                x.EnableServiceRecovery(r =>
+                {
+                    r.OnCrashOnly();
+                    r.RestartService(1);
+                    r.RestartService(1);
+                    r.TakeNoAction();
+                    r.SetResetPeriod(0);
+                });
+
+            });
+        }
+
+        private static void UnhandledExceptionHandle(object sender, UnhandledExceptionEventArgs e)
+        {
+            try
+            {
+                var exception = (Exception)e.ExceptionObject;
+                _tigger.Error(exception);
+            }
+            finally
+            {
+                Environment.Exit(1);
+            }
+        }
+    }
+}

@@ -1,0 +1,458 @@
+using NamedPipeWrapper;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Topshelf;
+using WinClient.Common;
+using WinClient.Common.Entities;
+using WinClient.Common.Enums;
+using WinClient.Common.Helpers;
+using WinClient.Common.InterProcess;
+using WinClient.KillSwitch;
+using WinClient.Tiger;
+using WinClient.VPN;
+using WinClient.VPN.Wrappers;
+using WinClient.VPN.Wrappers.Helpers;
+using WinClient.VPN.Wrappers.Helpers.IKEv2;
+namespace WinClient.Service
+{
+    public class ServiceClass
+    {
+        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+
+        private NamedPipeServer<IIPCMessage> serverService;
+        private IVPN _vpnWrapper;
+
+        public void Start()
+        {
+            try
+            {
+                if (Environment.UserInteractive)
+                {
+                    _tigger.Warn("This service cannot be started as a normal application.");
+                    Environment.Exit(0);
+                }
+                serverService = new NamedPipeServer<IIPCMessage>("CalroNex", NamedPipeHelper.CreateSystemIOPipeSecurity());
+                serverService.ClientMessage += OnClientSendMessage;
+                serverService.Error += OnServerError;
+                serverService.Start();
+
+                _tigger.Info("CalroNex.Service started. " +
+                    $"Version: {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}. " +
+                    $"In OS: {AboutComputer.OSVersion}");
+
+                ReplacePermissionsToLogs();
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        public bool PowerEvent(HostControl control, PowerEventArguments args)
+        {
+            try
+            {
+                if (args != null && args.EventCode == PowerEventCode.ResumeSuspend)
+                {
+                    _tigger.Trace("PC back from sleep/hibernate");
+                    if (!Process.GetProcesses().Any(p => p.ProcessName == "CalroNex"))
+                    {
+                        _tigger.Info("System fast startup has detected");
+                        _ = Task.Run(() =>
+                          {
+                              try
+                              {
+                                  KillSwitch.KillSwitch.Off();
+                              }
+                              catch (Exception ee)
+                              {
+                                  _tigger.Error(ee);
+                              }
+
+                          });
+                        _ = Task.Run(() =>
+                        {
+                            try
+                            {
+                                if (_vpnWrapper != null)
+                                {
+                                    _tigger.Trace($"Disconnecting old session of type [{_vpnWrapper.GetInfo().VPNType}]");
+                                    _ = _vpnWrapper.Disconnect().ConfigureAwait(false);
+                                    _vpnWrapper = null;
+                                    return;
+                                }
+
+                                var networkInterfaces = ApplicationNetwork.GetAllNetworkInterfaces(false);
+                                if (networkInterfaces.Any(i => TunnelConfig.ContainsTunnelName(i.Name, VPNType.Wireguard)))
+                                {
+                                    _tigger.Trace("Disconnecting old Wireguard session");
+                                    _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
+                                }
+                                else if (networkInterfaces.Any(i => TunnelConfig.ContainsTunnelName(i.Name, VPNType.OpenVPN)))
+                                {
+                                    _tigger.Trace("Disconnecting old OpenVPN session");
+                                    _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
+                                }
+                            }
+                            catch (Exception e)
+                            {
+                                _tigger.Error(e);
+                            }
+                        });
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            return true;
+        }
+
+        public void Stop()
+        {
+            try
+            {
+                _tigger.Info("CalroNex service Stopped. Good bye!");
+                _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
+                _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
+
+                serverService?.Stop();
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private void OnServerError(Exception exception)
+        {
+            _tigger.Warn(exception.Message);
+        }
+
+        private async void OnClientSendMessage(NamedPipeConnection<IIPCMessage, IIPCMessage> connection, IIPCMessage message)
+        {
+            if (message == null || string.IsNullOrEmpty(message.Command))
+            {
+                _tigger.Warn("Client has sent empty or null command");
+                return;
+            }
+
+            int ms = message.GetMillisecondsTimeout();
+            DateTime? executionTimeout = DateTime.Now.AddMilliseconds(ms);
+            switch (message)
+            {
+                case IPCMessageAppUpdate updateMessage:
+                    Update(updateMessage, executionTimeout);
+                    break;
+                case IPCMessage ipcMessage:
+                    await OnSendTextCommandParsing(connection, ipcMessage.Command).ConfigureAwait(false);
+                    break;
+                case IPCMessageKillSwitch killSwitchMessage:
+                    await KillSwitchExecute(killSwitchMessage, executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageOpenVPN openVpnMessage:
+                    await ConnectToOpenVPN(openVpnMessage, executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageDisconnectOpenVPN _:
+                    await DisconnectOpenVPN(executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageWireguard wireguardMessage:
+                    await WireGuardExecute(wireguardMessage, executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageOpenVPNRemoveAdapter vpnRemoveAdapterMessage:
+                    await VpnRemoveAdapter(vpnRemoveAdapterMessage, executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageSplitTunneling splitTunnelingMessage:
+                    await SplitTunnelingChange(splitTunnelingMessage, executionTimeout).ConfigureAwait(false);
+                    break;
+                case IPCMessageAddRouteIKEv2 _:
+                    await AddRouteIKEv2().ConfigureAwait(false);
+                    break;
+                default:
+                    _tigger.Warn("Command not valid!");
+                    break;
+            }
+        }
+
+        private static async Task SendResultToUI(ConnectResult result, DateTime? executionTimeout)
+        {
+            await SendResultToUI(
+                result.IsConnected
+                    ? new IPCMessageConnectResult("CONNECTED", result.ErrorReason)
+                    : new IPCMessageConnectResult("ERROR", result.ErrorReason), executionTimeout).ConfigureAwait(false);
+        }
+
+        private static async Task SendResultToUI(IIPCMessage message, DateTime? executionTimeout)
+        {
+            try
+            {
+                using (var client = new NamedPipeClient<string>("CalroNex.WPF", "."))
+                {
+                    client.Error += ex =>
+                    {
+                        _tigger.Error(ex);
+                    };
+
+                    client.Start();
+                    client.WaitForConnection(1000);
+                    var curTime = DateTime.Now;
+                    if (executionTimeout != null
+                        && executionTimeout.Value != default
+                        && curTime > executionTimeout.Value)
+                    {
+                        var delay = curTime - executionTimeout.Value;
+                        _tigger.Warn("[PipeServer] Operation timeout, send no response command. " +
+                                     $"{message.GetType().Name}, Command: {message.Command}, " +
+                                     $"Execution time: {delay}");
+                        return;
+                    }
+
+                    client.PushMessage(message.Command);
+                    await Task.Delay(200).ConfigureAwait(false);
+                    client.Stop();
+                }
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private async Task OnSendTextCommandParsing(NamedPipeConnection<IIPCMessage, IIPCMessage> connection, string command)
+        {
+            if (string.IsNullOrEmpty(command))
+            {
+                _tigger.Warn("Command is null or empty!!!");
+                return;
+            }
+
+            if (command == "ping")
+            {
+                connection.PushMessage(new IPCMessage("pong"));
+                return;
+            }
+
+            _tigger.Warn("Command: '" + command + "' is unknown");
+        }
+
+        private static void Update(IPCMessageAppUpdate updateMessage, DateTime? executionTimeout)
+        {
+            try
+            {
+                if (!AppUpdate.IsMsiExecFree())
+                {
+                    return;
+                }
+
+                AppUpdate.Update(updateMessage.FilePath);
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            SendResultToUI(updateMessage, executionTimeout).Wait();
+        }
+
+        private async Task ConnectToOpenVPN(IPCMessageOpenVPN message, DateTime? executionTimeout)
+        {
+            if (_vpnWrapper != null)
+            {
+                await _vpnWrapper.Disconnect().ConfigureAwait(false);
+            }
+
+            _vpnWrapper = new OpenVPN(message.ServerIp, message.ServerName, message.Username, message.Password,
+                message.Protocol, message.Port, message.ManagementPort, message.UseDcoDevice, message.ScrambleMask);
+            var connected = await _vpnWrapper.Connect().ConfigureAwait(false);
+            _tigger.Trace("OpenVPN.Connect result: " + connected.IsConnected);
+            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
+        }
+
+        private async Task DisconnectOpenVPN(DateTime? executionTimeout)
+        {
+            if (_vpnWrapper != null)
+            {
+                await _vpnWrapper.Disconnect().ConfigureAwait(false);
+                _vpnWrapper = null;
+            }
+
+            ProcessVpnUtils.KillOpenVpnProcess();
+
+            await SendResultToUI(new IPCMessageConnectResult("DISCONNECTED", ErrorReason.None), executionTimeout).ConfigureAwait(false);
+        }
+
+        private static async Task AddRouteIKEv2()
+        {
+            try
+            {
+                SplitTunnelingIKEv2.AddRoute();
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private static async Task SplitTunnelingChange(IPCMessageSplitTunneling message, DateTime? executionTimeout)
+        {
+        }
+
+        private async Task VpnRemoveAdapter(IPCMessageOpenVPNRemoveAdapter message, DateTime? executionTimeout)
+        {
+            bool removed = false;
+            try
+            {
+                _vpnWrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
+                    message.Protocol, message.Port, message.ManagementPort, null, string.Empty);
+
+                if (!_vpnWrapper.CheckExist())
+                {
+                    _vpnWrapper = null;
+                    return;
+                }
+
+                removed = await Task.Run(() => _vpnWrapper.DeleteDevice()).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            var connected = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
+            _tigger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
+            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
+
+            _vpnWrapper = null;
+        }
+
+        private async Task KillSwitchExecute(IPCMessageKillSwitch message, DateTime? executionTimeout)
+        {
+            try
+            {
+                if (message.KillSwitchState == KillSwitchState.Enable)
+                {
+                    try
+                    {
+                        KillSwitch.KillSwitch.On(message.Settings);
+                    }
+                    catch (Exception e)
+                    {
+                        _tigger.Error(e);
+                    }
+                }
+                else
+                {
+                    if (message.KillSwitchState == KillSwitchState.LeakProtection)
+                    {
+                        try
+                        {
+                            KillSwitch.KillSwitch.OnLeakProtection(message.Settings);
+                        }
+                        catch (Exception e)
+                        {
+                            _tigger.Error(e);
+                        }
+                    }
+                    else
+                    {
+                        try
+                        {
+                            KillSwitch.KillSwitch.Off();
+                        }
+                        catch (Exception e)
+                        {
+                            _tigger.Error(e);
+                        }
+                    }
+                }
+
+                await SendResultToUI(message, executionTimeout).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private static void ReplacePermissionsToLogs()
+        {
+            try
+            {
+                // Granting permissions for users to logs folder
+                FileSecurityExtension.ReplacePermissionsToAllowAllUsers(
+                    Path.Combine(AboutApp.CommonFolder, "log"));
+
+                // Granting permissions for users to log file
+                FileSecurityExtension.ReplacePermissionsToAllowAllUsers(
+                    Path.Combine(AboutApp.CommonFolder, "log", "log.txt"));
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private static async Task KillSwitchComplete(DateTime? executionTimeout)
+        {
+            await SendResultToUI(new IPCMessageConnectResult("KILLSWITCH.COMPLETE", ErrorReason.None), executionTimeout)
+                .ConfigureAwait(false);
+        }
+
+        private async Task WireGuardExecute(IPCMessageWireguard message, DateTime? executionTimeout)
+        {
+            try
+            {
+                if (message.Command == "Wireguard:Connect")
+                {
+                    await ConnectToWireguard(message, executionTimeout).ConfigureAwait(false);
+                }
+                else
+                {
+                    await DisconnectWireguard(executionTimeout).ConfigureAwait(false);
+                }
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+        }
+
+        private async Task ConnectToWireguard(IPCMessageWireguard clientMessage, DateTime? executionTimeout)
+        {
+            if (_vpnWrapper != null)
+            {
+                await _vpnWrapper.Disconnect().ConfigureAwait(false);
+            }
+
+            _vpnWrapper = GetWireguard(clientMessage);
+            var connected = await _vpnWrapper.Connect().ConfigureAwait(false);
+            _tigger.Trace("Wireguard.Connect result: " + connected.IsConnected);
+            await SendResultToUI(new IPCMessageConnectResult("WG." + connected.IsConnected + "." + connected.ErrorReason,
+                connected.ErrorReason), executionTimeout).ConfigureAwait(false);
+        }
+
+        private async Task DisconnectWireguard(DateTime? executionTimeout)
+        {
+            _vpnWrapper = GetWireguard();
+            await _vpnWrapper.Disconnect().ConfigureAwait(false);
+            await KillSwitchComplete(executionTimeout).ConfigureAwait(false);
+            _vpnWrapper = null;
+        }
+
+        private static IVPN GetWireguard(IPCMessageWireguard clientMessage = null)
+        {
+            if (clientMessage == null)
+            {
+                return new Wireguard();
+            }
+
+            return new Wireguard(clientMessage.PublicKey, clientMessage.PrivateKey, clientMessage.Endpoint,
+                clientMessage.ClientAddress, clientMessage.StaleSessionTimeout);
+        }
+    }
+}

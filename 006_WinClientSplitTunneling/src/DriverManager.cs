@@ -1,0 +1,287 @@
+using System;
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using System.ServiceProcess;
+using WinClient.Common;
+using WinClient.Common.Enums;
+using WinClient.Common.Exceptions;
+using WinClient.Common.Helpers.WinApi;
+using WinClient.SplitTunneling.Data;
+using WinClient.SplitTunneling.WinApi;
+
+namespace WinClient.SplitTunneling;
+
+public sealed class DriverManager
+{
+    private static readonly Tiger.Tigger _tigger;
+    private readonly object _syncObject = new();
+
+    #region Constructor
+
+    static DriverManager()
+    {
+        _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        DriverServiceName = "TorneriaVPNSplitTunneling";
+        DriverSystem32Path = Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\drivers\" + DriverServiceName + ".sys";
+    }
+
+    #endregion
+
+    #region Public static properties
+
+    public static string DriverServiceName { get; }
+    public static string DriverSystem32Path { get; }
+
+    #endregion
+
+    #region Private static fields
+
+    private static DriverManager? _instance;
+
+    #endregion
+
+    #region Public static readonly properties
+
+    public static DriverManager Instance => _instance ??= new DriverManager();
+
+    #endregion
+
+    #region Instance methods
+
+    public bool InstallOrStart()
+    {
+        lock (_syncObject)
+        {
+            try
+            {
+                if (!IsDriverInstalled())
+                    if (!DriverInstall())
+                        if (!IsDriverInstalled())
+                        {
+                            _tigger.Warn("Unable to install driver");
+                            return false;
+                        }
+
+                if (!StartDriverService())
+                {
+                    _tigger.Warn("Unable turn ON driver");
+                    return false;
+                }
+
+                return true;
+            }
+            catch (Exception exception)
+            {
+                _tigger.Error(exception);
+                return false;
+            }
+        }
+    }
+
+    public bool Uninstall()
+    {
+        lock (_syncObject)
+        {
+            try
+            {
+                _tigger.Info("SplitTunneling turning OFF");
+                if (!SplitTunneling.Down(new SplitTunnelSettings(Array.Empty<string>(), Array.Empty<string>(), SplitTunnelingMode.Disabled, ConnectionEvent.Disconnected)))
+                    _tigger.Warn("Unable turn tunneling DOWN");
+
+                _tigger.Trace("SplitTunneling has OFF successful");
+                return true;
+            }
+            catch (Exception exception)
+            {
+                _tigger.Error(exception);
+                return false;
+            }
+        }
+    }
+
+    public bool IsDriverInMemory()
+    {
+        try
+        {
+            ServiceController[] services = ServiceController.GetServices();
+            ServiceController? service = Array.Find(services, s => s.ServiceName == DriverServiceName);
+            return service is { Status: ServiceControllerStatus.Running };
+        }
+        catch (Exception exception)
+        {
+            _tigger.Warn(exception);
+        }
+
+        return false;
+    }
+
+    public bool IsDriverInstalled() =>
+        ServiceCall(ScmAccessRights.AllAccess,
+            delegate(nint manager, ref nint service)
+            {
+                service = WinServiceNativeMethods.OpenService
+                (
+                    manager,
+                    DriverServiceName,
+                    ServiceAccessRights.AllAccess
+                );
+
+                return service != nint.Zero && (Win32Error)Marshal.GetLastWin32Error() != Win32Error.ServiceDoesntExists;
+            }
+        );
+
+    private bool DriverInstall() =>
+        StartSplitTunnelingProcess("InstallOrUpdate");
+
+    public bool StartSplitTunnelingProcess(string arguments)
+    {
+        using Process process = new();
+
+        process.StartInfo.FileName = "TorneriaVPN.VPN.SplitTunneling.exe";
+        process.StartInfo.Arguments = arguments;
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.CreateNoWindow = true;
+
+        process.Start();
+        process.WaitForExit();
+
+        return process.ExitCode == 0;
+    }
+
+    public bool StartDriverService() =>
+        ServiceCall(ScmAccessRights.CreateService | ScmAccessRights.ModifyBootConfig,
+            delegate(nint manager, ref nint service)
+            {
+                service = WinServiceNativeMethods.OpenService(manager, DriverServiceName,
+                    ServiceAccessRights.Start | ServiceAccessRights.Stop | ServiceAccessRights.QueryStatus);
+
+                Win32Error error = (Win32Error)Marshal.GetLastWin32Error();
+                switch (error)
+                {
+                    case Win32Error.Success:
+                    case Win32Error.ServiceDoesntExists:
+                        break;
+
+                    default:
+                        _tigger.Trace($"Service open status {GetLastWin32Error()}");
+                        break;
+                }
+
+                if (service == nint.Zero)
+                {
+                    _tigger.Trace("Driver service not found");
+                    return false;
+                }
+
+                _tigger.Trace("Starting driver service");
+                if (!WinServiceNativeMethods.StartService(service, 0, null))
+                {
+                    int status = Marshal.GetLastWin32Error();
+                    error = (Win32Error)status;
+
+                    switch (status)
+                    {
+                        case (int)Win32Error.ServiceAlreadyRunning:
+                            break;
+
+                        case (int)Win32Error.DriverSignaturesNotSupported:
+                            _tigger.Trace("You're trying to load unsigned driver");
+                            return false;
+
+                        default:
+                            _tigger.Error(new SplitTunnelingException($"Unable to start driver. {error}"));
+                            return false;
+                    }
+                }
+
+                _tigger.Trace($"Driver [{DriverServiceName}] has started successful");
+                return true;
+            }
+        );
+
+    public bool StopDriverService() =>
+        ServiceCall(ScmAccessRights.AllAccess,
+            delegate(nint manager, ref nint service)
+            {
+                service = WinServiceNativeMethods.OpenService
+                (
+                    manager,
+                    DriverServiceName,
+                    ServiceAccessRights.AllAccess
+                );
+
+                if (service == nint.Zero)
+                {
+                    _tigger.Trace("Driver not installed");
+                    return true;
+                }
+
+                _tigger.Trace("Turning driver down");
+                if (!WinServiceNativeMethods.ControlService(service, ServiceControl.Stop, out _))
+                {
+                    Win32Error error = GetLastWin32Error();
+                    _tigger.Trace($"Turning driver down status: {error}");
+
+                    switch (error)
+                    {
+                        case Win32Error.ServiceNotActive:
+                        case Win32Error.Success:
+                            break;
+
+                        default:
+                            _tigger.Error(new SplitTunnelingException("Unable to stop driver service", error));
+                            return false;
+                    }
+                }
+
+                _tigger.Trace($"Driver [{DriverServiceName}] has been stopped successful");
+                return true;
+            }
+        );
+
+    #endregion
+
+    #region Private static methods
+
+    private static Win32Error GetLastWin32Error() =>
+        (Win32Error)Marshal.GetLastWin32Error();
+
+    #endregion
+
+    #region Service calls
+
+    private static bool ServiceCall(ScmAccessRights rights, ServiceProcess action)
+    {
+        nint manager = IntPtr.Zero;
+        nint service = IntPtr.Zero;
+
+        try
+        {
+            manager = WinServiceNativeMethods.OpenSCManager(null, null, rights);
+            if (manager != IntPtr.Zero)
+                return action(manager, ref service);
+
+            _tigger.Error(new SplitTunnelingException("Unable open service control", GetLastWin32Error()));
+        }
+        catch (Exception exception)
+        {
+            _tigger.Error(exception);
+        }
+        finally
+        {
+            if (service != IntPtr.Zero)
+                if (!WinServiceNativeMethods.CloseServiceHandle(service))
+                    _tigger.Trace($"Unable close {service} service handler");
+
+            if (manager != IntPtr.Zero)
+                if (!WinServiceNativeMethods.CloseServiceHandle(manager))
+                    _tigger.Trace($"Unable close {service} manager handler");
+        }
+
+        return false;
+    }
+
+    private delegate bool ServiceProcess(nint manager, ref nint service);
+
+    #endregion
+}
