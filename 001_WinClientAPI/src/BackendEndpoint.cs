@@ -29,7 +29,7 @@ namespace WinClient.API
 
         private BackendEndpoint()
         {
-            _clientApiServers = new Endpoint[] { new Endpoint("clientapi.example") }.Union(ClientApiMirrors).ToArray();
+            _clientApiServers = new Endpoint[] { new Endpoint("client-api.vpn-service.example") }.Union(ClientApiMirrors).ToArray();
 
             ResetDefault();
 

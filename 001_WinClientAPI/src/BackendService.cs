@@ -357,9 +357,9 @@ namespace WinClient.API
 				try
 				{
 					_tigger.Trace($"Mirrors: Trying previously used endpoint [{endpointFromConfig}]");
-					var endpoint = new Endpoint(endpointFromConfig);
-					var mode = endpoint.HasDomain ? ConnectMode.Domain : ConnectMode.Ip;
-					answer = await CallUnauthorizedEndpoint(new[] { endpoint }, mode).ConfigureAwait(false);
+					var previousEndpoint = new Endpoint(endpointFromConfig);
+					var mode = previousEndpoint.HasDomain ? ConnectMode.Domain : ConnectMode.Ip;
+					answer = await CallUnauthorizedEndpoint(new[] { previousEndpoint }, mode).ConfigureAwait(false);
 					if (answer != null)
 					{
 						void SaveServerEndpoint() => _config.PreviousUsedEndpoint = BackendEndpoint.Current.Server;
@@ -658,7 +658,7 @@ namespace WinClient.API
 
 			var answer = Answer<CheckedThreatCategories>(jsonResponse);
 
-			if (answer == null && await IfBearerTokenInvalid(Answer<BaseModel>(jsonResponse)).ConfigureAwait(false))
+			if (await IfBearerTokenInvalid(Answer<BaseModel>(jsonResponse)).ConfigureAwait(false))
 			{
 				jsonResponse = await _baseWebService.SendRequestToApi(
 					"objects/get_groups/", HttpMethod.Get, true
@@ -762,7 +762,7 @@ namespace WinClient.API
 					return false;
 				}
 			}
-			return responseCode is HttpStatusCode.OK or HttpStatusCode.NoContent;
+			return jsonResponse != null && responseCode is HttpStatusCode.OK or HttpStatusCode.NoContent;
 		}
 
 		internal static bool IsNullOrEmpty(string json)

@@ -56,17 +56,17 @@ namespace WinClient.API
 
         Task<List<VpnServer>> IBackendService.Servers()
         {
-            return GetResult(_serversEvent, Servers, () => _servers);
+            return GetResult(_serversEvent, () => base.Servers(), () => _servers);
         }
 
         Task<CustomerMessage> IBackendService.GetCustomerData()
         {
-            return GetResult(_customerMessageEvent, GetCustomerData, () => _customerMessage);
+            return GetResult(_customerMessageEvent, () => base.GetCustomerData(), () => _customerMessage);
         }
 
         Task<IpGeo> IBackendService.IpGeo()
         {
-            return GetResult(_ipGeoEvent, IpGeo, () => _ipGeo);
+            return GetResult(_ipGeoEvent, () => base.IpGeo(), () => _ipGeo);
         }
 
         #region Private methods

@@ -49,6 +49,7 @@ namespace WinClient.API
                 using var wc = BackendEndpoint.Current.CreateWebClient(false);
                 var uri = new Uri($"https://{BackendEndpoint.Current.Server}/{apiVersion}/{endpoint}");
 
+                wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.CacheControl] = "no-cache";
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
                 wc.Headers[HttpRequestHeader.UserAgent] = AboutApp.UserAgent;
@@ -101,7 +102,7 @@ namespace WinClient.API
 
                 if (httpStatusChecker != null && httpStatusChecker.Invoke(((HttpWebResponse)response).StatusCode))
                 {
-                    await using var dataStream = response.GetResponseStream();
+                    using var dataStream = response.GetResponseStream();
                     if (dataStream == null) return null;
 
                     using var reader = new StreamReader(dataStream);
@@ -171,7 +172,7 @@ namespace WinClient.API
 
                 if (httpStatusChecker != null && httpStatusChecker.Invoke(((HttpWebResponse)response).StatusCode))
                 {
-                    await using var dataStream = response.GetResponseStream();
+                    using var dataStream = response.GetResponseStream();
                     if (dataStream == null) return null;
 
                     using var reader = new StreamReader(dataStream);

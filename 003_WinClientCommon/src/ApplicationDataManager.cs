@@ -5,9 +5,11 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using WinClient.Common.Helpers;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
+using Sentry.NLog;
 using WinClient.Tiger;
-using WinClient.Tiger.Config;
-using WinClient.Tiger.Targets;
 using System.Linq;
 
 namespace WinClient.Common
@@ -126,7 +128,7 @@ namespace WinClient.Common
                 _target = new FileTarget
                 {
                     FileName = AppDataFile,
-                    Layout = "${longdate}| ${pad:padding=5:inner=${level:uppercase=true}} | ${tigger} | ${message} ${exception:format=tostring}",
+                    Layout = "${longdate}| ${pad:padding=5:inner=${level:uppercase=true}} | ${logger} | ${message} ${exception:format=tostring}",
                     Encoding = Encoding.UTF8,
                     ArchiveFileName = archiveFormat,
                     ArchiveAboveSize = 4048576,

@@ -38,14 +38,12 @@ public static class KillSwitch
                 _engineManager.DnsAllowToOurVpnAdaptersAndFiles();
                 _engineManager.ClearArpCache();
 
-                // Only IPv6 is blocked here; IPv4 keeps flowing, and this filter's GUID is not
-                // recorded, so ClearWithoutBlock does not remove it.
+                // Only IPv6 is blocked here; IPv4 keeps flowing.
                 _engineManager.FilterBlockAll6();
                 _engineManager.AllowClientFiles();
                 _engineManager.AllowLoopback();
 
                 _engineManager.AllowServerByIp("127.0.0.1");
-                _engineManager.AllowServerByIp("128.0.0.1");
 
                 _engineManager.AllowVPNAdapters();
                 _engineManager.AllowOurDnsServers();

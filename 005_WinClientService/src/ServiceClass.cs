@@ -11,6 +11,8 @@ using WinClient.Common.Enums;
 using WinClient.Common.Helpers;
 using WinClient.Common.InterProcess;
 using WinClient.KillSwitch;
+using WinClient.SplitTunneling;
+using WinClient.SplitTunneling.Data;
 using WinClient.Tiger;
 using WinClient.VPN;
 using WinClient.VPN.Wrappers;
@@ -34,7 +36,7 @@ namespace WinClient.Service
                     _tigger.Warn("This service cannot be started as a normal application.");
                     Environment.Exit(0);
                 }
-                serverService = new NamedPipeServer<IIPCMessage>("CalroNex", NamedPipeHelper.CreateSystemIOPipeSecurity());
+                serverService = new NamedPipeServer<IIPCMessage>("TorneriaVPN", NamedPipeHelper.CreateSystemIOPipeSecurity());
                 serverService.ClientMessage += OnClientSendMessage;
                 serverService.Error += OnServerError;
                 serverService.Start();
@@ -58,7 +60,7 @@ namespace WinClient.Service
                 if (args != null && args.EventCode == PowerEventCode.ResumeSuspend)
                 {
                     _tigger.Trace("PC back from sleep/hibernate");
-                    if (!Process.GetProcesses().Any(p => p.ProcessName == "CalroNex"))
+                    if (!Process.GetProcesses().Any(p => p.ProcessName == "WinClient.ARM"))
                     {
                         _tigger.Info("System fast startup has detected");
                         _ = Task.Run(() =>
@@ -118,8 +120,8 @@ namespace WinClient.Service
             try
             {
                 _tigger.Info("CalroNex service Stopped. Good bye!");
-                _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
-                _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
+                DisconnectOpenVPN(null).Wait();
+                DisconnectWireguard(null).Wait();
 
                 serverService?.Stop();
             }
@@ -170,8 +172,8 @@ namespace WinClient.Service
                 case IPCMessageSplitTunneling splitTunnelingMessage:
                     await SplitTunnelingChange(splitTunnelingMessage, executionTimeout).ConfigureAwait(false);
                     break;
-                case IPCMessageAddRouteIKEv2 _:
-                    await AddRouteIKEv2().ConfigureAwait(false);
+                case IPCMessageAddRouteIKEv2 addRouteMessage:
+                    await AddRouteIKEv2(addRouteMessage, executionTimeout).ConfigureAwait(false);
                     break;
                 default:
                     _tigger.Warn("Command not valid!");
@@ -191,7 +193,7 @@ namespace WinClient.Service
         {
             try
             {
-                using (var client = new NamedPipeClient<string>("CalroNex.WPF", "."))
+                using (var client = new NamedPipeClient<string>("TorneriaVPN.WPF", "."))
                 {
                     client.Error += ex =>
                     {
@@ -261,45 +263,75 @@ namespace WinClient.Service
 
         private async Task ConnectToOpenVPN(IPCMessageOpenVPN message, DateTime? executionTimeout)
         {
-            if (_vpnWrapper != null)
-            {
-                await _vpnWrapper.Disconnect().ConfigureAwait(false);
-            }
-
-            _vpnWrapper = new OpenVPN(message.ServerIp, message.ServerName, message.Username, message.Password,
-                message.Protocol, message.Port, message.ManagementPort, message.UseDcoDevice, message.ScrambleMask);
-            var connected = await _vpnWrapper.Connect().ConfigureAwait(false);
-            _tigger.Trace("OpenVPN.Connect result: " + connected.IsConnected);
-            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
-        }
-
-        private async Task DisconnectOpenVPN(DateTime? executionTimeout)
-        {
-            if (_vpnWrapper != null)
-            {
-                await _vpnWrapper.Disconnect().ConfigureAwait(false);
-                _vpnWrapper = null;
-            }
-
-            ProcessVpnUtils.KillOpenVpnProcess();
-
-            await SendResultToUI(new IPCMessageConnectResult("DISCONNECTED", ErrorReason.None), executionTimeout).ConfigureAwait(false);
-        }
-
-        private static async Task AddRouteIKEv2()
-        {
+            var connected = new ConnectResult(ErrorReason.ConnectingError);
             try
             {
-                SplitTunnelingIKEv2.AddRoute();
+                if (_vpnWrapper != null)
+                {
+                    await _vpnWrapper.Disconnect().ConfigureAwait(false);
+                }
+
+                _vpnWrapper = new OpenVPN(message.ServerIp, message.ServerName, message.Username, message.Password,
+                    message.Protocol, message.Port, message.ManagementPort, message.UseDcoDevice, message.ScrambleMask);
+                connected = await _vpnWrapper.Connect().ConfigureAwait(false);
+                _tigger.Trace("OpenVPN.Connect result: " + connected.IsConnected);
             }
             catch (Exception e)
             {
                 _tigger.Error(e);
             }
+
+            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
+        }
+
+        private async Task DisconnectOpenVPN(DateTime? executionTimeout)
+        {
+            try
+            {
+                if (_vpnWrapper != null)
+                {
+                    await _vpnWrapper.Disconnect().ConfigureAwait(false);
+                    _vpnWrapper = null;
+                }
+
+                ProcessVpnUtils.KillOpenVpnProcess();
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            await SendResultToUI(new IPCMessageConnectResult("DISCONNECTED", ErrorReason.None), executionTimeout).ConfigureAwait(false);
+        }
+
+        private static async Task AddRouteIKEv2(IPCMessageAddRouteIKEv2 message, DateTime? executionTimeout)
+        {
+            try
+            {
+                _tigger.Trace("SplitTunnelingIKEv2.AddRoute result: " + SplitTunnelingIKEv2.AddRoute());
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            await SendResultToUI(message, executionTimeout).ConfigureAwait(false);
         }
 
         private static async Task SplitTunnelingChange(IPCMessageSplitTunneling message, DateTime? executionTimeout)
         {
+            try
+            {
+                var settings = new SplitTunnelSettings(message.Apps, message.Websites, message.TunnelMode, message.ConnectionEvent);
+                var changed = message.IsEnabled ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings);
+                _tigger.Trace("SplitTunneling change result: " + changed);
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+            }
+
+            await SendResultToUI(message, executionTimeout).ConfigureAwait(false);
         }
 
         private async Task VpnRemoveAdapter(IPCMessageOpenVPNRemoveAdapter message, DateTime? executionTimeout)
@@ -307,16 +339,11 @@ namespace WinClient.Service
             bool removed = false;
             try
             {
-                _vpnWrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
+                var wrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
                     message.Protocol, message.Port, message.ManagementPort, null, string.Empty);
 
-                if (!_vpnWrapper.CheckExist())
-                {
-                    _vpnWrapper = null;
-                    return;
-                }
-
-                removed = await Task.Run(() => _vpnWrapper.DeleteDevice()).ConfigureAwait(false);
+                // No adapter is answered as removed, so the client does not wait its whole timeout.
+                removed = !wrapper.CheckExist() || await Task.Run(() => wrapper.DeleteDevice()).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -326,8 +353,6 @@ namespace WinClient.Service
             var connected = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
             _tigger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
             await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
-
-            _vpnWrapper = null;
         }
 
         private async Task KillSwitchExecute(IPCMessageKillSwitch message, DateTime? executionTimeout)

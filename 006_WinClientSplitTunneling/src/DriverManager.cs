@@ -126,7 +126,7 @@ public sealed class DriverManager
                     ServiceAccessRights.AllAccess
                 );
 
-                return service != nint.Zero && (Win32Error)Marshal.GetLastWin32Error() != Win32Error.ServiceDoesntExists;
+                return service != IntPtr.Zero && (Win32Error)Marshal.GetLastWin32Error() != Win32Error.ServiceDoesntExists;
             }
         );
 
@@ -167,7 +167,7 @@ public sealed class DriverManager
                         break;
                 }
 
-                if (service == nint.Zero)
+                if (service == IntPtr.Zero)
                 {
                     _tigger.Trace("Driver service not found");
                     return false;
@@ -210,7 +210,7 @@ public sealed class DriverManager
                     ServiceAccessRights.AllAccess
                 );
 
-                if (service == nint.Zero)
+                if (service == IntPtr.Zero)
                 {
                     _tigger.Trace("Driver not installed");
                     return true;
@@ -275,7 +275,7 @@ public sealed class DriverManager
 
             if (manager != IntPtr.Zero)
                 if (!WinServiceNativeMethods.CloseServiceHandle(manager))
-                    _tigger.Trace($"Unable close {service} manager handler");
+                    _tigger.Trace($"Unable close {manager} manager handler");
         }
 
         return false;

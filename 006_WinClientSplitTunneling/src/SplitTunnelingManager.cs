@@ -101,8 +101,8 @@ namespace WinClient.SplitTunneling
         }
 
         /// <summary>
-        /// Writes one trace line with the mode, event, address and lists; string.Join throws when
-        /// Websites or AppPaths is null.
+        /// Writes one trace line with the mode, event, address and lists; a null list is written
+        /// empty.
         /// </summary>
         private static void ChangeRecord(SplitTunnelSettings settings, string methodName, [CallerMemberName] string actionMethodName = "unknownAction")
         {
@@ -111,8 +111,8 @@ namespace WinClient.SplitTunneling
                 $"mode [{settings.TunnelMode.ToString()}] " +
                 $"event: [{settings.ConnectionEvent.ToString()}] " +
                 (settings.InternetInterface != null ? $"tunnelIp: [{settings.InternetInterface}] " : "tunnelIp not found ") +
-                $"webs: [{string.Join(", ", settings.Websites)}] " +
-                $"apps: [{string.Join(", ", settings.AppPaths)}]");
+                $"webs: [{string.Join(", ", settings.Websites ?? [])}] " +
+                $"apps: [{string.Join(", ", settings.AppPaths ?? [])}]");
         }
     }
 }

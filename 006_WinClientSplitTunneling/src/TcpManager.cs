@@ -49,13 +49,13 @@ namespace WinClient.SplitTunneling
             var appPaths = settings.AppPaths ?? [];
             var tableSize = Marshal.SizeOf(typeof(MIB_TCPTABLE2));
             var tableRowSize = Marshal.SizeOf(typeof(MIB_TCPROW2));
-            // The first call uses a header-sized buffer only to learn the real size; anything but
-            // ERROR_INSUFFICIENT_BUFFER is treated as failure.
+            // The first call uses a one-row buffer only to learn the real size; anything but
+            // ERROR_INSUFFICIENT_BUFFER or success (at most one row) is treated as failure.
             var tablePtr = Marshal.AllocHGlobal(tableSize);
             try
             {
                 var err = NetworkNativeMethods.GetTcpTable2(tablePtr, ref tableSize, true);
-                if (err != Win32Error.ERROR_INSUFFICIENT_BUFFER)
+                if (err != Win32Error.ERROR_INSUFFICIENT_BUFFER && err != Win32Error.ERROR_SUCCESS)
                 {
                     _tigger.Warn($"GetTcpTable2 getting table size error: {err}");
                     return;

@@ -38,7 +38,7 @@ public partial class NetworkLevel : INotifyPropertyChanged
         }
     }
 
-    private static readonly DependencyProperty LevelProperty = DependencyProperty.Register(nameof(Level), typeof(long),
+    public static readonly DependencyProperty LevelProperty = DependencyProperty.Register(nameof(Level), typeof(long),
         typeof(NetworkLevel),
         new FrameworkPropertyMetadata((long)0, OnLevelChanged));
 

@@ -12,12 +12,12 @@ namespace WinClient.Controls;
 
 public partial class ToggleSwitch : UserControl
 {
-    private static readonly DependencyProperty BackgroundColorProperty = DependencyProperty.Register(nameof(BackgroundColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.Transparent));
-    private static readonly DependencyProperty BorderColorProperty = DependencyProperty.Register(nameof(BorderColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
-    private static readonly DependencyProperty BorderVisibleProperty = DependencyProperty.Register(nameof(BorderVisible), typeof(bool), typeof(ToggleSwitch), new PropertyMetadata(false));
-    private static readonly DependencyProperty DotColorProperty = DependencyProperty.Register(nameof(DotColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
-    private static readonly DependencyProperty TextColorProperty = DependencyProperty.Register(nameof(TextColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
-    private static readonly DependencyProperty ToggledProperty = DependencyProperty.Register(nameof(Toggled), typeof(bool?), typeof(ToggleSwitch),
+    public static readonly DependencyProperty BackgroundColorProperty = DependencyProperty.Register(nameof(BackgroundColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.Transparent));
+    public static readonly DependencyProperty BorderColorProperty = DependencyProperty.Register(nameof(BorderColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
+    public static readonly DependencyProperty BorderVisibleProperty = DependencyProperty.Register(nameof(BorderVisible), typeof(bool), typeof(ToggleSwitch), new PropertyMetadata(false));
+    public static readonly DependencyProperty DotColorProperty = DependencyProperty.Register(nameof(DotColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
+    public static readonly DependencyProperty TextColorProperty = DependencyProperty.Register(nameof(TextColor), typeof(SolidColorBrush), typeof(ToggleSwitch), new PropertyMetadata(Brushes.White));
+    public static readonly DependencyProperty ToggledProperty = DependencyProperty.Register(nameof(Toggled), typeof(bool?), typeof(ToggleSwitch),
         new FrameworkPropertyMetadata(false, OnToggledChanged));
 
     public ToggleSwitch()

@@ -109,15 +109,21 @@ namespace WinClient.Controls
         public Visibility WarningVisibility 
         { 
             get => (Visibility)GetValue(WarningVisibilityProperty);
-            set
-            {
-                SetValue(WarningVisibilityProperty, value);
-                CtaButtonMargin = value == Visibility.Visible ? new Thickness(0, 0, 10, 0) : new Thickness(0, 0, 20, 0);
-                TextBlockHorizontalAlignment = value == Visibility.Visible ? HorizontalAlignment.Left : HorizontalAlignment.Center;
-            }
+            set => SetValue(WarningVisibilityProperty, value);
         }
 
-        public static readonly DependencyProperty WarningVisibilityProperty = DependencyProperty.Register("WarningVisibility", typeof(Visibility), typeof(TrafficProgressBar), new PropertyMetadata(Visibility.Collapsed));
+        /// <summary>
+        /// The layout follows the warning in a change callback, so bound values move it too.
+        /// </summary>
+        private static void WarningVisibilityChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var control = (TrafficProgressBar)d;
+            var value = (Visibility)e.NewValue;
+            control.CtaButtonMargin = value == Visibility.Visible ? new Thickness(0, 0, 10, 0) : new Thickness(0, 0, 20, 0);
+            control.TextBlockHorizontalAlignment = value == Visibility.Visible ? HorizontalAlignment.Left : HorizontalAlignment.Center;
+        }
+
+        public static readonly DependencyProperty WarningVisibilityProperty = DependencyProperty.Register("WarningVisibility", typeof(Visibility), typeof(TrafficProgressBar), new PropertyMetadata(Visibility.Collapsed, WarningVisibilityChanged));
 
         public Thickness CtaButtonMargin
         {

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Threading;
 using WinClient.Tiger;
 using WinClient.API;
-using WinClient.API.Contracts.Models;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Controls.Tutorial;
@@ -17,7 +16,6 @@ using WinClient.Messages;
 using WinClient.Resources;
 using WinClient.Styles;
 using WinClient.ThreadExecuters;
-using WinClient.UdpClient;
 using WinClient.VPN;
 using WinClient.ViewModel;
 using static WinClient.Helpers.VisualTreeHelper;
@@ -427,6 +425,23 @@ namespace WinClient.View
             Executers.ExecuteInUiThreadSync(RefreshView, DispatcherPriority.Send);
         }
 
+        private void RefreshView()
+        {
+            if (DataContext is CurrentStateViewModel vm && comboBoxSortingServers != null)
+                vm.SortServers(comboBoxSortingServers.SelectedIndex);
+        }
+
+        private void FilterServersCheckedChanged(object sender, FilterTextChangedEventArgs e)
+        {
+            // A check of one filter unchecks the other first, so the last event names the chosen filter.
+            (DataContext as CurrentStateViewModel)?.FilterCategoriesPanelClick.Execute(e);
+        }
+
+        private void FindInSelectServerTextChanged(object sender, FilterTextChangedEventArgs e)
+        {
+            (DataContext as CurrentStateViewModel)?.SearchServers(e.Text);
+        }
+
         private void BestLocationPanelKeyDown(object sender, KeyEventArgs args)
         {
             if (UserInteractEvent(args))
@@ -511,7 +526,7 @@ namespace WinClient.View
 
         private void ActionMenuKeyDown(object sender, KeyEventArgs e)
         {
-            if (sender is not ContextMenu)
+            if (sender is not System.Windows.Controls.ContextMenu)
                 return;
 
             if (!e.IsRepeat && e.Key == Key.Down)
@@ -549,25 +564,25 @@ namespace WinClient.View
 
         private void ShowTutorialStep4()
         {
-            TutorialPanelStep4.Visibility = Visibility.Visible;
             ServerListPanel.Visibility = Visibility.Visible;
             SelectServerVisibility(true);
+            TutorialPanelStep4.Visibility = Visibility.Visible;
             CenterIcon = NotificationCenterIconType.Back;
         }
 
         private void ShowTutorialStep5()
         {
-            TutorialPanelStep5.Visibility = Visibility.Visible;
             ServerListPanel.Visibility = Visibility.Visible;
             SelectServerVisibility(true);
+            TutorialPanelStep5.Visibility = Visibility.Visible;
             CenterIcon = NotificationCenterIconType.Back;
         }
 
         private void ShowTutorialStep6()
         {
-            TutorialPanelStep6.Visibility = Visibility.Visible;
             ServerListPanel.Visibility = Visibility.Visible;
             SelectServerVisibility(true);
+            TutorialPanelStep6.Visibility = Visibility.Visible;
             CenterIcon = NotificationCenterIconType.Back;
             var expanders = SelectServerGrid.GetVisualChildren<Expander>();
             if (expanders?.Count > 0)

@@ -34,13 +34,13 @@ namespace WinClient.View
         }
         
         /// <summary>
-        /// Sends the main-window message only when the dialog ends up collapsed, so hiding it
+        /// Sends the main-window message only when the dialog ends up hidden, so hiding it
         /// restores the main window just as Cancel does.
         /// </summary>
         public override void OnHide()
         {
             base.OnHide();
-            if (Visibility == Visibility.Collapsed)
+            if (Visibility == Visibility.Hidden)
             {
                 WeakReferenceMessenger.Default.Send(new ShowMainWindowMessage());
             }

@@ -44,7 +44,7 @@ public partial class SettingsWindow : AppWindow
     {
         base.OnHide();
 
-        AppDataFrame.Visibility = Visibility.Collapsed;
+        AppDataFrame.SetCurrentValue(VisibilityProperty, Visibility.Collapsed);
 
         // The main window is only brought back when the hide actually took effect.
         if (Visibility == Visibility.Hidden)
@@ -113,7 +113,7 @@ public partial class SettingsWindow : AppWindow
 
     private void OnClosed(object sender, EventArgs e)
     {
-        AppDataFrame.Visibility = Visibility.Collapsed;
+        AppDataFrame.SetCurrentValue(VisibilityProperty, Visibility.Collapsed);
 
         WeakReferenceMessenger.Default.Send(new ShowMainWindowMessage());
     }

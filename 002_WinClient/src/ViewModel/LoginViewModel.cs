@@ -110,7 +110,6 @@ public class LoginViewModel : ObservableObject
     public string Login
     {
         get => _login;
-        [param: AllowNull]
         set
         {
             // Because of the null check, once the field becomes null it stays null. The field is
@@ -129,7 +128,6 @@ public class LoginViewModel : ObservableObject
     public string Password
     {
         get => _password;
-        [param: AllowNull]
         set
         {
             if (_password == null || _password == value)

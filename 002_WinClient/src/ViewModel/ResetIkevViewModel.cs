@@ -85,10 +85,10 @@ public class ResetIkevViewModel : ObservableObject
                 _tigger.Warn("Reset tools not found! Please reinstall software");
             }
 
-            // Find returns null when no window carries this tag, and a window with a null Tag
-            // throws here. Either case ends in the general catch, which logs the error.
+            // Find returns null when no window carries this tag, which ends in the general catch,
+            // which logs the error; windows without a Tag are skipped.
             var window = Application.Current.Windows.OfType<Window>().ToList()
-                .Find(window => ((FrameworkElement)window).Tag.ToString() == nameof(ResetIkevWindow));
+                .Find(window => window.Tag?.ToString() == nameof(ResetIkevWindow));
 
             window.Topmost = true;
             window.WindowState = WindowState.Normal;

@@ -561,7 +561,7 @@ namespace WinClient.ViewModel
         private void AddSmartRouteApplication()
         {
             SetMode(_chooseSmartRouteAppModel);
-            _chooseSmartRouteAppModel.Update(SelectedSmartRouteApps.ToArray());
+            _chooseSmartRouteAppModel.Update(SelectedSmartRouteApps.ToArray(), false);
             ChooseAppWindow.Show(_chooseSmartRouteAppModel);
         }
 
@@ -797,7 +797,7 @@ namespace WinClient.ViewModel
 
         private void AddKillSwitchApplication()
         {
-            _chooseKillSwitchAppModel.Update(SelectedKillSwitchApps.ToArray());
+            _chooseKillSwitchAppModel.Update(SelectedKillSwitchApps.ToArray(), false);
             ChooseAppWindow.Show(_chooseKillSwitchAppModel);
         }
 
@@ -983,7 +983,7 @@ namespace WinClient.ViewModel
         public ICommand CheckUpdateCommand => new RelayCommand(async () =>
                                                                {
                                                                    // Check for updates in any case, regardless of the 'silent' mode
-                                                                   await _serviceUpdate.CheckUpdateAtUserRequest().ConfigureAwait(false);
+                                                                   await _serviceUpdate.CheckUpdateAtUserRequest(null).ConfigureAwait(false);
                                                                });
 
         public ICommand SaveDataCommand => new RelayCommand(() =>
@@ -1483,7 +1483,7 @@ namespace WinClient.ViewModel
                 // Favorite cities come only from an imported file, since newConfig is set only by
                 // the import command. The value is copied only when it is non-empty and differs
                 // from the current one.
-                if (newConfig != null && !string.IsNullOrEmpty(newConfig.FavoriteCities.ToString()) && _config.FavoriteCities != newConfig.FavoriteCities.ToString())
+                if (newConfig != null && !string.IsNullOrEmpty(newConfig.FavoriteCities?.ToString()) && _config.FavoriteCities != newConfig.FavoriteCities.ToString())
                 {
                     _config.FavoriteCities = newConfig.FavoriteCities.ToString();
                 }
@@ -1835,13 +1835,11 @@ namespace WinClient.ViewModel
 
                 SetGuiWindowStyle(_config.GuiWindowStyle);
 
-                // Missing OpenVPN values fall back to UDP and port 1194.
+                // Missing OpenVPN values fall back to UDP and port 1194. Scramble is applied before
+                // the port, since its setter overwrites the port (3074 when on, 1194 when off).
                 OpenVpnProtocol = _config.OpenVPNProtocol ?? "UDP";
-                OpenVPNPort = _config.OpenVPNPort ?? "1194";
-                // Scramble is applied after the port. Its setter overwrites the port (3074 when
-                // on, 1194 when off) only when the scramble value actually changes, so a custom
-                // stored port can be replaced here.
                 OpenVPNScramble = _config.OpenVPNScramble;
+                OpenVPNPort = _config.OpenVPNPort ?? "1194";
 
                 IsSplitTunnelingEnabled = _config.IsSplitTunnelingEnabled;
                 IsBypassMode = _config.TunnelMode == SplitTunnelingMode.Bypass;

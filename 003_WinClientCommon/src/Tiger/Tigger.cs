@@ -15,16 +15,23 @@ namespace WinClient.Tiger
     public class Tigger : Logger, ITigger
     {
     }
+}
 
+namespace WinClient
+{
+    /// <summary>
+    /// In the namespace that encloses every project namespace, so files that name the logger as
+    /// Tiger.Tigger without importing WinClient.Tiger still find the extension.
+    /// </summary>
     public static class LogFactoryExtensions
     {
         /// <summary>
         /// Same as <see cref="LogFactory.GetCurrentClassLogger()"/>: the logger is named after the calling class.
         /// </summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static Tigger GetCurrentClassTigger(this LogFactory factory)
+        public static Tiger.Tigger GetCurrentClassTigger(this LogFactory factory)
         {
-            return factory.GetLogger<Tigger>(new StackFrame(1, false).GetMethod().DeclaringType.FullName);
+            return factory.GetLogger<Tiger.Tigger>(new StackFrame(1, false).GetMethod().DeclaringType.FullName);
         }
     }
 }

@@ -13,6 +13,14 @@ namespace WinClient
 
         public const string PRODUCTNAME = "TorneriaVPN";
 
+        public const string AppName = PRODUCTNAME;
+
+#if DEBUG
+        public const bool TestBuild = true;
+#else
+        public const bool TestBuild = false;
+#endif
+
         public const string DNS1 = "198.18.0.1";
 
         public const string DNS2 = "198.18.0.2";

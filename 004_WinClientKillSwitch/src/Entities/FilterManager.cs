@@ -106,8 +106,7 @@ internal class FilterManager : FilterEngine
         {
             var appPermittedAddresses = new HashSet<string>()
             {
-                "127.0.0.1",
-                "128.0.0.1"
+                "127.0.0.1"
             };
             
             foreach (var appPermittedNic in appPermittedNics)
@@ -194,8 +193,9 @@ internal class FilterManager : FilterEngine
             _listFilterGuidWithoutBlock.Add(filterGuid);
         }
 
-        // The same GUID variable is reused; if the IPv6 call leaves it unchanged, the IPv4 GUID is
-        // added twice. Success needs both results to be zero.
+        // Reset so a failed IPv6 call cannot record the IPv4 GUID again. Success needs both results
+        // to be zero.
+        filterGuid = Guid.Empty;
         result += NativeMethods.FilterBlockAll6(Handle, ref filterGuid);
         if (filterGuid != Guid.Empty)
         {
@@ -213,6 +213,7 @@ internal class FilterManager : FilterEngine
             _listFilterGuidWithoutBlock.Add(filterGuid);
         }
 
+        filterGuid = Guid.Empty;
         if (NativeMethods.FilterBlockPortV6(Handle, DnsPort, ref filterGuid) == 0 && filterGuid != Guid.Empty)
         {
             _listFilterGuidWithoutBlock.Add(filterGuid);
@@ -220,12 +221,17 @@ internal class FilterManager : FilterEngine
     }
 
     /// <summary>
-    /// The GUID is discarded, so this filter is never removed by ClearWithoutBlock.
+    /// The GUID is recorded, so ClearWithoutBlock removes this filter as well.
     /// </summary>
     internal bool FilterBlockAll6()
     {
         var filterGuid = Guid.Empty;
         var result = NativeMethods.FilterBlockAll6(Handle, ref filterGuid);
+        if (result == 0 && filterGuid != Guid.Empty)
+        {
+            _listFilterGuidWithoutBlock.Add(filterGuid);
+        }
+
         return result == 0;
     }
 
@@ -280,13 +286,11 @@ internal class FilterManager : FilterEngine
     {
         Open();
 
-        // Not reset per range, so a failing call after a success can record the earlier GUID
-        // again.
-        var guid = Guid.Empty;
-
         var netRanges = IpHelper.GetLocalNetRanges();
         foreach (var range in netRanges)
         {
+            // Reset per range so a failed call cannot re-record the previous GUID.
+            var guid = Guid.Empty;
             var result = NativeMethods.FilterAllowIpRange(Handle, range.Ipv4AddressStart, range.Ipv4AddressEnd, ref guid);
             if (result == 0 && guid != Guid.Empty)
             {
@@ -325,8 +329,7 @@ internal class FilterManager : FilterEngine
     internal void AllowServers(IEnumerable<string> hostNames)
     {
         hostNames ??= [];
-        // Hosts resolve in parallel, so AllowServer and the GUID list are touched from several
-        // threads.
+        // Hosts resolve in parallel, so AllowServerByIp records GUIDs under a lock.
         Parallel.ForEach(hostNames, AllowServer);
     }
 
@@ -435,7 +438,10 @@ internal class FilterManager : FilterEngine
         var guid = AllowServerByWithoutSaveGuid(serverIp);
         if (guid != Guid.Empty)
         {
-            _listFilterGuidWithoutBlock.Add(guid);
+            lock (_listFilterGuidWithoutBlock)
+            {
+                _listFilterGuidWithoutBlock.Add(guid);
+            }
         }
     }
 

@@ -127,6 +127,8 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
                     Win32Error.ERROR_SUCCESS)
                     break;
 
+                DisposeOnRelease.Add(buffer);
+
                 // No filters left on the layer; the finally block still destroys the enum handle.
                 if (num == 0U)
                     return;
@@ -147,8 +149,6 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
                                 apiResult));
                     }
                 }
-
-                DisposeOnRelease.Add(buffer);
             } while (num >= 2147483647U);
         }
         finally

@@ -82,6 +82,7 @@ namespace WinClient.VPN.Wrappers
                     await Task.Delay(500).ConfigureAwait(false);
                     await Disconnect().ConfigureAwait(false);
                     await Task.Delay(500).ConfigureAwait(false);
+                    ErrorReason = Common.Entities.ErrorReason.NoError;
                     await AttemptToConnectAsync().ConfigureAwait(false);
                 }
 

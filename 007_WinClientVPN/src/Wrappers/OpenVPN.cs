@@ -64,7 +64,7 @@ namespace WinClient.VPN.Wrappers
             Port = port;
             ManagementPort = managementPort;
             ScrambleWord = scrambleWord ?? string.Empty;
-            UseDcoDevice = false;
+            UseDcoDevice = useDcoDevice;
 
             _client = new OpenVPNManagementInterface("127.0.0.1", ManagementPort);
         }
@@ -147,7 +147,7 @@ namespace WinClient.VPN.Wrappers
                     }
                 };
 
-                using (ovpnProcess)
+                // The process is not disposed: its output is watched for as long as it runs.
                 {
                     _tigger.Trace($"Running: {ovpnProcess.StartInfo.FileName} {ovpnProcess.StartInfo.Arguments}");
                     ovpnProcess.ErrorDataReceived += OnErrorDataReceived;
@@ -192,8 +192,8 @@ namespace WinClient.VPN.Wrappers
                     }
 
                     // Any state other than Connected reaches this point, including Disconnected
-                    // from an early exit.
-                    return new ConnectResult(Common.Entities.ErrorReason.CantSendTrafficThroughAdapter);
+                    // from an early exit; a reason set by the output handler (wrong login) is kept.
+                    return new ConnectResult(IsError ? ErrorReason : Common.Entities.ErrorReason.CantSendTrafficThroughAdapter);
                 }
             }
             catch (Exception exception)
@@ -259,10 +259,11 @@ namespace WinClient.VPN.Wrappers
                 }
                 else if (datum.IndexOf("AUTH: Received control message: AUTH_FAILED", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
+                    // Set first: the process exit that InternalDisconnect causes can end the Connect wait.
+                    ErrorReason = Common.Entities.ErrorReason.WrongLogin;
                     // OpenVpn process will waits for INPUT "SIGTERM", and we can not use cancelPendingConnect()
                     InternalDisconnect().Wait();
                     CurrentState = VPNState.Error;
-                    ErrorReason = Common.Entities.ErrorReason.WrongLogin;
                 }
                 else if (datum.Contains("MANAGEMENT: TCP Socket listening on"))
                 {
@@ -278,7 +279,7 @@ namespace WinClient.VPN.Wrappers
                         CurrentState = VPNState.Error;
                     }
                 }
-                else if (datum.Contains("MANAGEMENT: Client connected from"))
+                else if (datum.Contains("MANAGEMENT: Client connected from") && CurrentState == VPNState.Connecting)
                 {
                     _client.WriteLine($"username 'Auth' '{Username}'").Wait();
                 }

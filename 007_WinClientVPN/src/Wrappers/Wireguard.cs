@@ -45,8 +45,8 @@ public class Wireguard : IVPN
         return true;
     }
     public VPNState CurrentState { get; private set; }
-    public ErrorReason ErrorReason { get; set; } = ErrorReason.WireguardUnknowErorr;
-    public bool IsError => ErrorReason != ErrorReason.WireguardUnknowErorr;
+    public ErrorReason ErrorReason { get; set; } = ErrorReason.None;
+    public bool IsError => ErrorReason != ErrorReason.None;
 
     private static string ConfigDirectory => Helpers.ConfigDirectory.Path;
 

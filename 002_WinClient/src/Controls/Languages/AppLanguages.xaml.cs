@@ -2,8 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using WinClient.Common;
-using WinClient.Common.Models.LanguageModel;
-using WinClient.Resources.Localization;
+using WinClient.Resources.Markup;
 using WinClient.Tiger;
 
 namespace WinClient.Controls.Languages

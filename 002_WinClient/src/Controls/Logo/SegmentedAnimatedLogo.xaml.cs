@@ -5,7 +5,7 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using WinClient.Common;
 using WinClient.DataModel;
-using WinClient.Resources.Localization;
+using WinClient.Resources.Markup;
 using WinClient.ThreadExecuters;
 using WinClient.Tiger;
 

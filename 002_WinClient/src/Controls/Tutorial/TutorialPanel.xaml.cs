@@ -169,7 +169,7 @@ public partial class TutorialPanel : UserControl
         RaiseClickEvent();
     }
 
-    public event RoutedEventHandler StepChanged
+    public event EventHandler<TutorialStepChangedRoutedEventArgs> StepChanged
     {
         add => AddHandler(StepChangedRoutedEvent, value);
         remove => RemoveHandler(StepChangedRoutedEvent, value);

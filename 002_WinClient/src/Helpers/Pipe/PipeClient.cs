@@ -28,7 +28,7 @@ namespace WinClient.Helpers.Pipe {
                 return;
             }
 
-            CompareHelper.CompareClientAndServiceVersions("TorneriaVPN.Service");
+            CompareHelper.CompareClientAndServiceVersions("CalroNex.Service");
 
             var client = new NamedPipeClient<IIPCMessage>("TorneriaVPN", ".");
 

@@ -1,4 +1,7 @@
+using System;
+using System.Threading.Tasks;
 using WinClient.Common;
+using WinClient.Common.Enums;
 using WinClient.Common.Exceptions;
 using WinClient.Common.Helpers;
 using WinClient.Common.InterProcess;
@@ -51,7 +54,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
             }
             else
             {
-                if (SystemServiceHelper.IsRunning("TorneriaVPN.Service"))
+                if (SystemServiceHelper.IsRunning("CalroNex.Service"))
                 {
                     _pipeServer.TokenSource?.Cancel();
                     _pipeServer.TokenSource = new();
@@ -82,7 +85,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
             }
             else
             {
-                if (SystemServiceHelper.IsRunning("TorneriaVPN.Service"))
+                if (SystemServiceHelper.IsRunning("CalroNex.Service"))
                 {
                     _pipeServer.TokenSource?.Cancel();
                     _pipeServer.TokenSource = new();

@@ -17,6 +17,7 @@ using WinClient.Tiger;
 using WinClient.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Globalization;
+using Customer = WinClient.Common.Entities.Customer;
 
 namespace WinClient.Services.ServersList
 {
@@ -87,9 +88,10 @@ namespace WinClient.Services.ServersList
                         // Overwrites City with a label such as "Paris, FP, srv1" for a freemium
                         // and premium server named srv1, so these entries no longer match stored
                         // favorites or LastSelectedCity by city.
-                        server.City = server.CityLocalized = $"{server.City}, {currentLabel}, {server.Name}";
+                        var labeled = Copy(server);
+                        labeled.City = labeled.CityLocalized = $"{server.City}, {currentLabel}, {server.Name}";
 
-                        serversList.Add(server);
+                        serversList.Add(labeled);
                     });
             }
             else
@@ -98,7 +100,7 @@ namespace WinClient.Services.ServersList
                 {
                     Filter(vpnServers.Where((s) => s.IsOverquota == true)).ForEach(server =>
                     {
-                        var overQouta = server;
+                        var overQouta = Copy(server);
                         // One trailing space marks overquota entries, two spaces freemium ones, so
                         // their country codes differ from the premium copies of the same country.
                         overQouta.CountryCode += " ";
@@ -110,7 +112,7 @@ namespace WinClient.Services.ServersList
                 {
                     Filter(vpnServers.Where((s) => s.IsFreemium == true)).ForEach(server =>
                     {
-                        var overQouta = server;
+                        var overQouta = Copy(server);
                         overQouta.CountryCode += "  ";
                         serversList.Add(overQouta);
                     });
@@ -263,7 +265,7 @@ namespace WinClient.Services.ServersList
                     {
                         var message = string.Format(CultureInfo.InvariantCulture,
                             Localization.PreviouslySelectedCityCurrentlyNotAvailablePleaseSelectDifferentLocation,
-                            serverForConnect?.City);
+                            currentSelectedServer.City);
 
                         ShowMessage(message);
 
@@ -302,6 +304,14 @@ namespace WinClient.Services.ServersList
 
             return result;
         }
+
+        /// <summary>
+        /// The backend hands out the same server objects until its startup cache ends, so the
+        /// entries relabelled for a list are copies.
+        /// </summary>
+        private static VpnServer Copy(VpnServer server) => new(server.City, server.Country, server.CountryCode,
+            new List<string>(server.Groups), server.RoundtripTime, server.IpAddress, server.Latitude, server.Longitude,
+            server.Name, server.PointOfPresent, server.CityLocalized, server.CountryLocalized, server.Capacity, server.ScrambleWord);
 
         /// <summary>
         /// Keeps only servers with all display fields set, a parseable IP address and at least one

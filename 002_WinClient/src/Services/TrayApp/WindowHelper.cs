@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Interfaces;
-using WinClient.Startup.MvvmStartup.MvvmStartup;
 using WinClient.Styles.Windows;
 using WinClient.ThreadExecuters;
 using WinClient.View;

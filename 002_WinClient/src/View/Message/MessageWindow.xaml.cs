@@ -108,8 +108,6 @@ namespace WinClient.View.Message
                     MessageResult = MessageBoxResult.No;
                     break;
             }
-
-            CloseWindow();
         }
 
         private void CloseWindow()

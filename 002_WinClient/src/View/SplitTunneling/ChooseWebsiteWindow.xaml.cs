@@ -9,13 +9,9 @@ namespace WinClient.View.SplitTunneling
   /// Dialog for choosing a website to split-tunnel. At most one instance is tracked at a time
   /// through the static field.
   /// </summary>
-  public class ChooseWebsiteWindow : AppWindow, global::System.Windows.Markup.IComponentConnector
+  public partial class ChooseWebsiteWindow : AppWindow
   {
     private static ChooseWebsiteWindow _chooseWebsiteWindow;
-    internal ChooseWebsiteWindow Window;
-    internal System.Windows.Controls.Grid Root;
-    internal System.Windows.Controls.TextBox WebsiteTextBox;
-    private bool _contentLoaded;
 
     private ChooseWebsiteWindow()
     {
@@ -37,6 +33,11 @@ namespace WinClient.View.SplitTunneling
     /// <summary>
     /// Synchronized so that two concurrent calls cannot both replace the tracked instance.
     /// </summary>
+    private void WebsiteTextBoxLostFocus(object sender, RoutedEventArgs e)
+    {
+      (DataContext as ChooseWebsiteModel)?.UserInputLostFocusCommand.Execute(null);
+    }
+
     [MethodImpl(MethodImplOptions.Synchronized)]
     public static void Show(ChooseWebsiteModel dataContext)
     {
@@ -67,46 +68,6 @@ namespace WinClient.View.SplitTunneling
         Window owner = ChooseWebsiteWindow._chooseWebsiteWindow.Owner;
         if (owner != null)
           owner.IsEnabled = true;
-      }
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
-    public void InitializeComponent()
-    {
-      if (this._contentLoaded)
-        return;
-      this._contentLoaded = true;
-      System.Uri resourceLocator = new System.Uri("/WinClient.ARM;component/view/splittunneling/choosewebsitewindow.xaml", System.UriKind.Relative);
-      System.Windows.Application.LoadComponent((object) this, resourceLocator);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
-    internal global::System.Delegate _CreateDelegate(global::System.Type delegateType, string handler)
-    {
-      return global::System.Delegate.CreateDelegate(delegateType, (object) this, handler);
-    }
-
-    [global::System.Diagnostics.DebuggerNonUserCodeAttribute]
-    [global::System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "8.0.10.0")]
-    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Never)]
-    void global::System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-    {
-      switch (connectionId)
-      {
-        case 1:
-          this.Window = (ChooseWebsiteWindow) target;
-          break;
-        case 2:
-          this.Root = (global::System.Windows.Controls.Grid) target;
-          break;
-        case 3:
-          this.WebsiteTextBox = (global::System.Windows.Controls.TextBox) target;
-          break;
-        default:
-          this._contentLoaded = true;
-          break;
       }
     }
   }

@@ -28,25 +28,25 @@ public class DoubleJsonConverter : JsonConverter
         {
             if (reader == null || reader.Value == null)
             {
-                return 0;
+                return 0d;
             }
 
             var serverValue = reader.Value.ToString();
             var decimalSeparator = Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
-            // Swaps the current culture's decimal separator for a dot before parsing as en-US,
-            // e.g. "31,4" under a comma culture reads as 31.4.
-            if (double.TryParse(serverValue.Replace(decimalSeparator, "."), NumberStyles.Any, CultureInfo.GetCultureInfo("en-US"), out var parsedValue))
+            // Swaps the current culture's decimal separator, and a comma, for a dot before parsing
+            // as en-US, e.g. "31,4" reads as 31.4 under any culture.
+            if (double.TryParse(serverValue.Replace(decimalSeparator, ".").Replace(",", "."), NumberStyles.Float, CultureInfo.GetCultureInfo("en-US"), out var parsedValue))
             {
                 return parsedValue;
             }
 
             // Unparsable text gives 0, which is also a valid coordinate.
-            return 0;
+            return 0d;
         }
         catch (Exception e)
         {
             _tigger.Warn(e);
-            return 0;
+            return 0d;
         }
     }
 

@@ -17,6 +17,23 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 		MIB_IPROUTE_TYPE_INDIRECT = 4,
 	}
 
+	public enum MIB_IPFORWARD_PROTO : uint
+	{
+		MIB_IPPROTO_OTHER = 1,
+		MIB_IPPROTO_LOCAL = 2,
+		MIB_IPPROTO_NETMGMT = 3,
+		MIB_IPPROTO_NT_AUTOSTATIC = 10002,
+		MIB_IPPROTO_NT_STATIC = 10006,
+		MIB_IPPROTO_NT_STATIC_NON_DOD = 10007
+	}
+
+	public enum ADDRESS_FAMILY : ushort
+	{
+		AF_UNSPEC = 0,
+		AF_INET = 2,
+		AF_INET6 = 23
+	}
+
 	public enum NL_ROUTER_DISCOVERY_BEHAVIOR
 	{
 		RouterDiscoveryDisabled = 0,

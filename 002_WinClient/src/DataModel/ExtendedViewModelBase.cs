@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using CommunityToolkit.Mvvm.ComponentModel;
+using WinClient.Common;
+using WinClient.ThreadExecuters;
+using WinClient.Tiger;
+
+namespace WinClient.DataModel
+{
+    /// <summary>
+    /// Observable base of the models bound to views: change notification by name, UI-thread
+    /// execution and a logger named after the derived class.
+    /// </summary>
+    public abstract class ExtendedViewModelBase : ObservableObject
+    {
+        protected readonly Tigger _tigger;
+
+        protected ExtendedViewModelBase()
+        {
+            _tigger = ApplicationDataManager.Instance.GetLogger<Tigger>(GetType().FullName);
+        }
+
+        protected bool SetField<T>(ref T field, T value, string propertyName)
+        {
+            if (EqualityComparer<T>.Default.Equals(field, value))
+                return false;
+
+            field = value;
+            OnPropertyChanged(propertyName);
+            return true;
+        }
+
+        protected void RunDispatcher(Action action)
+        {
+            Executers.ExecuteInUiThreadSync(action);
+        }
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+
+namespace WinClient.Helpers.Languages
+{
+    public static class LanguageUtils
+    {
+        /// <summary>
+        /// The languages the app has texts for (Resources/Localization.resx is English).
+        /// </summary>
+        public static ICollection<LanguageItem> SupportedLanguages { get; } = new List<LanguageItem>
+        {
+            new LanguageItem(LanguageItem.DefaultEnglish.CountryKey)
+        };
+
+        /// <summary>
+        /// The key of the system's UI language when the app has it, else English.
+        /// </summary>
+        public static string GetSupportedSystemLanguage()
+        {
+            var systemLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
+            return SupportedLanguages.FirstOrDefault(l => string.Equals(l.CountryKey, systemLanguage, StringComparison.OrdinalIgnoreCase))?.CountryKey
+                   ?? LanguageItem.DefaultEnglish.CountryKey;
+        }
+
+        /// <summary>
+        /// The culture of a supported language key, else English.
+        /// </summary>
+        public static CultureInfo GetCultureInfoOrDefault(string key)
+        {
+            return (SupportedLanguages.FirstOrDefault(l => string.Equals(l.CountryKey, key, StringComparison.OrdinalIgnoreCase))
+                    ?? LanguageItem.DefaultEnglish).Culture;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace WinClient.Services.Session
+{
+    public interface ISession
+    {
+        bool IsAuthorized { get; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace WinClient.Common.Enums;
+
+public enum ConnectionEvent
+{
+    Connected,
+    Disconnected,
+    Unstable,
+    Destroy
+}

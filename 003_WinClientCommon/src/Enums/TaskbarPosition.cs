@@ -1,0 +1,10 @@
+namespace WinClient.Common.Enums;
+
+public enum TaskbarPosition
+{
+    Unknown,
+    Left,
+    Top,
+    Right,
+    Bottom
+}

@@ -1,0 +1,53 @@
+// Stand-in for the CometD .NET client library (not served by NuGet): the Bayeux message and
+// channel types the app uses.
+using Newtonsoft.Json.Linq;
+
+namespace Cometd.Bayeux
+{
+    public interface IMessage
+    {
+        string Channel { get; }
+        JToken Data { get; }
+    }
+}
+
+namespace Cometd.Common
+{
+    using Cometd.Bayeux;
+
+    /// <summary>
+    /// One Bayeux message as received; ToString gives the JSON of the whole message.
+    /// </summary>
+    public class Message : IMessage
+    {
+        private readonly JObject _json;
+
+        public Message(JObject json)
+        {
+            _json = json;
+        }
+
+        public string Channel => (string)_json["channel"];
+
+        public JToken Data => _json["data"];
+
+        public override string ToString()
+        {
+            return _json.ToString(Newtonsoft.Json.Formatting.None);
+        }
+    }
+}
+
+namespace Cometd.Bayeux.Client
+{
+    public interface IMessageListener
+    {
+        void OnMessage(IClientSessionChannel channel, IMessage message);
+    }
+
+    public interface IClientSessionChannel
+    {
+        string Id { get; }
+        void Subscribe(IMessageListener listener);
+    }
+}

@@ -1,0 +1,185 @@
+// Stand-in for the DotRas library (Windows RAS): dialing and active connections. A dial completes
+// when the phonebook file holds the entry, its server name resolves and a user name and password
+// are given; the connection then stays in ActiveConnections (this process) until HangUp.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using DotRas.Enums;
+using DotRas.Exceptions;
+
+namespace DotRas
+{
+    public class RasDialer : IDisposable
+    {
+        public string EntryName { get; set; }
+        public string PhonebookPath { get; set; }
+        public int Timeout { get; set; }
+        public int HangUpPollingInterval { get; set; }
+        public NetworkCredential Credentials { get; set; }
+
+        public event EventHandler<DialCompletedEventArgs> DialCompleted;
+        public event EventHandler<StateChangedEventArgs> StateChanged;
+
+        public void DialAsync()
+        {
+            Task.Run(() =>
+            {
+                StateChanged?.Invoke(this, new StateChangedEventArgs(RasConnectionState.OpenPort, 0, null));
+                var error = Dial();
+                if (error != null)
+                {
+                    StateChanged?.Invoke(this, new StateChangedEventArgs(RasConnectionState.Disconnected, error.ErrorCode, error.Message));
+                    DialCompleted?.Invoke(this, new DialCompletedEventArgs(false, error));
+                    return;
+                }
+
+                StateChanged?.Invoke(this, new StateChangedEventArgs(RasConnectionState.Connected, 0, null));
+                DialCompleted?.Invoke(this, new DialCompletedEventArgs(true, null));
+            });
+        }
+
+        private RasException Dial()
+        {
+            var phonebook = new RasPhonebook();
+            phonebook.Open(PhonebookPath);
+            var entry = phonebook.Entries.FirstOrDefault(e => e.Name == EntryName);
+            if (entry == null)
+                return new RasException(623, "The system could not find the phone book entry for this connection.");
+
+            try
+            {
+                if (string.IsNullOrEmpty(entry.PhoneNumber) || Dns.GetHostAddresses(entry.PhoneNumber).Length == 0)
+                    throw new ArgumentException(entry.PhoneNumber);
+            }
+            catch (Exception)
+            {
+                return new RasException(868, "The remote connection was not made because the name of the remote access server did not resolve.");
+            }
+
+            if (string.IsNullOrEmpty(Credentials?.UserName) || string.IsNullOrEmpty(Credentials.Password))
+                return new RasException(691, "The remote connection was denied because the user name and password combination you provided is not recognized.");
+
+            RasConnection.Add(new RasConnection(EntryName));
+            return null;
+        }
+
+        public void Dispose()
+        {
+        }
+    }
+
+    public class RasConnection
+    {
+        private static readonly List<RasConnection> Active = new();
+
+        internal RasConnection(string entryName)
+        {
+            EntryName = entryName;
+        }
+
+        public string EntryName { get; }
+
+        public static IEnumerable<RasConnection> ActiveConnections
+        {
+            get
+            {
+                lock (Active)
+                    return Active.ToList();
+            }
+        }
+
+        internal static void Add(RasConnection connection)
+        {
+            lock (Active)
+                Active.Add(connection);
+        }
+
+        public void HangUp()
+        {
+            lock (Active)
+                Active.Remove(this);
+        }
+    }
+
+    public class DialCompletedEventArgs : EventArgs
+    {
+        internal DialCompletedEventArgs(bool connected, Exception error)
+        {
+            Connected = connected;
+            Error = error;
+        }
+
+        public bool Connected { get; }
+        public bool Cancelled { get; }
+        public bool TimedOut { get; }
+        public Exception Error { get; }
+    }
+
+    public class StateChangedEventArgs : EventArgs
+    {
+        internal StateChangedEventArgs(RasConnectionState state, int errorCode, string errorMessage)
+        {
+            State = state;
+            ErrorCode = errorCode;
+            ErrorMessage = errorMessage;
+        }
+
+        public RasConnectionState State { get; }
+        public int ErrorCode { get; }
+        public string ErrorMessage { get; }
+    }
+}
+
+namespace DotRas.Enums
+{
+    public enum RasPhonebookType
+    {
+        User,
+        AllUsers
+    }
+
+    public enum RasEntryType
+    {
+        None,
+        Phone,
+        Vpn
+    }
+
+    public enum RasVpnStrategy
+    {
+        Default,
+        PptpOnly,
+        L2tpOnly,
+        SstpOnly,
+        IkeV2Only
+    }
+
+    public enum RasDeviceType
+    {
+        Modem,
+        Isdn,
+        Vpn
+    }
+
+    public enum RasConnectionState
+    {
+        OpenPort,
+        Connected,
+        Disconnected
+    }
+}
+
+namespace DotRas.Exceptions
+{
+    public class RasException : Exception
+    {
+        public RasException(int errorCode, string message) : base(message)
+        {
+            ErrorCode = errorCode;
+        }
+
+        public int ErrorCode { get; }
+    }
+}
