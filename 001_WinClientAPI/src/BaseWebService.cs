@@ -106,7 +106,7 @@ namespace WinClient.API
                     if (dataStream == null) return null;
 
                     using var reader = new StreamReader(dataStream);
-                    return await reader.ReadToEndAsync().ConfigureAwait(false);
+                    return reader.ReadToEnd();
                 }
             }
             catch (HttpRequestException httpRequestException)
@@ -176,7 +176,7 @@ namespace WinClient.API
                     if (dataStream == null) return null;
 
                     using var reader = new StreamReader(dataStream);
-                    return await reader.ReadToEndAsync().ConfigureAwait(false);
+                    return reader.ReadToEnd();
                 }
             }
             catch (Exception e)

@@ -59,6 +59,7 @@ public partial class App : IDisposable
     private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
     private EventWaitHandle? _mainWindowHandler;
     private Mutex? _instanceMutex;
+    private ServiceProvider? _serviceProvider;
 
 
     protected override void OnStartup(StartupEventArgs e)
@@ -200,8 +201,8 @@ public partial class App : IDisposable
         services.AddSingleton<ControlTowerExternalAddressUpdater>();
         services.AddSingleton<DnsSettingsModel>();
         services.AddSingleton<ResetIkevViewModel>();
-        var serviceProvider = services.BuildServiceProvider();
-        Ioc.Default.ConfigureServices(serviceProvider);
+        _serviceProvider = services.BuildServiceProvider();
+        Ioc.Default.ConfigureServices(_serviceProvider);
     }
 
     public void Dispose()
@@ -214,6 +215,8 @@ public partial class App : IDisposable
     {
         if (disposing)
         {
+            // Disposing the container disposes its services: tray icon, kill switch, VPN, analytics.
+            _serviceProvider?.Dispose();
             _mainWindowHandler?.Dispose();
             _instanceMutex?.Dispose();
         }
@@ -277,7 +280,16 @@ public partial class App : IDisposable
             _instanceMutex = new Mutex(false, @"Global\" + UniqueEventName);
             _mainWindowHandler = new EventWaitHandle(false, EventResetMode.AutoReset, UniqueEventName);
             // If we acquire the lock, we are the first instance. Otherwise, another instance is already running.
-            bool isOnlyInstance = _instanceMutex.WaitOne(0, false);
+            bool isOnlyInstance;
+            try
+            {
+                isOnlyInstance = _instanceMutex.WaitOne(0, false);
+            }
+            catch (AbandonedMutexException)
+            {
+                // A copy killed on restart left the mutex; this instance now owns it.
+                isOnlyInstance = true;
+            }
             if (!isOnlyInstance)
             {
                 // Raise event to pop up the main window when VpnApp is abruptly opened again.

@@ -120,8 +120,8 @@ namespace WinClient.Service
             try
             {
                 _tigger.Info("CalroNex service Stopped. Good bye!");
-                DisconnectOpenVPN(null).Wait();
-                DisconnectWireguard(null).Wait();
+                _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
+                _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
 
                 serverService?.Stop();
             }
@@ -323,7 +323,7 @@ namespace WinClient.Service
             try
             {
                 var settings = new SplitTunnelSettings(message.Apps, message.Websites, message.TunnelMode, message.ConnectionEvent);
-                var changed = message.IsEnabled ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings);
+                var changed = SplitTunnelingManager.Up(settings);
                 _tigger.Trace("SplitTunneling change result: " + changed);
             }
             catch (Exception e)
@@ -343,7 +343,7 @@ namespace WinClient.Service
                     message.Protocol, message.Port, message.ManagementPort, null, string.Empty);
 
                 // No adapter is answered as removed, so the client does not wait its whole timeout.
-                removed = !wrapper.CheckExist() || await Task.Run(() => wrapper.DeleteDevice()).ConfigureAwait(false);
+                removed = await Task.Run(() => wrapper.DeleteDevice()).ConfigureAwait(false);
             }
             catch (Exception e)
             {

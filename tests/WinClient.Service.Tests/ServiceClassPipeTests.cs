@@ -23,6 +23,11 @@ namespace WinClient.Service.Tests
         public ServiceClassPipeTests(RunningService service)
         {
             _service = service;
+            while (_service.NextReply(100) != null)
+            {
+                // A late answer of an earlier test.
+            }
+
             _service.Log.Logs.Clear();
         }
 
@@ -111,7 +116,7 @@ namespace WinClient.Service.Tests
         [InlineData(KillSwitchState.On, "[KS] [ON] Block all")]
         [InlineData(KillSwitchState.LeakProtection, null)]
         [InlineData(KillSwitchState.Off, "[KS] [OFF]")]
-        public void KillSwitch_EachStateRunsItsOwnBranchAndIsAnswered(KillSwitchState state, string trace)
+        public void KillSwitch_EachStateRunsItsOwnBranchAndIsAnswered(KillSwitchState state, string? trace)
         {
             var settings = new KillSwitchSettings(true, new[] { "127.0.0.1" }, null, true);
 

@@ -16,7 +16,7 @@ namespace WinClient.Helpers {
             int i;
             double dblSByte = bytes;
 
-            for (i = 0; i < suffix.Length && bytes >= 1000; i++, bytes /= 1000) {
+            for (i = 0; i < suffix.Length - 1 && bytes >= 1000; i++, bytes /= 1000) {
                 dblSByte = bytes / 1000.0;
             }
 

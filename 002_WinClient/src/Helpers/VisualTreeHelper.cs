@@ -9,7 +9,7 @@ namespace WinClient.Helpers {
         /// subclasses of T are skipped. A null start returns null, not an empty collection.
         /// </summary>
         public static Collection<T> GetVisualChildren<T>(
-            DependencyObject current)
+            this DependencyObject current)
             where T : DependencyObject {
             if (current is null) {
                 return null;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -43,7 +44,6 @@ using WinClient.ThreadExecuters;
 using WinClient.Tiger;
 using WinClient.View;
 using WinClient.VPN;
-using Localization = WinClient.Resources.Localization;
 
 namespace WinClient.ViewModel;
 
@@ -163,7 +163,6 @@ public class CurrentStateViewModel : ObservableObject
             _windowHelper.Show<SettingsWindow>(false);
             WeakReferenceMessenger.Default.Send(new OpenSettingsWindowMessage());
         });
-        OpenControlTowerCommand = new RelayCommand(() => WeakReferenceMessenger.Default.Send(new OpenControlTowerMessage()));
         TakeTheTourCommand = new RelayCommand(() => ShowTutorial = true);
         LogoutCommand = new RelayCommand(() => new LogoutWindow(nameof(CurrentStateWindow)).Show());
         ExitCommand = new RelayCommand(() => _windowHelper.Show<ExitWindow>(false));
@@ -197,8 +196,6 @@ public class CurrentStateViewModel : ObservableObject
     public ICommand FilterCategoriesPanelClick { get; }
 
     public ICommand OpenSettingsCommand { get; }
-
-    public ICommand OpenControlTowerCommand { get; }
 
     public ICommand TakeTheTourCommand { get; }
 
@@ -271,8 +268,6 @@ public class CurrentStateViewModel : ObservableObject
     public bool IsGuiStyleSetInTray => _config.GuiWindowStyle == GuiWindowStyle.Tray;
 
     public bool IsOverquota => _customerType == CustomerType.Overquota;
-
-    public bool IsFreemium => _customerType != CustomerType.Premium;
 
     public bool IsFavoriteListEmpty => _favoritesOnly && !_servers.Any(s => s.IsFavorite);
 
@@ -746,7 +741,6 @@ public class CurrentStateViewModel : ObservableObject
         var changed = type != _customerType;
         _customerType = type;
         OnPropertyChanged(nameof(IsOverquota));
-        OnPropertyChanged(nameof(IsFreemium));
         if (changed && type == CustomerType.Overquota)
         {
             ShowOverquotaActivated = true;
@@ -830,7 +824,6 @@ public class CurrentStateViewModel : ObservableObject
             WeakReferenceMessenger.Default.Send(new LogoutMessage(true));
             Executers.ExecuteInUiThreadSync(() => _windowHelper.Message(m.Body, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Warning));
         });
-        messenger.Register<ControlTowerDnsSettingsMessage>(this, (_, m) => OnPropertyChanged(nameof(ControlTowerModel)));
     }
 
     private async Task SettingsSaved(SettingsSavedMessage message)

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace WinClient.Common.Helpers
 {
@@ -7,8 +8,8 @@ namespace WinClient.Common.Helpers
         public static string OSVersion => $"{Environment.OSVersion.VersionString} {(Environment.Is64BitOperatingSystem ? "x64" : "x86")}";
 
         /// <summary>
-        /// Time since the system started.
+        /// Time since the system started (the high-resolution counter starts at boot).
         /// </summary>
-        public static TimeSpan Uptime => TimeSpan.FromMilliseconds(Environment.TickCount & int.MaxValue);
+        public static TimeSpan Uptime => TimeSpan.FromSeconds(Stopwatch.GetTimestamp() / (double)Stopwatch.Frequency);
     }
 }

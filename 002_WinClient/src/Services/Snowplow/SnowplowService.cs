@@ -194,7 +194,7 @@ namespace WinClient.Services.Snowplow
                     .SetPlatform(Platform.Pc)
                     .SetUserId(guid)
                     .SetUseragent(userAgent)
-                    .SetLang(RegionInfo.CurrentRegion.TwoLetterISORegionName);
+                    .SetLang(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
             }
 
             Tracker.Instance.Start(_emitter, _subject, null, "sp_win", "WIN", logger: logger);

@@ -1,8 +1,10 @@
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using WinClient.Common.Enums;
 using WinClient.Common.Interfaces;
+using WinClient.SplitTunneling;
 using WinClient.SplitTunneling.Data;
 using WinClient.VPN;
 
@@ -50,7 +52,39 @@ namespace WinClient.Services.SplitTunneling
         /// <returns></returns>
         public async Task<bool> ChangeState(ConnectionEvent connectionEvent)
         {
-            return true;
+            if (IgnoreChangeState(connectionEvent))
+            {
+                return true;
+            }
+
+            try
+            {
+                // As administrator the filters are set in this process, otherwise by the service.
+                if (AboutRights.IsAdministrator)
+                {
+                    var settings = GetSettings(connectionEvent);
+                    return GetSplitTunnelingState(connectionEvent)
+                        ? SplitTunnelingManager.Up(settings)
+                        : SplitTunnelingManager.Down(settings);
+                }
+
+                if (!SystemServiceHelper.IsRunning("CalroNex.Service"))
+                {
+                    _tigger.Warn("Service is not running, split tunneling is not changed");
+                    return false;
+                }
+
+                _pipeServer.TokenSource?.Cancel();
+                _pipeServer.TokenSource = new CancellationTokenSource();
+
+                await _pipeClient.Send(GetSplitSettingsMessage(connectionEvent), _pipeServer.TokenSource).ConfigureAwait(false);
+                return true;
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
+                return false;
+            }
         }
 
         /// <summary>
@@ -60,7 +94,8 @@ namespace WinClient.Services.SplitTunneling
         /// <returns></returns>
         private bool IgnoreChangeState(ConnectionEvent connectionEvent)
         {
-            return true;
+            // Nothing to split while no tunnel is up.
+            return connectionEvent == ConnectionEvent.Connected && !IsConnected;
         }
 
         /// <summary>
@@ -68,7 +103,7 @@ namespace WinClient.Services.SplitTunneling
         /// </summary>
         private bool GetSplitTunnelingState(ConnectionEvent connectionEvent)
         {
-            return false;
+            return _config.IsSplitTunnelingEnabled && connectionEvent == ConnectionEvent.Connected && IsConnected;
         }
 
         /// <summary>
@@ -76,7 +111,6 @@ namespace WinClient.Services.SplitTunneling
         /// </summary>
         private IPCMessageSplitTunneling GetSplitSettingsMessage(ConnectionEvent connectionEvent)
         {
-            // IsEnabled is always false because GetSplitTunnelingState always returns false.
             var message = new IPCMessageSplitTunneling
             {
                 IsEnabled = GetSplitTunnelingState(connectionEvent),

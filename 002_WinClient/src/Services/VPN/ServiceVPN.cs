@@ -24,6 +24,7 @@ using WinClient.Helpers.Pipe;
 using WinClient.Messages;
 using WinClient.Providers;
 using WinClient.Resources;
+using WinClient.Services.KillSwitch;
 using WinClient.Services.TrayApp;
 using WinClient.Tiger;
 using WinClient.ThreadExecuters;
@@ -52,6 +53,7 @@ namespace WinClient.Services.VPN
         private readonly IWindowHelper _windowHelper;
         private readonly CustomerInfoProvider _customerInfo;
         private readonly WireguardIntegration _wireguardIntegration;
+        private readonly IServiceKillSwitch _serviceKillSwitch;
 
         public event EventHandler<EventArgs>? StateChanged;
         
@@ -100,8 +102,9 @@ namespace WinClient.Services.VPN
         
         public string? CurrentVpnServerCity { get; set; }
 
-        public ServiceVPN(IConfig config, IPipeClient pipeClient, IPipeServer pipeServer, IManagementPort managementPort, IWindowHelper windowHelper, CustomerInfoProvider customerInfo, WireguardIntegration wireguardIntegration) 
+        public ServiceVPN(IConfig config, IPipeClient pipeClient, IPipeServer pipeServer, IManagementPort managementPort, IWindowHelper windowHelper, CustomerInfoProvider customerInfo, WireguardIntegration wireguardIntegration, IServiceKillSwitch serviceKillSwitch) 
         {
+            _serviceKillSwitch = serviceKillSwitch;
             _config = config;
             _pipeClient = pipeClient;
             _pipeServer = pipeServer;
@@ -124,6 +127,7 @@ namespace WinClient.Services.VPN
             
             if (!CheckUserAccount())
             {
+                CurrentState = VPNState.Disconnected;
                 return;
             }
 
@@ -251,18 +255,18 @@ namespace WinClient.Services.VPN
 
         private void CurrentStatusChanged(VPNState previousState, VPNState newState)
         {
-            if (previousState == newState || _networkConnection == null)
+            if (previousState == newState)
             {
                 return;
             }
 
             if (newState == VPNState.Connected)
             {
-                _networkConnection.Connected();
+                _networkConnection?.Connected();
             }
             else if (newState == VPNState.Disconnected || newState == VPNState.Error)
             {
-                _networkConnection.Disconnected();
+                _networkConnection?.Disconnected();
             }
 
             StateChanged?.Invoke(this, EventArgs.Empty);
@@ -275,6 +279,7 @@ namespace WinClient.Services.VPN
                 _tigger.Warn(Localization.NotEnoughDiskSpace);
                 _windowHelper.Message(Localization.NotEnoughDiskSpace, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Information);
 
+                CurrentState = VPNState.Disconnected;
                 throw new HddSpaceEmptyException(Localization.NotEnoughDiskSpace);
             }
         }
@@ -783,6 +788,12 @@ namespace WinClient.Services.VPN
                 {
                     reserved.Add(serverInfo.ClientAddress);
                 }
+            }
+
+            // The tunnel's own addresses must stay reachable while the kill switch blocks the rest.
+            if (_config.KillSwitch)
+            {
+                await _serviceKillSwitch.Start(reserved.Where(r => !string.IsNullOrEmpty(r)).ToArray()).ConfigureAwait(false);
             }
 
             if (AboutRights.IsAdministrator)
