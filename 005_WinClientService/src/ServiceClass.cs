@@ -120,8 +120,8 @@ namespace WinClient.Service
             try
             {
                 _tigger.Info("CalroNex service Stopped. Good bye!");
-                _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
-                _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
+                DisconnectOpenVPN(null).Wait();
+                DisconnectWireguard(null).Wait();
 
                 serverService?.Stop();
             }
@@ -323,7 +323,7 @@ namespace WinClient.Service
             try
             {
                 var settings = new SplitTunnelSettings(message.Apps, message.Websites, message.TunnelMode, message.ConnectionEvent);
-                var changed = SplitTunnelingManager.Up(settings);
+                var changed = message.IsEnabled ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings);
                 _tigger.Trace("SplitTunneling change result: " + changed);
             }
             catch (Exception e)
@@ -339,11 +339,16 @@ namespace WinClient.Service
             bool removed = false;
             try
             {
-                var wrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
+                _vpnWrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
                     message.Protocol, message.Port, message.ManagementPort, null, string.Empty);
 
-                // No adapter is answered as removed, so the client does not wait its whole timeout.
-                removed = await Task.Run(() => wrapper.DeleteDevice()).ConfigureAwait(false);
+                if (!_vpnWrapper.CheckExist())
+                {
+                    _vpnWrapper = null;
+                    return;
+                }
+
+                removed = await Task.Run(() => _vpnWrapper.DeleteDevice()).ConfigureAwait(false);
             }
             catch (Exception e)
             {

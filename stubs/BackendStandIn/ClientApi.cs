@@ -128,10 +128,10 @@ namespace BackendStandIn
         /// when no account is given, else those the account's tier may use.</summary>
         private List<JObject> ServerList(Account account, string language)
         {
-            var tier = account == null || !account.IsFree && account.Sku.IndexOf("OVERQUOTA", StringComparison.OrdinalIgnoreCase) < 0 ? null
-                : account.IsFree ? "freemium" : "overquota";
+            var tier = account == null ? null : account.IsFree ? "freemium"
+                : account.Sku.IndexOf("OVERQUOTA", StringComparison.OrdinalIgnoreCase) >= 0 ? "overquota" : null;
             return _backend.Servers["servers"].Cast<JObject>()
-                .Where(s => account == null || tier == null || s["groups"].Any(g => ((string)g).IndexOf(tier, StringComparison.OrdinalIgnoreCase) >= 0))
+                .Where(s => tier == null || s["groups"].Any(g => ((string)g).IndexOf(tier, StringComparison.OrdinalIgnoreCase) >= 0))
                 .Select(s =>
                 {
                     var server = (JObject)s.DeepClone();
