@@ -339,16 +339,11 @@ namespace WinClient.Service
             bool removed = false;
             try
             {
-                _vpnWrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
+                var wrapper = new OpenVPN(string.Empty, string.Empty, message.Username, message.Password,
                     message.Protocol, message.Port, message.ManagementPort, null, string.Empty);
 
-                if (!_vpnWrapper.CheckExist())
-                {
-                    _vpnWrapper = null;
-                    return;
-                }
-
-                removed = await Task.Run(() => _vpnWrapper.DeleteDevice()).ConfigureAwait(false);
+                // No adapter is answered as removed, so the client does not wait its whole timeout.
+                removed = !wrapper.CheckExist() || await Task.Run(() => wrapper.DeleteDevice()).ConfigureAwait(false);
             }
             catch (Exception e)
             {

@@ -118,20 +118,20 @@ namespace WinClient.KillSwitch.Tests
             Assert.True(history.Add(true));
         }
 
-        // Sizes of the C structures on x64 (fwpmtypes.h, tcpmib.h).
+        // Sizes of the C structures on x64 (fwpmtypes.h, tcpmib.h), and where a union starts.
         [Theory]
-        [InlineData(typeof(FWPM_FILTER0), 200)]
-        [InlineData(typeof(FWPM_FILTER_CONDITION0), 40)]
-        [InlineData(typeof(FWPM_CALLOUT0), 88)]
-        [InlineData(typeof(FWPM_SUBLAYER0), 72)]
-        [InlineData(typeof(FWPM_PROVIDER_CONTEXT1), 88)]
-        [InlineData(typeof(FWPM_FILTER_ENUM_TEMPLATE0), 72)]
-        [InlineData(typeof(MIB_TCPROW2), 28)]
-        public void InteropStructures_HaveTheWindowsLayout(Type structure, int size)
+        [InlineData(typeof(FWPM_FILTER0), 200, nameof(FWPM_FILTER0.context), 152)]
+        [InlineData(typeof(FWPM_FILTER_CONDITION0), 40, nameof(FWPM_FILTER_CONDITION0.conditionValue), 24)]
+        [InlineData(typeof(FWPM_CALLOUT0), 88, nameof(FWPM_CALLOUT0.applicableLayer), 64)]
+        [InlineData(typeof(FWPM_SUBLAYER0), 72, nameof(FWPM_SUBLAYER0.weight), 64)]
+        [InlineData(typeof(FWPM_PROVIDER_CONTEXT1), 88, nameof(FWPM_PROVIDER_CONTEXT1.data), 72)]
+        [InlineData(typeof(FWPM_FILTER_ENUM_TEMPLATE0), 72, nameof(FWPM_FILTER_ENUM_TEMPLATE0.actionMask), 56)]
+        [InlineData(typeof(MIB_TCPROW2), 28, nameof(MIB_TCPROW2.dwOwningPid), 20)]
+        public void InteropStructures_HaveTheWindowsLayout(Type structure, int size, string field, int offset)
         {
             Assert.True(IntPtr.Size == 8, "x64 layout");
             Assert.Equal(size, Marshal.SizeOf(structure));
-            Assert.Equal(IntPtr.Size == 8 ? 152 : 0, (int)Marshal.OffsetOf(typeof(FWPM_FILTER0), nameof(FWPM_FILTER0.context)));
+            Assert.Equal(offset, (int)Marshal.OffsetOf(structure, field));
         }
     }
 }

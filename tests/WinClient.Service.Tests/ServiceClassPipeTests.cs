@@ -3,8 +3,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using NamedPipeWrapper;
 using NLog.Targets;
+using Topshelf;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.InterProcess;
@@ -183,6 +185,23 @@ namespace WinClient.Service.Tests
             var missing = Path.Combine(Path.GetTempPath(), "missing-update.msi");
 
             Assert.Equal(IPCMessageAppUpdate.AppUpdateCommand, _service.Send(new IPCMessageAppUpdate(missing)));
+        }
+
+        [Fact]
+        public void ResumeWithoutTheClientRunning_DropsKillSwitchAndConnection()
+        {
+            Assert.Equal("CONNECTED", _service.Send(OpenVpnMessage()));
+
+            Assert.True(_service.Service.PowerEvent(null, new PowerEventArguments(PowerEventCode.ResumeSuspend)));
+
+            var deadline = DateTime.Now.AddSeconds(10);
+            while (OpenVpnRunning && DateTime.Now < deadline)
+            {
+                Thread.Sleep(100);
+            }
+
+            Assert.False(OpenVpnRunning);
+            Assert.Contains("[KS] [OFF]", _service.Log.Logs);
         }
 
         [Fact]

@@ -97,6 +97,10 @@ public class CurrentStateViewModel : ObservableObject
     private bool _showOverquotaActivated;
     private CustomerType _customerType = CustomerType.Premium;
 
+    /// <summary>
+    /// The services that register themselves when built (tray icon, customer info, comet
+    /// listeners, Control Tower updater) are built here, as nothing else asks for them.
+    /// </summary>
     public CurrentStateViewModel(
         IConfig config,
         ICommandLine commandLine,
@@ -395,13 +399,19 @@ public class CurrentStateViewModel : ObservableObject
 
         Run(async () =>
         {
+            // The prefetch serves the customer data, the server list and the location below.
             _backend.StartupStart();
             try
             {
                 await _customerInfo.BackendUpdate().ConfigureAwait(false);
-                UpdateCustomer(_customerInfo);
+                _customerType = _customerInfo.GetCustomerType();
+                OnPropertyChanged(nameof(IsOverquota));
                 await _geoData.Update().ConfigureAwait(false);
                 await LoadServers(true).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                _tigger.Error(e);
             }
             finally
             {
@@ -822,7 +832,7 @@ public class CurrentStateViewModel : ObservableObject
         messenger.Register<AccountPasswordResetMessage>(this, (_, m) =>
         {
             WeakReferenceMessenger.Default.Send(new LogoutMessage(true));
-            Executers.ExecuteInUiThreadSync(() => _windowHelper.Message(m.Body, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Warning));
+            _windowHelper.Message(m.Body, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Warning);
         });
     }
 

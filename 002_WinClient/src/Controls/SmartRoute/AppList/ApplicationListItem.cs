@@ -58,8 +58,7 @@ public class ApplicationListItem : ObservableObject
         public string FilePath { get; }
 
         /// <summary>
-        /// Equality is a case-insensitive comparison of the raw FilePath, but the hash is
-        /// case-sensitive, so two paths differing only in case are equal yet may hash differently.
+        /// Equality is a case-insensitive comparison of the raw FilePath, and so is the hash.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -69,7 +68,7 @@ public class ApplicationListItem : ObservableObject
 
         public override int GetHashCode()
         {
-                return (FilePath ?? string.Empty).GetHashCode();
+                return StringComparer.OrdinalIgnoreCase.GetHashCode(FilePath ?? string.Empty);
         }
 
         /// <summary>

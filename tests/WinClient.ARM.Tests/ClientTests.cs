@@ -1,0 +1,93 @@
+using System.Threading;
+using NamedPipeWrapper;
+using WinClient.Common.Entities;
+using WinClient.Helpers;
+using WinClient.Helpers.Pipe;
+using WinClient.Models;
+using WinClient.Models.Caches;
+using WinClient.VPN;
+using Xunit;
+
+namespace WinClient.ARM.Tests
+{
+    public class ClientTests
+    {
+        [Fact]
+        public void PipeServer_ReplyOnTheServicesReplyPipe_EndsTheWaitWithItsState()
+        {
+            using var pipeServer = new PipeServer { TokenSource = new CancellationTokenSource(), CurrentState = VPNState.Connecting };
+
+            // As the service answers (ServiceClass.SendResultToUI).
+            using (var client = new NamedPipeClient<string>("TorneriaVPN.WPF", "."))
+            {
+                client.Start();
+                client.WaitForConnection(1000);
+                client.PushMessage("CONNECTED");
+                Assert.True(pipeServer.TokenSource.Token.WaitHandle.WaitOne(5000));
+                client.Stop();
+            }
+
+            Assert.Equal(VPNState.Connected, pipeServer.CurrentState);
+        }
+
+        [Theory]
+        [InlineData("ERROR", VPNState.Error, ErrorReason.None)]
+        [InlineData("DISCONNECTED", VPNState.Disconnected, ErrorReason.None)]
+        [InlineData("WG.True.None", VPNState.Connected, ErrorReason.None)]
+        [InlineData("WG.False.ServiceNotRunning", VPNState.Error, ErrorReason.ServiceNotRunning)]
+        [InlineData("KILLSWITCH.COMPLETE", VPNState.Connecting, ErrorReason.None)]
+        public void PipeServer_MapsEachReply(string reply, VPNState state, ErrorReason reason)
+        {
+            using var pipeServer = new PipeServer { TokenSource = new CancellationTokenSource(), CurrentState = VPNState.Connecting };
+
+            pipeServer.OnMessage(reply);
+
+            Assert.True(pipeServer.TokenSource.IsCancellationRequested);
+            Assert.Equal(state, pipeServer.CurrentState);
+            Assert.Equal(reason, pipeServer.ErrorReason);
+        }
+
+        [Fact]
+        public void SplitTunnelingLists_AreKeptInConfig()
+        {
+            var config = new MemoryConfig();
+            new SplitTunnelingCache(config).Execute(s =>
+            {
+                s.AddPath(@"C:\Apps\Browser.exe");
+                s.AddPath(@"c:\apps\browser.exe");
+                s.AddSite("example.com", true);
+                s.AddSite("example.org", false);
+            });
+
+            new SplitTunnelingCache(config).Execute(s =>
+            {
+                Assert.Equal(new[] { @"C:\Apps\Browser.exe" }, s.UserSelectedApps);
+                Assert.Equal(new[] { "example.com", "example.org" }, s.UserWebsites);
+                Assert.Equal(new[] { "example.com" }, s.UserSelectedWebsites);
+            });
+        }
+
+        [Theory]
+        [InlineData(999, "999 B")]
+        [InlineData(1536000, "1.54 MB")]
+        [InlineData(2000000000000000, "2000 TB")]
+        public void TrafficBytes_AsText(long bytes, string expected)
+        {
+            Assert.Equal(expected, TrafficUsageUtils.GetBytesString(bytes).Replace(',', '.'));
+        }
+
+        [Theory]
+        [InlineData(7_300_000_000, 10_000_000_000, "{0}", 3)]
+        [InlineData(9_500_000_000, 10_000_000_000, "TrafficLess1Gb", 0)]
+        [InlineData(10_000_000_000, 10_000_000_000, "OutOfData", 0)]
+        public void TrafficLeft_AsText(long used, long total, string key, int gigabytes)
+        {
+            var expected = key == "{0}"
+                ? string.Format(Resources.Localization.TrafficGb, gigabytes)
+                : Resources.Localization.ResourceManager.GetString(key);
+
+            Assert.False(string.IsNullOrEmpty(expected));
+            Assert.Equal(expected, TrafficManagerModel.GetTrafficText(used, total));
+        }
+    }
+}
