@@ -465,8 +465,8 @@ namespace WinClient.Service
         {
             _vpnWrapper = GetWireguard();
             await _vpnWrapper.Disconnect().ConfigureAwait(false);
-            await KillSwitchComplete(executionTimeout).ConfigureAwait(false);
             _vpnWrapper = null;
+            await KillSwitchComplete(executionTimeout).ConfigureAwait(false);
         }
 
         private static IVPN GetWireguard(IPCMessageWireguard clientMessage = null)

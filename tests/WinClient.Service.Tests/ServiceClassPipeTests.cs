@@ -10,6 +10,7 @@ using Topshelf;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.InterProcess;
+using WinClient.VPN.Wrappers.Helpers;
 using Xunit;
 
 namespace WinClient.Service.Tests
@@ -92,7 +93,7 @@ namespace WinClient.Service.Tests
             var account = File.ReadAllLines(Path.Combine(folder.FullName, "stubs", "BackendStandIn", "data", "accounts.tsv"))
                 .First(line => !line.StartsWith("#")).Split('\t');
             return new IPCMessageOpenVPN("127.0.0.1", "standin", account[2], password ?? account[1], "UDP", "1194", false,
-                new Random().Next(34000, 35000), string.Empty);
+                new ManagementPort().Generate, string.Empty);
         }
 
         private static bool OpenVpnRunning => Process.GetProcessesByName("TorneriaOpenVPN").Any();

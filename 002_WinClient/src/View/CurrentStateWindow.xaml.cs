@@ -524,6 +524,16 @@ namespace WinClient.View
                     return;
         }
 
+        /// <summary>
+        /// Opens the main menu under its button; the menu takes the view model from its target.
+        /// </summary>
+        private void LiteModeExpanderClick(object sender, RoutedEventArgs e)
+        {
+            LiteModeExpander.IsChecked = false;
+            LiteModeExpander.ContextMenu.PlacementTarget = LiteModeExpander;
+            LiteModeExpander.ContextMenu.IsOpen = true;
+        }
+
         private void ActionMenuKeyDown(object sender, KeyEventArgs e)
         {
             if (sender is not System.Windows.Controls.ContextMenu)

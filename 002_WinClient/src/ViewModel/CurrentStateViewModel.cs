@@ -477,7 +477,7 @@ public class CurrentStateViewModel : ObservableObject
         // Latency orders the list and picks the best location; it is only true outside the tunnel.
         if (_serviceVpn.CurrentState != VPNState.Connected)
         {
-            Parallel.ForEach(servers, new ParallelOptions { MaxDegreeOfParallelism = 16 },
+            Parallel.ForEach(servers, new ParallelOptions { MaxDegreeOfParallelism = 32 },
                 server => server.RoundtripTime = _connectChecker.GetLatency(server.IpAddress));
         }
 
@@ -590,10 +590,11 @@ public class CurrentStateViewModel : ObservableObject
 
     #region Connect, disconnect, cancel
 
-    private Task PressLogo() => IsDisconnected ? ConnectAsync(SelectedServer)
-        : IsConnecting ? Task.Run(Cancel)
-        : IsConnected ? DisconnectAsync()
-        : Task.CompletedTask;
+    private Task PressLogo()
+    {
+        Cancel();
+        return IsDisconnected ? ConnectAsync(SelectedServer) : IsConnected ? DisconnectAsync() : Task.CompletedTask;
+    }
 
     private void Cancel()
     {

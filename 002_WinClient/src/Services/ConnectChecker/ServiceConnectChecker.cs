@@ -161,19 +161,21 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
     public async Task Start()
     {
         pingResult = PingResult.Started;
-        connectCheckerToken = new CancellationTokenSource();
+        // Each loop watches its own token, so one left from before a Stop ends at its next check
+        // even when Start has run again meanwhile.
+        var token = connectCheckerToken = new CancellationTokenSource();
         while (pingResult == PingResult.Started)
         {
             await Task.Delay(DelayBetweenChecks).ConfigureAwait(false);
-            if (connectCheckerToken?.IsCancellationRequested ?? true)
+            if (token.IsCancellationRequested)
             {
                 break;
             }
 
-            var result = await Ping2Attempts("198.18.0.1", connectCheckerToken).ConfigureAwait(false);
+            var result = await Ping2Attempts("198.18.0.1", token).ConfigureAwait(false);
             if (!result)
             {
-                result = await Ping2Attempts("198.18.0.2", connectCheckerToken).ConfigureAwait(false);
+                result = await Ping2Attempts("198.18.0.2", token).ConfigureAwait(false);
             }
 
             if (result)
@@ -189,7 +191,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                 continue;
             }
 
-            if (connectCheckerToken?.IsCancellationRequested ?? true)
+            if (token.IsCancellationRequested)
             {
                 pingResult = PingResult.NotStarted;
                 break;
@@ -200,7 +202,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                 continue;
             }
 
-            if (connectCheckerToken?.IsCancellationRequested ?? true)
+            if (token.IsCancellationRequested)
             {
                 continue;
             }

@@ -466,7 +466,7 @@ namespace WinClient.Services.VPN
             _networkConnection = new NetworkConnection(vpnAdapterName);
             _vpnWrapper = new OpenVPN(vpnServer.IpAddress, vpnServer.Name, _config.Username, _config.Password, protocol, port, _openVpnManagementPort, useDcoDevice, scrambleWord);
 
-            await CheckToNeedAndInstallAdapter("CalroNex.VPN.OpenVpnDrivers.exe").ConfigureAwait(false);
+            await CheckToNeedAndInstallAdapter("WinClient.VPN.OpenVpnDrivers.exe").ConfigureAwait(false);
 
             if (AboutRights.IsAdministrator)
             {
@@ -776,7 +776,7 @@ namespace WinClient.Services.VPN
                 return;
             }
 
-            await CheckToNeedAndInstallAdapter("CalroNex.VPN.WireguardDrivers.exe").ConfigureAwait(false);
+            await CheckToNeedAndInstallAdapter("WinClient.VPN.WireguardDrivers.exe").ConfigureAwait(false);
 
             _networkConnection = new NetworkConnection(Wireguard.VPNNAME);
 
