@@ -112,7 +112,7 @@ namespace WinClient.Services.ServersList
                 {
                     Filter(vpnServers.Where((s) => s.IsFreemium == true)).ForEach(server =>
                     {
-                        var overQouta = server;
+                        var overQouta = Copy(server);
                         overQouta.CountryCode += "  ";
                         serversList.Add(overQouta);
                     });
