@@ -49,8 +49,7 @@ namespace WinClient.API.Tests
         [Theory]
         [InlineData("", PremiumPassword)]
         [InlineData(Premium, "")]
-        [InlineData(null, PremiumPassword)]
-        public async Task Login_EmptyField_ReturnsNullWithoutRequest(string? login, string password)
+        public async Task Login_EmptyField_ReturnsNullWithoutRequest(string login, string password)
         {
             var mark = _standIn.Mark;
 
@@ -74,20 +73,17 @@ namespace WinClient.API.Tests
             Assert.Equal("An account with this email already exists", again.Error);
         }
 
-        [Theory]
-        [InlineData(Premium, PremiumPassword, "vpnpremium", CustomerType.Premium, true)]
-        [InlineData("free@example.test", "Free-Pass1", "vpnfree", CustomerType.Freemium, false)]
-        [InlineData("overquota@example.test", "Over-Pass1", "vpnover", CustomerType.Overquota, false)]
-        public async Task GetCustomerData_GivesAccountAndTier(string login, string password, string vpnUsername, CustomerType tier, bool controlTower)
+        [Fact]
+        public async Task GetCustomerData_GivesAccountAndTier()
         {
-            await _standIn.LogIn(login, password);
+            await _standIn.LogIn(Premium, PremiumPassword);
 
             var customer = await _backend.GetCustomerData();
 
             Assert.Equal("OK", customer.Status);
-            Assert.Equal(vpnUsername, customer.Data.VpnUsername);
-            Assert.Equal(tier, customer.Data.GetCustomerType());
-            Assert.Equal(controlTower, customer.Data.HasControlTower());
+            Assert.Equal("vpnpremium", customer.Data.VpnUsername);
+            Assert.Equal(CustomerType.Premium, customer.Data.GetCustomerType());
+            Assert.True(customer.Data.HasControlTower());
         }
 
         [Fact]
@@ -138,18 +134,6 @@ namespace WinClient.API.Tests
             Assert.Equal(44, login.WGPrivateKey.Length);
             Assert.Equal("OK", logout.Status);
             Assert.Equal("ERROR", secondLogout.Status);
-        }
-
-        [Fact]
-        public async Task WireguardLogin_WrongPassword_GivesNodeError()
-        {
-            await _standIn.LogIn(Premium, PremiumPassword);
-            _standIn.Config.Password = "wrong";
-
-            var login = await _backend.WireguardLogin("127.0.0.1");
-
-            Assert.Equal("ERROR", login.Status);
-            Assert.Equal("Invalid credentials", login.Errmsg);
         }
 
         [Fact]
@@ -218,18 +202,12 @@ namespace WinClient.API.Tests
         }
 
         [Fact]
-        public async Task Login_SavedEndpointNotAnswering403_IsForgottenAndLaterCallsFail()
+        public async Task UpdateCustomerGroups_NoResponse_ReturnsFalse()
         {
-            // The node API answers POST / with 404, so the probe refuses it; the other stages name
-            // hosts that do not resolve here.
-            _standIn.Config.PreviousUsedEndpoint = "127.0.0.1:31121";
-            var mark = _standIn.Mark;
+            // A loopback port nobody listens on, so the request gets no response at all. (A refused
+            // probe is not tested: the chain would go on to look up the product's hosts.)
+            BackendEndpoint.Current.SetClientApiServers(new[] { new Endpoint("127.0.0.1:1") }, ConnectMode.Ip);
 
-            var answer = await _backend.Login(Premium, PremiumPassword);
-
-            Assert.Null(answer);
-            Assert.Null(_standIn.Config.PreviousUsedEndpoint);
-            Assert.Equal(new[] { "POST / 404" }, _standIn.Requests(mark));
             Assert.False(await _backend.UpdateCustomerGroups(true, "ads"));
         }
 

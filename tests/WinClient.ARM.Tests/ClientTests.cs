@@ -1,10 +1,18 @@
+using System.Collections.Generic;
 using System.Threading;
+using Cometd.Bayeux.Client;
+using Cometd.Common;
+using CommunityToolkit.Mvvm.Messaging;
 using NamedPipeWrapper;
+using Newtonsoft.Json.Linq;
 using WinClient.Common.Entities;
 using WinClient.Helpers;
 using WinClient.Helpers.Pipe;
+using WinClient.Messages;
 using WinClient.Models;
 using WinClient.Models.Caches;
+using WinClient.Providers;
+using WinClient.Serenity;
 using WinClient.VPN;
 using Xunit;
 
@@ -65,6 +73,31 @@ namespace WinClient.ARM.Tests
                 Assert.Equal(new[] { "example.com", "example.org" }, s.UserWebsites);
                 Assert.Equal(new[] { "example.com" }, s.UserSelectedWebsites);
             });
+        }
+
+        [Theory]
+        [InlineData("OUT_TRAFFIC", "DisconnectMessage OutTrafficMessage")]
+        [InlineData("OUT_PERIOD", "DisconnectMessage OutPeriodMessage")]
+        [InlineData("CONNLIMIT2", "ConnectionLimitMessage UpdateOverquotaMessage")]
+        [InlineData("PASSRESET", "AccountPasswordResetMessage UpdateOverquotaMessage")]
+        public void PushActions_BecomeTheMessagesOfTheOverlays(string action, string expected)
+        {
+            var customer = new CustomerInfoProvider(new MemoryConfig(), new ServersBackend(null));
+            new BackendEventBroadcaster(customer).Subscribe();
+            IMessageListener listener = new UserFireflyEventsListener(new MemoryConfig(), null, customer);
+            var sent = new List<string>();
+            var messenger = WeakReferenceMessenger.Default;
+            messenger.Register<List<string>, DisconnectMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+            messenger.Register<List<string>, OutTrafficMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+            messenger.Register<List<string>, OutPeriodMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+            messenger.Register<List<string>, ConnectionLimitMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+            messenger.Register<List<string>, AccountPasswordResetMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+            messenger.Register<List<string>, UpdateOverquotaMessage>(sent, (r, m) => r.Add(m.GetType().Name));
+
+            listener.OnMessage(null, new Message(JObject.Parse("{channel:'/c', data:{subject:'s', actions:['" + action + "'], customer:{}}}")));
+            messenger.UnregisterAll(sent);
+
+            Assert.Equal(expected, string.Join(" ", sent));
         }
 
         [Theory]

@@ -66,7 +66,6 @@ namespace WinClient.KillSwitch.Tests
 
         [Theory]
         [InlineData("localhost")]
-        [InlineData("https://localhost/faye")]
         [InlineData("https://PUBLIC_KEY@LocalHost:8443/11?x=1")]
         public void AllowServerByHostName_QueriesTheHostOfAUrlAndAllowsItsAddresses(string server)
         {

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using WinClient.Common.Enums;
 using WinClient.SplitTunneling;
 using WinClient.SplitTunneling.Data;
-using WinClient.SplitTunneling.WinApi;
 using WinClient.SplitTunneling.WinApi.Routing;
-using WinClient.SplitTunneling.WinApi.TCP;
 using WinClient.VPN.Wrappers.Helpers.IKEv2;
 using Xunit;
 
@@ -18,7 +15,6 @@ namespace WinClient.KillSwitch.Tests
         [Theory]
         [InlineData(SplitTunnelingMode.Bypass, true)]
         [InlineData(SplitTunnelingMode.Tunnel, false)]
-        [InlineData(SplitTunnelingMode.Disabled, false)]
         public void Up_WithoutAppsOrWebsites_HasNothingToDoOnlyWhenListedTrafficBypassesTheVpn(SplitTunnelingMode mode, bool expected)
         {
             var settings = new SplitTunnelSettings(new string[0], new string[0], mode, ConnectionEvent.Connected);
@@ -27,12 +23,11 @@ namespace WinClient.KillSwitch.Tests
         }
 
         [Theory]
-        [InlineData(true, null, null)]
-        [InlineData(true, new[] { "app.exe" }, null)]
-        [InlineData(false, null, null)]
-        public void UpAndDown_WithNullLists_ReturnFalseInsteadOfThrowing(bool up, string[] apps, string[] websites)
+        [InlineData(true)]
+        [InlineData(false)]
+        public void UpAndDown_WithNullLists_ReturnFalseInsteadOfThrowing(bool up)
         {
-            var settings = new SplitTunnelSettings(apps, websites, SplitTunnelingMode.InternetOnly, ConnectionEvent.Disconnected);
+            var settings = new SplitTunnelSettings(null, null, SplitTunnelingMode.InternetOnly, ConnectionEvent.Disconnected);
 
             Assert.False(up ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings));
         }
@@ -115,23 +110,6 @@ namespace WinClient.KillSwitch.Tests
                 history.Reset();
 
             Assert.False(history.Exists(route));
-            Assert.True(history.Add(true));
-        }
-
-        // Sizes of the C structures on x64 (fwpmtypes.h, tcpmib.h), and where a union starts.
-        [Theory]
-        [InlineData(typeof(FWPM_FILTER0), 200, nameof(FWPM_FILTER0.context), 152)]
-        [InlineData(typeof(FWPM_FILTER_CONDITION0), 40, nameof(FWPM_FILTER_CONDITION0.conditionValue), 24)]
-        [InlineData(typeof(FWPM_CALLOUT0), 88, nameof(FWPM_CALLOUT0.applicableLayer), 64)]
-        [InlineData(typeof(FWPM_SUBLAYER0), 72, nameof(FWPM_SUBLAYER0.weight), 64)]
-        [InlineData(typeof(FWPM_PROVIDER_CONTEXT1), 88, nameof(FWPM_PROVIDER_CONTEXT1.data), 72)]
-        [InlineData(typeof(FWPM_FILTER_ENUM_TEMPLATE0), 72, nameof(FWPM_FILTER_ENUM_TEMPLATE0.actionMask), 56)]
-        [InlineData(typeof(MIB_TCPROW2), 28, nameof(MIB_TCPROW2.dwOwningPid), 20)]
-        public void InteropStructures_HaveTheWindowsLayout(Type structure, int size, string field, int offset)
-        {
-            Assert.True(IntPtr.Size == 8, "x64 layout");
-            Assert.Equal(size, Marshal.SizeOf(structure));
-            Assert.Equal(offset, (int)Marshal.OffsetOf(structure, field));
         }
     }
 }

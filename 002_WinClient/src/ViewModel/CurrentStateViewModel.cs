@@ -21,6 +21,7 @@ using WinClient.Common.Enums;
 using WinClient.Common.Interfaces;
 using WinClient.Controls;
 using WinClient.DataModel;
+using WinClient.Extensions;
 using WinClient.Helpers;
 using WinClient.Messages;
 using WinClient.Models;
@@ -372,6 +373,11 @@ public class CurrentStateViewModel : ObservableObject
             _windowHelper.Show<CommandLineHelpWindow>(false);
         }
 
+        if (_commandLine.RemoveAdapters)
+        {
+            Run(_serviceVpn.RemoveAdapters);
+        }
+
         if (string.IsNullOrEmpty(_config.Login) && string.IsNullOrEmpty(_config.Username))
         {
             _isFirstLaunch = true;
@@ -425,7 +431,11 @@ public class CurrentStateViewModel : ObservableObject
             // Comet reports CometSubscribeFinished when done, which ends the log-in.
             await _serviceComet.Subscribe().ConfigureAwait(false);
 
-            if (_config.ApplicationAutoConnect)
+            // The /AutoConnectToCity switch names a city of the user's plan to connect to.
+            var city = _servers.ServersUserCanConnect(_customerType)
+                .Find(s => string.Equals(s.City, _commandLine.AutoConnectToCity, StringComparison.OrdinalIgnoreCase));
+            SelectedServer = city ?? SelectedServer;
+            if (_config.ApplicationAutoConnect || city != null)
             {
                 await ConnectAsync(SelectedServer).ConfigureAwait(false);
             }
@@ -633,7 +643,8 @@ public class CurrentStateViewModel : ObservableObject
                 await _serviceUpdate.CheckUpdateAutomatic(null, true).ConfigureAwait(false);
             }
 
-            if (_config.KillSwitch)
+            // For WireGuard, ServiceVPN starts it once it knows the tunnel's addresses.
+            if (_config.KillSwitch && _config.VPNType != VPNType.Wireguard)
             {
                 await _killSwitch.Start(new[] { server.IpAddress, BackendEndpoint.Current.Server }).ConfigureAwait(false);
             }
@@ -643,7 +654,7 @@ public class CurrentStateViewModel : ObservableObject
             if (_serviceVpn.CurrentState != VPNState.Connected)
             {
                 _tigger.Warn($"Connect failed: {_serviceVpn.ErrorReason}");
-                await StopProtection().ConfigureAwait(false);
+                await StopProtection(reconnect).ConfigureAwait(false);
                 _snowplow.TrackConnection("ConnectionTrackEvent", server.City, server.Name, reconnect ? "reconnect" : "user", _config.VPNType, "failure");
                 _notifyIcon.ShowBalloon(Localization.ErrorEstablishingConnectionMessage, NotifyIconWpf.BalloonIcon.Error, Localization.ErrorEstablishingConnection);
                 return;
@@ -656,6 +667,7 @@ public class CurrentStateViewModel : ObservableObject
             _notifyIcon.SetIcon(TrayStatus.Connected);
             _snowplow.TrackConnection("ConnectionTrackEvent", server.City, server.Name, reconnect ? "reconnect" : "user", _config.VPNType, "success");
             _ = _connectChecker.ConnectionSuccessful(server.Name);
+            _ = _connectChecker.CheckExposed(server.Name);
             _ = _connectChecker.Start();
         }
         catch (OperationCanceledException)
@@ -665,7 +677,7 @@ public class CurrentStateViewModel : ObservableObject
         catch (Exception e)
         {
             _tigger.Error(e);
-            await StopProtection().ConfigureAwait(false);
+            await StopProtection(reconnect).ConfigureAwait(false);
         }
         finally
         {
@@ -699,11 +711,16 @@ public class CurrentStateViewModel : ObservableObject
     }
 
     /// <summary>
-    /// The user ends the tunnel, so the kill switch and split tunnelling end with it.
+    /// The user ends the tunnel, so the kill switch and split tunnelling end with it. A failed
+    /// reconnect keeps the kill switch on: the tunnel was lost, not ended.
     /// </summary>
-    private async Task StopProtection()
+    private async Task StopProtection(bool keepKillSwitch = false)
     {
-        await _killSwitch.Stop().ConfigureAwait(false);
+        if (!keepKillSwitch)
+        {
+            await _killSwitch.Stop().ConfigureAwait(false);
+        }
+
         await _splitTunneling.ChangeState(ConnectionEvent.Disconnected).ConfigureAwait(false);
         _connectedServer = null;
         CurrentStateAnimation = CurrentStateAnimation.ClickToConnect;

@@ -1286,7 +1286,7 @@ namespace WinClient.ViewModel
                                                                                      // Blocks the calling thread until the driver tool
                                                                                      // exits. A Win32Exception, for example when launch
                                                                                      // is refused, is only logged as a warning.
-                                                                                     var process = Process.Start(Path.Combine(AboutApp.ExeFolder, AboutApp.AppName + ".VPN" + ".OpenVpnDrivers.exe"), "create");
+                                                                                     var process = Process.Start(Path.Combine(AboutApp.ExeFolder, "WinClient.VPN.OpenVpnDrivers.exe"), "create");
                                                                                      process?.WaitForExit();
                                                                                  }
                                                                                  catch (Win32Exception e)

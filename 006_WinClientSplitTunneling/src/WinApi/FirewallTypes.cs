@@ -118,8 +118,6 @@ namespace WinClient.SplitTunneling.WinApi
     public struct FWPM_ACTION0_UNION
     {
         [FieldOffset(0)]
-        public Guid filterType;
-        [FieldOffset(0)]
         public Guid calloutKey;
     }
 

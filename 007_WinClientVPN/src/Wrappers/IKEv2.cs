@@ -76,6 +76,7 @@ namespace WinClient.VPN.Wrappers
 
                 // timeout most likely means it failed to establish connection on the first attempt
                 if (ErrorReason == Common.Entities.ErrorReason.Timeout ||
+                    ErrorReason == Common.Entities.ErrorReason.ConnectionTimeout ||
                     ErrorReason == Common.Entities.ErrorReason.ConnectingError)
                 {
                     _tigger.Warn("Second attempt to connect IKEv2");

@@ -78,11 +78,10 @@ namespace WinClient.VPN.Wrappers
             try
             {
                 var networks = await ApplicationNetwork.GetAllNetworkInterfacesAsync(false).ConfigureAwait(false);
-                // Only the TAP adapter name is checked here, and it counts only while its status
-                // is Up.
+                // The TAP or the DCO adapter counts, and only while its status is Up.
                 return networks.Any(x => x != null &&
                                          !string.IsNullOrEmpty(x.Name) &&
-                                         x.Name.Contains(VPNNAMETAP) &&
+                                         TunnelConfig.ContainsTunnelName(x.Name, VPNType.OpenVPN) &&
                                          OperationalStatus.Up == x.OperationalStatus);
             }
             catch (Exception exception)

@@ -4,7 +4,7 @@ using System.Windows.Media;
 namespace WinClient.Models.ControlTower
 {
     /// <summary>
-    /// An icon by its URL; Image is there once the storage has downloaded it.
+    /// An icon by the link the backend gives; Image is there once the storage has downloaded it.
     /// </summary>
     public class IconLink : ObservableObject
     {
@@ -13,7 +13,7 @@ namespace WinClient.Models.ControlTower
         public IconLink(NetworkIconStorage storage, string iconName)
         {
             _storage = storage;
-            Icon = NetworkIconStorage.GetUrl(iconName);
+            Icon = iconName;
             _storage.IconDownloaded += url =>
             {
                 if (url == Icon)

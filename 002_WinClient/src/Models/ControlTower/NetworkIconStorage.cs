@@ -6,15 +6,14 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using WinClient.API;
 using WinClient.Common;
 using WinClient.Tiger;
 
 namespace WinClient.Models.ControlTower
 {
     /// <summary>
-    /// Icons of the Control Tower groups, downloaded once from the client API and kept for the
-    /// run.
+    /// Icons of the Control Tower groups, downloaded once from the links the backend gives and kept
+    /// for the run.
     /// </summary>
     public class NetworkIconStorage
     {
@@ -26,19 +25,6 @@ namespace WinClient.Models.ControlTower
         /// Raised with the URL of each icon that has been downloaded.
         /// </summary>
         public event Action<string> IconDownloaded;
-
-        /// <summary>
-        /// The URL of an icon the backend names; a full URL is kept as it is.
-        /// </summary>
-        public static string GetUrl(string iconName)
-        {
-            if (string.IsNullOrEmpty(iconName) || Uri.IsWellFormedUriString(iconName, UriKind.Absolute))
-            {
-                return iconName;
-            }
-
-            return $"https://{BackendEndpoint.Current.Server}/static/icons/{iconName}.png";
-        }
 
         public ImageSource Get(string url)
         {

@@ -153,6 +153,7 @@ namespace WinClient.Services.VPN
                 _tigger.Trace("Break reconnect by customer");
 
                 await DisconnectInternal().ConfigureAwait(false);
+                CurrentState = VPNState.Disconnected;
                 reconnectToken.ThrowIfCancellationRequested();
             }
             
