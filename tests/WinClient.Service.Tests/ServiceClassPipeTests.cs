@@ -146,8 +146,9 @@ namespace WinClient.Service.Tests
         }
 
         [Fact]
-        public void RemoveAdapter_KeepsTheLiveConnectionForItsDisconnect()
+        public void WireguardDisconnectAndRemoveAdapter_KeepTheLiveConnectionForItsDisconnect()
         {
+            Assert.Equal("KILLSWITCH.COMPLETE", _service.Send(new IPCMessageWireguard(false)));
             Assert.Equal("CONNECTED", _service.Send(OpenVpnMessage()));
             _service.Send(new IPCMessageOpenVPNRemoveAdapter("user", "password", "UDP", "1194", 34567));
             _service.Log.Logs.Clear();

@@ -46,7 +46,7 @@ public partial class NetworkLevel : INotifyPropertyChanged
     {
         if (src is NetworkLevel control)
         {
-            control.Level = (long)e.NewValue;
+            control.OnPropertyChanged(nameof(Level));
             control.PaintRectangle();
         }
     }

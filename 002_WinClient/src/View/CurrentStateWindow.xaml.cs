@@ -650,13 +650,13 @@ namespace WinClient.View
         {
             TutorialPanelStep1.Visibility = Visibility.Collapsed;
             CredentialsPanel.Visibility = Visibility.Collapsed;
+            ResetTutorialSteps();
             if(this.ServerListPanel.Visibility == Visibility.Visible)
             {
                 this.ServerListPanel.Visibility = Visibility.Collapsed;
                 this.SelectServerVisibility(false);
                 this.CenterIcon = NotificationCenterIconType.Bell;
             }
-            ResetTutorialSteps();
         }
 
         private void OnTutorialStepChanged(object sender, TutorialStepChangedRoutedEventArgs e)
