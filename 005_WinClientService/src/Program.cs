@@ -42,7 +42,7 @@ namespace WinClient.Service
                 x.RunAsLocalSystem();
                 x.StartAutomatically();
 
-                // UnhandledExceptionPolicy LogErrorAndStopService: Topshelf 3.1.4 hosts log an unhandled exception and stop by themselves.
+                x.UnhandledExceptionPolicy = UnhandledExceptionPolicyCode.LogErrorAndStopService;
                 x.OnException(ex =>
                 {
                     _tigger.Error(ex);

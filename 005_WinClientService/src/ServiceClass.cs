@@ -308,7 +308,7 @@ namespace WinClient.Service
         {
             try
             {
-                _tigger.Trace("SplitTunnelingIKEv2.AddRoute result: " + SplitTunnelingIKEv2.AddRoute());
+                SplitTunnelingIKEv2.AddRoute();
             }
             catch (Exception e)
             {
@@ -323,8 +323,7 @@ namespace WinClient.Service
             try
             {
                 var settings = new SplitTunnelSettings(message.Apps, message.Websites, message.TunnelMode, message.ConnectionEvent);
-                var changed = message.IsEnabled ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings);
-                _tigger.Trace("SplitTunneling change result: " + changed);
+                _ = message.IsEnabled ? SplitTunnelingManager.Up(settings) : SplitTunnelingManager.Down(settings);
             }
             catch (Exception e)
             {

@@ -14,6 +14,11 @@ namespace Topshelf
         ResumeSuspend = 7,
     }
 
+    public enum UnhandledExceptionPolicyCode
+    {
+        LogErrorAndStopService,
+    }
+
     public class PowerEventArguments
     {
         public PowerEventArguments(PowerEventCode eventCode)
@@ -27,6 +32,17 @@ namespace Topshelf
     public static class TopshelfShim
     {
         private static bool _powerEventsEnabled;
+
+        extension(HostConfigurator configurator)
+        {
+            /// <summary>
+            /// 3.1.4 hosts always log an unhandled exception and stop the service, the one policy the service sets.
+            /// </summary>
+            public UnhandledExceptionPolicyCode UnhandledExceptionPolicy
+            {
+                set { }
+            }
+        }
 
         public static void EnablePowerEvents(this HostConfigurator configurator)
         {
