@@ -1,5 +1,5 @@
 // Shim over the served Topshelf 3.1.4: the later Topshelf members that the service's Program calls
-// (power events, exception callback, the "no action" recovery step), built on what 3.1.4 and .NET offer.
+// (power events, exception policy and callback, the "no action" recovery step), built on what 3.1.4 and .NET offer.
 using System;
 using System.Reflection;
 using Microsoft.Win32;
