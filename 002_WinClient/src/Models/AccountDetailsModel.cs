@@ -81,7 +81,7 @@ namespace WinClient.Models
                     HasAccountUpdates = settings.ShowUpgradeInfo;
                     IsAccountTypeV1User = data.AccountTypeV1 == true;
 
-                    IsDunningUser = !IsAccountTypeV1User && data.EndDate != default && DateTime.UtcNow > data.EndDate && data.ActiveVpn;
+                    IsDunningUser = !IsAccountTypeV1User && DateTime.UtcNow > data.EndDate && data.ActiveVpn;
 
                     Settings = settings;
                     CanUpgradePlan = !string.IsNullOrEmpty(settings.UpgradeButton);
