@@ -456,7 +456,7 @@ namespace WinClient.VPN.Wrappers
             }
         }
 
-        private static Helpers.IKEv2.MIB_IPFORWARDROW[] ReadIpForwardTable(IntPtr tablePtr)
+        public static Helpers.IKEv2.MIB_IPFORWARDROW[] ReadIpForwardTable(IntPtr tablePtr)
         {
             // The native table starts with the entry count and is followed by the rows laid out
             // back to back. The first row is found by skipping the size of that count field, and

@@ -31,16 +31,7 @@ internal static class RouteManager
                 throw new InvalidOperationException($"GetIpForwardTable error: {error}");
             }
 
-            var count = Marshal.ReadInt32(tablePtr);
-            var rowPtr = tablePtr + Marshal.OffsetOf(typeof(IPForwardTable), nameof(IPForwardTable.Table)).ToInt32();
-            var rowSize = Marshal.SizeOf(typeof(MIB_IPFORWARDROW));
-            var rows = new List<MIB_IPFORWARDROW>(count);
-            for (var i = 0; i < count; i++)
-            {
-                rows.Add(Marshal.PtrToStructure<MIB_IPFORWARDROW>(rowPtr + i * rowSize));
-            }
-
-            return rows;
+            return OpenVPN.ReadIpForwardTable(tablePtr);
         }
         finally
         {
