@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using WinClient.Common.Helpers.WinApi;
 
 namespace WinClient.VPN.Wrappers.Helpers.Wireguard;
 
@@ -11,8 +12,6 @@ public static class WireguardService
 {
     public static string ServiceName => $"WireGuardTunnel${Wrappers.Wireguard.VPNNAME}";
 
-    private const uint SC_MANAGER_ALL_ACCESS = 0xF003F;
-    private const uint SERVICE_ALL_ACCESS = 0xF01FF;
     private const uint SERVICE_WIN32_OWN_PROCESS = 0x10;
     private const uint SERVICE_DEMAND_START = 0x3;
     private const uint SERVICE_ERROR_NORMAL = 0x1;
@@ -22,7 +21,7 @@ public static class WireguardService
 
     public static bool Add(string exePath, string configPath, out int errorCode)
     {
-        IntPtr manager = OpenSCManager(null, null, SC_MANAGER_ALL_ACCESS);
+        IntPtr manager = WinServiceNativeMethods.OpenSCManager(null, null, ScmAccessRights.AllAccess);
         if (manager == IntPtr.Zero)
         {
             errorCode = Marshal.GetLastWin32Error();
@@ -31,7 +30,7 @@ public static class WireguardService
 
         try
         {
-            IntPtr service = CreateService(manager, ServiceName, $"{Wrappers.Wireguard.VPNNAME} tunnel", SERVICE_ALL_ACCESS,
+            IntPtr service = CreateService(manager, ServiceName, $"{Wrappers.Wireguard.VPNNAME} tunnel", ServiceAccessRights.AllAccess,
                 SERVICE_WIN32_OWN_PROCESS, SERVICE_DEMAND_START, SERVICE_ERROR_NORMAL, BinaryPath(exePath, configPath),
                 null, IntPtr.Zero, "Nsi\0TcpIp\0\0", null, null);
             if (service == IntPtr.Zero)
@@ -43,12 +42,12 @@ public static class WireguardService
             var sidInfo = new SERVICE_SID_INFO { dwServiceSidType = SERVICE_SID_TYPE_UNRESTRICTED };
             bool ok = ChangeServiceConfig2(service, SERVICE_CONFIG_SERVICE_SID_INFO, ref sidInfo);
             errorCode = ok ? 0 : Marshal.GetLastWin32Error();
-            CloseServiceHandle(service);
+            WinServiceNativeMethods.CloseServiceHandle(service);
             return ok;
         }
         finally
         {
-            CloseServiceHandle(manager);
+            WinServiceNativeMethods.CloseServiceHandle(manager);
         }
     }
 
@@ -68,10 +67,7 @@ public static class WireguardService
     }
 
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern IntPtr OpenSCManager(string machineName, string databaseName, uint desiredAccess);
-
-    [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern IntPtr CreateService(IntPtr manager, string serviceName, string displayName, uint desiredAccess,
+    private static extern IntPtr CreateService(IntPtr manager, string serviceName, string displayName, ServiceAccessRights desiredAccess,
         uint serviceType, uint startType, uint errorControl, string binaryPathName, string loadOrderGroup, IntPtr tagId,
         string dependencies, string serviceStartName, string password);
 
@@ -84,8 +80,4 @@ public static class WireguardService
     [DllImport("advapi32.dll", SetLastError = true, EntryPoint = "ChangeServiceConfig2W")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool ChangeServiceConfig2(IntPtr service, uint infoLevel, ref SERVICE_SID_INFO info);
-
-    [DllImport("advapi32.dll", SetLastError = true)]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool CloseServiceHandle(IntPtr handle);
 }
