@@ -36,7 +36,8 @@ namespace BackendStandIn
             var certificate = MakeCertificate();
 
             var client = HttpsServer.Start(IPAddress.Loopback, int.Parse(Arg("--port", "8443")), certificate, new ClientApi(backend).Handle);
-            var node = HttpsServer.Start(IPAddress.Parse(Arg("--node-host", "127.0.0.1")), int.Parse(Arg("--node-port", "31121")), certificate, new NodeApi(backend, Arg("--node-host", "127.0.0.1")).Handle);
+            var nodeHost = Arg("--node-host", "127.0.0.1");
+            var node = HttpsServer.Start(IPAddress.Parse(nodeHost), int.Parse(Arg("--node-port", "31121")), certificate, new NodeApi(backend, nodeHost).Handle);
             HttpsServer.Log($"READY {((IPEndPoint)client.LocalEndpoint).Port} {((IPEndPoint)node.LocalEndpoint).Port}");
 
             if (args.Contains("--until-stdin-closes"))

@@ -21,6 +21,5 @@ public enum ErrorReason
     CantSendTrafficThroughAdapter,
     ChangeAdapter,
     WireguardServiceBroken,
-    WireguardUnknowErorr,
     WireguardWeakHostSend
 }
