@@ -31,6 +31,8 @@ namespace Cometd.Common
 
         public JToken Data => _json["data"];
 
+        internal JObject Json => _json;
+
         public override string ToString()
         {
             return _json.ToString(Newtonsoft.Json.Formatting.None);

@@ -23,15 +23,12 @@ namespace Cometd.Client
         private readonly object _sync = new object();
         private volatile bool _aborted;
         private string _clientId;
-        private Thread _thread;
 
         public BayeuxClient(string url, IList<ClientTransport> transports)
         {
             _url = url;
             _transport = transports.First();
         }
-
-        public bool Handshaken => _clientId != null;
 
         /// <summary>
         /// Handshakes once now, then keeps the connection (and re-handshakes when the server
@@ -41,8 +38,7 @@ namespace Cometd.Client
         {
             _aborted = false;
             TryHandshake();
-            _thread = new Thread(ConnectLoop) { IsBackground = true, Name = "Bayeux long-polling" };
-            _thread.Start();
+            new Thread(ConnectLoop) { IsBackground = true, Name = "Bayeux long-polling" }.Start();
         }
 
         public IClientSessionChannel GetChannel(string channelId)
@@ -108,8 +104,7 @@ namespace Cometd.Client
                 ["supportedConnectionTypes"] = new JArray("long-polling")
             };
 
-            var reply = Exchange(request)?.FirstOrDefault(m => m.Channel == "/meta/handshake");
-            var json = reply == null ? null : JObject.Parse(reply.ToString());
+            var json = Exchange(request)?.FirstOrDefault(m => m.Channel == "/meta/handshake")?.Json;
             if (json == null || json.Value<bool?>("successful") != true)
             {
                 _clientId = null;
@@ -160,7 +155,7 @@ namespace Cometd.Client
                 {
                     if (message.Channel == "/meta/connect")
                     {
-                        var json = JObject.Parse(message.ToString());
+                        var json = message.Json;
                         var reconnect = json["advice"]?.Value<string>("reconnect");
                         if (json.Value<bool?>("successful") != true || reconnect == "handshake")
                         {
@@ -202,7 +197,7 @@ namespace Cometd.Client
             }
         }
 
-        private IList<IMessage> Exchange(JObject request)
+        private List<Message> Exchange(JObject request)
         {
             if (_aborted)
             {
@@ -213,7 +208,7 @@ namespace Cometd.Client
             {
                 return _transport.Send(_url, new JArray(request))
                                  .OfType<JObject>()
-                                 .Select(json => (IMessage)new Message(json))
+                                 .Select(json => new Message(json))
                                  .ToList();
             }
             catch (Exception exception)
