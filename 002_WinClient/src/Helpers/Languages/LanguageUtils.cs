@@ -20,9 +20,7 @@ namespace WinClient.Helpers.Languages
         /// </summary>
         public static string GetSupportedSystemLanguage()
         {
-            var systemLanguage = CultureInfo.InstalledUICulture.TwoLetterISOLanguageName;
-            return SupportedLanguages.FirstOrDefault(l => string.Equals(l.CountryKey, systemLanguage, StringComparison.OrdinalIgnoreCase))?.CountryKey
-                   ?? LanguageItem.DefaultEnglish.CountryKey;
+            return GetSupportedOrDefault(CultureInfo.InstalledUICulture.TwoLetterISOLanguageName).CountryKey;
         }
 
         /// <summary>
@@ -30,8 +28,13 @@ namespace WinClient.Helpers.Languages
         /// </summary>
         public static CultureInfo GetCultureInfoOrDefault(string key)
         {
-            return (SupportedLanguages.FirstOrDefault(l => string.Equals(l.CountryKey, key, StringComparison.OrdinalIgnoreCase))
-                    ?? LanguageItem.DefaultEnglish).Culture;
+            return GetSupportedOrDefault(key).Culture;
+        }
+
+        private static LanguageItem GetSupportedOrDefault(string key)
+        {
+            return SupportedLanguages.FirstOrDefault(l => string.Equals(l.CountryKey, key, StringComparison.OrdinalIgnoreCase))
+                   ?? LanguageItem.DefaultEnglish;
         }
     }
 }
