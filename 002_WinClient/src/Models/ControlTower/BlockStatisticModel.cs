@@ -12,16 +12,10 @@ namespace WinClient.Models.ControlTower
         public BlockStatisticModel(BlockStatistic[] statistics)
         {
             Items = statistics ?? Array.Empty<BlockStatistic>();
-            Blocked = Items.Sum(s => s.Blocked);
-            Unblocked = Items.Sum(s => s.Unblocked);
             Days = Items.Length == 0 ? 0 : Items.Max(s => s.Days);
         }
 
         public BlockStatistic[] Items { get; }
-
-        public long Blocked { get; }
-
-        public long Unblocked { get; }
 
         public int Days { get; }
 
