@@ -30,14 +30,14 @@ namespace WinClient.View.SplitTunneling
       (ChooseWebsiteWindow._chooseWebsiteWindow?.DataContext as ChooseWebsiteModel)?.WindowClosed();
     }
 
-    /// <summary>
-    /// Synchronized so that two concurrent calls cannot both replace the tracked instance.
-    /// </summary>
     private void WebsiteTextBoxLostFocus(object sender, RoutedEventArgs e)
     {
       (DataContext as ChooseWebsiteModel)?.UserInputLostFocusCommand.Execute(null);
     }
 
+    /// <summary>
+    /// Synchronized so that two concurrent calls cannot both replace the tracked instance.
+    /// </summary>
     [MethodImpl(MethodImplOptions.Synchronized)]
     public static void Show(ChooseWebsiteModel dataContext)
     {
