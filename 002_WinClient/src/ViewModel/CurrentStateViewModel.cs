@@ -237,8 +237,8 @@ public class CurrentStateViewModel : ObservableObject
 
     public string SelectedServerText => SelectedServer == null
         ? string.Empty
-        : IsBestLocationSelected ? $"{Localization.BestLocation}: {SelectedServer.CityLocalized ?? SelectedServer.City}"
-        : $"{SelectedServer.CityLocalized ?? SelectedServer.City}, {SelectedServer.CountryLocalized ?? SelectedServer.Country}";
+        : IsBestLocationSelected ? $"{Localization.BestLocation}: {SelectedServer.CityLocalized}"
+        : $"{SelectedServer.CityLocalized}, {SelectedServer.CountryLocalized}";
 
     public CurrentStateAnimation CurrentStateAnimation
     {
@@ -262,7 +262,7 @@ public class CurrentStateViewModel : ObservableObject
     public string StateText => CurrentStateAnimation switch
     {
         CurrentStateAnimation.Connected => string.Format(Localization.YouAreNowConnectedToCityCountry,
-            _connectedServer?.CityLocalized ?? _connectedServer?.City, _connectedServer?.CountryLocalized ?? _connectedServer?.Country),
+            _connectedServer?.CityLocalized, _connectedServer?.CountryLocalized),
         CurrentStateAnimation.Connecting => Localization.ConnectingUpper,
         CurrentStateAnimation.Reconnecting => Localization.ReconnectingUpper,
         CurrentStateAnimation.Disconnecting => Localization.DisconnectingUpper,
@@ -510,8 +510,8 @@ public class CurrentStateViewModel : ObservableObject
             Filter = item => item is VpnServer server
                              && (!_favoritesOnly || server.IsFavorite)
                              && (_searchText.Length == 0
-                                 || (server.CityLocalized ?? server.City ?? string.Empty).IndexOf(_searchText, StringComparison.CurrentCultureIgnoreCase) >= 0
-                                 || (server.CountryLocalized ?? server.Country ?? string.Empty).IndexOf(_searchText, StringComparison.CurrentCultureIgnoreCase) >= 0),
+                                 || (server.CityLocalized ?? string.Empty).IndexOf(_searchText, StringComparison.CurrentCultureIgnoreCase) >= 0
+                                 || (server.CountryLocalized ?? string.Empty).IndexOf(_searchText, StringComparison.CurrentCultureIgnoreCase) >= 0),
             CustomSort = new ServerComparer(_sorting)
         };
         _serversView.GroupDescriptions.Add(new PropertyGroupDescription(nameof(VpnServer.CountryCode)));
@@ -586,10 +586,10 @@ public class CurrentStateViewModel : ObservableObject
                 return _sorting == 2 ? result : -result;
             }
 
-            result = string.Compare(a.CountryLocalized ?? a.Country, b.CountryLocalized ?? b.Country, StringComparison.CurrentCulture);
+            result = string.Compare(a.CountryLocalized, b.CountryLocalized, StringComparison.CurrentCulture);
             if (result == 0)
             {
-                result = string.Compare(a.CityLocalized ?? a.City, b.CityLocalized ?? b.City, StringComparison.CurrentCulture);
+                result = string.Compare(a.CityLocalized, b.CityLocalized, StringComparison.CurrentCulture);
             }
 
             return _sorting == 1 ? -result : result;
