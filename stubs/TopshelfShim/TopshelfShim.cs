@@ -2,6 +2,8 @@
 // (power events, exception policy and callback, the "no action" recovery step), built on what 3.1.4 and .NET offer.
 using System;
 using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
 using Microsoft.Win32;
 using Topshelf.HostConfigurators;
 using Topshelf.Runtime.Windows;
@@ -62,13 +64,26 @@ namespace Topshelf
             {
                 if (_powerEventsEnabled)
                 {
-                    SystemEvents.PowerModeChanged += (sender, e) =>
+                    PowerModeChangedEventHandler resume = (sender, e) =>
                     {
                         if (e.Mode == PowerModes.Resume)
                         {
                             powerEvent(service, control, new PowerEventArguments(PowerEventCode.ResumeSuspend));
                         }
                     };
+
+                    // A Windows service has no message pump: there the event needs a hidden window and a message loop
+                    // on a thread of its own.
+                    if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    {
+                        var hiddenForm = new Form { ShowInTaskbar = false, WindowState = FormWindowState.Minimized };
+                        hiddenForm.Load += (sender, e) => SystemEvents.PowerModeChanged += resume;
+                        new Thread(() => Application.Run(hiddenForm)) { IsBackground = true }.Start();
+                    }
+                    else
+                    {
+                        SystemEvents.PowerModeChanged += resume;
+                    }
                 }
 
                 return start(service, control);
