@@ -19,6 +19,7 @@ namespace BackendStandIn
         public string Email, Password, VpnUsername, Sku, BestLocationAlgorithm;
         public string[] Addons;
         public DateTime Created;
+        public int? TrafficTotalMb, TrafficLeftMb;
         public bool DefaultPassword;
         public readonly HashSet<string> CheckedGroups = new HashSet<string>();
         public readonly Dictionary<string, string> ExternalAddresses = new Dictionary<string, string>();
@@ -28,7 +29,7 @@ namespace BackendStandIn
 
     internal sealed class Backend
     {
-        private const string Columns = "# email, password, vpn_username, sku, addons (comma list), best_location_algorithm, created";
+        private const string Columns = "# email, password, vpn_username, sku, addons (comma list), best_location_algorithm, created, traffic_total_mb, traffic_left_mb (empty: unlimited)";
         private readonly List<Account> _accounts;
         private readonly Dictionary<string, Account> _tokens = new Dictionary<string, Account>();
         private readonly List<(uint Network, uint Mask, string CountryCode, double Latitude, double Longitude)> _geo;
@@ -45,7 +46,8 @@ namespace BackendStandIn
             {
                 Email = c[0], Password = c[1], VpnUsername = c[2], Sku = c[3],
                 Addons = c[4].Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries),
-                BestLocationAlgorithm = c[5], Created = DateTime.Parse(c[6], CultureInfo.InvariantCulture)
+                BestLocationAlgorithm = c[5], Created = DateTime.Parse(c[6], CultureInfo.InvariantCulture),
+                TrafficTotalMb = c[7].Length == 0 ? (int?)null : int.Parse(c[7]), TrafficLeftMb = c[8].Length == 0 ? (int?)null : int.Parse(c[8])
             }).ToList();
             _geo = Rows("ipgeo.tsv").Select(l => l.Split('\t')).Select(c =>
             {
@@ -80,7 +82,8 @@ namespace BackendStandIn
             var account = new Account
             {
                 Email = email, Password = NewSecret(9), VpnUsername = "vpn" + NewSecret(6).ToLowerInvariant(), Sku = "FREEMIUM",
-                Addons = new string[0], BestLocationAlgorithm = "geo", Created = DateTime.UtcNow.Date, DefaultPassword = true
+                Addons = new string[0], BestLocationAlgorithm = "geo", Created = DateTime.UtcNow.Date, DefaultPassword = true,
+                TrafficTotalMb = 10240, TrafficLeftMb = 10240
             };
             _accounts.Add(account);
             SaveAccounts();
@@ -99,7 +102,7 @@ namespace BackendStandIn
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_accountsOut)));
             File.WriteAllLines(_accountsOut, new[] { Columns }.Concat(_accounts.Select(a => string.Join("\t",
                 a.Email, a.Password, a.VpnUsername, a.Sku, string.Join(",", a.Addons), a.BestLocationAlgorithm,
-                a.Created.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)))));
+                a.Created.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture), a.TrafficTotalMb, a.TrafficLeftMb))));
         }
 
         private static uint ToUInt(IPAddress address)

@@ -3,6 +3,7 @@
 // reason "Bearer token invalid" (the body the client reads to log in again).
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
@@ -90,19 +91,24 @@ namespace BackendStandIn
             var servers = ServerList(null, null);
             var free = servers.Where(s => s["groups"].Any(g => ((string)g).IndexOf("freemium", StringComparison.OrdinalIgnoreCase) >= 0)).ToList();
             var geo = _backend.Locate(request.RemoteIp);
+            var upgrade = account.IsFree || account.Sku.IndexOf("OVERQUOTA", StringComparison.OrdinalIgnoreCase) >= 0;
+            var features = new[] { "Unlimited Data", "Unlimited Speed", "Unlimited Devices", "Streaming Support", "Zero-Log", "Ad Blocking" };
             return (200, new
             {
                 status = "OK",
                 data = new
                 {
                     username = account.Email,
-                    active_vpn = true,
+                    active_vpn = account.TrafficLeftMb != 0,
                     email = account.Email,
                     vpn_username = account.VpnUsername,
+                    login_url = "https://app.vendor.example/login?vpn_username=" + account.VpnUsername,
                     start_date = account.Created,
                     end_date = account.Created.AddYears(1),
                     sku = account.Sku,
                     connections_limit = account.IsFree ? "1" : "10",
+                    traffic_total_mb = account.TrafficTotalMb,
+                    traffic_left_mb = account.TrafficLeftMb,
                     servers = ServerList(account, null).Select(s => (string)s["name"]),
                     is_default_password = account.DefaultPassword,
                     locations = new
@@ -119,7 +125,16 @@ namespace BackendStandIn
                     protocols = new { win = new[] { "WIREGUARD", "OPENVPN_UDP", "OPENVPN_TCP", "IKEV2" } },
                     addons = account.Addons,
                     available_addons = new[] { ControlTower },
-                    best_location_algorithm = account.BestLocationAlgorithm
+                    best_location_algorithm = account.BestLocationAlgorithm,
+                    settings_account = new
+                    {
+                        current_plan = CultureInfo.InvariantCulture.TextInfo.ToTitleCase(account.Sku.ToLowerInvariant().Replace('_', ' ')),
+                        plan_features = features.ToDictionary(f => f, f => !upgrade || f == "Zero-Log"),
+                        upgrade_text = upgrade ? "Upgrade to Premium for unlimited data on every server." : null,
+                        upgrade_features = upgrade ? features.ToDictionary(f => f, f => true) : null,
+                        upgrade_button = upgrade ? "Upgrade to Premium" : null,
+                        show_upgrade_info = upgrade
+                    }
                 }
             });
         }

@@ -7,7 +7,6 @@ namespace Cometd.Bayeux
     public interface IMessage
     {
         string Channel { get; }
-        JToken Data { get; }
     }
 }
 
@@ -29,8 +28,6 @@ namespace Cometd.Common
 
         public string Channel => (string)_json["channel"];
 
-        public JToken Data => _json["data"];
-
         internal JObject Json => _json;
 
         public override string ToString()
@@ -49,7 +46,6 @@ namespace Cometd.Bayeux.Client
 
     public interface IClientSessionChannel
     {
-        string Id { get; }
         void Subscribe(IMessageListener listener);
     }
 }

@@ -1,8 +1,12 @@
 // Stand-in for the DotRas library (Windows RAS): dialing and active connections. A dial completes
-// when the phonebook file holds the entry, its server name resolves and a user name and password
-// are given; the connection then stays in ActiveConnections (this process) until HangUp.
+// when the phonebook file holds the entry, its server name resolves and the user name (email or
+// VPN username) and password are an account of the backend stand-in (the file named by
+// OPENVPN_STANDIN_ACCOUNTS, else the backend's live table $TMPDIR/BackendStandIn/accounts.tsv and
+// its seed file, copied to data/ by the build, as the OpenVPN stand-in reads them); the connection then stays in
+// ActiveConnections (this process) until HangUp.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -58,11 +62,24 @@ namespace DotRas
                 return new RasException(868, "The remote connection was not made because the name of the remote access server did not resolve.");
             }
 
-            if (string.IsNullOrEmpty(Credentials?.UserName) || string.IsNullOrEmpty(Credentials.Password))
+            if (string.IsNullOrEmpty(Credentials?.UserName) || string.IsNullOrEmpty(Credentials.Password) || !AccountExists())
                 return new RasException(691, "The remote connection was denied because the user name and password combination you provided is not recognized.");
 
             RasConnection.Add(new RasConnection(EntryName));
             return null;
+        }
+
+        private bool AccountExists()
+        {
+            var named = Environment.GetEnvironmentVariable("OPENVPN_STANDIN_ACCOUNTS");
+            var files = named != null ? new[] { named } : new[]
+            {
+                Path.Combine(Path.GetTempPath(), "BackendStandIn", "accounts.tsv"),
+                Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "accounts.tsv")
+            };
+            return files.Where(File.Exists).SelectMany(File.ReadLines).Select(l => l.Split('\t'))
+                .Any(c => c.Length > 2 && (string.Equals(c[0], Credentials.UserName, StringComparison.OrdinalIgnoreCase) || c[2] == Credentials.UserName)
+                    && c[1] == Credentials.Password);
         }
 
         public void Dispose()
@@ -136,30 +153,21 @@ namespace DotRas.Enums
 {
     public enum RasPhonebookType
     {
-        User,
         AllUsers
     }
 
     public enum RasEntryType
     {
-        None,
-        Phone,
         Vpn
     }
 
     public enum RasVpnStrategy
     {
-        Default,
-        PptpOnly,
-        L2tpOnly,
-        SstpOnly,
         IkeV2Only
     }
 
     public enum RasDeviceType
     {
-        Modem,
-        Isdn,
         Vpn
     }
 

@@ -1,8 +1,9 @@
 // Stand-in for the DotRas library (a wrapper of Windows RAS, rasapi32), which NuGet does not serve
 // and this machine could not run. Only the members the IKEv2 wrapper calls. Entries are kept in the
 // phonebook file (rasphone.pbk under the common application data folder for all users) as INI
-// sections; a dial completes for an entry of that file with a user name and password and the
-// connection stays active in this process until hung up.
+// sections; a dial completes for an entry of that file with the user name and password of an
+// account of the backend stand-in (see RasDialer.cs) and the connection stays active in this
+// process until hung up.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -21,9 +22,7 @@ namespace DotRas
 
         public static string GetPhonebookPath(RasPhonebookType phonebookType)
         {
-            var folder = Environment.GetFolderPath(phonebookType == RasPhonebookType.AllUsers
-                ? Environment.SpecialFolder.CommonApplicationData
-                : Environment.SpecialFolder.ApplicationData);
+            var folder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
             return System.IO.Path.Combine(folder, "Microsoft", "Network", "Connections", "Pbk", "rasphone.pbk");
         }
 

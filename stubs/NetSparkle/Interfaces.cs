@@ -13,8 +13,6 @@ namespace NetSparkle.Interfaces
         /// <summary>Called by the UI when a message window it showed has been closed.</summary>
         Action MessageWindowClosed { get; set; }
 
-        void ShowCheckingForUpdates();
-
         void ShowVersionIsUpToDate();
 
         void ShowCannotDownloadAppcast(string appcastUrl);

@@ -22,7 +22,6 @@ namespace NetSparkle.Enums
     {
         UpdateAvailable,
         UpdateNotAvailable,
-        UserSkipped,
         CouldNotDetermine
     }
 }
@@ -109,7 +108,6 @@ namespace NetSparkle
 
         public async Task CheckForUpdatesAtUserRequest()
         {
-            UIFactory?.ShowCheckingForUpdates();
             var info = await CheckForUpdatesQuietly().ConfigureAwait(false);
             switch (info.Status)
             {

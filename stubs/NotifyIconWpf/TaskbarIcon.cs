@@ -10,18 +10,11 @@ namespace NotifyIconWpf
 {
     public enum PopupActivationMode
     {
-        LeftClick,
-        DoubleClick,
-        RightClick,
-        LeftOrRightClick,
-        LeftOrDoubleClick,
-        MiddleClick,
-        All
+        DoubleClick
     }
 
     public enum BalloonIcon
     {
-        None,
         Info,
         Warning,
         Error

@@ -86,7 +86,6 @@ namespace Snowplow.Endpoints
 {
     public enum HttpProtocol
     {
-        HTTP,
         HTTPS
     }
 
@@ -98,11 +97,11 @@ namespace Snowplow.Endpoints
 
         private readonly string _url;
 
-        /// <summary>The host may be given with or without a scheme; the protocol decides it.</summary>
+        /// <summary>The host may be given with or without a scheme; HTTPS is used.</summary>
         public SnowplowHttpCollectorEndpoint(string host, HttpProtocol protocol = HttpProtocol.HTTPS)
         {
             var bareHost = host.Contains("://") ? host.Substring(host.IndexOf("://", StringComparison.Ordinal) + 3) : host;
-            _url = (protocol == HttpProtocol.HTTPS ? "https://" : "http://") + bareHost.TrimEnd('/') + PostPath;
+            _url = "https://" + bareHost.TrimEnd('/') + PostPath;
         }
 
         public bool Send(List<Dictionary<string, string>> payloads)

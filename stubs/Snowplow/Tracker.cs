@@ -14,9 +14,7 @@ namespace Snowplow
 {
     public enum Platform
     {
-        Pc,
-        Mob,
-        Web
+        Pc
     }
 
     public static class Utils

@@ -125,6 +125,18 @@ namespace WinClient.VPN.Tests
         }
 
         [Fact]
+        public async Task Connect_WithWrongPassword_IsRefused()
+        {
+            var vpn = new IKEv2("127.0.0.1", OpenVPNTests.SeededAccount()[0], "not-the-password");
+
+            var result = await vpn.Connect();
+
+            Assert.False(result.IsConnected);
+            Assert.Equal(ErrorReason.ConnectingError, result.ErrorReason);
+            Assert.False(await vpn.CheckIsConnected());
+        }
+
+        [Fact]
         public async Task Connect_WithoutCredentials_ReportsBadCredentials()
         {
             var vpn = new IKEv2("127.0.0.1", "", "");

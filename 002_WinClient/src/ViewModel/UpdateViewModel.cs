@@ -65,10 +65,6 @@ public class UpdateViewModel : ObservableObject, IUIFactory
         _window?.Hide();
     });
 
-    public void ShowCheckingForUpdates()
-    {
-    }
-
     public void ShowVersionIsUpToDate()
     {
         UpToDateMessageWindow? window = null;

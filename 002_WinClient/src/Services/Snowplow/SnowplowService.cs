@@ -194,7 +194,7 @@ namespace WinClient.Services.Snowplow
                     .SetPlatform(Platform.Pc)
                     .SetUserId(guid)
                     .SetUseragent(userAgent)
-                    .SetLang(CultureInfo.CurrentUICulture.TwoLetterISOLanguageName);
+                    .SetLang(RegionInfo.CurrentRegion.TwoLetterISORegionName);
             }
 
             Tracker.Instance.Start(_emitter, _subject, null, "sp_win", "WIN", logger: logger);
