@@ -5,6 +5,7 @@ using WinClient.Common.Entities.Customer;
 using WinClient.Helpers;
 using WinClient.Models.Caches;
 using WinClient.Providers;
+using WinClient.Serenity;
 using WinClient.Services.VPN;
 using WinClient.VPN;
 
@@ -30,9 +31,15 @@ namespace WinClient.Models
             _serviceVpn = serviceVpn;
             _trafficCache = trafficCache;
 
-            _customerInfo.DataChanged += (_, _) =>
+            _customerInfo.DataChanged += (_, args) =>
             {
-                _trafficCache.Execute(t => t.UsedBytes = 0);
+                // A push without the traffic figures leaves the backend's figure as it was, so the
+                // traffic counted here since then still counts.
+                if (args.EventPart is not DataSection { Customer.TrafficLeftMegabytes: null })
+                {
+                    _trafficCache.Execute(t => t.UsedBytes = 0);
+                }
+
                 Refresh();
             };
             _serviceVpn.StateChanged += (_, _) => OnVpnStateChanged();

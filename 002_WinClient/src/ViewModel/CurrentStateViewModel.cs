@@ -96,7 +96,6 @@ public class CurrentStateViewModel : ObservableObject
     private bool _showOutPeriodFreemiumOverquota;
     private bool _showFreemiumUserClickedOnPremium;
     private bool _showOverquotaActivated;
-    private CustomerType _customerType = CustomerType.Premium;
 
     /// <summary>
     /// The services that register themselves when built (tray icon, customer info, comet
@@ -176,6 +175,7 @@ public class CurrentStateViewModel : ObservableObject
 
         _serviceVpn.StateChanged += OnVpnStateChanged;
         _customerInfo.DataChanged += OnCustomerDataChanged;
+        _customerInfo.CustomerTypeChanged += OnCustomerTypeChanged;
         RegisterMessages();
 
         // The window that owns this view model is still being built; the first screen follows it.
@@ -272,7 +272,7 @@ public class CurrentStateViewModel : ObservableObject
 
     public bool IsGuiStyleSetInTray => _config.GuiWindowStyle == GuiWindowStyle.Tray;
 
-    public bool IsOverquota => _customerType == CustomerType.Overquota;
+    public bool IsOverquota => _customerInfo.IsOverquota();
 
     public bool IsFavoriteListEmpty => _favoritesOnly && !_servers.Any(s => s.IsFavorite);
 
@@ -334,7 +334,7 @@ public class CurrentStateViewModel : ObservableObject
             return;
         }
 
-        if (server.IsPremium && _customerType != CustomerType.Premium)
+        if (server.IsPremium && !_customerInfo.IsPremium())
         {
             ShowFreemiumUserClickedOnPremium = true;
             return;
@@ -410,7 +410,6 @@ public class CurrentStateViewModel : ObservableObject
             try
             {
                 await _customerInfo.BackendUpdate().ConfigureAwait(false);
-                _customerType = _customerInfo.GetCustomerType();
                 OnPropertyChanged(nameof(IsOverquota));
                 await _geoData.Update().ConfigureAwait(false);
                 await LoadServers(true).ConfigureAwait(false);
@@ -432,7 +431,7 @@ public class CurrentStateViewModel : ObservableObject
             await _serviceComet.Subscribe().ConfigureAwait(false);
 
             // The /AutoConnectToCity switch names a city of the user's plan to connect to.
-            var city = _servers.ServersUserCanConnect(_customerType)
+            var city = _servers.ServersUserCanConnect(_customerInfo.GetCustomerType())
                 .Find(s => string.Equals(s.City, _commandLine.AutoConnectToCity, StringComparison.OrdinalIgnoreCase));
             SelectedServer = city ?? SelectedServer;
             if (_config.ApplicationAutoConnect || city != null)
@@ -477,7 +476,7 @@ public class CurrentStateViewModel : ObservableObject
 
     private async Task LoadServers(bool isInitialLoading)
     {
-        var servers = await _serversList.Get(_customerType).ConfigureAwait(false);
+        var servers = await _serversList.Get(_customerInfo.GetCustomerType()).ConfigureAwait(false);
         if (servers == null)
         {
             _tigger.Warn("Servers list is empty");
@@ -491,8 +490,8 @@ public class CurrentStateViewModel : ObservableObject
                 server => server.RoundtripTime = _connectChecker.GetLatency(server.IpAddress));
         }
 
-        BestLocationServer = await _bestLocation.Calculate(servers, _customerType).ConfigureAwait(false);
-        var selected = _serversList.SelectingServerAfterLoad(isInitialLoading, _customerType, servers, BestLocationServer, SelectedServer);
+        BestLocationServer = await _bestLocation.Calculate(servers, _customerInfo.GetCustomerType()).ConfigureAwait(false);
+        var selected = _serversList.SelectingServerAfterLoad(isInitialLoading, _customerInfo.GetCustomerType(), servers, BestLocationServer, SelectedServer);
 
         Executers.ExecuteInUiThreadSync(() =>
         {
@@ -546,7 +545,7 @@ public class CurrentStateViewModel : ObservableObject
     private async Task RecomputeBestLocation()
     {
         var wasSelected = IsBestLocationSelected;
-        BestLocationServer = await _bestLocation.Calculate(_servers, _customerType).ConfigureAwait(false);
+        BestLocationServer = await _bestLocation.Calculate(_servers, _customerInfo.GetCustomerType()).ConfigureAwait(false);
         if (wasSelected)
         {
             SelectedServer = BestLocationServer;
@@ -648,6 +647,11 @@ public class CurrentStateViewModel : ObservableObject
             {
                 await _killSwitch.Start(new[] { server.IpAddress, BackendEndpoint.Current.Server }).ConfigureAwait(false);
             }
+            else if (!_config.KillSwitch)
+            {
+                // Leak protection of the last tunnel blocks the DNS look-up of the next server.
+                await _killSwitch.Stop().ConfigureAwait(false);
+            }
 
             await _serviceVpn.Connect(server, cancellation.Token).ConfigureAwait(false);
 
@@ -661,12 +665,17 @@ public class CurrentStateViewModel : ObservableObject
             }
 
             _connectedServer = server;
+            if (!_config.KillSwitch)
+            {
+                await _killSwitch.StartLeakProtection(BackendEndpoint.Current.Server).ConfigureAwait(false);
+            }
+
             await _splitTunneling.ChangeState(ConnectionEvent.Connected).ConfigureAwait(false);
             SendSplitTunnelingChanged();
             CurrentStateAnimation = CurrentStateAnimation.Connected;
             _notifyIcon.SetIcon(TrayStatus.Connected);
             _snowplow.TrackConnection("ConnectionTrackEvent", server.City, server.Name, reconnect ? "reconnect" : "user", _config.VPNType, "success");
-            _ = _connectChecker.ConnectionSuccessful(server.Name);
+            _ = _connectChecker.ConnectionSuccessful(server.IpAddress);
             _ = _connectChecker.CheckExposed(server.Name);
             _ = _connectChecker.Start();
         }
@@ -763,16 +772,15 @@ public class CurrentStateViewModel : ObservableObject
 
     #region Customer data and messages
 
-    private void UpdateCustomer(CustomerData data)
+    private void OnCustomerTypeChanged(object sender, EventArguments args)
     {
-        var type = data.GetCustomerType();
-        var changed = type != _customerType;
-        _customerType = type;
         OnPropertyChanged(nameof(IsOverquota));
-        if (changed && type == CustomerType.Overquota)
+        if (args.Data.IsOverquota())
         {
             ShowOverquotaActivated = true;
         }
+
+        Run(() => LoadServers(false));
     }
 
     private void OnCustomerDataChanged(object sender, EventArguments args)
@@ -817,16 +825,20 @@ public class CurrentStateViewModel : ObservableObject
         messenger.Register<ConnectSuccessMessage>(this, (_, _) =>
             _notifyIcon.ShowBalloon(Localization.SuccessfullyConnected, NotifyIconWpf.BalloonIcon.Info));
         messenger.Register<DisconnectMessage>(this, (_, _) => Run(DisconnectAsync));
-        messenger.Register<ConnectionLimitMessage>(this, (_, _) => Run(DisconnectAsync));
+        messenger.Register<ConnectionLimitMessage>(this, (_, m) =>
+        {
+            if (m.ActiveConnectionAccessToken != _config.AccessToken)
+            {
+                Run(DisconnectAsync);
+            }
+        });
         messenger.Register<OutTrafficMessage>(this, (_, m) =>
         {
-            UpdateCustomer(m.Data);
             ShowOutTrafficFreemium = true;
             _windowHelper.ShowCurrentMainWindow();
         });
         messenger.Register<OutPeriodMessage>(this, (_, m) =>
         {
-            UpdateCustomer(m.Data);
             if (m.Data.IsPremium())
             {
                 ShowOutPeriodPremium = true;
@@ -837,15 +849,6 @@ public class CurrentStateViewModel : ObservableObject
             }
 
             _windowHelper.ShowCurrentMainWindow();
-        });
-        messenger.Register<UpdateOverquotaMessage>(this, (_, m) =>
-        {
-            var type = _customerType;
-            UpdateCustomer(m.Data);
-            if (type != _customerType)
-            {
-                Run(() => LoadServers(false));
-            }
         });
         messenger.Register<AccountPasswordResetMessage>(this, (_, m) =>
         {
@@ -862,6 +865,10 @@ public class CurrentStateViewModel : ObservableObject
             if (IsConnected && _config.KillSwitch)
             {
                 await _killSwitch.Start(new[] { _connectedServer?.IpAddress, BackendEndpoint.Current.Server }).ConfigureAwait(false);
+            }
+            else if (IsConnected)
+            {
+                await _killSwitch.StartLeakProtection(BackendEndpoint.Current.Server).ConfigureAwait(false);
             }
             else
             {

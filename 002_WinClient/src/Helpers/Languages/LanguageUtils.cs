@@ -8,11 +8,13 @@ namespace WinClient.Helpers.Languages
     public static class LanguageUtils
     {
         /// <summary>
-        /// The languages the app has texts for (Resources/Localization.resx is English).
+        /// The languages the app has texts for (Resources/Localization.resx is English,
+        /// Localization.de.resx German).
         /// </summary>
         public static ICollection<LanguageItem> SupportedLanguages { get; } = new List<LanguageItem>
         {
-            new LanguageItem(LanguageItem.DefaultEnglish.CountryKey)
+            new LanguageItem(LanguageItem.DefaultEnglish.CountryKey),
+            new LanguageItem("de")
         };
 
         /// <summary>

@@ -121,13 +121,6 @@ namespace WinClient.Services.ServersList
                 try
                 {
                     var favoriteCities = GetFromConfig();
-                    // With no favorites the servers keep whatever IsFavorite value they already
-                    // carry.
-                    if (favoriteCities.Count == 0)
-                    {
-                        return vpnServers;
-                    }
-
                     foreach (var vpnServer in vpnServers)
                     {
                         // Mutates the passed servers in place; the returned list is the same

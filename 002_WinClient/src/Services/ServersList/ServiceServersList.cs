@@ -28,6 +28,7 @@ namespace WinClient.Services.ServersList
         private readonly ICommandLine _commandLine;
         private readonly IFavoriteCitiesService _favoriteCitiesService;
         private readonly IWindowHelper _windowHelper;
+        private List<VpnServer> _servers = new();
         private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
 
         public ServiceServersList(IConfig config, IBackendSynchronousRequestsService backendService, ICommandLine commandLine,
@@ -125,6 +126,12 @@ namespace WinClient.Services.ServersList
                     serversList.Add(server);
                 });
             }
+
+            // Latency is measured only outside the tunnel, so a reload keeps each server's earlier
+            // figure until it is measured again.
+            serversList.ForEach(server => server.RoundtripTime =
+                _servers.Find(s => s.Name == server.Name)?.RoundtripTime ?? server.RoundtripTime);
+            _servers = serversList;
 
             try
             {
