@@ -102,8 +102,8 @@ namespace WinClient.Controls
 
             if (IsCopied)
             {
-                // Focus moves before IsCopied is cleared, so it lands on the "Copied" button,
-                // which is about to collapse.
+                // IsCopied is cleared before focus moves, so it lands on the "Copy" button again.
+                IsCopied = false;
                 SetFocus();
             }
 
@@ -114,10 +114,8 @@ namespace WinClient.Controls
         {
             if (e.Key == Key.Enter || e.Key == Key.Space)
             {
+                // CopyAction sets IsCopied only when the text reached the clipboard.
                 CopyAction();
-                // Set even when nothing was copied, so a key press always shows "Copied" for one
-                // timer interval.
-                IsCopied = true;
 
                 lock (_undoPressTimer)
                 {

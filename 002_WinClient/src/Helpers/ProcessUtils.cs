@@ -31,9 +31,9 @@ namespace WinClient.Helpers {
                 Process.Start(startInfo);
             } catch (Win32Exception ex) {
                 // HACK: check if user does not have installed browsers
-                const int E_FAIL = unchecked((int)0x80004005);
+                const int ERROR_NO_ASSOCIATION = 1155;
 
-                if (ex.ErrorCode == E_FAIL) {
+                if (ex.NativeErrorCode == ERROR_NO_ASSOCIATION) {
                     _tigger.Warn("User has not any internet browsers installed");
                 } else {
                     _tigger.Error(ex);

@@ -162,7 +162,7 @@ namespace WinClient.Models
         {
             if (showAllProcesses)
             {
-                var checkedItems = CheckedApps.Where(c => c.IsSelected).ToArray();
+                var checkedItems = dispatcher.Invoke(() => CheckedApps.Where(c => c.IsSelected).ToArray());
                 selectedItems = selectedItems.Union(checkedItems).ToArray();
             }
 

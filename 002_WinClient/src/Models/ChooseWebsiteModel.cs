@@ -80,7 +80,7 @@ namespace WinClient.Models
 			_splitTunnelingSettings = splitTunnelingSettings;
 			CheckedWebsites = new ObservableCollection<WebsiteListItem>();
 			// Every add, remove or clear marks the list as changed, including the rebuilds done by
-			// sorting and reloading.
+			// sorting; reloading from settings resets the flag once loaded.
 			CheckedWebsites.CollectionChanged += delegate
 			{
 				OnPropertyChanged("AddPlusCommand");
@@ -103,9 +103,7 @@ namespace WinClient.Models
 
 		private void LoadWebsitesFromSettings()
 		{
-			// Reset before Clear. The clear raises CollectionChanged, so the list still ends up
-			// flagged as changed after loading.
-			HasChanges = false;
+			// Reset after loading, since the clear and the adds raise CollectionChanged.
 			CheckedWebsites.Clear();
 			_splitTunnelingSettings.Execute(delegate(SplitTunnelingProxy settings)
 			{
@@ -117,6 +115,7 @@ namespace WinClient.Models
 					CheckedWebsites.Add(CreateItem(site, isSelected));
 				}
 			});
+			HasChanges = false;
 		}
 
 		private WebsiteListItem CreateItem(string address, bool isSelected)

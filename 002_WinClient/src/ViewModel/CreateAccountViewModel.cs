@@ -172,9 +172,8 @@ namespace WinClient.ViewModel
           }
           else
           {
-            // ConfigureAwait(false) means the code after the await may run off the UI thread. The
-            // property changes and the timer Start that follow are then made from that thread.
-            CreateFreemium createFreemium = await this._backendService.CreateFreemium(email).ConfigureAwait(false);
+            // The code after the await resumes on the UI thread, where the timer ticks.
+            CreateFreemium createFreemium = await this._backendService.CreateFreemium(email);
             // A null response is treated as the signup service being unavailable.
             if (createFreemium == null)
             {

@@ -354,7 +354,7 @@ namespace WinClient.Models.ControlTower
                     if (categories.Any())
                     {
                         var checkedCategories = await _backendService.GetCheckedThreatCategories()
-                            .ConfigureAwait(false);
+                            .ConfigureAwait(false) ?? new CheckedThreatCategories();
                         // Only a warning is logged here. The code goes on with the empty set, so
                         // every item is built unchecked.
                         if (!checkedCategories.Any())

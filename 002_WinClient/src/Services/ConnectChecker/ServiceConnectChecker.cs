@@ -105,7 +105,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
 
         try
         {
-            var registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
+            using var registry = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings");
             if (registry != null)
             {
                 var proxyEnabled = Convert.ToBoolean(registry.GetValue("ProxyEnable", 0));

@@ -129,7 +129,7 @@ namespace WinClient.Services.Snowplow
                 {
                     { "name", eventName },
                     { "value", value },
-                    { "extradata", string.Empty },
+                    { "extradata", errorReason },
                     { "appversion", AboutApp.CurrentVersion },
                     { "timestamp", DateTime.UtcNow.ToString("o") },
                 };

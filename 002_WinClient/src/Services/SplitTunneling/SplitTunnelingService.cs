@@ -121,9 +121,8 @@ namespace WinClient.Services.SplitTunneling
             _splitTunnelingSettings.Execute(settings =>
             {
                 message.Apps = GetApplications(settings.UserSelectedApps?.ToArray());
-                // Unlike GetSettings, the website list is not null-checked here, so a null list
-                // throws inside Execute.
-                message.Websites = settings.UserSelectedWebsites.ToArray();
+                // A null website list is sent as empty, like a null app list.
+                message.Websites = settings.UserSelectedWebsites?.ToArray() ?? Array.Empty<string>();
             });
 
             return message;
@@ -152,9 +151,8 @@ namespace WinClient.Services.SplitTunneling
             _splitTunnelingSettings.Execute(settings =>
             {
                 appPaths = GetApplications(settings.UserSelectedApps?.ToArray());
-                // Websites stay null here when the cache holds no list, replacing the empty
-                // default.
-                websites = settings.UserSelectedWebsites?.ToArray();
+                // Websites keep the empty default when the cache holds no list.
+                websites = settings.UserSelectedWebsites?.ToArray() ?? websites;
             });
 
             return new SplitTunnelSettings(appPaths, websites, _config.TunnelMode, connectionEvent);

@@ -215,7 +215,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
             _pipeServer.TokenSource = new();
 
             IIPCMessage ipcMessage = new IPCMessageAppUpdate(filePath);
-            _pipeClient.Send(ipcMessage, _pipeServer.TokenSource).ConfigureAwait(false);
+            await _pipeClient.Send(ipcMessage, _pipeServer.TokenSource).ConfigureAwait(false);
             await Task.Delay(TimeSpan.FromSeconds(30));
         }
         catch (Exception ex)

@@ -686,11 +686,11 @@ namespace WinClient.Services.VPN
 
                         ShowConnectionMessage(Localization.NeedToInstallTapDriver, Localization.Warning);
 
-                        var resetEvent = new AutoResetEvent(false);
+                        using var resetEvent = new AutoResetEvent(false);
 
                         await Task.Run(() =>
                         {
-                            var p = Process.Start(Path.Combine(AboutApp.ExeFolder, fileName), "create");
+                            using var p = Process.Start(Path.Combine(AboutApp.ExeFolder, fileName), "create");
                             p?.WaitForExit();
                             resetEvent.Set();
                         }).ConfigureAwait(false);
@@ -899,7 +899,14 @@ namespace WinClient.Services.VPN
             {
                 if (_vpnWrapper != null)
                 {
-                    _vpnWrapper.Disconnect();
+                    try
+                    {
+                        _vpnWrapper.Disconnect().Wait();
+                    }
+                    catch (Exception ex)
+                    {
+                        _tigger.Error(ex);
+                    }
                     _vpnWrapper = null;
                 }
             }

@@ -137,6 +137,10 @@ public class ApplicationListItem : ObservableObject
                                                                                               {
                                                                                                       _tigger.Error(ex);
                                                                                               }
+                                                                                              finally
+                                                                                              {
+                                                                                                      icon.Dispose();
+                                                                                              }
                                                                                       }));
                                 }
                                 catch (Exception ex)
