@@ -168,6 +168,11 @@ public static class KillSwitch
         catch (Exception ex)
         {
             _tigger.Error(ex);
+            // The old filters are gone: a failed step still ends in block-all, not in an open rule set.
+            if (_engineManager.IsOpened)
+            {
+                _engineManager.BlockAll();
+            }
         }
     }
 

@@ -103,7 +103,7 @@ public sealed class DriverManager
     {
         try
         {
-            ServiceController[] services = ServiceController.GetServices();
+            ServiceController[] services = ServiceController.GetDevices();
             ServiceController? service = Array.Find(services, s => s.ServiceName == DriverServiceName);
             return service is { Status: ServiceControllerStatus.Running };
         }

@@ -51,7 +51,14 @@ namespace WinClient.SplitTunneling
                     // SplitTunneling.Up then uses; this changes the caller's settings object.
                     settings.InternetInterface = tunnelIp;
 
-                    return SplitTunneling.Up(settings);
+                    if (SplitTunneling.Up(settings))
+                    {
+                        return true;
+                    }
+
+                    // Without the filters the routing changes are undone too.
+                    SplitTunnelingRouting.TunnelDown(settings);
+                    return false;
                 }
                 catch (Exception e)
                 {

@@ -34,6 +34,7 @@ namespace WinClient.KillSwitch.Tests
         [Theory]
         [InlineData("")]
         [InlineData("*.exe")]
+        [InlineData("/no-such-folder-ks/*.exe")]
         public void GetPathFilesByMask_WithoutAFolderForTheMask_GivesNothing(string path)
         {
             Assert.Empty(FilterManager.GetPathFilesByMask(path));
@@ -46,22 +47,39 @@ namespace WinClient.KillSwitch.Tests
             var other = Path.Combine(Path.GetTempPath(), "other-" + Guid.NewGuid().ToString("N") + ".exe");
             var start = Logs.Count;
 
-            // The native engine can't open here; a non-zero handle stands for an opened one, so
-            // the per-app rules are built and each file is checked before its native rule.
+            // The per-app rules are built and each file is checked before its native rule.
+            WithEngineOpened(() => KillSwitch.On(new KillSwitchSettings(false, null, new[] { own, null, other }, false)));
+
+            var lines = Logs.Since(start);
+            Assert.Contains(lines, l => l.Contains("[KS] File not found: " + other));
+            Assert.DoesNotContain(lines, l => l.Contains(Path.GetFileName(own)) && l.Contains("File not found"));
+        }
+
+        [Fact]
+        public void On_BlockAll_WhenAStepFailsAfterTheOldFiltersWereCleared_StillBlocksAll()
+        {
+            // Here the first native rule fails; block-all is then tried all the same, and as it
+            // fails too, the caller gets the error.
+            var error = Record.Exception(() => WithEngineOpened(() => KillSwitch.On(new KillSwitchSettings(true, null, null, false))));
+
+            Assert.Contains("FilterManager.BlockAll", error?.StackTrace);
+        }
+
+        /// <summary>
+        /// The native engine can't open here; a non-zero handle stands for an opened one.
+        /// </summary>
+        private static void WithEngineOpened(Action action)
+        {
             var engineHandle = typeof(FilterEngine).GetField("_engineHandle", BindingFlags.NonPublic | BindingFlags.Instance);
             engineHandle.SetValue(FilterManager.Instance, new IntPtr(1));
             try
             {
-                KillSwitch.On(new KillSwitchSettings(false, null, new[] { own, null, other }, false));
+                action();
             }
             finally
             {
                 engineHandle.SetValue(FilterManager.Instance, IntPtr.Zero);
             }
-
-            var lines = Logs.Since(start);
-            Assert.Contains(lines, l => l.Contains("[KS] File not found: " + other));
-            Assert.DoesNotContain(lines, l => l.Contains(Path.GetFileName(own)) && l.Contains("File not found"));
         }
 
         [Theory]

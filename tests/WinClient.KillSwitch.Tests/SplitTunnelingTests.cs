@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 using WinClient.Common.Enums;
 using WinClient.SplitTunneling;
 using WinClient.SplitTunneling.Data;
+using WinClient.SplitTunneling.Wfp;
+using WinClient.SplitTunneling.WinApi;
 using WinClient.SplitTunneling.WinApi.Routing;
 using WinClient.VPN.Wrappers.Helpers.IKEv2;
 using Xunit;
@@ -48,6 +51,19 @@ namespace WinClient.KillSwitch.Tests
             System.Threading.Thread.Sleep(300);
             var tableReads = Array.FindAll(Logs.Since(start), l => l.Contains("|WinClient.SplitTunneling.TcpManager|")).Length;
             Assert.Equal(expected ? 2 : 1, tableReads);
+        }
+
+        [Fact]
+        public void FilterAdd_WithoutAUsableApp_AddsNoFilterThatWouldTakeEveryConnection()
+        {
+            var settings = new SplitTunnelSettings(new[] { "/no-such-folder-st/app.exe" }, new string[0], SplitTunnelingMode.InternetOnly, ConnectionEvent.Connected);
+            var history = new List<ulong>();
+            using var apps = new WfpSplitTunnelingApplications(new SafeFwpmEngineHandle(), settings, history);
+
+            // The missing app gives no condition; the WFP add, which fails off Windows, is not made.
+            typeof(WfpSplitTunnelingBase).GetMethod("FwpmFilterAdd", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(apps, null);
+
+            Assert.Empty(history);
         }
 
         private static Route RouteTo(string destination, string gateway, uint interfaceIndex) =>

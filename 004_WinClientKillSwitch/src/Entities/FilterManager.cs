@@ -53,7 +53,7 @@ internal class FilterManager : FilterEngine
 
     /// <summary>
     /// Expands a wildcard only in the file part, e.g. "C:\\A\\*.exe" lists matching files in C:\\A;
-    /// a missing folder throws DirectoryNotFoundException.
+    /// a missing folder gives no files.
     /// </summary>
     internal static string[] GetPathFilesByMask(string path)
     {
@@ -66,7 +66,7 @@ internal class FilterManager : FilterEngine
         {
             var dirName = Path.GetDirectoryName(path);
             var fileName = Path.GetFileName(path);
-            if (string.IsNullOrEmpty(dirName) || string.IsNullOrEmpty(fileName))
+            if (string.IsNullOrEmpty(dirName) || string.IsNullOrEmpty(fileName) || !Directory.Exists(dirName))
             {
                 return [];
             }
@@ -172,8 +172,8 @@ internal class FilterManager : FilterEngine
         var serversHashSet = new HashSet<string>();
         foreach (var item in serversToAllow)
         {
-            // Only literal IP addresses are kept; host names are ignored here.
-            if (IPAddress.TryParse(item, out _))
+            // Only literal IPv4 addresses are kept; host names are ignored here.
+            if (IPAddress.TryParse(item, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
             {
                 serversHashSet.Add(item);
             }
@@ -414,13 +414,13 @@ internal class FilterManager : FilterEngine
     #endregion
 
     /// <summary>
-    /// The returned GUID is not recorded; the caller must delete it or record it. Empty string or
-    /// native failure gives Guid.Empty.
+    /// The returned GUID is not recorded; the caller must delete it or record it. An empty or
+    /// non-IPv4 address or a native failure gives Guid.Empty.
     /// </summary>
     internal Guid AllowServerByWithoutSaveGuid(string serverIp)
     {
         var savedGuid = Guid.Empty;
-        if (!string.IsNullOrEmpty(serverIp))
+        if (IPAddress.TryParse(serverIp, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
         {
             Open();
             var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref savedGuid);

@@ -64,8 +64,7 @@ internal class WfpSplitTunnelingApplications : WfpSplitTunnelingBase
             conditions.Add(condition);
         }
 
-        // With no usable conditions the filter has no conditions, so it is not restricted to any
-        // application.
+        // With no usable conditions the filter is left without any, and FwpmFilterAdd adds none.
         if (conditions.Count > 0)
         {
             var buffer = conditions.ToArray().ToBuffer();

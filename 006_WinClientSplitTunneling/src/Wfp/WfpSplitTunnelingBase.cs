@@ -213,8 +213,8 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         };
 
         var i = FirewallMethods.FwpmSubLayerAdd0(_engine, in subLayer, SafeHGlobalBuffer.Null);
-        // FWP_E_CALLOUT_NOT_FOUND is accepted here as well as success.
-        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_CALLOUT_NOT_FOUND)
+        // A sublayer that already exists is accepted as well as success.
+        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_ALREADY_EXISTS)
             _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerAdd0)}", i));
     }
 
@@ -262,6 +262,10 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
         // The subclass adds the match conditions here, before the filter is submitted.
         AddComponent(ref filter);
+        // Without a usable app or site there is no condition, and such a filter would take every
+        // connection on the layer; none is added then.
+        if (filter.numFilterConditions == 0)
+            return;
 
         var result = FirewallMethods.FwpmFilterAdd0(_engine, in filter, SafeHGlobalBuffer.Null, out var filterId);
         if (result != Win32Error.ERROR_SUCCESS)

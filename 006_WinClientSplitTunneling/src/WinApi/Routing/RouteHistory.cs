@@ -194,7 +194,9 @@ internal class RouteHistory
 
                 if (NetworkNativeMethods.DeleteIpForwardEntry(ref deleteRow) == Win32Error.NO_ERROR)
                 {
-                    _deletedRoutes.Add(deleteRow);
+                    // A row this class created is only forgotten, so Revert does not create it again.
+                    if (!_addedRoutes.Remove(deleteRow))
+                        _deletedRoutes.Add(deleteRow);
                     // The struct is removed by value equality, so the row must be the exact one
                     // found in _forwardRows.
                     _forwardRows.Remove(deleteRow);

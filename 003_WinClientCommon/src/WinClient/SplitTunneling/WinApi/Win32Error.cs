@@ -20,6 +20,7 @@ namespace WinClient.SplitTunneling.WinApi
         FWP_E_FILTER_NOT_FOUND = 0x80320003,
         FWP_E_CONTEXT_NOT_FOUND = 0x80320006,
         FWP_E_SUBLAYER_NOT_FOUND = 0x80320007,
+        FWP_E_ALREADY_EXISTS = 0x80320009,
         // Has no code in winerror.h; a value no call returns.
         FWP_E_FLTENUM_POST_IKEEXT_METHOD = 0x8032FFFF
     }
