@@ -97,5 +97,18 @@ namespace WinClient.ARM.Tests
 
             Assert.Equal("tokyo", best.Name);
         }
+
+        [Fact]
+        public void BestLocation_NearestCityWithoutMeasuredPing_FallsBackToAServer()
+        {
+            _config.BestLocationAutomaticallyLogic = false;
+            _config.BestLocationAlgorithm = BestLocationAlgorithm.NearestAvailableCity;
+            _config.LastSelectedCity = "Berlin"; // its server has no latency measured yet
+            var customer = new CustomerInfoProvider(_config, new ServersBackend(null));
+
+            var best = new BestLocation(customer, new FixedGeoData(null), _config).Calculate(Located, CustomerType.Freemium).Result;
+
+            Assert.Equal("paris", best?.Name);
+        }
     }
 }

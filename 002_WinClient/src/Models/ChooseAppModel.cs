@@ -137,7 +137,7 @@ namespace WinClient.Models
             }
             _updating = true;
             var dispatcher = Dispatcher.CurrentDispatcher;
-            _selectedItems = selectedItems ?? Array.Empty<ApplicationListItem>();
+            _selectedItems = selectedItems ??= Array.Empty<ApplicationListItem>();
 
             Task.Factory.StartNew(() =>
             {

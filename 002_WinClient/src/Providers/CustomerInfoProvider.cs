@@ -49,7 +49,6 @@ namespace WinClient.Providers
                 return;
             }
 
-            _currentCustomerType = customerData.GetCustomerType();
             UpdateData(customerData, EventPart.Empty);
         }
 

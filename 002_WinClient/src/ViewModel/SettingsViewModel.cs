@@ -1794,6 +1794,7 @@ namespace WinClient.ViewModel
                     return;
                 }
 
+                newConfig = null;
                 ApplicationAutoStart = _config.ApplicationAutoStart;
                 ApplicationAutoConnect = _config.ApplicationAutoConnect;
 

@@ -138,9 +138,9 @@ public class BestLocation : IBestLocation
                                 && server.City == _config.LastSelectedCity)
                                 .ToArray();
 
-                        if(serversWithSelectedCity.Any())
+                        if(serversWithSelectedCity.Any() && ByPingLatency(serversWithSelectedCity, currentCustomerType) is { } byCity)
                         {
-                            return ByPingLatency(serversWithSelectedCity, currentCustomerType);
+                            return byCity;
                         }
                     }
 

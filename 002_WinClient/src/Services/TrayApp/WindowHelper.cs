@@ -92,18 +92,20 @@ namespace WinClient.Services.TrayApp
                         appWindow.IsDragMovable = !isTray;
                     }
 
-                    // While the minimized start is pending, the login window only minimizes and
+                    // While the minimized start is pending, the login window shows minimized and
                     // the flag stays set, so the current state window that follows also starts
                     // minimized.
                     if (_runMinimized && (window as FrameworkElement)?.Name == "loginWindow")
                     {
                         window.WindowState = WindowState.Minimized;
                         window.ShowInTaskbar = true;
+                        window.Show();
                     }
                     else if (_runMinimized && (window as FrameworkElement)?.Name == "currentStateWindow")
                     {
                         window.WindowState = WindowState.Minimized;
                         window.ShowInTaskbar = true;
+                        window.Show();
                         // The minimized start ends after the current state window, so later calls
                         // show windows normally.
                         _runMinimized = false;
