@@ -46,23 +46,28 @@ static int account_ok(const char *user, const char *pass)
     return account_in(live, user, pass) || account_in(SEED_ACCOUNTS, user, pass);
 }
 
-/* Splits a management command into up to 3 words; a word may be quoted with ' or ". */
+/* Splits a management command into up to 3 words; a word may be quoted with ' or ". As in
+ * OpenVPN, a backslash outside single quotes takes the next character as it is. */
 static int split(char *s, char *words[3])
 {
     int n = 0;
     while (*s && n < 3) {
-        char quote = 0;
+        char quote = 0, *out;
         while (*s == ' ')
             s++;
         if (!*s)
             break;
         if (*s == '\'' || *s == '"')
             quote = *s++;
-        words[n++] = s;
-        while (*s && (quote ? *s != quote : *s != ' '))
-            s++;
+        words[n++] = out = s;
+        while (*s && (quote ? *s != quote : *s != ' ')) {
+            if (*s == '\\' && quote != '\'' && s[1])
+                s++;
+            *out++ = *s++;
+        }
         if (*s)
-            *s++ = 0;
+            s++;
+        *out = 0;
     }
     return n;
 }

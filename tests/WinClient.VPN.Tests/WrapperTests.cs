@@ -62,6 +62,26 @@ namespace WinClient.VPN.Tests
         }
 
         [Fact]
+        public async Task Connect_WithQuotesAndBackslashInUsernameAndPassword_Connects()
+        {
+            var accounts = Path.GetTempFileName();
+            File.WriteAllText(accounts, "o'brien@example.com\tpa'ss\"wo\\rd\tvpn1\n");
+            Environment.SetEnvironmentVariable("OPENVPN_STANDIN_ACCOUNTS", accounts);
+            try
+            {
+                var vpn = Wrapper("o'brien@example.com", "pa'ss\"wo\\rd");
+
+                Assert.True((await vpn.Connect()).IsConnected);
+                Assert.True(await vpn.Disconnect());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("OPENVPN_STANDIN_ACCOUNTS", null);
+                File.Delete(accounts);
+            }
+        }
+
+        [Fact]
         public async Task Connect_WithoutPassword_ReportsMissingCredentials()
         {
             var result = await Wrapper(SeededAccount()[0], "").Connect();
@@ -125,6 +145,19 @@ namespace WinClient.VPN.Tests
         }
 
         [Fact]
+        public async Task Connect_AfterAnEarlierConnectWasCancelled_ReportsSuccess()
+        {
+            var account = OpenVPNTests.SeededAccount();
+            var vpn = new IKEv2("127.0.0.1", account[0], account[1]) { ErrorReason = ErrorReason.Canceled };
+
+            var result = await vpn.Connect();
+
+            Assert.True(result.IsConnected);
+            Assert.False(vpn.IsError);
+            Assert.True(await vpn.Disconnect());
+        }
+
+        [Fact]
         public async Task Connect_WithWrongPassword_IsRefused()
         {
             var vpn = new IKEv2("127.0.0.1", OpenVPNTests.SeededAccount()[0], "not-the-password");
@@ -165,6 +198,51 @@ namespace WinClient.VPN.Tests
             Assert.Equal(VPNState.Error, vpn.CurrentState);
             Assert.True(vpn.IsError);
             Assert.False(File.Exists(Wireguard.ConfigFilePath));
+        }
+
+        [Fact]
+        public async Task Logout_AfterTheConnectEndedInError_IsSent()
+        {
+            var backend = new LoginBackend();
+            var integration = new WireguardIntegration(backend);
+            Assert.NotNull(await integration.ExternalLogin(new VpnServer { IpAddress = "127.0.0.1", Name = "defra1" }));
+
+            await integration.ExternalLogout(() => VPNState.Error);
+
+            await Task.WhenAny(backend.LoggedOut.Task, Task.Delay(5000));
+            Assert.True(backend.LoggedOut.Task.IsCompleted);
+        }
+
+        /// <summary>Hands out one WireGuard session and records its logout.</summary>
+        private class LoginBackend : API.Interfaces.IBackendService
+        {
+            public readonly TaskCompletionSource<bool> LoggedOut = new();
+            public event Func<bool> AskUseUnsecuredConnections { add { } remove { } }
+            public Task<WireguardLogin> WireguardLogin(string address) => Task.FromResult(new WireguardLogin
+            {
+                Status = "OK", WGIPAddress = "10.8.0.2", WGPrivateKey = "privateKey=", WGPublicKey = "publicKey=",
+                ServerIPAddress = address, ServerListeningPort = 51820, ServerPublicKey = "peerKey="
+            });
+            public Task<WireguardResponse> WireguardLogout(string address, string clientAddress, string publicKey)
+            {
+                LoggedOut.TrySetResult(true);
+                return Task.FromResult(new WireguardResponse { Status = "OK" });
+            }
+            public Task<AuthorizationAnswer> Login(string username, string password) => Task.FromResult<AuthorizationAnswer>(null);
+            public Task<CreateFreemium> CreateFreemium(string email) => Task.FromResult<CreateFreemium>(null);
+            public Task<Common.Entities.Customer.CustomerMessage> GetCustomerData() => Task.FromResult<Common.Entities.Customer.CustomerMessage>(null);
+            public Task<System.Collections.Generic.List<VpnServer>> Servers() => Task.FromResult<System.Collections.Generic.List<VpnServer>>(null);
+            public Task<IpGeo> IpGeo() => Task.FromResult<IpGeo>(null);
+            public Task<CheckExposed> CheckExposed() => Task.FromResult<CheckExposed>(null);
+            public Task<BaseModel> ConnectionSuccessful(string address) => Task.FromResult<BaseModel>(null);
+            public Task<System.Collections.Generic.IDictionary<string, Common.Entities.ControlTower.ThreatCategory>> GetThreatCategories() =>
+                Task.FromResult<System.Collections.Generic.IDictionary<string, Common.Entities.ControlTower.ThreatCategory>>(null);
+            public Task<Common.Entities.ControlTower.CheckedThreatCategories> GetCheckedThreatCategories() => Task.FromResult<Common.Entities.ControlTower.CheckedThreatCategories>(null);
+            public Task<Common.Entities.ControlTower.BlockStatistic[]> GetBlockStatistics() => Task.FromResult<Common.Entities.ControlTower.BlockStatistic[]>(null);
+            public Task<bool> UpdateCustomerGroups(bool adds, params string[] groupIds) => Task.FromResult(false);
+            public Task<bool> UpdateCustomerExternalAddress(string deviceId, string address) => Task.FromResult(false);
+            public Task<Common.Entities.ControlTower.DnsStatus> GetDnsSettings() => Task.FromResult<Common.Entities.ControlTower.DnsStatus>(null);
+            public Task<Common.Entities.ControlTower.PublicDnsServer[]> GetDnsServers() => Task.FromResult<Common.Entities.ControlTower.PublicDnsServer[]>(null);
         }
 
         [Fact]

@@ -37,6 +37,9 @@ namespace WinClient.VPN.Wrappers
         {
             try
             {
+                // A reason left by an earlier connect must not fail this one.
+                ErrorReason = Common.Entities.ErrorReason.NoError;
+
                 if (string.IsNullOrEmpty(Server) || string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password))
                 {
                     _tigger.Warn("Server or username are null or empty");

@@ -36,6 +36,15 @@ namespace WinClient.VPN.Wrappers
 
         private string _pid;
 
+        // Answers the management password prompt; a new random one for each connect. Static, as
+        // only one OpenVPN process runs at a time and a wrapper made only to disconnect it must
+        // log in too.
+        private static string _managementPassword;
+
+        // Above OpenVPN's own 60-second TLS handshake window, below the 90 seconds the client
+        // waits for the service's answer.
+        private const int ConnectTimeoutMilliseconds = 75000;
+
         private string ServerIp { get; }
         private string ServerName { get; }
         private string Username { get; }
@@ -130,6 +139,9 @@ namespace WinClient.VPN.Wrappers
 
                 // Clean config directory, to remove orphans
                 Helpers.ConfigDirectory.Clean();
+                var passwordBytes = new byte[24];
+                Common.Cryptography.SecureRandom.Generate(passwordBytes);
+                _managementPassword = Convert.ToBase64String(passwordBytes);
                 string file = await GenerateVpnFile().ConfigureAwait(false);
 
                 Process ovpnProcess = new()
@@ -172,13 +184,20 @@ namespace WinClient.VPN.Wrappers
                     // Gives the process a moment to start before the management password prompt is
                     // answered on stdin.
                     await Task.Delay(100).ConfigureAwait(false);
-                    await ovpnProcess.StandardInput.WriteLineAsync("TorneriaVPN").ConfigureAwait(false);
+                    await ovpnProcess.StandardInput.WriteLineAsync(_managementPassword).ConfigureAwait(false);
 
-                    // Only the output and exit handlers move the state out of Connecting. If the
-                    // process never prints a matching line and never exits, this loop does not
-                    // end.
+                    // The output and exit handlers move the state out of Connecting. If the
+                    // process neither prints a matching line nor exits in time, it is stopped and
+                    // the connect fails with a timeout.
+                    var waited = Stopwatch.StartNew();
                     while (CurrentState == VPNState.Connecting)
                     {
+                        if (waited.ElapsedMilliseconds > ConnectTimeoutMilliseconds)
+                        {
+                            ErrorReason = Common.Entities.ErrorReason.ConnectionTimeout;
+                            await InternalDisconnect().ConfigureAwait(false);
+                            CurrentState = VPNState.Error;
+                        }
                         await Task.Delay(100).ConfigureAwait(false);
                     }
 
@@ -269,7 +288,7 @@ namespace WinClient.VPN.Wrappers
                     try
                     {
                         _client.Connect().Wait();
-                        _client.WriteLine("TorneriaVPN").Wait();
+                        _client.WriteLine(_managementPassword).Wait();
                     }
                     catch (SocketException exception)
                     {
@@ -280,11 +299,11 @@ namespace WinClient.VPN.Wrappers
                 }
                 else if (datum.Contains("MANAGEMENT: Client connected from") && CurrentState == VPNState.Connecting)
                 {
-                    _client.WriteLine($"username 'Auth' '{Username}'").Wait();
+                    _client.WriteLine($"username 'Auth' {ManagementQuote(Username)}").Wait();
                 }
                 else if (datum.Contains("MANAGEMENT: CMD 'username 'Auth'"))
                 {
-                    _client.WriteLine($"password 'Auth' '{Password}'").Wait();
+                    _client.WriteLine($"password 'Auth' {ManagementQuote(Password)}").Wait();
                 }
                 else if (datum.Contains("Initialization Sequence Completed"))
                 {
@@ -302,6 +321,10 @@ namespace WinClient.VPN.Wrappers
                 CurrentState = VPNState.Error;
             }
         }
+
+        // A double-quoted management argument: OpenVPN reads a backslash as escaping the next
+        // character, so quotes and backslashes in a username or password stay part of it.
+        private static string ManagementQuote(string value) => "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
 
         public bool CheckExist()
         {
@@ -338,7 +361,7 @@ namespace WinClient.VPN.Wrappers
                         // RemoveAdapterRoutes only looks at interfaces that are Up. SIGUSR1 and
                         // then SIGTERM are sent afterwards.
                         await _client.Connect().ConfigureAwait(false);
-                        await _client.WriteLine("TorneriaVPN").ConfigureAwait(false);
+                        await _client.WriteLine(_managementPassword).ConfigureAwait(false);
                         await RemoveAdapterRoutes().ConfigureAwait(false);
                         await _client.WriteLine("signal SIGUSR1").ConfigureAwait(false);
                         await _client.WriteLine("signal SIGTERM").ConfigureAwait(false);
@@ -485,7 +508,7 @@ namespace WinClient.VPN.Wrappers
         {
             // The installer is waited on without a timeout. A process that fails to start, or
             // exits with a non-zero code, counts as failure.
-            Process process = Process.Start(new ProcessStartInfo(Path.Combine(Common.Helpers.AboutApp.ExeFolder, "WinClient.VPN.OpenVpnDrivers.exe")) { CreateNoWindow = true, Arguments = string.Join(" ", arguments) });
+            using Process process = Process.Start(new ProcessStartInfo(Path.Combine(Common.Helpers.AboutApp.ExeFolder, "WinClient.VPN.OpenVpnDrivers.exe")) { CreateNoWindow = true, Arguments = string.Join(" ", arguments) });
             process?.WaitForExit();
 
             return process is { ExitCode: 0 };

@@ -118,6 +118,7 @@ public class Wireguard : IVPN
         catch (Exception ex)
         {
             _tigger.Error(ex);
+            CurrentState = VPNState.Error;
         }
         finally
         {
@@ -227,7 +228,14 @@ public class Wireguard : IVPN
             if (GetFreshServiceStatus(service) == ServiceControllerStatus.Running)
             {
                 service.Stop();
-                service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                try
+                {
+                    service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10));
+                }
+                catch (System.ServiceProcess.TimeoutException)
+                {
+                    // Not stopped in time: the status check below reports it.
+                }
             }
 
             if (GetFreshServiceStatus(service) == ServiceControllerStatus.Stopped)
@@ -301,8 +309,15 @@ public class Wireguard : IVPN
             {
                 _logFilePath.ReplacePermissionsToAllowAllUsers();
                 var ringLogger = new Helpers.Wireguard.RingLogger(_logFilePath);
-                var lines = ringLogger.ReadLines();
-                ringLogger.Close();
+                List<string> lines;
+                try
+                {
+                    lines = ringLogger.ReadLines();
+                }
+                finally
+                {
+                    ringLogger.Close();
+                }
                 if (skipConnect)
                 {
                     var connectedIndex = lines.FindIndex(line => line.Contains("Startup complete"));
@@ -341,7 +356,7 @@ public class Wireguard : IVPN
             if (!Directory.Exists(ConfigDirectory))
             {
                 Directory.CreateDirectory(ConfigDirectory);
-                ConfigDirectory.ReplacePermissionsToAllowAllUsers();
+                Helpers.ConfigDirectory.RestrictToAdministrators(ConfigDirectory);
             }
         }
         catch (Exception ex)

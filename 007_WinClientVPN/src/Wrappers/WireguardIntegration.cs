@@ -101,7 +101,7 @@ public class WireguardIntegration
                 while (true)
                 {
                     var currentState = vpnStateCallback.Invoke();
-                    if (currentState == VPNState.Connected || currentState == VPNState.Disconnected)
+                    if (currentState == VPNState.Connected || currentState == VPNState.Disconnected || currentState == VPNState.Error)
                         break;
 
                     await Task.Delay(200).ConfigureAwait(false);
