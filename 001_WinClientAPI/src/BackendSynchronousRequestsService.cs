@@ -98,7 +98,8 @@ namespace WinClient.API
             Func<TResult> cache)
         {
             eventLock.WaitOne();
-            return cache() == null ? getSource() : Task.FromResult(cache());
+            var cached = cache();
+            return cached == null ? getSource() : Task.FromResult(cached);
         }
 
         #endregion

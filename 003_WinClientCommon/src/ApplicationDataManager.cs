@@ -145,7 +145,7 @@ namespace WinClient.Common
 
             public static LoggingRule Rule()
             {
-                using var target = Target();
+                var target = Target();
                 return new LoggingRule("*", LogLevel.Trace, target);
             }
         }
@@ -170,7 +170,7 @@ namespace WinClient.Common
             if (commandLine.NoSupportData)
                 return config;
 
-            using Target fileTarget = FileLogging.Target();
+            Target fileTarget = FileLogging.Target();
             config.AddTarget("fileTarget", fileTarget); // to capture logs from Tiger.NET into a Tiger.NET Target
             config.LoggingRules.Add(FileLogging.Rule()); // then to register that Tiger.NET Target to handle all logs log level from Info
 

@@ -20,6 +20,18 @@ namespace WinClient.Common.Tests
         }
 
         [Fact]
+        public void ConfigureAgain_LeavesTheRunningFactoryWritingToTheFile()
+        {
+            var tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+            ApplicationDataManager.Configure(false);
+
+            var marker = "marker " + Guid.NewGuid().ToString("N");
+            tigger.Info(marker);
+            ApplicationDataManager.Instance.Flush();
+            Assert.Contains(marker, File.ReadAllText(ApplicationDataManager.AppDataFile));
+        }
+
+        [Fact]
         public void NoSupportData_LogsNothing()
         {
             var user = "user" + Guid.NewGuid().ToString("N");

@@ -32,7 +32,7 @@ public class IntJsonConverter : JsonConverter
 
             // NumberStyles.Any accepts thousands separators and surrounding whitespace, e.g.
             // "1,200" gives 1200; "12.5" fails and gives 0.
-            if (int.TryParse(reader.Value.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsedValue))
+            if (int.TryParse(Convert.ToString(reader.Value, CultureInfo.InvariantCulture), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsedValue))
             {
                 return parsedValue;
             }
