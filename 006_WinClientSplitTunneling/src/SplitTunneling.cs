@@ -82,6 +82,8 @@ namespace WinClient.SplitTunneling
                                 else
                                 {
                                     _tigger.Warn($"Unable turn tunneling down, AppDown: {appDown}, WebDown: {webDown}");
+                                    // A half-done removal is not committed when the transaction is disposed.
+                                    transaction.Abort();
                                     return false;
                                 }
                             }
