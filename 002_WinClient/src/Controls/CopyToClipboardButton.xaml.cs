@@ -106,8 +106,6 @@ namespace WinClient.Controls
                 IsCopied = false;
                 SetFocus();
             }
-
-            IsCopied = false;
         }
 
         private void CopyToButton_PreviewKeyDown(object sender, KeyEventArgs e)

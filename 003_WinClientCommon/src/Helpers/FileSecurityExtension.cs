@@ -37,6 +37,28 @@ namespace WinClient.Common.Helpers
         }
 
         /// <summary>
+        /// Leaves a folder, and by inheritance its files, to the system and administrators alone, as
+        /// for one that holds tunnel configs and keys. ACLs exist only on Windows; elsewhere it does
+        /// nothing.
+        /// </summary>
+        public static void RestrictToAdministrators(this string path)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                return;
+
+            var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
+            var security = new DirectorySecurity();
+            security.SetOwner(administrators);
+            security.SetAccessRuleProtection(true, false);
+            foreach (var sid in new[] { new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), administrators })
+            {
+                security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
+                    InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+            }
+            Directory.SetAccessControl(path, security);
+        }
+
+        /// <summary>
         /// Clears read-only, hidden and system flags of an existing file.
         /// </summary>
         public static void RemoveFileAttributes(string path)

@@ -356,7 +356,7 @@ public class Wireguard : IVPN
             if (!Directory.Exists(ConfigDirectory))
             {
                 Directory.CreateDirectory(ConfigDirectory);
-                Helpers.ConfigDirectory.RestrictToAdministrators(ConfigDirectory);
+                ConfigDirectory.RestrictToAdministrators();
             }
         }
         catch (Exception ex)

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using WinClient.Common;
 using WinClient.Common.Helpers;
 using WinClient.Tiger;
@@ -30,7 +28,7 @@ public static class ConfigDirectory
 
                 if (AboutRights.IsAdministrator)
                 {
-                    RestrictToAdministrators(configDirectory);
+                    configDirectory.RestrictToAdministrators();
                 }
             }
             catch (Exception ex)
@@ -39,27 +37,6 @@ public static class ConfigDirectory
             }
             return configDirectory;
         }
-    }
-
-    /// <summary>
-    /// Leaves the folder, which holds tunnel configs and keys, and by inheritance its files to the
-    /// system and administrators alone. ACLs exist only on Windows; elsewhere it does nothing.
-    /// </summary>
-    public static void RestrictToAdministrators(string folder)
-    {
-        if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-            return;
-
-        var administrators = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
-        var security = new DirectorySecurity();
-        security.SetOwner(administrators);
-        security.SetAccessRuleProtection(true, false);
-        foreach (var sid in new[] { new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), administrators })
-        {
-            security.AddAccessRule(new FileSystemAccessRule(sid, FileSystemRights.FullControl,
-                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
-        }
-        Directory.SetAccessControl(folder, security);
     }
 
     public static void Clean()
