@@ -4,14 +4,14 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 
 namespace WinClient.API
 {
     public sealed class BackendEndpoint
     {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private static BackendEndpoint _current = null;
 
         int _serverIndex = 0;
@@ -68,13 +68,13 @@ namespace WinClient.API
                         }
                         catch (Exception ex)
                         {
-                            _tigger.Trace($"Mirror resolve {mirror.Domain} error, {ex.Message}");
+                            _logger.Trace($"Mirror resolve {mirror.Domain} error, {ex.Message}");
                         }
                     });
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                 }
                 finally
                 {

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Runtime.CompilerServices;
+using NLog;
 using WinClient.API.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -25,7 +26,7 @@ namespace WinClient.API
 		private readonly IConfig _config;
 		private readonly ICommandLine _commandLine;
 
-		private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+		private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 		private bool _firstLaunchAuth = true;
 		private string CurrentLanguage => _config.AppLanguage?.ToLowerInvariant()?? "en";
 		
@@ -55,7 +56,7 @@ namespace WinClient.API
 				language = CurrentLanguage
 			});
 
-			_tigger.Trace($"Trying to call api: login");
+			_logger.Trace($"Trying to call api: login");
 			var jsonResponse = await GetResultsUsingMirrors("login", HttpMethod.Post, false, requestBody, httpStatus => httpStatus == HttpStatusCode.Unauthorized).ConfigureAwait(false);
 			_firstLaunchAuth = false;
 			return Answer<AuthorizationAnswer>(jsonResponse);
@@ -65,7 +66,7 @@ namespace WinClient.API
 		{
 			if (string.IsNullOrEmpty(email))
 				return null;
-			_tigger.Trace($"Trying to call api: create_freemium, for email {email}");
+			_logger.Trace($"Trying to call api: create_freemium, for email {email}");
 
 			var requestBody = JsonConvert.SerializeObject(new
 			{
@@ -91,7 +92,7 @@ namespace WinClient.API
 				language = CurrentLanguage
 			});
 
-			_tigger.Trace("Trying to call api: get_customer_data/");
+			_logger.Trace("Trying to call api: get_customer_data/");
 			var result = await _baseWebService.SendRequestToApi("get_customer_data/", HttpMethod.Post, true, requestBody, null, null, "v1").ConfigureAwait(false);
 			var answer = Answer<CustomerMessage>(result);
 
@@ -112,7 +113,7 @@ namespace WinClient.API
 		/// <returns>The servers.</returns>
 		public async Task<List<VpnServer>> Servers()
 		{
-			_tigger.Trace("Trying to call api: servers");
+			_logger.Trace("Trying to call api: servers");
 			
 			string lang = GetLanguageQuery();
 			var args = $"nodes=all" + (!string.IsNullOrEmpty(lang)? $"&{lang}" : string.Empty);
@@ -151,7 +152,7 @@ namespace WinClient.API
 		/// </summary>
 		public async Task<IpGeo> IpGeo()
 		{
-			_tigger.Trace("Trying to call api: IpGeo");
+			_logger.Trace("Trying to call api: IpGeo");
 			var requestBody = JsonConvert.SerializeObject(
 				new
 				{
@@ -182,7 +183,7 @@ namespace WinClient.API
 		{
 			async Task<BaseModel> Start()
 			{
-				_tigger.Trace("Trying to call api: start");
+				_logger.Trace("Trying to call api: start");
 				var request = new
 				{
 					access_token = _config.AccessToken,
@@ -267,19 +268,19 @@ namespace WinClient.API
 			}
 			catch (NullReferenceException ex)
 			{
-				_tigger.Warn(ex);
+				_logger.Warn(ex);
 			}
 			catch (WebException ex)
 			{
-				_tigger.Warn(ex);
+				_logger.Warn(ex);
 			}
 			catch (JsonReaderException ex)
 			{
-				_tigger.Warn(ex);
+				_logger.Warn(ex);
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			return default;
 		}
@@ -292,20 +293,20 @@ namespace WinClient.API
 				{
 					if (answer.Reason == "Bearer token invalid")
 					{
-						_tigger.Warn("Bearer token invalid - refresh");
+						_logger.Warn("Bearer token invalid - refresh");
 						var response = await Login(_config.Login, _config.Password).ConfigureAwait(false);
 						if (response != null && !string.IsNullOrEmpty(response.AccessToken))
 						{
 							_config.AccessToken = response.AccessToken;
 							return true;
 						}
-						_tigger.Warn("Bearer token refresh - failed");
+						_logger.Warn("Bearer token refresh - failed");
 					}
 				}
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			return false;
 		}
@@ -342,7 +343,7 @@ namespace WinClient.API
 
 						if (repliedWith == null)
 						{
-							_tigger.Warn($"Server |{BackendEndpoint.Current.Server}| is not available.");
+							_logger.Warn($"Server |{BackendEndpoint.Current.Server}| is not available.");
 						}
 					}
 				} while (repliedWith == null && BackendEndpoint.Current.NextServer());
@@ -356,7 +357,7 @@ namespace WinClient.API
 			{
 				try
 				{
-					_tigger.Trace($"Mirrors: Trying previously used endpoint [{endpointFromConfig}]");
+					_logger.Trace($"Mirrors: Trying previously used endpoint [{endpointFromConfig}]");
 					var previousEndpoint = new Endpoint(endpointFromConfig);
 					var mode = previousEndpoint.HasDomain ? ConnectMode.Domain : ConnectMode.Ip;
 					answer = await CallUnauthorizedEndpoint(new[] { previousEndpoint }, mode).ConfigureAwait(false);
@@ -370,7 +371,7 @@ namespace WinClient.API
 				catch (Exception e)
 				{
 					e.Data.Add("PreviousEndpoint", endpointFromConfig);
-					_tigger.Error(e);
+					_logger.Error(e);
 				}
 				_config.PreviousUsedEndpoint = null;
 			}
@@ -378,7 +379,7 @@ namespace WinClient.API
 			#region Try main api
 			try
 			{
-				_tigger.Trace($"Mirrors: Call main API");
+				_logger.Trace($"Mirrors: Call main API");
 				answer = await CallUnauthorizedEndpoint(new[] { new Endpoint("client-api.vpn-service.example") }, ConnectMode.Domain, false).ConfigureAwait(false);
 				if (answer != null)
 				{
@@ -390,7 +391,7 @@ namespace WinClient.API
 			catch (Exception e)
 			{
 				e.Data.Add("Endpoint", "client-api.vpn-service.example");
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			#endregion
 
@@ -398,7 +399,7 @@ namespace WinClient.API
 			#region Try mirror:port
 			try
 			{
-				_tigger.Trace($"Mirrors: Call mirrors:port API");
+				_logger.Trace($"Mirrors: Call mirrors:port API");
 				var mirrorDomainPort = BackendEndpoint.Current.ClientApiMirrors
 					.Where(m => m.HasDomain)
 					.OrderBy(m => random.Next())
@@ -415,14 +416,14 @@ namespace WinClient.API
 			catch (Exception e)
 			{
 				e.Data.Add("Endpoint", "Mirror over domain:port");
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			#endregion
 
 			#region Try mirror
 			try
 			{
-				_tigger.Trace($"Mirrors: Call mirrors API");
+				_logger.Trace($"Mirrors: Call mirrors API");
 				var mirrorDomain = BackendEndpoint.Current.ClientApiMirrors
 					.Where(m => m.HasDomain)
 					.Select(m => new Endpoint(m.Domain))
@@ -440,14 +441,14 @@ namespace WinClient.API
 			catch (Exception e)
 			{
 				e.Data.Add("Endpoint", "Mirror over domain");
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			#endregion
 
 			#region Try mirror over ip
 			try
 			{
-				_tigger.Trace($"Mirrors: Call mirrors_ip API");
+				_logger.Trace($"Mirrors: Call mirrors_ip API");
 				BackendEndpoint.Current.WaitMirrorsIpResolve();
 
 				var mirrorDomainOverIp = BackendEndpoint.Current.ClientApiMirrors
@@ -487,7 +488,7 @@ namespace WinClient.API
 			catch (Exception e)
 			{
 				e.Data.Add("Endpoint", "Mirror over ip:port");
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			#endregion
 
@@ -521,7 +522,7 @@ namespace WinClient.API
 		
 		public async Task<IDictionary<string, ThreatCategory>> GetThreatCategories()
 		{
-			_tigger.Trace($"Trying to call api: CTGetThreatCategories");
+			_logger.Trace($"Trying to call api: CTGetThreatCategories");
 
 			var jsonResponse = await _baseWebService.SendRequestToApi(
 				"objects/get_groups/", HttpMethod.Get, true
@@ -544,7 +545,7 @@ namespace WinClient.API
 
 		public async Task<PublicDnsServer[]> GetDnsServers()
 		{
-			_tigger.Trace($"Trying to call api: CTGetDnsServers");
+			_logger.Trace($"Trying to call api: CTGetDnsServers");
 
 			var jsonResponse = await _baseWebService.SendRequestToApi(
 				"objects/public_dns_servers/", HttpMethod.Get, true
@@ -596,14 +597,14 @@ namespace WinClient.API
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 			}
 			return string.Empty;
 		}
 
 		public async Task<DnsStatus> GetDnsSettings()
 		{
-			_tigger.Trace($"Trying to call api: CTGetDnsSettings");
+			_logger.Trace($"Trying to call api: CTGetDnsSettings");
 
 			try
 			{
@@ -632,7 +633,7 @@ namespace WinClient.API
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 				_config.PreviousUsedCheckEndpoint = string.Empty;
 			}
 
@@ -641,7 +642,7 @@ namespace WinClient.API
 
 		public async Task<CheckedThreatCategories> GetCheckedThreatCategories()
 		{
-			_tigger.Trace($"Trying to call api: CTGetCheckedThreatCategories");
+			_logger.Trace($"Trying to call api: CTGetCheckedThreatCategories");
 			
 			var lang = GetLanguageQuery();
 			var args = $"vpn_username={_config.Username}" + (string.IsNullOrEmpty(lang)? string.Empty : $"&{lang}");
@@ -673,7 +674,7 @@ namespace WinClient.API
 
 		public async Task<BlockStatistic[]> GetBlockStatistics()
 		{
-			_tigger.Trace($"Trying to call api: CTGetBlockStatistics");
+			_logger.Trace($"Trying to call api: CTGetBlockStatistics");
 
 			var jsonResponse = await _baseWebService.SendRequestToApi(
 					"objects/block_stats/", HttpMethod.Get,
@@ -697,11 +698,11 @@ namespace WinClient.API
 
 		public async Task<bool> UpdateCustomerExternalAddress(string deviceId, string address)
 		{
-			_tigger.Trace("Trying to call api: CTUpdateCustomerExternalAddress");
+			_logger.Trace("Trying to call api: CTUpdateCustomerExternalAddress");
 
 			if (string.IsNullOrEmpty(address))
 			{
-				_tigger.Warn("External address is empty");
+				_logger.Warn("External address is empty");
 				return false;
 			}
 
@@ -720,7 +721,7 @@ namespace WinClient.API
 		{
 			groupIds ??= Array.Empty<string>();
 			var groupIdsString = String.Join(",", groupIds);
-			_tigger.Trace($"Trying to call api: CTUpdateCustomerGroups " + (adds ? $"Adds: " : $"Deletes: ") + groupIdsString);
+			_logger.Trace($"Trying to call api: CTUpdateCustomerGroups " + (adds ? $"Adds: " : $"Deletes: ") + groupIdsString);
 
 			if (!groupIds.Any())
 			{
@@ -758,7 +759,7 @@ namespace WinClient.API
 				var answer = Answer<BaseModel>(jsonResponse);
 				if (answer != null && !string.IsNullOrEmpty(answer.Code))
 				{
-					_tigger.Warn($"CTUpdate failed: {answer.Reason}. {answer.Error}");
+					_logger.Warn($"CTUpdate failed: {answer.Reason}. {answer.Error}");
 					return false;
 				}
 			}

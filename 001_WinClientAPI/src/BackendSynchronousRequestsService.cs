@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -11,7 +12,7 @@ namespace WinClient.API
 {
     public class BackendSynchronousRequestsService : BackendService, IBackendSynchronousRequestsService
     {
-        private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private List<VpnServer> _servers;
         private readonly System.Threading.ManualResetEvent _serversEvent = new(false);
         private CustomerMessage _customerMessage;
@@ -43,7 +44,7 @@ namespace WinClient.API
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -79,7 +80,7 @@ namespace WinClient.API
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             actionEvent.Set();

@@ -5,18 +5,18 @@ using System.Net;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Helpers;
 using WinClient.Common.Interfaces;
-using WinClient.Tiger;
 
 namespace WinClient.API
 {
     public class BaseWebService : IBaseWebService
     {
         private readonly IConfig _config;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public BaseWebService(IConfig config)
         {
@@ -72,7 +72,7 @@ namespace WinClient.API
                     }
                     catch (Exception expt)
                     {
-                        _tigger.Error(expt);
+                        _logger.Error(expt);
                     }
                 }
 
@@ -95,10 +95,10 @@ namespace WinClient.API
             }
             catch (WebException webException)
             {
-                _tigger.Warn(webException.Message);
+                _logger.Warn(webException.Message);
                 using var response = webException.Response;
                 if (response == null) return null;
-                _tigger.Warn($@"Call to {endpoint} WebException: {((HttpWebResponse)response).StatusCode:d} {((HttpWebResponse)response).StatusCode.ToString()}");
+                _logger.Warn($@"Call to {endpoint} WebException: {((HttpWebResponse)response).StatusCode:d} {((HttpWebResponse)response).StatusCode.ToString()}");
 
                 if (httpStatusChecker != null && httpStatusChecker.Invoke(((HttpWebResponse)response).StatusCode))
                 {
@@ -111,15 +111,15 @@ namespace WinClient.API
             }
             catch (HttpRequestException httpRequestException)
             {
-                _tigger.Warn(httpRequestException.Message);
+                _logger.Warn(httpRequestException.Message);
             }
             catch (AggregateException ex)
             {
-                _tigger.Warn(ex, $"AggregateException, Error for endpoint: {endpoint}, method: {method}");
+                _logger.Warn(ex, $"AggregateException, Error for endpoint: {endpoint}, method: {method}");
             }
             catch (Exception ex)
             {
-                _tigger.Warn(ex, $"Exception, Error for endpoint: {endpoint}, method: {method}");
+                _logger.Warn(ex, $"Exception, Error for endpoint: {endpoint}, method: {method}");
             }
 
             return default;
@@ -165,7 +165,7 @@ namespace WinClient.API
             }
             catch (WebException webException)
             {
-                _tigger.Warn($"Server error [{uri}] [{webException.Status}]: {webException.GetBaseException().Message}");
+                _logger.Warn($"Server error [{uri}] [{webException.Status}]: {webException.GetBaseException().Message}");
 
                 using var response = webException.Response;
                 if (response == null) return null;
@@ -181,7 +181,7 @@ namespace WinClient.API
             }
             catch (Exception e)
             {
-                _tigger.Warn($"Server error [{uri}]: {e.GetBaseException().Message}");
+                _logger.Warn($"Server error [{uri}]: {e.GetBaseException().Message}");
             }
 
             return default;

@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using NetSparkle.Interfaces;
 using WinClient.API;
 using WinClient.API.Interfaces;
@@ -42,7 +43,6 @@ using WinClient.Services.TrayApp;
 using WinClient.Services.Update;
 using WinClient.Services.VPN;
 using WinClient.Services.Comet;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers;
 using WinClient.VPN.Wrappers.Helpers;
 using WinClient.View;
@@ -56,7 +56,7 @@ public partial class App : IDisposable
     /// Event name used to synchronize all running instances of VpnApp and shutdown if this is the only instance running.
     /// </summary>
     private const string UniqueEventName = "{03C0A776-762A-4DC5-BDD1-FF65ED7769CE}";
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private EventWaitHandle? _mainWindowHandler;
     private Mutex? _instanceMutex;
     private ServiceProvider? _serviceProvider;
@@ -72,7 +72,7 @@ public partial class App : IDisposable
         }
         catch (Exception exception)
         {
-            _tigger.Error(exception);
+            _logger.Error(exception);
         }
 
         SingleInstanceWatcher();
@@ -80,8 +80,8 @@ public partial class App : IDisposable
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
         UnhandledExceptionSubscription();
-        _tigger.Info(string.Concat(Enumerable.Repeat("#", 100)));
-        _tigger.Info(
+        _logger.Info(string.Concat(Enumerable.Repeat("#", 100)));
+        _logger.Info(
             $"{Constants.AppName}.Desktop started. " +
             $"Version: {Assembly.GetExecutingAssembly().GetName().Version}. " +
             $"{(Constants.TestBuild ? "DEBUG BUILD. " : "Release build. ")}" +
@@ -90,7 +90,7 @@ public partial class App : IDisposable
             $"BrowserLink: {commandLine.AuthLinkExists} " +
             $"OS: {AboutComputer.OSVersion}. Uptime: {AboutComputer.Uptime} ");
 
-        SystemTrayHelper.Refresh().ContinueWith(t => { _tigger.Error(t.Exception); }, TaskContinuationOptions.OnlyOnFaulted);
+        SystemTrayHelper.Refresh().ContinueWith(t => { _logger.Error(t.Exception); }, TaskContinuationOptions.OnlyOnFaulted);
 
         ConfigureServices();
 
@@ -124,7 +124,7 @@ public partial class App : IDisposable
         }
         catch (Exception exception)
         {
-            _tigger.Error(exception);
+            _logger.Error(exception);
             Thread.CurrentThread.CurrentUICulture = System.Globalization.CultureInfo.InvariantCulture;
         }
     }
@@ -137,7 +137,7 @@ public partial class App : IDisposable
 
     public void OnExit(object sender, ExitEventArgs e)
     {
-        _tigger.Info($"Exit at {DateTime.Now}");
+        _logger.Info($"Exit at {DateTime.Now}");
         ApplicationDataManager.Instance.Flush();
         Dispose();
     }
@@ -259,10 +259,10 @@ public partial class App : IDisposable
         try
         {
             string result = $"APPLICATION FAILED! {source}, UNHANDLED EXCEPTION{Environment.NewLine}{exception}";
-            _tigger.Warn(result);
+            _logger.Warn(result);
             if (exception is not null)
             {
-                _tigger.Fatal(exception);
+                _logger.Fatal(exception);
             }
         }
         catch
@@ -307,13 +307,13 @@ public partial class App : IDisposable
                     }
                     catch (Exception ex)
                     {
-                        _tigger.Error(ex);
+                        _logger.Error(ex);
                     }
             }).Start();
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 

@@ -9,7 +9,6 @@ using NLog;
 using NLog.Config;
 using NLog.Targets;
 using Sentry.NLog;
-using WinClient.Tiger;
 using System.Linq;
 
 namespace WinClient.Common
@@ -171,8 +170,8 @@ namespace WinClient.Common
                 return config;
 
             Target fileTarget = FileLogging.Target();
-            config.AddTarget("fileTarget", fileTarget); // to capture logs from Tiger.NET into a Tiger.NET Target
-            config.LoggingRules.Add(FileLogging.Rule()); // then to register that Tiger.NET Target to handle all logs log level from Info
+            config.AddTarget("fileTarget", fileTarget); // to capture logs from NLog into an NLog Target
+            config.LoggingRules.Add(FileLogging.Rule()); // then to register that NLog Target to handle all logs log level from Info
 
             // The Sentry rule handles only Error and above, and its target also drops events that
             // carry no exception.
@@ -228,17 +227,17 @@ namespace WinClient.Common
         /// Logs the outer exception first, then every nested inner exception, flattening aggregate
         /// exceptions. A null exception or a null logger does nothing.
         /// </summary>
-        public static void WriteError(this Exception? exception, Tigger tigger)
+        public static void WriteError(this Exception? exception, Logger logger)
         {
-            if (exception is null || tigger is null)
+            if (exception is null || logger is null)
                 return;
-            tigger.Error(exception);
+            logger.Error(exception);
             if (exception is AggregateException aggregateException)
             {
                 foreach (var ex in aggregateException.InnerExceptions.SelectMany(e => e.GetAllExceptions()))
                 {
                     if (ex != null)
-                        tigger.Error(ex);
+                        logger.Error(ex);
                 }
             }
             else if (exception.InnerException != null)
@@ -246,7 +245,7 @@ namespace WinClient.Common
                 foreach (var ex in exception.InnerException.GetAllExceptions())
                 {
                     if (ex != null)
-                        tigger.Error(ex);
+                        logger.Error(ex);
                 }
             }
         }

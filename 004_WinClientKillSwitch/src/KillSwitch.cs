@@ -1,8 +1,8 @@
+using NLog;
 using WinClient.Common;
 using WinClient.Common.InterProcess;
 using WinClient.KillSwitch.Entities;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 
 namespace WinClient.KillSwitch;
 
@@ -12,7 +12,7 @@ namespace WinClient.KillSwitch;
 /// </summary>
 public static class KillSwitch
 {
-    private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private static readonly FilterManager _engineManager = FilterManager.Instance;
     private static readonly object objectToLock = new();
 
@@ -68,7 +68,7 @@ public static class KillSwitch
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -84,7 +84,7 @@ public static class KillSwitch
 
             if (settings.BlockAll)
             {
-                _tigger.Trace("[KS] [ON] Block all");
+                _logger.Trace("[KS] [ON] Block all");
                 BlockAllTurnOn(settings);
             }
             else
@@ -92,7 +92,7 @@ public static class KillSwitch
                 // A null list becomes empty, which still clears existing filters in
                 // BlockSpecificTurnOn.
                 var filesToBlock = settings.FilesToBlock ?? [];
-                _tigger.Trace($"[KS] [ON] Block apps[{filesToBlock.Length}]: {string.Join(", ", filesToBlock.Select(Path.GetFileName))}");
+                _logger.Trace($"[KS] [ON] Block apps[{filesToBlock.Length}]: {string.Join(", ", filesToBlock.Select(Path.GetFileName))}");
                 
                 BlockSpecificTurnOn(settings, filesToBlock);
             }
@@ -125,7 +125,7 @@ public static class KillSwitch
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -147,7 +147,7 @@ public static class KillSwitch
 
             _engineManager.AllowClientFiles();
             // Runs on every block-all, rewriting the same value each time.
-            Helpers.RegistryHelper.AddRegistryKeyToWorkIKEv2(_tigger);
+            Helpers.RegistryHelper.AddRegistryKeyToWorkIKEv2(_logger);
 
             _engineManager.DnsAllowToOurVpnAdaptersAndFiles();
             _engineManager.AllowLoopback();
@@ -167,7 +167,7 @@ public static class KillSwitch
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
             // The old filters are gone: a failed step still ends in block-all, not in an open rule set.
             if (_engineManager.IsOpened)
             {
@@ -182,7 +182,7 @@ public static class KillSwitch
         {
             lock (objectToLock)
             {
-                _tigger.Trace("[KS] [OFF]");
+                _logger.Trace("[KS] [OFF]");
                 // Clears before Close because Close only drops the handle and forgets the GUID
                 // list.
                 _engineManager.ClearWithoutBlock();
@@ -191,7 +191,7 @@ public static class KillSwitch
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 }

@@ -1,22 +1,22 @@
 using System;
 using System.IO;
+using NLog;
 using Topshelf;
 using Topshelf.Runtime;
 using WinClient.Common;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 
 namespace WinClient.Service
 {
     internal static class Program
     {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private static void Main()
         {
             AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandle;
             string exeFolder = AboutApp.ExeFolder;
-            _tigger.Trace("Service current directory: " + exeFolder);
+            _logger.Trace("Service current directory: " + exeFolder);
             Directory.SetCurrentDirectory(exeFolder);
 
             HostFactory.Run(x =>
@@ -45,7 +45,7 @@ namespace WinClient.Service
                 x.UnhandledExceptionPolicy = UnhandledExceptionPolicyCode.LogErrorAndStopService;
                 x.OnException(ex =>
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                     Environment.Exit(1);
                 });
 
@@ -66,7 +66,7 @@ namespace WinClient.Service
             try
             {
                 var exception = (Exception)e.ExceptionObject;
-                _tigger.Error(exception);
+                _logger.Error(exception);
             }
             finally
             {

@@ -1,3 +1,4 @@
+using NLog;
 using NamedPipeWrapper;
 using System;
 using System.Diagnostics;
@@ -13,7 +14,6 @@ using WinClient.Common.InterProcess;
 using WinClient.KillSwitch;
 using WinClient.SplitTunneling;
 using WinClient.SplitTunneling.Data;
-using WinClient.Tiger;
 using WinClient.VPN;
 using WinClient.VPN.Wrappers;
 using WinClient.VPN.Wrappers.Helpers;
@@ -22,7 +22,7 @@ namespace WinClient.Service
 {
     public class ServiceClass
     {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private NamedPipeServer<IIPCMessage> serverService;
         private IVPN _vpnWrapper;
@@ -33,7 +33,7 @@ namespace WinClient.Service
             {
                 if (Environment.UserInteractive)
                 {
-                    _tigger.Warn("This service cannot be started as a normal application.");
+                    _logger.Warn("This service cannot be started as a normal application.");
                     Environment.Exit(0);
                 }
                 serverService = new NamedPipeServer<IIPCMessage>("TorneriaVPN", NamedPipeHelper.CreateSystemIOPipeSecurity());
@@ -41,7 +41,7 @@ namespace WinClient.Service
                 serverService.Error += OnServerError;
                 serverService.Start();
 
-                _tigger.Info("CalroNex.Service started. " +
+                _logger.Info("CalroNex.Service started. " +
                     $"Version: {System.Reflection.Assembly.GetExecutingAssembly().GetName().Version}. " +
                     $"In OS: {AboutComputer.OSVersion}");
 
@@ -49,7 +49,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -59,10 +59,10 @@ namespace WinClient.Service
             {
                 if (args != null && args.EventCode == PowerEventCode.ResumeSuspend)
                 {
-                    _tigger.Trace("PC back from sleep/hibernate");
+                    _logger.Trace("PC back from sleep/hibernate");
                     if (!Process.GetProcesses().Any(p => p.ProcessName == "WinClient.ARM"))
                     {
-                        _tigger.Info("System fast startup has detected");
+                        _logger.Info("System fast startup has detected");
                         _ = Task.Run(() =>
                           {
                               try
@@ -71,7 +71,7 @@ namespace WinClient.Service
                               }
                               catch (Exception ee)
                               {
-                                  _tigger.Error(ee);
+                                  _logger.Error(ee);
                               }
 
                           });
@@ -81,7 +81,7 @@ namespace WinClient.Service
                             {
                                 if (_vpnWrapper != null)
                                 {
-                                    _tigger.Trace($"Disconnecting old session of type [{_vpnWrapper.GetInfo().VPNType}]");
+                                    _logger.Trace($"Disconnecting old session of type [{_vpnWrapper.GetInfo().VPNType}]");
                                     _ = _vpnWrapper.Disconnect().ConfigureAwait(false);
                                     _vpnWrapper = null;
                                     return;
@@ -90,18 +90,18 @@ namespace WinClient.Service
                                 var networkInterfaces = ApplicationNetwork.GetAllNetworkInterfaces(false);
                                 if (networkInterfaces.Any(i => TunnelConfig.ContainsTunnelName(i.Name, VPNType.Wireguard)))
                                 {
-                                    _tigger.Trace("Disconnecting old Wireguard session");
+                                    _logger.Trace("Disconnecting old Wireguard session");
                                     _ = Task.Run(async () => await DisconnectWireguard(null).ConfigureAwait(false));
                                 }
                                 else if (networkInterfaces.Any(i => TunnelConfig.ContainsTunnelName(i.Name, VPNType.OpenVPN)))
                                 {
-                                    _tigger.Trace("Disconnecting old OpenVPN session");
+                                    _logger.Trace("Disconnecting old OpenVPN session");
                                     _ = Task.Run(async () => await DisconnectOpenVPN(null).ConfigureAwait(false));
                                 }
                             }
                             catch (Exception e)
                             {
-                                _tigger.Error(e);
+                                _logger.Error(e);
                             }
                         });
                     }
@@ -109,7 +109,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             return true;
@@ -119,7 +119,7 @@ namespace WinClient.Service
         {
             try
             {
-                _tigger.Info("CalroNex service Stopped. Good bye!");
+                _logger.Info("CalroNex service Stopped. Good bye!");
                 DisconnectOpenVPN(null).Wait();
                 DisconnectWireguard(null).Wait();
 
@@ -127,20 +127,20 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
         private void OnServerError(Exception exception)
         {
-            _tigger.Warn(exception.Message);
+            _logger.Warn(exception.Message);
         }
 
         private async void OnClientSendMessage(NamedPipeConnection<IIPCMessage, IIPCMessage> connection, IIPCMessage message)
         {
             if (message == null || string.IsNullOrEmpty(message.Command))
             {
-                _tigger.Warn("Client has sent empty or null command");
+                _logger.Warn("Client has sent empty or null command");
                 return;
             }
 
@@ -176,7 +176,7 @@ namespace WinClient.Service
                     await AddRouteIKEv2(addRouteMessage, executionTimeout).ConfigureAwait(false);
                     break;
                 default:
-                    _tigger.Warn("Command not valid!");
+                    _logger.Warn("Command not valid!");
                     break;
             }
         }
@@ -197,7 +197,7 @@ namespace WinClient.Service
                 {
                     client.Error += ex =>
                     {
-                        _tigger.Error(ex);
+                        _logger.Error(ex);
                     };
 
                     client.Start();
@@ -208,7 +208,7 @@ namespace WinClient.Service
                         && curTime > executionTimeout.Value)
                     {
                         var delay = curTime - executionTimeout.Value;
-                        _tigger.Warn("[PipeServer] Operation timeout, send no response command. " +
+                        _logger.Warn("[PipeServer] Operation timeout, send no response command. " +
                                      $"{message.GetType().Name}, Command: {message.Command}, " +
                                      $"Execution time: {delay}");
                         return;
@@ -221,7 +221,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace WinClient.Service
         {
             if (string.IsNullOrEmpty(command))
             {
-                _tigger.Warn("Command is null or empty!!!");
+                _logger.Warn("Command is null or empty!!!");
                 return;
             }
 
@@ -239,7 +239,7 @@ namespace WinClient.Service
                 return;
             }
 
-            _tigger.Warn("Command: '" + command + "' is unknown");
+            _logger.Warn("Command: '" + command + "' is unknown");
         }
 
         private static void Update(IPCMessageAppUpdate updateMessage, DateTime? executionTimeout)
@@ -255,7 +255,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             SendResultToUI(updateMessage, executionTimeout).Wait();
@@ -274,11 +274,11 @@ namespace WinClient.Service
                 _vpnWrapper = new OpenVPN(message.ServerIp, message.ServerName, message.Username, message.Password,
                     message.Protocol, message.Port, message.ManagementPort, message.UseDcoDevice, message.ScrambleMask);
                 connected = await _vpnWrapper.Connect().ConfigureAwait(false);
-                _tigger.Trace("OpenVPN.Connect result: " + connected.IsConnected);
+                _logger.Trace("OpenVPN.Connect result: " + connected.IsConnected);
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
@@ -298,7 +298,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             await SendResultToUI(new IPCMessageConnectResult("DISCONNECTED", ErrorReason.None), executionTimeout).ConfigureAwait(false);
@@ -312,7 +312,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             await SendResultToUI(message, executionTimeout).ConfigureAwait(false);
@@ -327,7 +327,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             await SendResultToUI(message, executionTimeout).ConfigureAwait(false);
@@ -346,11 +346,11 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             var connected = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
-            _tigger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
+            _logger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
             await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
         }
 
@@ -366,7 +366,7 @@ namespace WinClient.Service
                     }
                     catch (Exception e)
                     {
-                        _tigger.Error(e);
+                        _logger.Error(e);
                     }
                 }
                 else
@@ -379,7 +379,7 @@ namespace WinClient.Service
                         }
                         catch (Exception e)
                         {
-                            _tigger.Error(e);
+                            _logger.Error(e);
                         }
                     }
                     else
@@ -390,7 +390,7 @@ namespace WinClient.Service
                         }
                         catch (Exception e)
                         {
-                            _tigger.Error(e);
+                            _logger.Error(e);
                         }
                     }
                 }
@@ -399,7 +399,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -417,7 +417,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -442,7 +442,7 @@ namespace WinClient.Service
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -455,7 +455,7 @@ namespace WinClient.Service
 
             _vpnWrapper = GetWireguard(clientMessage);
             var connected = await _vpnWrapper.Connect().ConfigureAwait(false);
-            _tigger.Trace("Wireguard.Connect result: " + connected.IsConnected);
+            _logger.Trace("Wireguard.Connect result: " + connected.IsConnected);
             await SendResultToUI(new IPCMessageConnectResult("WG." + connected.IsConnected + "." + connected.ErrorReason,
                 connected.ErrorReason), executionTimeout).ConfigureAwait(false);
         }

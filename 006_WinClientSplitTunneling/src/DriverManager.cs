@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Exceptions;
@@ -13,14 +14,14 @@ namespace WinClient.SplitTunneling;
 
 public sealed class DriverManager
 {
-    private static readonly Tiger.Tigger _tigger;
+    private static readonly Logger _logger;
     private readonly object _syncObject = new();
 
     #region Constructor
 
     static DriverManager()
     {
-        _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         DriverServiceName = "TorneriaVPNSplitTunneling";
         DriverSystem32Path = Environment.GetFolderPath(Environment.SpecialFolder.System) + @"\drivers\" + DriverServiceName + ".sys";
     }
@@ -58,13 +59,13 @@ public sealed class DriverManager
                     if (!DriverInstall())
                         if (!IsDriverInstalled())
                         {
-                            _tigger.Warn("Unable to install driver");
+                            _logger.Warn("Unable to install driver");
                             return false;
                         }
 
                 if (!StartDriverService())
                 {
-                    _tigger.Warn("Unable turn ON driver");
+                    _logger.Warn("Unable turn ON driver");
                     return false;
                 }
 
@@ -72,7 +73,7 @@ public sealed class DriverManager
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 return false;
             }
         }
@@ -84,16 +85,16 @@ public sealed class DriverManager
         {
             try
             {
-                _tigger.Info("SplitTunneling turning OFF");
+                _logger.Info("SplitTunneling turning OFF");
                 if (!SplitTunneling.Down(new SplitTunnelSettings(Array.Empty<string>(), Array.Empty<string>(), SplitTunnelingMode.Disabled, ConnectionEvent.Disconnected)))
-                    _tigger.Warn("Unable turn tunneling DOWN");
+                    _logger.Warn("Unable turn tunneling DOWN");
 
-                _tigger.Trace("SplitTunneling has OFF successful");
+                _logger.Trace("SplitTunneling has OFF successful");
                 return true;
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 return false;
             }
         }
@@ -109,7 +110,7 @@ public sealed class DriverManager
         }
         catch (Exception exception)
         {
-            _tigger.Warn(exception);
+            _logger.Warn(exception);
         }
 
         return false;
@@ -163,17 +164,17 @@ public sealed class DriverManager
                         break;
 
                     default:
-                        _tigger.Trace($"Service open status {GetLastWin32Error()}");
+                        _logger.Trace($"Service open status {GetLastWin32Error()}");
                         break;
                 }
 
                 if (service == IntPtr.Zero)
                 {
-                    _tigger.Trace("Driver service not found");
+                    _logger.Trace("Driver service not found");
                     return false;
                 }
 
-                _tigger.Trace("Starting driver service");
+                _logger.Trace("Starting driver service");
                 if (!WinServiceNativeMethods.StartService(service, 0, null))
                 {
                     int status = Marshal.GetLastWin32Error();
@@ -185,16 +186,16 @@ public sealed class DriverManager
                             break;
 
                         case (int)Win32Error.DriverSignaturesNotSupported:
-                            _tigger.Trace("You're trying to load unsigned driver");
+                            _logger.Trace("You're trying to load unsigned driver");
                             return false;
 
                         default:
-                            _tigger.Error(new SplitTunnelingException($"Unable to start driver. {error}"));
+                            _logger.Error(new SplitTunnelingException($"Unable to start driver. {error}"));
                             return false;
                     }
                 }
 
-                _tigger.Trace($"Driver [{DriverServiceName}] has started successful");
+                _logger.Trace($"Driver [{DriverServiceName}] has started successful");
                 return true;
             }
         );
@@ -212,15 +213,15 @@ public sealed class DriverManager
 
                 if (service == IntPtr.Zero)
                 {
-                    _tigger.Trace("Driver not installed");
+                    _logger.Trace("Driver not installed");
                     return true;
                 }
 
-                _tigger.Trace("Turning driver down");
+                _logger.Trace("Turning driver down");
                 if (!WinServiceNativeMethods.ControlService(service, ServiceControl.Stop, out _))
                 {
                     Win32Error error = GetLastWin32Error();
-                    _tigger.Trace($"Turning driver down status: {error}");
+                    _logger.Trace($"Turning driver down status: {error}");
 
                     switch (error)
                     {
@@ -229,12 +230,12 @@ public sealed class DriverManager
                             break;
 
                         default:
-                            _tigger.Error(new SplitTunnelingException("Unable to stop driver service", error));
+                            _logger.Error(new SplitTunnelingException("Unable to stop driver service", error));
                             return false;
                     }
                 }
 
-                _tigger.Trace($"Driver [{DriverServiceName}] has been stopped successful");
+                _logger.Trace($"Driver [{DriverServiceName}] has been stopped successful");
                 return true;
             }
         );
@@ -261,21 +262,21 @@ public sealed class DriverManager
             if (manager != IntPtr.Zero)
                 return action(manager, ref service);
 
-            _tigger.Error(new SplitTunnelingException("Unable open service control", GetLastWin32Error()));
+            _logger.Error(new SplitTunnelingException("Unable open service control", GetLastWin32Error()));
         }
         catch (Exception exception)
         {
-            _tigger.Error(exception);
+            _logger.Error(exception);
         }
         finally
         {
             if (service != IntPtr.Zero)
                 if (!WinServiceNativeMethods.CloseServiceHandle(service))
-                    _tigger.Trace($"Unable close {service} service handler");
+                    _logger.Trace($"Unable close {service} service handler");
 
             if (manager != IntPtr.Zero)
                 if (!WinServiceNativeMethods.CloseServiceHandle(manager))
-                    _tigger.Trace($"Unable close {manager} manager handler");
+                    _logger.Trace($"Unable close {manager} manager handler");
         }
 
         return false;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using NLog;
 using WinClient.SplitTunneling.Data;
 using WinClient.SplitTunneling.WinApi;
 using WinClient.Common;
@@ -16,7 +17,7 @@ namespace WinClient.SplitTunneling
     {
         private SplitTunneling() { }
 
-        private static readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private static readonly object SyncObject = new object();
         /// <summary>
         /// Filter ids kept across calls so a later Up or Down can find the filters an earlier call
@@ -59,7 +60,7 @@ namespace WinClient.SplitTunneling
                     {
                         if (!transaction.IsValid)
                         {
-                            _tigger.Warn("Transaction is invalid");
+                            _logger.Warn("Transaction is invalid");
                             return false;
                         }
 
@@ -81,7 +82,7 @@ namespace WinClient.SplitTunneling
                                 }
                                 else
                                 {
-                                    _tigger.Warn($"Unable turn tunneling down, AppDown: {appDown}, WebDown: {webDown}");
+                                    _logger.Warn($"Unable turn tunneling down, AppDown: {appDown}, WebDown: {webDown}");
                                     // A half-done removal is not committed when the transaction is disposed.
                                     transaction.Abort();
                                     return false;
@@ -97,13 +98,13 @@ namespace WinClient.SplitTunneling
                             throw;
                         }
 
-                        _tigger.Info("SplitTunneling has disabled successful");
+                        _logger.Info("SplitTunneling has disabled successful");
                         return true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                     return false;
                 }
             }
@@ -132,7 +133,7 @@ namespace WinClient.SplitTunneling
                         {
                             if (!DriverManager.Instance.IsDriverInMemory())
                             {
-                                _tigger.Warn("Driver wasn't installed or started");
+                                _logger.Warn("Driver wasn't installed or started");
                                 return false;
                             }
                         }
@@ -142,7 +143,7 @@ namespace WinClient.SplitTunneling
                     {
                         if (!transaction.IsValid)
                         {
-                            _tigger.Warn("Transaction is invalid");
+                            _logger.Warn("Transaction is invalid");
                             return false;
                         }
 
@@ -165,13 +166,13 @@ namespace WinClient.SplitTunneling
 
                         // Runs only when both TunnelUp calls returned without throwing.
                         TcpManager.CloseAllConnections(settings);
-                        _tigger.Info("SplitTunneling has enabled successful");
+                        _logger.Info("SplitTunneling has enabled successful");
                         return true;
                     }
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                     return false;
                 }
             }
@@ -229,13 +230,13 @@ namespace WinClient.SplitTunneling
         {
             if (settings == null)
             {
-                _tigger.Warn("Settings object is null");
+                _logger.Warn("Settings object is null");
                 return false;
             }
 
             if (string.IsNullOrEmpty(settings.InternetInterface))
             {
-                _tigger.Warn("Unable to find default ISP interface");
+                _logger.Warn("Unable to find default ISP interface");
                 return false;
             }
 
@@ -243,7 +244,7 @@ namespace WinClient.SplitTunneling
             // this check.
             if ((!settings.AppPaths?.Any() ?? false) && (!settings.Websites?.Any() ?? false))
             {
-                _tigger.Warn("No applications and not websites presented");
+                _logger.Warn("No applications and not websites presented");
                 return false;
             }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.SplitTunneling.Data;
@@ -13,7 +14,7 @@ namespace WinClient.SplitTunneling
     /// </summary>
     public static class SplitTunnelingManager
     {
-        private static readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private static readonly object LockObject = new object();
 
         public static bool Up(SplitTunnelSettings settings)
@@ -26,7 +27,7 @@ namespace WinClient.SplitTunneling
                     // stack on the old ones.
                     if (SplitTunneling.IsActive())
                     {
-                        _tigger.Trace($"Tunnel works, turning it DOWN before UP. User selected mode: [{settings.TunnelMode}]");
+                        _logger.Trace($"Tunnel works, turning it DOWN before UP. User selected mode: [{settings.TunnelMode}]");
 
                         //If SplitTunneling is active we must turn it down firstly
                         Down(settings);
@@ -38,7 +39,7 @@ namespace WinClient.SplitTunneling
 
                     if (!settings.AppPaths.Any() && !settings.Websites.Any() && settings.TunnelMode == SplitTunnelingMode.InternetOnly)
                     {
-                        _tigger.Trace($"No actions required for [{settings.TunnelMode}] user hasn't selected apps or websites");
+                        _logger.Trace($"No actions required for [{settings.TunnelMode}] user hasn't selected apps or websites");
                         return true;
                     }
 
@@ -62,7 +63,7 @@ namespace WinClient.SplitTunneling
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                     return false;
                 }
                 finally
@@ -87,7 +88,7 @@ namespace WinClient.SplitTunneling
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                     return false;
                 }
                 finally
@@ -113,7 +114,7 @@ namespace WinClient.SplitTunneling
         /// </summary>
         private static void ChangeRecord(SplitTunnelSettings settings, string methodName, [CallerMemberName] string actionMethodName = "unknownAction")
         {
-            _tigger.Trace(
+            _logger.Trace(
                 $"[{actionMethodName}] SplitTunneling [{methodName.ToUpper()}], " +
                 $"mode [{settings.TunnelMode.ToString()}] " +
                 $"event: [{settings.ConnectionEvent.ToString()}] " +

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using NLog;
 using WinClient.SplitTunneling.Data;
 using WinClient.Common;
 using WinClient.Common.Enums;
@@ -20,7 +21,7 @@ namespace WinClient.SplitTunneling
     /// </summary>
     internal static class SplitTunnelingRouting
     {
-        private static readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private static readonly RouteHistory RouteHistory = new RouteHistory();
 
         public static bool TunnelUp(SplitTunnelSettings settings, out string tunnelIp)
@@ -45,7 +46,7 @@ namespace WinClient.SplitTunneling
 
                             if (!TryGetConnectedOurVpnAddress(out VPNType vpnType, out tunnelIp, out uint interfaceIndex))
                             {
-                                _tigger.Warn("Unable to find VPN connection address");
+                                _logger.Warn("Unable to find VPN connection address");
                                 return false;
                             }
 
@@ -73,14 +74,14 @@ namespace WinClient.SplitTunneling
                                     BypassTunnelingOpenVpn(gateways, gatewayVpnRoutes, interfaceIndex);
                                     break;
                                 default:
-                                    _tigger.Warn("Unknown VPN protocol " + vpnType.ToString());
+                                    _logger.Warn("Unknown VPN protocol " + vpnType.ToString());
                                     return false;
                             }
 
                             break;
                         }
                     default:
-                        _tigger.Warn("Unknown VPN tunnel mode " + settings.TunnelMode.ToString());
+                        _logger.Warn("Unknown VPN tunnel mode " + settings.TunnelMode.ToString());
                         return false;
                 }
 
@@ -91,7 +92,7 @@ namespace WinClient.SplitTunneling
                 // Routes added before the failure are rolled back so a partly applied table does
                 // not remain.
                 RouteHistory.Revert();
-                _tigger.Error(e);
+                _logger.Error(e);
                 return false;
             }
         }

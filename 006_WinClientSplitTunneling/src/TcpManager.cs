@@ -1,11 +1,11 @@
 using System.Runtime.InteropServices;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Helpers;
 using WinClient.SplitTunneling.Data;
 using WinClient.SplitTunneling.WinApi;
 using WinClient.SplitTunneling.WinApi.TCP;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers;
 
 namespace WinClient.SplitTunneling
@@ -16,7 +16,7 @@ namespace WinClient.SplitTunneling
     /// </summary>
     internal static class TcpManager
     {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         public static void CloseAllConnections(SplitTunnelSettings settings)
         {
             // Nothing to reset when the tunnel is being torn down or no applications are listed.
@@ -35,7 +35,7 @@ namespace WinClient.SplitTunneling
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                 }
             });
         }
@@ -57,7 +57,7 @@ namespace WinClient.SplitTunneling
                 var err = NetworkNativeMethods.GetTcpTable2(tablePtr, ref tableSize, true);
                 if (err != Win32Error.ERROR_INSUFFICIENT_BUFFER && err != Win32Error.ERROR_SUCCESS)
                 {
-                    _tigger.Warn($"GetTcpTable2 getting table size error: {err}");
+                    _logger.Warn($"GetTcpTable2 getting table size error: {err}");
                     return;
                 }
 
@@ -69,7 +69,7 @@ namespace WinClient.SplitTunneling
                 err = NetworkNativeMethods.GetTcpTable2(tablePtr, ref tableSize, true);
                 if (err != Win32Error.ERROR_SUCCESS)
                 {
-                    _tigger.Warn($"GetTcpTable2 getting TCP table error: {err}");
+                    _logger.Warn($"GetTcpTable2 getting TCP table error: {err}");
                     return;
                 }
 
@@ -179,7 +179,7 @@ namespace WinClient.SplitTunneling
                         {
                             // A failure for one connection is logged and the loop continues with
                             // the next row.
-                            _tigger.Warn($"{tcpRow2.dwLocalAddr}:{tcpRow2.dwLocalPort} <-> {tcpRow2.dwRemoteAddr}:{tcpRow2.dwRemotePort} \"{ex.Message}\"");
+                            _logger.Warn($"{tcpRow2.dwLocalAddr}:{tcpRow2.dwLocalPort} <-> {tcpRow2.dwRemoteAddr}:{tcpRow2.dwRemotePort} \"{ex.Message}\"");
                         }
                     }
                 }

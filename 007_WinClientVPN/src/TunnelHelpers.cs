@@ -3,6 +3,7 @@ using System;
 using System.Runtime.CompilerServices;
 using System.Collections.Generic;
 using System.Linq;
+using NLog;
 using WinClient.Common.Cryptography;
 using WinClient.VPN.Wrappers;
 
@@ -57,7 +58,7 @@ namespace WinClient.VPN
 
     public class NetworkConnection
     {
-        private static readonly Tiger.Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private long _sentBefore;
         private long _receivedBefore;
@@ -80,7 +81,7 @@ namespace WinClient.VPN
 
                 if (networkInterface == null)
                 {
-                    _tigger.Warn($"networkInterface {_interfaceName} is null");
+                    _logger.Warn($"networkInterface {_interfaceName} is null");
                     return ConnectionInfo.Empty;
                 }
 
@@ -92,11 +93,11 @@ namespace WinClient.VPN
             }
             catch (System.Net.NetworkInformation.NetworkInformationException ex)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return ConnectionInfo.Empty;

@@ -1,14 +1,14 @@
 using System;
 using System.IO;
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 using WinClient.Wireguard.Service.Helpers;
 
 namespace WinClient.Wireguard.Service
 {
 	public static class Program
 	{
-		private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+		private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
 		private static string _configPath;
 
@@ -18,14 +18,14 @@ namespace WinClient.Wireguard.Service
 			{
 				if (NativeMethods.LoadLibrary(name) == IntPtr.Zero)
 				{
-					_tigger.Warn($"Unable to load {name}");
+					_logger.Warn($"Unable to load {name}");
 					return false;
 				}
 				return true;
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 				return false;
 			}
 		}
@@ -36,14 +36,14 @@ namespace WinClient.Wireguard.Service
 			{
 				if (!NativeMethods.WireGuardTunnelService(_configPath))
 				{
-					_tigger.Warn("Wireguard tunnel connect failed");
+					_logger.Warn("Wireguard tunnel connect failed");
 					return false;
 				}
 				return true;
 			}
 			catch (Exception e)
 			{
-				_tigger.Error(e);
+				_logger.Error(e);
 				return false;
 			}
 		}
@@ -57,7 +57,7 @@ namespace WinClient.Wireguard.Service
 				_configPath = args[1];
 				if (!File.Exists(_configPath))
 				{
-					_tigger.Warn($"File not found {_configPath}");
+					_logger.Warn($"File not found {_configPath}");
 					return;
 				}
 
@@ -68,7 +68,7 @@ namespace WinClient.Wireguard.Service
 				// because the bare DLL names are resolved through the DLL search path, which
 				// includes the current directory.
 				Directory.SetCurrentDirectory(workFolder);
-				_tigger.Trace($"Current library folder: {workFolder}");
+				_logger.Trace($"Current library folder: {workFolder}");
 
 				// Both libraries are loaded before Connect so the tunnel.dll import binds to the
 				// module already in the process.
@@ -83,7 +83,7 @@ namespace WinClient.Wireguard.Service
 				}
 				catch (Exception e)
 				{
-					_tigger.Error(e);
+					_logger.Error(e);
 				}
 			} else
 			{
@@ -98,7 +98,7 @@ namespace WinClient.Wireguard.Service
 				Exception ex = (Exception)e.ExceptionObject;
 				if (ex != null)
 				{
-					_tigger.Error(ex);
+					_logger.Error(ex);
 				}
 			}
 			finally

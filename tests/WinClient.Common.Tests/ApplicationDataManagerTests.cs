@@ -22,11 +22,11 @@ namespace WinClient.Common.Tests
         [Fact]
         public void ConfigureAgain_LeavesTheRunningFactoryWritingToTheFile()
         {
-            var tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+            var logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
             ApplicationDataManager.Configure(false);
 
             var marker = "marker " + Guid.NewGuid().ToString("N");
-            tigger.Info(marker);
+            logger.Info(marker);
             ApplicationDataManager.Instance.Flush();
             Assert.Contains(marker, File.ReadAllText(ApplicationDataManager.AppDataFile));
         }

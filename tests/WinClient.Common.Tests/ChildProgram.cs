@@ -23,7 +23,7 @@ namespace WinClient.Common.Tests
             Console.WriteLine($"L10n={commandLine.L10n}");
             Console.WriteLine($"Password={commandLine.Password}");
 
-            ApplicationDataManager.Instance.GetCurrentClassTigger().Info("marker " + commandLine.Username);
+            ApplicationDataManager.Instance.GetCurrentClassLogger().Info("marker " + commandLine.Username);
             ApplicationDataManager.Instance.Flush();
             Console.WriteLine($"LogFile={ApplicationDataManager.AppDataFile}");
             return 0;

@@ -14,7 +14,7 @@ namespace WinClient.Controls;
 public partial class NetworkLevel : INotifyPropertyChanged
 {
     private readonly ClientColors _clientColors = new(Application.Current?.Resources,
-        ApplicationDataManager.Instance.GetCurrentClassTigger());
+        ApplicationDataManager.Instance.GetCurrentClassLogger());
 
     public NetworkLevel()
     {

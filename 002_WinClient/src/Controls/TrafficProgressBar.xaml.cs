@@ -1,5 +1,5 @@
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -11,7 +11,7 @@ namespace WinClient.Controls
     /// </summary>
     public partial class TrafficProgressBar : UserControl
     {
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public TrafficProgressBar()
         {

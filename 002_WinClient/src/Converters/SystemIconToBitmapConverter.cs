@@ -7,8 +7,8 @@ using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 
 namespace WinClient.Converters
 {
@@ -19,7 +19,7 @@ namespace WinClient.Converters
     [ValueConversion(typeof(MessageBoxImage), typeof(BitmapSource))]
     public class SystemIconToBitmapConverter : IValueConverter
     {
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private readonly IDictionary<MessageBoxImage, Icon> _systemIcons = new Dictionary<MessageBoxImage, Icon>
         {
@@ -54,7 +54,7 @@ namespace WinClient.Converters
             {
                 // Any failure is logged and null returned, so a binding shows no image rather than
                 // crashing.
-                _tigger.Error(exception);
+                _logger.Error(exception);
             }
 
             return null!;

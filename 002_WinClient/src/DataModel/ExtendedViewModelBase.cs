@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
+using NLog;
 using WinClient.Common;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.DataModel
 {
@@ -13,11 +13,11 @@ namespace WinClient.DataModel
     /// </summary>
     public abstract class ExtendedViewModelBase : ObservableObject
     {
-        protected readonly Tigger _tigger;
+        protected readonly Logger _logger;
 
         protected ExtendedViewModelBase()
         {
-            _tigger = ApplicationDataManager.Instance.GetLogger<Tigger>(GetType().FullName);
+            _logger = ApplicationDataManager.Instance.GetLogger(GetType().FullName);
         }
 
         protected bool SetField<T>(ref T field, T value, string propertyName)

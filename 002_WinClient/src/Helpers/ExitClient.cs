@@ -2,10 +2,10 @@ using System;
 using System.Threading.Tasks;
 using System.Windows;
 using CommunityToolkit.Mvvm.DependencyInjection;
+using NLog;
 using WinClient.Common;
 using WinClient.Services.VPN;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.Helpers {
     /// <summary>
@@ -13,10 +13,10 @@ namespace WinClient.Helpers {
     /// disposes the services (tray icon, kill switch, analytics...).
     /// </summary>
     public static class ExitClient {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public static void Run(string source) {
-            _tigger.Info($"Exit client requested by {source}");
+            _logger.Info($"Exit client requested by {source}");
 
             Task.Run(async () => {
                 try {
@@ -25,7 +25,7 @@ namespace WinClient.Helpers {
                         await serviceVpn.Disconnect().ConfigureAwait(false);
                     }
                 } catch (Exception e) {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
 
                 Executers.ExecuteInUiThreadSync(() => Application.Current?.Shutdown());

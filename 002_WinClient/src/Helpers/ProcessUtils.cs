@@ -3,13 +3,13 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using NLog;
 using NamedPipeWrapper;
 using WinClient.Common;
-using WinClient.Tiger;
 
 namespace WinClient.Helpers {
     public static class ProcessUtils {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Opens the URL through the shell so the default handler picks it; an empty URL is logged
@@ -17,7 +17,7 @@ namespace WinClient.Helpers {
         /// </summary>
         public static void StartBrowser(string url) {
             if (string.IsNullOrEmpty(url)) {
-                _tigger.Warn("Unable to open empty URL");
+                _logger.Warn("Unable to open empty URL");
 
                 return;
             }
@@ -34,12 +34,12 @@ namespace WinClient.Helpers {
                 const int ERROR_NO_ASSOCIATION = 1155;
 
                 if (ex.NativeErrorCode == ERROR_NO_ASSOCIATION) {
-                    _tigger.Warn("User has not any internet browsers installed");
+                    _logger.Warn("User has not any internet browsers installed");
                 } else {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                 }
             } catch (Exception ex) {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -66,11 +66,11 @@ namespace WinClient.Helpers {
                             p.Kill();
                             p.WaitForExit();
                         } catch (Exception ex) {
-                            _tigger.Error(ex);
+                            _logger.Error(ex);
                         }
                     });
             } catch (Exception ex) {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -88,7 +88,7 @@ namespace WinClient.Helpers {
 
                 client.Stop();
             } catch (Exception ex) {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
         }
 
@@ -106,7 +106,7 @@ namespace WinClient.Helpers {
 
                 Process.Start(startInfo);
             } catch (Exception ex) {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 

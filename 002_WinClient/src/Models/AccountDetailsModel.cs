@@ -4,6 +4,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.Common.Entities.Customer;
 using WinClient.Common;
 using WinClient.Helpers;
@@ -11,7 +12,6 @@ using WinClient.Messages;
 using WinClient.Providers;
 using WinClient.Resources;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.Models
 {
@@ -49,7 +49,7 @@ namespace WinClient.Models
             }
         }
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private readonly object _syncObject = new object();
 
@@ -99,7 +99,7 @@ namespace WinClient.Models
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                 }
             }
         }

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Interfaces;
 using WinClient.Helpers;
@@ -14,7 +15,6 @@ using WinClient.Messages;
 using WinClient.Serenity;
 using WinClient.Services.Update;
 using WinClient.Services.TrayApp;
-using WinClient.Tiger;
 using WinClient.View;
 
 namespace WinClient.Models
@@ -25,7 +25,7 @@ namespace WinClient.Models
         private readonly IWindowHelper _windowHelper;
         private readonly IServiceUpdate _serviceUpdate;
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public AppLanguagesModel(IConfig config, IWindowHelper windowHelper, IServiceUpdate serviceUpdate)
         {
@@ -83,7 +83,7 @@ namespace WinClient.Models
 
                     var oldCultureInfo = Thread.CurrentThread.CurrentUICulture;
 
-                    _tigger.Trace($"Language change [{oldCultureInfo.Name}] to [{newChecked.Culture.Name}]");
+                    _logger.Trace($"Language change [{oldCultureInfo.Name}] to [{newChecked.Culture.Name}]");
 
                     Thread.CurrentThread.CurrentUICulture = newChecked.Culture;
                     Thread.CurrentThread.CurrentCulture = newChecked.Culture;
@@ -110,7 +110,7 @@ namespace WinClient.Models
                         }
                         catch (Exception e)
                         {
-                            _tigger.Warn(e);
+                            _logger.Warn(e);
                         }
                     }
 

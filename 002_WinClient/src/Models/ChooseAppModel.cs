@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using NLog;
 using WinClient.Common.Helpers;
 using WinClient.Controls.SmartRoute.AppList;
 using WinClient.ThreadExecuters;
@@ -23,7 +24,7 @@ namespace WinClient.Models
 
         public override string Title => Localization.AddApps;
 
-        private readonly Tiger.Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private string _lastSelectedDir = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
 
@@ -124,7 +125,7 @@ namespace WinClient.Models
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -148,7 +149,7 @@ namespace WinClient.Models
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
                 finally
                 {
@@ -207,7 +208,7 @@ namespace WinClient.Models
                 }
                 catch (Exception e)
                 {
-                    _tigger.Warn(e.Message);
+                    _logger.Warn(e.Message);
                 }
             }
 

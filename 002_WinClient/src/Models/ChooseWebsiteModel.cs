@@ -7,13 +7,13 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Threading;
+using NLog;
 using WinClient.Common;
 using WinClient.Controls.SmartRoute.WebList;
 using WinClient.Messages;
 using WinClient.Models.Caches;
 using WinClient.Resources;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.Models
 {
@@ -24,7 +24,7 @@ namespace WinClient.Models
 	public class ChooseWebsiteModel : ChooseAppWebBaseModel
 	{
 		private readonly SplitTunnelingCache _splitTunnelingSettings;
-		private readonly static Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+		private readonly static Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 		private string _addressInput;
 		private bool _hasError;
 		private bool _savedBeforeSave;
@@ -186,7 +186,7 @@ namespace WinClient.Models
 				}
 				catch (Exception input)
 				{
-					_tigger.Error(input);
+					_logger.Error(input);
 				}
 			}, DispatcherPriority.Normal);
 		}
@@ -227,7 +227,7 @@ namespace WinClient.Models
 			}
 			catch (Exception input)
 			{
-				_tigger.Warn(input);
+				_logger.Warn(input);
 				return string.Empty;
 			}
 		}

@@ -4,13 +4,13 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities.Customer;
 using WinClient.Common.Interfaces;
 using WinClient.Messages;
 using WinClient.Serenity;
-using WinClient.Tiger;
 
 namespace WinClient.Providers
 {
@@ -23,7 +23,7 @@ namespace WinClient.Providers
         
         private readonly IConfig _config;
         private readonly IBackendSynchronousRequestsService _backendService;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private CustomerType? _currentCustomerType;
 
@@ -44,7 +44,7 @@ namespace WinClient.Providers
             var customerData = (await _backendService.GetCustomerData().ConfigureAwait(false))?.Data;
             if (customerData == null)
             {
-                _tigger.Warn("Customer data is null");
+                _logger.Warn("Customer data is null");
                 _currentCustomerType = this.GetCustomerType();
                 return;
             }
@@ -172,7 +172,7 @@ namespace WinClient.Providers
                     }
                     catch (Exception ex)
                     {
-                        _tigger.Error(ex);
+                        _logger.Error(ex);
                     }
                 }
             }

@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.Common;
 using WinClient.Messages;
 using WinClient.Providers;
@@ -10,7 +11,7 @@ namespace WinClient.Serenity;
 public sealed class BackendEventBroadcaster(CustomerInfoProvider customerInfo) : IDisposable
 {
     private readonly CustomerInfoProvider _customerInfo = customerInfo;
-    private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     
     /// <summary>
     /// Unsubscribing first keeps repeated calls from attaching the handler twice, which would send
@@ -66,7 +67,7 @@ public sealed class BackendEventBroadcaster(CustomerInfoProvider customerInfo) :
         }
         catch(Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -82,7 +83,7 @@ public sealed class BackendEventBroadcaster(CustomerInfoProvider customerInfo) :
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
     

@@ -1,3 +1,4 @@
+using NLog;
 using WinClient.Common;
 using Cometd.Bayeux.Client;
 using Cometd.Bayeux;
@@ -6,7 +7,7 @@ namespace WinClient.Serenity;
 
 internal class LogListener : IMessageListener
 {
-    private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     /// <summary>
     /// Messages are received and ignored; the logger field is unused here.

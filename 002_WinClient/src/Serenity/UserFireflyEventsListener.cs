@@ -1,6 +1,7 @@
 using Cometd.Bayeux;
 using Cometd.Bayeux.Client;
 using Cometd.Client;
+using NLog;
 using Newtonsoft.Json;
 using WinClient.Common;
 using WinClient.Common.Interfaces;
@@ -8,7 +9,6 @@ using WinClient.Common.Entities.Customer;
 using WinClient.Helpers;
 using WinClient.Providers;
 using WinClient.Services.Session;
-using WinClient.Tiger;
 
 namespace WinClient.Serenity;
 
@@ -17,14 +17,14 @@ public sealed class UserFireflyEventsListener(IConfig config, ISession session, 
     private readonly IConfig _config = config;
     private readonly ISession _session = session;
     private readonly CustomerInfoProvider _customerInfoProvider = customerInfoProvider;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public void Subscribe(BayeuxClient client)
     {
         // Without an authorized session no channel is joined and the listener stays idle.
         if (!_session.IsAuthorized)
         {
-            _tigger.Warn("UserFireflyEventsListener Subscribe canceled - username is null");
+            _logger.Warn("UserFireflyEventsListener Subscribe canceled - username is null");
             return;
         }
 
@@ -42,7 +42,7 @@ public sealed class UserFireflyEventsListener(IConfig config, ISession session, 
         }
         catch (System.Exception e)
         {
-            _tigger.Warn(e);
+            _logger.Warn(e);
         }
     }
     
@@ -85,7 +85,7 @@ public sealed class UserFireflyEventsListener(IConfig config, ISession session, 
         }
         catch (System.Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
 
         try
@@ -95,7 +95,7 @@ public sealed class UserFireflyEventsListener(IConfig config, ISession session, 
         }
         catch (System.Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 }

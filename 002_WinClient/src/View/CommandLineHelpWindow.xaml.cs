@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using Tigger = WinClient.Tiger.Tigger;
+using NLog;
 
 namespace WinClient.View;
 
@@ -38,7 +38,7 @@ public partial class CommandLineHelpWindow : INotifyPropertyChanged
 
     #region fields
 
-    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     #endregion
 
@@ -50,7 +50,7 @@ public partial class CommandLineHelpWindow : INotifyPropertyChanged
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
             Body = string.Empty;
         }
 

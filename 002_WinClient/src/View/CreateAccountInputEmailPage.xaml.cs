@@ -1,16 +1,16 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using NLog;
 using WinClient.Extensions;
 using WinClient.Helpers;
-using WinClient.Tiger;
 using WinClient.ViewModel;
 
 namespace WinClient.View;
 
 public partial class CreateAccountInputEmailPage : Page
 {
-    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public CreateAccountInputEmailPage()
     {
@@ -74,7 +74,7 @@ public partial class CreateAccountInputEmailPage : Page
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         finally
         {

@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Windows.Threading;
-using WinClient.Tiger;
+using NLog;
 using WinClient.API;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -57,7 +57,7 @@ namespace WinClient.View
             }
         }
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public CurrentStateWindow()
         {
@@ -214,7 +214,7 @@ namespace WinClient.View
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
             }
         }
 
@@ -233,7 +233,7 @@ namespace WinClient.View
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
             }
         }
 
@@ -405,7 +405,7 @@ namespace WinClient.View
             }
             catch (Exception e1)
             {
-                _tigger.Warn(e1);
+                _logger.Warn(e1);
             }
         }
 

@@ -1,10 +1,10 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using NLog;
 using WinClient.Extensions;
 using WinClient.Helpers;
 using WinClient.Styles.Windows;
-using WinClient.Tiger;
 using WinClient.ViewModel;
 
 namespace WinClient.View;
@@ -15,7 +15,7 @@ public partial class LoginWindow : AppWindow
     /// Logger bound to this class; every paste failure below is reported here instead of reaching
     /// the user.
     /// </summary>
-    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     /// <summary>
     /// Set while the password box re-pastes the cleaned text itself, so the nested pasting event it
@@ -87,7 +87,7 @@ public partial class LoginWindow : AppWindow
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         finally
         {
@@ -187,7 +187,7 @@ public partial class LoginWindow : AppWindow
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         finally
         {

@@ -1,15 +1,15 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.Messages;
 using WinClient.Styles.Windows;
-using WinClient.Tiger;
 
 namespace WinClient.View;
 
 public partial class LogoutWindow : AppWindow
 {
     private readonly string _owner;
-    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     /// <summary>
     /// owner is the name of the window that opened the dialog; only SettingsWindow suppresses

@@ -5,9 +5,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.Messages;
 using WinClient.Styles.Windows;
-using WinClient.Tiger;
 using WinClient.ViewModel;
 using Duration = System.Windows.Duration;
 
@@ -15,7 +15,7 @@ namespace WinClient.View;
 
 public partial class SettingsWindow : AppWindow
 {
-    private readonly Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     /// <summary>
     /// curr is -1 until the first selection; prev starts at 0, so selecting tab 0 first plays no
@@ -152,7 +152,7 @@ public partial class SettingsWindow : AppWindow
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 }

@@ -8,6 +8,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using Newtonsoft.Json;
 using WinClient.API.Interfaces;
 using WinClient.Common;
@@ -17,7 +18,6 @@ using WinClient.Messages;
 using WinClient.Resources;
 using WinClient.Services.ClientColors;
 using WinClient.Services.Snowplow;
-using WinClient.Tiger;
 namespace WinClient.ViewModel
 {
   /// <summary>
@@ -26,7 +26,7 @@ namespace WinClient.ViewModel
   /// </summary>
   public class CreateAccountViewModel : ObservableObject
   {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private bool _isLoading;
     private string _email = string.Empty;
     private string _error = string.Empty;
@@ -34,7 +34,7 @@ namespace WinClient.ViewModel
     private bool _isEmailSent;
     private readonly IBackendService _backendService;
     private readonly ISnowplowService _snowplowService;
-    private readonly IClientColors _clientColors = (IClientColors) new ClientColors(Application.Current?.Resources, ApplicationDataManager.Instance.GetCurrentClassTigger());
+    private readonly IClientColors _clientColors = (IClientColors) new ClientColors(Application.Current?.Resources, ApplicationDataManager.Instance.GetCurrentClassLogger());
     /// <summary>
     /// Ticks once per second while the resend wait is active. IsEnabled is the test for "still
     /// waiting".
@@ -150,7 +150,7 @@ namespace WinClient.ViewModel
         this.ErrorBackground = this._clientColors.GetByName("ErrorMessage.Background");
         if (string.IsNullOrEmpty(this.Email))
         {
-          this._tigger.Warn(Localization.EmailIncorrect);
+          this._logger.Warn(Localization.EmailIncorrect);
           this.Error = Localization.EmailIncorrect;
         }
         else
@@ -159,12 +159,12 @@ namespace WinClient.ViewModel
           string email = this.Email.Trim();
           if (!this.IsValidEmail(email))
           {
-            this._tigger.Warn(Localization.EmailIncorrect);
+            this._logger.Warn(Localization.EmailIncorrect);
             this.Error = Localization.EmailIncorrect;
           }
           else if (this._emailSentLess30secondsTimer.IsEnabled)
           {
-            this._tigger.Warn("Email resend available in 30 seconds");
+            this._logger.Warn("Email resend available in 30 seconds");
             // Format arguments: {0} is the fixed 30-second wait and {1} is the seconds remaining,
             // e.g. 30 and 12.
             this.Error = string.Format(Localization.EmailResendAvailable30seconds, (object) 30, (object) this._left);
@@ -191,7 +191,7 @@ namespace WinClient.ViewModel
               }
               else if (!string.IsNullOrEmpty(((BaseModel) createFreemium).Error))
               {
-                this._tigger.Warn(((BaseModel) createFreemium).Error);
+                this._logger.Warn(((BaseModel) createFreemium).Error);
                 this.Error = ((BaseModel) createFreemium).Error;
               }
               else
@@ -202,7 +202,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._tigger.Error<Exception>(ex);
+        this._logger.Error<Exception>(ex);
         this.Error = Localization.UnfortunatelyWeCannotRegisterThisEmail;
       }
       finally
@@ -251,7 +251,7 @@ namespace WinClient.ViewModel
       {
         if (this._emailSentLess30secondsTimer.IsEnabled)
         {
-          this._tigger.Warn("Email resend available in 30 seconds");
+          this._logger.Warn("Email resend available in 30 seconds");
           this.Error = string.Format(Localization.EmailResendAvailable30seconds, (object) 30, (object) this._left);
           this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
         }
@@ -265,7 +265,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._tigger.Error<Exception>(ex);
+        this._logger.Error<Exception>(ex);
         this.Error = Localization.UnfortunatelyWeCannotRegisterThisEmail;
       }
     }
@@ -290,7 +290,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._tigger.Warn<Exception>(ex);
+        this._logger.Warn<Exception>(ex);
       }
       return false;
     }

@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.API;
 using WinClient.API.Interfaces;
 using WinClient.Common;
@@ -42,7 +43,6 @@ using WinClient.Services.TrayApp;
 using WinClient.Services.Update;
 using WinClient.Services.VPN;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 using WinClient.View;
 using WinClient.VPN;
 
@@ -74,7 +74,7 @@ public class CurrentStateViewModel : ObservableObject
     private readonly IBackendSynchronousRequestsService _backend;
     private readonly CustomerInfoProvider _customerInfo;
     private readonly SplitTunnelingCache _splitTunnelingCache;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private readonly SemaphoreSlim _connectLock = new(1, 1);
     private CancellationTokenSource _connectCancellation = new();
@@ -416,7 +416,7 @@ public class CurrentStateViewModel : ObservableObject
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
             finally
             {
@@ -479,7 +479,7 @@ public class CurrentStateViewModel : ObservableObject
         var servers = await _serversList.Get(_customerInfo.GetCustomerType()).ConfigureAwait(false);
         if (servers == null)
         {
-            _tigger.Warn("Servers list is empty");
+            _logger.Warn("Servers list is empty");
             return;
         }
 
@@ -657,7 +657,7 @@ public class CurrentStateViewModel : ObservableObject
 
             if (_serviceVpn.CurrentState != VPNState.Connected)
             {
-                _tigger.Warn($"Connect failed: {_serviceVpn.ErrorReason}");
+                _logger.Warn($"Connect failed: {_serviceVpn.ErrorReason}");
                 await StopProtection(reconnect).ConfigureAwait(false);
                 _snowplow.TrackConnection("ConnectionTrackEvent", server.City, server.Name, reconnect ? "reconnect" : "user", _config.VPNType, "failure");
                 _notifyIcon.ShowBalloon(Localization.ErrorEstablishingConnectionMessage, NotifyIconWpf.BalloonIcon.Error, Localization.ErrorEstablishingConnection);
@@ -685,7 +685,7 @@ public class CurrentStateViewModel : ObservableObject
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
             await StopProtection(reconnect).ConfigureAwait(false);
         }
         finally
@@ -711,7 +711,7 @@ public class CurrentStateViewModel : ObservableObject
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
         finally
         {
@@ -897,7 +897,7 @@ public class CurrentStateViewModel : ObservableObject
     /// </summary>
     private void Run(Func<Task> job)
     {
-        Task.Run(job).ContinueWith(t => _tigger.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
+        Task.Run(job).ContinueWith(t => _logger.Error(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
     }
 
     #endregion

@@ -6,6 +6,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -17,7 +18,6 @@ using WinClient.Services.KillSwitch;
 using WinClient.Services.Snowplow;
 using WinClient.Services.TrayApp;
 using WinClient.Services.VPN;
-using WinClient.Tiger;
 
 namespace WinClient.ViewModel;
 
@@ -33,7 +33,7 @@ public class LoginViewModel : ObservableObject
     private readonly IServiceKillSwitch _serviceKillSwitch;
     private readonly ISnowplowService _snowplowService;
     private readonly IWindowHelper _windowHelper;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private string _login = string.Empty;
     private string _password = string.Empty;
@@ -71,7 +71,7 @@ public class LoginViewModel : ObservableObject
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
             // The exception is logged and then rethrown, so a failure in subscription or
             // auto-login still aborts construction.
             throw;
@@ -179,7 +179,7 @@ public class LoginViewModel : ObservableObject
             // This check runs first so that Trim is never called on a null value.
             if (string.IsNullOrEmpty(Login) || string.IsNullOrEmpty(Password))
             {
-                _tigger.Warn(Localization.UsernameOrPasswordEmpty);
+                _logger.Warn(Localization.UsernameOrPasswordEmpty);
                 Error = Localization.UsernameOrPasswordEmpty;
                 return;
             }
@@ -191,7 +191,7 @@ public class LoginViewModel : ObservableObject
             // rejected. The trimmed values are the ones sent and saved.
             if (string.IsNullOrEmpty(password) || string.IsNullOrEmpty(login))
             {
-                _tigger.Warn(Localization.UsernameOrPasswordEmpty);
+                _logger.Warn(Localization.UsernameOrPasswordEmpty);
                 Error = Localization.UsernameOrPasswordEmpty;
                 return;
             }
@@ -208,7 +208,7 @@ public class LoginViewModel : ObservableObject
                 !string.IsNullOrEmpty(answer.Reason))
             {
                 Error = answer.Reason;
-                _tigger.Warn($"Login ConnectExecute error: {Error}");
+                _logger.Warn($"Login ConnectExecute error: {Error}");
 
                 return;
             }
@@ -237,11 +237,11 @@ public class LoginViewModel : ObservableObject
             // This is reached on a null reply, or a reply that has no error and no token or
             // username.
             Error = Localization.ConnectionFailedPleaseTryAgainLater;
-            _tigger.Warn($"Login ConnectExecute error: {Error}");
+            _logger.Warn($"Login ConnectExecute error: {Error}");
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
             Error = Localization.UnableConnectAtThisMomentPleaseTryAgainLater;
         }
         finally

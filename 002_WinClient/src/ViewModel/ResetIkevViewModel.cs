@@ -8,9 +8,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 using WinClient.View;
 
 namespace WinClient.ViewModel;
@@ -22,7 +22,7 @@ namespace WinClient.ViewModel;
 public class ResetIkevViewModel : ObservableObject
 {
     private bool _isRunCheckSystemFiles;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private bool _isLoading;
     private readonly INotifyIconService _notifyIconService;
 
@@ -72,7 +72,7 @@ public class ResetIkevViewModel : ObservableObject
 
     private async Task ResetIkevExecute()
     {
-        _tigger.Info("Start reset network settings Execute");
+        _logger.Info("Start reset network settings Execute");
         IsLoading = true;
 
         try
@@ -82,7 +82,7 @@ public class ResetIkevViewModel : ObservableObject
             // Win32Exception, which is caught below.
             if (!File.Exists(filename))
             {
-                _tigger.Warn("Reset tools not found! Please reinstall software");
+                _logger.Warn("Reset tools not found! Please reinstall software");
             }
 
             // Find returns null when no window carries this tag, which ends in the general catch,
@@ -113,11 +113,11 @@ public class ResetIkevViewModel : ObservableObject
         }
         catch (Win32Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         finally
         {

@@ -12,6 +12,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using Newtonsoft.Json;
 using WinClient.Common.Entities.Customer;
 using WinClient.Common.Enums;
@@ -30,7 +31,6 @@ using WinClient.Services.Snowplow;
 using WinClient.Services.TrayApp;
 using WinClient.Services.Update;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 using WinClient.VPN;
 using WinClient.View;
 using WinClient.View.SplitTunneling;
@@ -43,7 +43,7 @@ namespace WinClient.ViewModel
 {
     public class SettingsViewModel : ObservableObject
     {
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         #region private-fields
 
@@ -969,7 +969,7 @@ namespace WinClient.ViewModel
                          }
                          catch (Exception exception)
                          {
-                             _tigger.Error(exception);
+                             _logger.Error(exception);
                          }
 
                          Executers.ExecuteInUiThreadSync(() =>
@@ -998,7 +998,7 @@ namespace WinClient.ViewModel
                                                                 }
                                                                 catch (Exception exception)
                                                                 {
-                                                                    _tigger.Error(exception);
+                                                                    _logger.Error(exception);
                                                                 }
                                                             });
 
@@ -1028,7 +1028,7 @@ namespace WinClient.ViewModel
                                                                                }
                                                                                catch (Exception exception)
                                                                                {
-                                                                                   _tigger.Error(exception);
+                                                                                   _logger.Error(exception);
                                                                                }
                                                                            });
 
@@ -1082,7 +1082,7 @@ namespace WinClient.ViewModel
                                                                          }
                                                                          catch (Exception e)
                                                                          {
-                                                                             _tigger.Error(e);
+                                                                             _logger.Error(e);
                                                                              Executers.ExecuteInUiThreadSync(() =>
                                                                                                              {
                                                                                                                  var wndSettings = Application.Current.Windows.OfType<SettingsWindow>().FirstOrDefault();
@@ -1263,11 +1263,11 @@ namespace WinClient.ViewModel
                                                                                    SelectedKillSwitchApps.Add(new ApplicationListItem(app));
                                                                                }
                                                                            }
-                                                                           _tigger.Trace("The import was successful.");
+                                                                           _logger.Trace("The import was successful.");
                                                                        }
                                                                        catch (Exception ex)
                                                                        {
-                                                                           _tigger.Warn(ex);
+                                                                           _logger.Warn(ex);
                                                                            Executers.ExecuteInUiThreadSync(() =>
                                                                                                            {
                                                                                                                var wndSettings = Application.Current.Windows.OfType<SettingsWindow>().FirstOrDefault();
@@ -1291,11 +1291,11 @@ namespace WinClient.ViewModel
                                                                                  }
                                                                                  catch (Win32Exception e)
                                                                                  {
-                                                                                     _tigger.Warn(e);
+                                                                                     _logger.Warn(e);
                                                                                  }
                                                                                  catch (Exception e)
                                                                                  {
-                                                                                     _tigger.Error(e);
+                                                                                     _logger.Error(e);
                                                                                  }
                                                                              });
 
@@ -1322,7 +1322,7 @@ namespace WinClient.ViewModel
                                                                          }
                                                                          catch (Exception e)
                                                                          {
-                                                                             _tigger.Error(e);
+                                                                             _logger.Error(e);
                                                                          }
                                                                      });
 
@@ -1353,7 +1353,7 @@ namespace WinClient.ViewModel
                                                                    }
                                                                    catch (Exception exception)
                                                                    {
-                                                                       _tigger.Warn(exception);
+                                                                       _logger.Warn(exception);
                                                                    }
 
                                                                    AppDataVisible = true;
@@ -1458,7 +1458,7 @@ namespace WinClient.ViewModel
                     }
                     catch (Exception e)
                     {
-                        _tigger.Warn(e);
+                        _logger.Warn(e);
                     }
                 }
 
@@ -1466,7 +1466,7 @@ namespace WinClient.ViewModel
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -1496,7 +1496,7 @@ namespace WinClient.ViewModel
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                     var message = string.Format(Localization.ErrorAddingAppIntoStartup, AboutApp.AppName);
                     _windowHelper.Message(message, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Warning);
                 }
@@ -1701,7 +1701,7 @@ namespace WinClient.ViewModel
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 _snowplowService.TrackApplication("SaveSettingsTrackEvent", "failure", "");
             }
         }
@@ -1756,7 +1756,7 @@ namespace WinClient.ViewModel
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -1776,7 +1776,7 @@ namespace WinClient.ViewModel
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 _snowplowService.TrackApplication("SaveSettingsTrackEvent", "failure", "");
             }
         }
@@ -1872,7 +1872,7 @@ namespace WinClient.ViewModel
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 throw;
             }
         }
@@ -1911,7 +1911,7 @@ namespace WinClient.ViewModel
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                     Executers.ExecuteInUiThreadSync(() =>
                                                     {
                                                         var wnd = Application.Current.Windows.OfType<SettingsWindow>()

@@ -1,4 +1,5 @@
 using System.Globalization;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
 using WinClient.KillSwitch.Helpers;
@@ -7,7 +8,7 @@ namespace WinClient.KillSwitch.Entities;
 
 internal class FilterEngine
 {
-    protected readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    protected readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private IntPtr _engineHandle = IntPtr.Zero;
 
@@ -32,7 +33,7 @@ internal class FilterEngine
         DllHelper.InitDll(applicationFolderPath, "TorneriaVPN.KillSwitch.Library.dll");
         
         var result = NativeMethods.FilterEngineOpen(ref _engineHandle);
-        _tigger.Trace($"OpenEngine result {result}: engineHandle {_engineHandle}");
+        _logger.Trace($"OpenEngine result {result}: engineHandle {_engineHandle}");
     }
 
     /// <summary>
@@ -50,6 +51,6 @@ internal class FilterEngine
         var result = NativeMethods.FilterEngineClose(_engineHandle);
         _engineHandle = IntPtr.Zero;
         _listFilterGuidWithoutBlock.Clear();
-        _tigger.Trace($"CloseEngine result: {result.ToString(CultureInfo.InvariantCulture)}");
+        _logger.Trace($"CloseEngine result: {result.ToString(CultureInfo.InvariantCulture)}");
     }
 }

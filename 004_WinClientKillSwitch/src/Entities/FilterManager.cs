@@ -7,7 +7,6 @@ using System.Threading;
 using WinClient.Common.Enums;
 using WinClient.Common.Helpers;
 using WinClient.KillSwitch.Helpers;
-using WinClient.Tiger;
 using WinClient.VPN;
 
 namespace WinClient.KillSwitch.Entities;
@@ -87,7 +86,7 @@ internal class FilterManager : FilterEngine
         appsList ??= [];
         if (!appsList.Any())
         {
-            _tigger.Warn("[KS] No block apps");
+            _logger.Warn("[KS] No block apps");
             return;
         }
 
@@ -371,7 +370,7 @@ internal class FilterManager : FilterEngine
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -385,7 +384,7 @@ internal class FilterManager : FilterEngine
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -407,7 +406,7 @@ internal class FilterManager : FilterEngine
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -498,11 +497,11 @@ internal class FilterManager : FilterEngine
         }
         catch (DnsResponseException)
         {
-            _tigger.Warn($"DNS query about server [{hostName}] failed");
+            _logger.Warn($"DNS query about server [{hostName}] failed");
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
     }
 
@@ -552,7 +551,7 @@ internal class FilterManager : FilterEngine
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -564,7 +563,7 @@ internal class FilterManager : FilterEngine
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
             return false;
         }
     }
@@ -575,7 +574,7 @@ internal class FilterManager : FilterEngine
         {
             if (filterGuid == Guid.Empty)
             {
-                _tigger.Warn("Error in DeleteByGuid. Guid is empty!!!");
+                _logger.Warn("Error in DeleteByGuid. Guid is empty!!!");
                 return;
             }
 
@@ -584,12 +583,12 @@ internal class FilterManager : FilterEngine
             var result = NativeMethods.FilterDeleteByGuid(Handle, filterGuid);
             if (result != 0)
             {
-                _tigger.Warn("Error DeleteByGuid for " + filterGuid);
+                _logger.Warn("Error DeleteByGuid for " + filterGuid);
             }
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -600,7 +599,7 @@ internal class FilterManager : FilterEngine
         {
             if (!File.Exists(file))
             {
-                _tigger.Warn("[KS] File not found: " + file);
+                _logger.Warn("[KS] File not found: " + file);
                 continue;
             }
 

@@ -1,5 +1,6 @@
+using NLog;
+
 using Microsoft.Win32;
-using WinClient.Tiger;
 
 namespace WinClient.KillSwitch.Helpers;
 internal static class RegistryHelper
@@ -8,7 +9,7 @@ internal static class RegistryHelper
     /// Sets DisableIKENameEkuCheck to 1 under RasMan parameters; needs write access to HKLM, and
     /// failures are only logged.
     /// </summary>
-    internal static void AddRegistryKeyToWorkIKEv2(Tigger logger)
+    internal static void AddRegistryKeyToWorkIKEv2(Logger logger)
     {
         try
         {

@@ -1,10 +1,10 @@
 using System.Runtime.InteropServices;
 using System.Text;
+using NLog;
 using NtApiDotNet;
 using WinClient.Common;
 using WinClient.SplitTunneling.Data;
 using WinClient.SplitTunneling.WinApi;
-using WinClient.Tiger;
 
 namespace WinClient.SplitTunneling.Wfp;
 
@@ -14,7 +14,7 @@ namespace WinClient.SplitTunneling.Wfp;
 /// </summary>
 internal class WfpSplitTunnelingApplications : WfpSplitTunnelingBase
 {
-    private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public WfpSplitTunnelingApplications(SafeFwpmEngineHandle engine, SplitTunnelSettings settings,
         ICollection<ulong> historyFilters) : base(engine, settings, historyFilters)
@@ -43,14 +43,14 @@ internal class WfpSplitTunnelingApplications : WfpSplitTunnelingBase
             // the remaining apps.
             if (!File.Exists(path))
             {
-                _tigger.Trace("[ST] File not found: " + path);
+                _logger.Trace("[ST] File not found: " + path);
                 continue;
             }
 
             var fileApiResult = FirewallMethods.FwpmGetAppIdFromFileName0(path, out var appIdBuffer);
             if (fileApiResult != Win32Error.ERROR_SUCCESS)
             {
-                _tigger.Warn($"[ST] FwpmGetAppIdFromFileName0 {fileApiResult} error to get appId: {path}");
+                _logger.Warn($"[ST] FwpmGetAppIdFromFileName0 {fileApiResult} error to get appId: {path}");
                 continue;
             }
 

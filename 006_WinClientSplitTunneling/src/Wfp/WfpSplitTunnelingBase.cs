@@ -1,10 +1,10 @@
 using System.Runtime.InteropServices;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Exceptions;
 using WinClient.Common.Helpers;
 using WinClient.SplitTunneling.Data;
 using WinClient.SplitTunneling.WinApi;
-using WinClient.Tiger;
 
 namespace WinClient.SplitTunneling.Wfp;
 
@@ -14,7 +14,7 @@ namespace WinClient.SplitTunneling.Wfp;
 /// </summary>
 internal abstract class WfpSplitTunnelingBase : IDisposable
 {
-    private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private readonly SafeFwpmEngineHandle _engine;
     private readonly ICollection<ulong> _historyFilters;
@@ -52,7 +52,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             if (!TunnelDown())
             {
                 // TunnelDown always returns true as written, so this branch is never reached.
-                _tigger.Warn("Unable turn tunneling UP, because DOWN failed");
+                _logger.Warn("Unable turn tunneling UP, because DOWN failed");
                 return;
             }
 
@@ -114,7 +114,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             // ahead.
             if (apiResult != Win32Error.ERROR_SUCCESS && apiResult != Win32Error.FWP_E_FLTENUM_POST_IKEEXT_METHOD)
             {
-                _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterCreateEnumHandle0)}",
+                _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterCreateEnumHandle0)}",
                     apiResult));
                 return;
             }
@@ -145,7 +145,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
                     {
                         apiResult = FirewallMethods.FwpmFilterDeleteById0(_engine, structure.filterId);
                         if (apiResult != Win32Error.ERROR_SUCCESS)
-                            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}",
+                            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}",
                                 apiResult));
                     }
                 }
@@ -157,7 +157,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             {
                 apiResult = FirewallMethods.FwpmFilterDestroyEnumHandle0(_engine, enumPtr);
                 if (apiResult != Win32Error.ERROR_SUCCESS)
-                    _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDestroyEnumHandle0)}",
+                    _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDestroyEnumHandle0)}",
                         apiResult));
             }
         }
@@ -167,7 +167,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
     {
         var i = FirewallMethods.FwpmSubLayerDeleteByKey0(_engine, SubLayerKey);
         if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_SUBLAYER_NOT_FOUND)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerDeleteByKey0)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerDeleteByKey0)}", i));
     }
 
     private void FwpmFilterDeleteById()
@@ -177,9 +177,9 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         {
             var i = FirewallMethods.FwpmFilterDeleteById0(_engine, historyFilter);
             if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_FILTER_NOT_FOUND)
-                _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}", i));
+                _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}", i));
 
-            _tigger.Trace($"* Filter [{historyFilter}] has removed");
+            _logger.Trace($"* Filter [{historyFilter}] has removed");
             // The id is dropped even after a failed delete, so it is not retried.
             _historyFilters.Remove(historyFilter);
         }
@@ -189,7 +189,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
     {
         var i = FirewallMethods.FwpmProviderContextDeleteByKey0(_engine, ProviderContextKey);
         if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_CONTEXT_NOT_FOUND)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextDeleteByKey0)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextDeleteByKey0)}", i));
     }
 
     private void FwpmCalloutDeleteByKey()
@@ -200,7 +200,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
         var i = FirewallMethods.FwpmCalloutDeleteByKey0(_engine, CalloutKey);
         if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_CALLOUT_NOT_FOUND)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutDeleteByKey0)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutDeleteByKey0)}", i));
     }
 
     private void FwpmSubLayerAdd()
@@ -215,7 +215,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         var i = FirewallMethods.FwpmSubLayerAdd0(_engine, in subLayer, SafeHGlobalBuffer.Null);
         // A sublayer that already exists is accepted as well as success.
         if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_ALREADY_EXISTS)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerAdd0)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerAdd0)}", i));
     }
 
     private void FwpmProviderContextAdd()
@@ -239,7 +239,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         var i = FirewallMethods.FwpmProviderContextAdd1(_engine, in providerContext, SafeHGlobalBuffer.Null,
             out var id);
         if (i != Win32Error.ERROR_SUCCESS)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextAdd1)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextAdd1)}", i));
     }
 
     private void FwpmFilterAdd()
@@ -269,11 +269,11 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
         var result = FirewallMethods.FwpmFilterAdd0(_engine, in filter, SafeHGlobalBuffer.Null, out var filterId);
         if (result != Win32Error.ERROR_SUCCESS)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterAdd0)}", result));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterAdd0)}", result));
 
         // The id is recorded even when the add failed, so teardown may try to delete an id that
         // was never issued.
-        _tigger.Trace($"* Filter [{filterId}] [{filter.displayData.description}] has added");
+        _logger.Trace($"* Filter [{filterId}] [{filter.displayData.description}] has added");
         _historyFilters.Add(filterId);
     }
 
@@ -291,7 +291,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
 
         if (i != Win32Error.ERROR_SUCCESS)
-            _tigger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutAdd0)}", i));
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutAdd0)}", i));
     }
 
     private static FWPM_DISPLAY_DATA0 GetDisplayData(string name, string applyTo)

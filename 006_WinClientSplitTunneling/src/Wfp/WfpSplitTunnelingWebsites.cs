@@ -1,10 +1,10 @@
 using System.Net;
 using System.Net.Sockets;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
 using WinClient.SplitTunneling.Data;
 using WinClient.SplitTunneling.WinApi;
-using WinClient.Tiger;
 
 namespace WinClient.SplitTunneling.Wfp;
 
@@ -14,7 +14,7 @@ namespace WinClient.SplitTunneling.Wfp;
 /// </summary>
 internal class WfpSplitTunnelingWebsites : WfpSplitTunnelingBase
 {
-    private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public WfpSplitTunnelingWebsites(SafeFwpmEngineHandle engine, SplitTunnelSettings settings,
         ICollection<ulong> historyFilters) : base(engine, settings, historyFilters)
@@ -58,7 +58,7 @@ internal class WfpSplitTunnelingWebsites : WfpSplitTunnelingBase
             }
             catch (Exception ex)
             {
-                _tigger.Warn($"[ST] Unable to resolve website {website}: {ex.Message}");
+                _logger.Warn($"[ST] Unable to resolve website {website}: {ex.Message}");
             }
         }
 

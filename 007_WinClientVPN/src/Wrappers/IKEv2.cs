@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using DotRas;
 using DotRas.Enums;
 using DotRas.Exceptions;
+using NLog;
 using WinClient.Common.Cryptography;
 using WinClient.Common.Enums;
 using WinClient.Common.Helpers;
@@ -24,7 +25,7 @@ namespace WinClient.VPN.Wrappers
         private string Server { get; }
         private string Username { get; }
         private string Password { get; }
-        private static readonly Tiger.Tigger _tigger = Common.ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
         public IKEv2(string server, string username, string password, bool defaultGateway = true)
         {
             _defaultGateway = defaultGateway;
@@ -42,11 +43,11 @@ namespace WinClient.VPN.Wrappers
 
                 if (string.IsNullOrEmpty(Server) || string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password))
                 {
-                    _tigger.Warn("Server or username are null or empty");
+                    _logger.Warn("Server or username are null or empty");
                     return new Common.Entities.ConnectResult(Common.Entities.ErrorReason.BadCredentials);
                 }
 
-                _tigger.Trace($"IKEv2 Connect to: {Server}, user: {Username.Substring(0, 1)}***");
+                _logger.Trace($"IKEv2 Connect to: {Server}, user: {Username.Substring(0, 1)}***");
 
                 //This removes all easy-to-delete files anywhere in config dir
                 ConfigDirectory.Clean();
@@ -72,7 +73,7 @@ namespace WinClient.VPN.Wrappers
                 }
                 catch (RasException rasException)
                 {
-                    _tigger.Error(rasException);
+                    _logger.Error(rasException);
                     ErrorReason = Common.Entities.ErrorReason.Timeout;
                     CurrentState = VPNState.Connecting;
                 }
@@ -82,7 +83,7 @@ namespace WinClient.VPN.Wrappers
                     ErrorReason == Common.Entities.ErrorReason.ConnectionTimeout ||
                     ErrorReason == Common.Entities.ErrorReason.ConnectingError)
                 {
-                    _tigger.Warn("Second attempt to connect IKEv2");
+                    _logger.Warn("Second attempt to connect IKEv2");
                     await Task.Delay(500).ConfigureAwait(false);
                     await Disconnect().ConfigureAwait(false);
                     await Task.Delay(500).ConfigureAwait(false);
@@ -96,7 +97,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return new Common.Entities.ConnectResult(Common.Entities.ErrorReason.ConnectingError);
@@ -175,7 +176,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return false;
@@ -183,7 +184,7 @@ namespace WinClient.VPN.Wrappers
 
         public bool CreateDevice()
         {
-            _tigger.Trace("Create IKEv2 Device");
+            _logger.Trace("Create IKEv2 Device");
 
             try
             {
@@ -197,12 +198,12 @@ namespace WinClient.VPN.Wrappers
             }
             catch (RasException ex)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
                 return false;
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
                 return false;
             }
         }
@@ -226,7 +227,7 @@ namespace WinClient.VPN.Wrappers
 
         public async Task<bool> Disconnect()
         {
-            _tigger.Trace("Start Disconnect in IKEv2 wrapper");
+            _logger.Trace("Start Disconnect in IKEv2 wrapper");
 
             var currentRasConnection = RasConnection.ActiveConnections
                 .Where(x => x?.EntryName != null && x.EntryName == VPNNAME)
@@ -246,7 +247,7 @@ namespace WinClient.VPN.Wrappers
                 }
                 catch (Exception ex)
                 {
-                    _tigger.Error(ex);
+                    _logger.Error(ex);
                 }
             }
 
@@ -271,7 +272,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return false;
@@ -279,41 +280,41 @@ namespace WinClient.VPN.Wrappers
 
         private void Dialer_DialCompleted(object sender, DialCompletedEventArgs e)
         {
-            _tigger.Trace("dialer DialCompleted");
+            _logger.Trace("dialer DialCompleted");
 
             if (e.Connected)
             {
-                _tigger.Trace("Connected!");
+                _logger.Trace("Connected!");
                 CurrentState = VPNState.Connected;
             }
             else if (e.Cancelled)
             {
                 ErrorReason = Common.Entities.ErrorReason.Canceled;
-                _tigger.Trace("Cancelled!");
+                _logger.Trace("Cancelled!");
                 CurrentState = VPNState.Error;
             }
             else if (e.TimedOut)
             {
                 ErrorReason = Common.Entities.ErrorReason.ConnectionTimeout;
-                _tigger.Trace("Connection attempt timed out!");
+                _logger.Trace("Connection attempt timed out!");
                 CurrentState = VPNState.Error;
             }
             else if (e.Error != null)
             {
                 ErrorReason = Common.Entities.ErrorReason.ConnectingError;
-                _tigger.Warn("IKEV2 Dialer_DialCompleted e.Error != null " + e.Error.ToString());
+                _logger.Warn("IKEV2 Dialer_DialCompleted e.Error != null " + e.Error.ToString());
                 CurrentState = VPNState.Error;
             }
         }
 
         private void Dialer_StateChanged(object sender, StateChangedEventArgs e)
         {
-            _tigger.Trace("Dialer state changed: " + e.State);
+            _logger.Trace("Dialer state changed: " + e.State);
 
             if (e.ErrorCode > 0)
             {
                 ErrorReason = Common.Entities.ErrorReason.ConnectingError;
-                _tigger.Trace($"Error code: {e.ErrorCode}. Message: {e.ErrorMessage}");
+                _logger.Trace($"Error code: {e.ErrorCode}. Message: {e.ErrorMessage}");
                 CurrentState = VPNState.Error;
             }
         }

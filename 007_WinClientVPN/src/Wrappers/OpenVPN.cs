@@ -8,13 +8,13 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Common.Enums;
 using WinClient.Common.Exceptions;
 using WinClient.Common.Helpers;
 using WinClient.SplitTunneling.WinApi;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers.Helpers;
 
 namespace WinClient.VPN.Wrappers
@@ -32,7 +32,7 @@ namespace WinClient.VPN.Wrappers
 
         private static string ConfigDirectory => Helpers.ConfigDirectory.Path;
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         private string _pid;
 
@@ -95,7 +95,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 return false;
             }
         }
@@ -107,11 +107,11 @@ namespace WinClient.VPN.Wrappers
                 // Checking of parameters that have to be provided in any case
                 if (string.IsNullOrEmpty(ServerIp) || string.IsNullOrEmpty(ServerName) || string.IsNullOrEmpty(Username) || string.IsNullOrEmpty(Password))
                 {
-                    _tigger.Warn("Server, or username, or password are null or empty");
+                    _logger.Warn("Server, or username, or password are null or empty");
                     return new ConnectResult(Common.Entities.ErrorReason.MissingCredentials);
                 }
 
-                _tigger.Trace($"Start OpenVPN Connect to: {ServerName}, over {Protocol} port {Port}, " +
+                _logger.Trace($"Start OpenVPN Connect to: {ServerName}, over {Protocol} port {Port}, " +
                               $"managementPort {ManagementPort}, " +
                               $"user: {Username.Substring(0, 1)}****, " +
                               $"scramble: {(!string.IsNullOrEmpty(ScrambleWord))}, " +
@@ -124,14 +124,14 @@ namespace WinClient.VPN.Wrappers
                 // failed creation stops the connect.
                 if (!CheckExist() && !CreateDevice())
                 {
-                    _tigger.Error(new ConnectionException($"Create {(UseDcoDevice.GetValueOrDefault() ? "DCO" : "TAP")} device failed"));
+                    _logger.Error(new ConnectionException($"Create {(UseDcoDevice.GetValueOrDefault() ? "DCO" : "TAP")} device failed"));
                     return new ConnectResult(Common.Entities.ErrorReason.ChangeAdapter);
                 }
 
                 // Ovpnlibrary not implement DCO logic, to avoid using Scramble and DCO in the same time - we return an error
                 if (UseDcoDevice.GetValueOrDefault() && !string.IsNullOrEmpty(ScrambleWord))
                 {
-                    _tigger.Error(new ConnectionException("Unable to use scramble and DCO in the same time"));
+                    _logger.Error(new ConnectionException("Unable to use scramble and DCO in the same time"));
                     return new ConnectResult(Common.Entities.ErrorReason.ChangeAdapter);
                 }
 
@@ -160,7 +160,7 @@ namespace WinClient.VPN.Wrappers
 
                 // The process is not disposed: its output is watched for as long as it runs.
                 {
-                    _tigger.Trace($"Running: {ovpnProcess.StartInfo.FileName} {ovpnProcess.StartInfo.Arguments}");
+                    _logger.Trace($"Running: {ovpnProcess.StartInfo.FileName} {ovpnProcess.StartInfo.Arguments}");
                     ovpnProcess.ErrorDataReceived += OnErrorDataReceived;
                     ovpnProcess.OutputDataReceived += OnOutputDataReceived;
                     ovpnProcess.EnableRaisingEvents = true;
@@ -216,7 +216,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 // The failure is cleaned up the same way as a user disconnect, so no process or
                 // routes are left behind.
                 await Disconnect().ConfigureAwait(false);
@@ -235,11 +235,11 @@ namespace WinClient.VPN.Wrappers
             // than logged as a warning.
             if (e.Data.StartsWith("Enter Management Password:", StringComparison.OrdinalIgnoreCase))
             {
-                _tigger.Trace(e.Data);
+                _logger.Trace(e.Data);
             }
             else
             {
-                _tigger.Warn($"OpenVPN Trace Error: {e.Data}");
+                _logger.Warn($"OpenVPN Trace Error: {e.Data}");
             }
         }
 
@@ -252,7 +252,7 @@ namespace WinClient.VPN.Wrappers
 
             try
             {
-                _tigger.Trace($"[{_pid}] EXE: {e.Data}");
+                _logger.Trace($"[{_pid}] EXE: {e.Data}");
 
                 string datum = e.Data;
 
@@ -292,7 +292,7 @@ namespace WinClient.VPN.Wrappers
                     }
                     catch (SocketException exception)
                     {
-                        _tigger.Error(exception);
+                        _logger.Error(exception);
                         InternalDisconnect().Wait();
                         CurrentState = VPNState.Error;
                     }
@@ -316,7 +316,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 InternalDisconnect().Wait();
                 CurrentState = VPNState.Error;
             }
@@ -337,13 +337,13 @@ namespace WinClient.VPN.Wrappers
 
         public bool CreateDevice()
         {
-            _tigger.Trace("Create OpenVPN Device");
+            _logger.Trace("Create OpenVPN Device");
             return StartTapInstallerWithArgument("create", UseDcoDevice.GetValueOrDefault() ? "dco" : "tap");
         }
 
         public bool DeleteDevice()
         {
-            _tigger.Trace("Delete OpenVPN Device");
+            _logger.Trace("Delete OpenVPN Device");
             return StartTapInstallerWithArgument("delete");
         }
 
@@ -369,7 +369,7 @@ namespace WinClient.VPN.Wrappers
                     }
                     catch (Exception exception)
                     {
-                        _tigger.Warn(exception);
+                        _logger.Warn(exception);
                     }
 
                     try
@@ -380,7 +380,7 @@ namespace WinClient.VPN.Wrappers
                     }
                     catch (Exception exception)
                     {
-                        _tigger.Warn(exception.Message);
+                        _logger.Warn(exception.Message);
                     }
 
                     ProcessVpnUtils.KillOpenVpnProcess();
@@ -396,7 +396,7 @@ namespace WinClient.VPN.Wrappers
 
         public async Task<bool> Disconnect()
         {
-            _tigger.Trace("Start OpenVPN Disconnect");
+            _logger.Trace("Start OpenVPN Disconnect");
             try
             {
                 await InternalDisconnect().ConfigureAwait(false);
@@ -407,7 +407,7 @@ namespace WinClient.VPN.Wrappers
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
                 return true;
             }
         }
@@ -459,14 +459,14 @@ namespace WinClient.VPN.Wrappers
                         // one that was removed together with an earlier entry.
                         if (error != Win32Error.NO_ERROR && err != Win32Error.ERROR_NOT_FOUND)
                         {
-                            _tigger.Warn("OpenVPN route delete error [" + err + "] route: " + entry);
+                            _logger.Warn("OpenVPN route delete error [" + err + "] route: " + entry);
                         }
                     }
                 }
             }
             catch (Exception exception)
             {
-                _tigger.Error(exception);
+                _logger.Error(exception);
             }
             finally
             {

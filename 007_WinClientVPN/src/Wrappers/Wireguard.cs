@@ -6,11 +6,11 @@ using System.Net.NetworkInformation;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Common.Entities.VPN;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers.Helpers;
 
 namespace WinClient.VPN.Wrappers;
@@ -24,7 +24,7 @@ public class Wireguard : IVPN
     private readonly string _endpoint;
     private readonly string _clientAddress;
     private readonly string _staleSessionTimeout;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private readonly string _wireguardServiceFilePath = Path.Combine(AboutApp.ExeFolder, $"{WireguardServiceProcessName}.exe");
     public static readonly string ConfigFilePath = Path.Combine(ConfigDirectory, $"{VPNNAME}.conf");
     public bool CheckExist()
@@ -40,7 +40,7 @@ public class Wireguard : IVPN
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         return true;
     }
@@ -101,7 +101,7 @@ public class Wireguard : IVPN
 
     public async Task<ConnectResult> Connect()
     {
-        _tigger.Trace($"[Start] Wireguard connect {_clientAddress}");
+        _logger.Trace($"[Start] Wireguard connect {_clientAddress}");
         ProcessVpnUtils.KillWireguardProcess();
         CreateConfigDirectory();
         Helpers.ConfigDirectory.Clean();
@@ -117,23 +117,23 @@ public class Wireguard : IVPN
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
             CurrentState = VPNState.Error;
         }
         finally
         {
             if (PitfallWeakHostSend(false))
             {
-                _tigger.Warn("Wireguard connection failed, WeakHost or Forwarding issue has detected. Disconnecting...");
+                _logger.Warn("Wireguard connection failed, WeakHost or Forwarding issue has detected. Disconnecting...");
                 await Disconnect().ConfigureAwait(false);
                 CurrentState = VPNState.Error;
                 ErrorReason = ErrorReason.WireguardWeakHostSend;
                 result = new ConnectResult(ErrorReason.WireguardWeakHostSend);
-                _tigger.Trace("[Finished] Wireguard connect failed because of error");
+                _logger.Trace("[Finished] Wireguard connect failed because of error");
             }
             else
             {
-                _tigger.Trace($"[Finished] Wireguard connect {(result.IsConnected ? "successful" : "failed")}");
+                _logger.Trace($"[Finished] Wireguard connect {(result.IsConnected ? "successful" : "failed")}");
             }
         }
 
@@ -169,7 +169,7 @@ public class Wireguard : IVPN
                 var status = GetFreshServiceStatus(service);
                 if (status != ServiceControllerStatus.Running)
                 {
-                    _tigger.Trace($"[Wireguard] Start failed, the status [{status}]");
+                    _logger.Trace($"[Wireguard] Start failed, the status [{status}]");
                     CurrentState = VPNState.Error;
                     return new ConnectResult(ErrorReason.WireguardServiceBroken);
                 }
@@ -183,13 +183,13 @@ public class Wireguard : IVPN
                         return ConnectResult.Success;
                     }
                 }
-                _tigger.Trace($"[Wireguard] check connection try #{++checkTry}. Connected: {isConnected} isDnsAccessible: {isDnsAccessible}");
+                _logger.Trace($"[Wireguard] check connection try #{++checkTry}. Connected: {isConnected} isDnsAccessible: {isDnsAccessible}");
                 await Task.Delay(500).ConfigureAwait(false);
             }
         }
         var status2 = (service != null)
             ? $"Service: [{GetFreshServiceStatus(service)}]": "[Service not installed]";
-        _tigger.Warn($"[Error] Wireguard startup service failed, connection unusable. {status2}");
+        _logger.Warn($"[Error] Wireguard startup service failed, connection unusable. {status2}");
         CurrentState = VPNState.Error;
         return new ConnectResult(ErrorReason.WireguardServiceBroken);
     }
@@ -207,7 +207,7 @@ public class Wireguard : IVPN
 
     public bool DeleteDevice()
     {
-        _tigger.Warn("Delete device");
+        _logger.Warn("Delete device");
         return true;
     }
 
@@ -215,7 +215,7 @@ public class Wireguard : IVPN
     {
         try
         {
-            _tigger.Info("[Started] Wireguard disconnect");
+            _logger.Info("[Started] Wireguard disconnect");
             var isConnected = await CheckIsConnected().ConfigureAwait(false);
             if (!isConnected)
                 return true;
@@ -244,7 +244,7 @@ public class Wireguard : IVPN
                 return true;
             }
 
-            _tigger.Warn("Unable to stop service, current service status: " + GetFreshServiceStatus(service));
+            _logger.Warn("Unable to stop service, current service status: " + GetFreshServiceStatus(service));
             CurrentState = VPNState.Error;
             return false;
         }
@@ -253,7 +253,7 @@ public class Wireguard : IVPN
             ProcessVpnUtils.KillWireguardProcess();
             ReadWireguardData(true);
             Helpers.ConfigDirectory.Clean();
-            _tigger.Info("[Finished] Wireguard disconnect");
+            _logger.Info("[Finished] Wireguard disconnect");
         }
     }
 
@@ -268,14 +268,14 @@ public class Wireguard : IVPN
                 var ok = Helpers.Wireguard.WireguardService.Add(_wireguardServiceFilePath, ConfigFilePath, out var errorCode);
                 if (!ok)
                 {
-                    _tigger.Warn("Unable add service, errorCode: " + errorCode);
+                    _logger.Warn("Unable add service, errorCode: " + errorCode);
                     return false;
                 }
 
                 var foundService = ServiceExists(Helpers.Wireguard.WireguardService.ServiceName, out service);
                 if (!foundService)
                 {
-                    _tigger.Warn($"Unable to create service {Helpers.Wireguard.WireguardService.ServiceName}");
+                    _logger.Warn($"Unable to create service {Helpers.Wireguard.WireguardService.ServiceName}");
                     return false;
                 }
             }
@@ -285,17 +285,17 @@ public class Wireguard : IVPN
                         _wireguardServiceFilePath,
                         ConfigFilePath))
                 {
-                    _tigger.Warn($"Unable to update connect service");
+                    _logger.Warn($"Unable to update connect service");
                 }
             }
 
-            _tigger.Info("Starting service...");
+            _logger.Info("Starting service...");
             service.Start();
             return true;
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
             service = null;
             return false;
         }
@@ -329,7 +329,7 @@ public class Wireguard : IVPN
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
 
         return string.Empty;
@@ -361,7 +361,7 @@ public class Wireguard : IVPN
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -397,7 +397,7 @@ public class Wireguard : IVPN
         };
         var content = string.Join("\n", lines);
         File.WriteAllBytes(filename, Encoding.UTF8.GetBytes(content));
-        _tigger.Trace($"Config has updated " + ConfigFilePath);
+        _logger.Trace($"Config has updated " + ConfigFilePath);
     }
 
     public IVPNInfo GetInfo()

@@ -5,18 +5,18 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Win32;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers.Helpers.Wireguard;
 
 namespace WinClient.VPN.Wrappers;
 
 public class WireguardIntegration
 {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private readonly IBackendService _backendService;
     private WireguardServerInfo _serverInfo;
 
@@ -58,13 +58,13 @@ public class WireguardIntegration
                 if (!localAddresses.Contains(_serverInfo.ClientAddress))
                     return _serverInfo;
 
-                _tigger.Warn("Client address " + _serverInfo.ClientAddress + " in use");
+                _logger.Warn("Client address " + _serverInfo.ClientAddress + " in use");
                 tries--;
             }
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
         return null;
     }
@@ -83,7 +83,7 @@ public class WireguardIntegration
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -130,15 +130,15 @@ public class WireguardIntegration
             if (server == null || string.IsNullOrEmpty(server.ServerAddress) ||
                 string.IsNullOrEmpty(server.ClientAddress) || string.IsNullOrEmpty(server.SessionPublicKey))
             {
-                _tigger.Warn("Service info is null");
+                _logger.Warn("Service info is null");
                 return true;
             }
 
-            _tigger.Info("Logging out Wireguard [" + server.ClientAddress + "]");
+            _logger.Info("Logging out Wireguard [" + server.ClientAddress + "]");
             var response = await _backendService.WireguardLogout(server.ServerAddress, server.ClientAddress, server.SessionPublicKey).ConfigureAwait(false);
             if (response is null)
             {
-                _tigger.Warn($"Unable to disconnect [{server.ClientAddress}] [{server.SessionPublicKey}]");
+                _logger.Warn($"Unable to disconnect [{server.ClientAddress}] [{server.SessionPublicKey}]");
                 return false;
             }
 
@@ -149,13 +149,13 @@ public class WireguardIntegration
             switch (status)
             {
                 case "OK":
-                    _tigger.Info("Logout [" + server.ClientAddress + "] has successful");
+                    _logger.Info("Logout [" + server.ClientAddress + "] has successful");
                     break;
                 case "ERROR":
-                    _tigger.Warn($"Logout [{server.ClientAddress}] response error: (code: {errorCode}) {errorMessage}");
+                    _logger.Warn($"Logout [{server.ClientAddress}] response error: (code: {errorCode}) {errorMessage}");
                     break;
                 default:
-                    _tigger.Warn(
+                    _logger.Warn(
                         $"Logout [{server.ClientAddress}] unknown status value: {status} {errorCode}) {errorMessage}");
                     break;
             }
@@ -164,37 +164,37 @@ public class WireguardIntegration
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
             return false;
         }
     }
 
     private async Task<WireguardServerInfo> GetRemoteServerClientConfiguration(VpnServer server)
     {
-        _tigger.Trace($"Getting Wireguard settings: [{server.IpAddress}] [{server.City}] [{server.Name}]");
+        _logger.Trace($"Getting Wireguard settings: [{server.IpAddress}] [{server.City}] [{server.Name}]");
         var response = await _backendService.WireguardLogin(server.IpAddress).ConfigureAwait(false);
         if (response is null)
         {
-            _tigger.Warn("Wireguard: Login unable to get credential");
+            _logger.Warn("Wireguard: Login unable to get credential");
             return null;
         }
 
         if (response.Status == "ERROR")
         {
-            _tigger.Warn("Wireguard: Login response error: (code: " + response.ErrorCode + ") " + response.Errmsg);
+            _logger.Warn("Wireguard: Login response error: (code: " + response.ErrorCode + ") " + response.Errmsg);
             return null;
         }
 
         if (response.Status != "OK")
         {
-            _tigger.Warn($"Wireguard: Login unknown status value: {response.Status} {response.ErrorCode}) {response.Errmsg}");
+            _logger.Warn($"Wireguard: Login unknown status value: {response.Status} {response.ErrorCode}) {response.Errmsg}");
             return null;
         }
             
         if (!ValidateResponse(response)) return null;
 
         var endpoint = response.ServerIPAddress + ":" + response.ServerListeningPort;
-        _tigger.Info("Wireguard: Login status: " + response.Status + ", Client IP: " + response.WGIPAddress);
+        _logger.Info("Wireguard: Login status: " + response.Status + ", Client IP: " + response.WGIPAddress);
         return new WireguardServerInfo(endpoint, response.WGIPAddress, response.ServerPublicKey,
             response.WGPrivateKey, response.StaleSessionTimeout, response.WGPublicKey, server.Name);
     }
@@ -219,7 +219,7 @@ public class WireguardIntegration
             errors.Add(nameof(login.WGPrivateKey));
 
         if (errors.Count > 0)
-            _tigger.Warn("Login fields are empty: " + string.Join(", ", errors));
+            _logger.Warn("Login fields are empty: " + string.Join(", ", errors));
 
         return errors.Count == 0;
     }

@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using WinClient.Common;
 using WinClient.Resources.Markup;
-using WinClient.Tiger;
 
 namespace WinClient.Controls.Languages
 {

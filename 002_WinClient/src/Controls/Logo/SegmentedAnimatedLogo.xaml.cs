@@ -3,11 +3,11 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
+using NLog;
 using WinClient.Common;
 using WinClient.DataModel;
 using WinClient.Resources.Markup;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.Controls.Logo
 {
@@ -16,7 +16,7 @@ namespace WinClient.Controls.Logo
         /// <summary>
         /// Shared by every instance; used only to tag errors written from CheckAnimationFrozen.
         /// </summary>
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Brushes.White and Brushes.Transparent are frozen, so every color property starts frozen
@@ -437,7 +437,7 @@ namespace WinClient.Controls.Logo
             catch (Exception ex)
             {
                 // A failure here is logged and the animation still starts.
-                ApplicationDataManager.WriteError(ex, _tigger);
+                ApplicationDataManager.WriteError(ex, _logger);
             }
         }
 

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Markup;
+using NLog;
 using WinClient.Common;
 using WinClient.Resources;
 
@@ -72,7 +73,7 @@ public partial class TutorialPanel : UserControl
         "StepChanged", RoutingStrategy.Bubble, typeof(EventHandler<TutorialStepChangedRoutedEventArgs>),
         typeof(TutorialPanel));
 
-    private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public TutorialPanel()
     {
@@ -316,7 +317,7 @@ public partial class TutorialPanel : UserControl
         }
         catch (Exception ex)
         {
-            ApplicationDataManager.WriteError(ex, _tigger);
+            ApplicationDataManager.WriteError(ex, _logger);
         }
     }
 }

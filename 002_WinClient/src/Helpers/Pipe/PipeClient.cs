@@ -1,29 +1,29 @@
 using System.Threading;
 using System.Threading.Tasks;
+using NLog;
 using NamedPipeWrapper;
 using WinClient.Common;
 using WinClient.Common.Helpers;
 using WinClient.Common.InterProcess;
-using WinClient.Tiger;
 
 namespace WinClient.Helpers.Pipe {
     public class PipeClient
         : IPipeClient {
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// A null message or empty command is logged and dropped without connecting.
         /// </summary>
         public async Task Send(IIPCMessage message, CancellationTokenSource tokenSource) {
             if (message is null) {
-                _tigger.Warn("PipeClient send error - message in not null");
+                _logger.Warn("PipeClient send error - message in not null");
 
                 return;
             }
 
             if (string.IsNullOrEmpty(message.Command)) {
-                _tigger.Warn("PipeClient send error - message command in not empty");
+                _logger.Warn("PipeClient send error - message command in not empty");
 
                 return;
             }
@@ -34,7 +34,7 @@ namespace WinClient.Helpers.Pipe {
 
             try {
                 client.Error += exception => {
-                    _tigger.Error(exception);
+                    _logger.Error(exception);
                 };
 
                 client.Start();

@@ -1,9 +1,9 @@
 using System;
 using System.Threading;
+using NLog;
 using NamedPipeWrapper;
 using WinClient.Common;
 using WinClient.Common.Entities;
-using WinClient.Tiger;
 using WinClient.VPN;
 
 namespace WinClient.Helpers.Pipe {
@@ -17,7 +17,7 @@ namespace WinClient.Helpers.Pipe {
         private const string ExitClientPrefix = "EXITCLIENT_";
         private const string WireguardPrefix = "WG.";
 
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private readonly NamedPipeServer<string> _server;
 
         public CancellationTokenSource TokenSource { get; set; }
@@ -27,12 +27,12 @@ namespace WinClient.Helpers.Pipe {
         public PipeServer() {
             _server = new NamedPipeServer<string>(Constants.PRODUCTNAME + ".WPF");
             _server.ClientMessage += (_, message) => OnMessage(message);
-            _server.Error += exception => _tigger.Error(exception);
+            _server.Error += exception => _logger.Error(exception);
             _server.Start();
         }
 
         internal void OnMessage(string message) {
-            _tigger.Trace("[PipeServer] Received: " + message);
+            _logger.Trace("[PipeServer] Received: " + message);
 
             if (string.IsNullOrEmpty(message)) {
                 return;

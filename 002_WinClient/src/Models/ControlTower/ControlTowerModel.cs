@@ -268,7 +268,7 @@ namespace WinClient.Models.ControlTower
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
             });
         }
@@ -358,7 +358,7 @@ namespace WinClient.Models.ControlTower
                         // Only a warning is logged here. The code goes on with the empty set, so
                         // every item is built unchecked.
                         if (!checkedCategories.Any())
-                            _tigger.Warn("No checkedCategories found");
+                            _logger.Warn("No checkedCategories found");
                         UpdateDotVisibility(checkedCategories);
                         var blockedStatistics = await _backendService.GetBlockStatistics();
 
@@ -405,12 +405,12 @@ namespace WinClient.Models.ControlTower
                     }
                     else
                     {
-                        _tigger.Warn("No categories found");
+                        _logger.Warn("No categories found");
                     }
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
                 finally
                 {
@@ -452,7 +452,7 @@ namespace WinClient.Models.ControlTower
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
                 finally
                 {

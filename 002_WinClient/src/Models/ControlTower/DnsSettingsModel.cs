@@ -86,7 +86,7 @@ namespace WinClient.Models.ControlTower
                 }
                 catch (Exception e)
                 {
-                    _tigger.Error(e);
+                    _logger.Error(e);
                 }
             });
         }

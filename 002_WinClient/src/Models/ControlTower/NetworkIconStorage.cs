@@ -6,8 +6,8 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 
 namespace WinClient.Models.ControlTower
 {
@@ -19,7 +19,7 @@ namespace WinClient.Models.ControlTower
     {
         private static readonly HttpClient HttpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(10) };
         private readonly ConcurrentDictionary<string, ImageSource> _icons = new ConcurrentDictionary<string, ImageSource>();
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Raised with the URL of each icon that has been downloaded.
@@ -63,7 +63,7 @@ namespace WinClient.Models.ControlTower
             }
             catch (Exception e)
             {
-                _tigger.Warn($"Icon {url} not downloaded: {e.Message}");
+                _logger.Warn($"Icon {url} not downloaded: {e.Message}");
             }
         }
     }

@@ -1,17 +1,17 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 using SysColors = System.Windows.Media.Brushes;
 using Brush = System.Windows.Media.SolidColorBrush;
 
 namespace WinClient.Services.ClientColors;
 
-public class ClientColors(IDictionary resources, ITigger logger) : IClientColors
+public class ClientColors(IDictionary resources, ILogger logger) : IClientColors
 {
     private readonly IDictionary _resources = resources;
-    private readonly ITigger _tigger = logger;
+    private readonly ILogger _logger = logger;
     private readonly Brush DefaultColor = SysColors.Gray;
     
     /// <summary>
@@ -34,7 +34,7 @@ public class ClientColors(IDictionary resources, ITigger logger) : IClientColors
         }
         catch (Exception exception)
         {
-            _tigger.Error(exception);
+            _logger.Error(exception);
             return DefaultColor;
         }
     }

@@ -5,12 +5,12 @@ using CommunityToolkit.Mvvm.Messaging;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Interfaces;
 using WinClient.Messages;
 using WinClient.Serenity;
 using WinClient.Services.Session;
-using WinClient.Tiger;
 
 namespace WinClient.Services.Comet
 {
@@ -23,7 +23,7 @@ namespace WinClient.Services.Comet
         private readonly UserFireflyEventsListener _userFireflyEventsListener;
         private BayeuxClient _client;
 
-        private static readonly Tigger Tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger Logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public ServiceComet(IConfig config, 
             ISession session, 
@@ -61,7 +61,7 @@ namespace WinClient.Services.Comet
             }
             catch (Exception ex)
             {
-                Tigger.Warn(ex);
+                Logger.Warn(ex);
             }
             finally
             {
@@ -93,7 +93,7 @@ namespace WinClient.Services.Comet
             }
             catch (Exception ex)
             {
-                Tigger.Warn(ex);
+                Logger.Warn(ex);
             }
         }
 

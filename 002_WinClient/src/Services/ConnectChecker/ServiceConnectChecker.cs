@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -13,7 +14,6 @@ using WinClient.Common.Interfaces;
 using WinClient.Messages;
 using WinClient.Providers;
 using WinClient.Services.VPN;
-using WinClient.Tiger;
 
 namespace WinClient.Services.ConnectChecker;
 
@@ -23,7 +23,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
     private readonly CustomerInfoProvider _customerInfo;
     private readonly IServiceVPN _serviceVpn;
     private readonly IConfig _config;
-    private static readonly Tigger Tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger Logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private const int DelayBetweenChecks = 60 * 1000;
     private const int DelayPing = 2500;
 
@@ -87,7 +87,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
         }
         catch (Exception ex)
         {
-            Tigger.Error(ex);
+            Logger.Error(ex);
         }
 
         return answer;
@@ -120,7 +120,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
             ex.Data.Add("ProxyError", proxyEx.Message);
         }
 
-        Tigger.Error(ex);
+        Logger.Error(ex);
     }
 
     public async Task ConnectionSuccessful(string serverName)
@@ -149,11 +149,11 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                         ex.Data.Add("Reason", response.Reason);
                     }
 
-                    Tigger.Error(ex);
+                    Logger.Error(ex);
                 }
                 catch (Exception ex)
                 {
-                    Tigger.Error(ex);
+                    Logger.Error(ex);
                 }
             });
     }
@@ -208,7 +208,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
             }
 
             pingResult = PingResult.Failed;
-            Tigger.Warn("Lost Test Pings - Requires Reconnect!");
+            Logger.Warn("Lost Test Pings - Requires Reconnect!");
             WeakReferenceMessenger.Default.Send<PingFailedMessage>();
         }
 
@@ -228,7 +228,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
         }
         catch (Exception ex)
         {
-            Tigger.Error(ex);
+            Logger.Error(ex);
         }
 
         pingResult = PingResult.NotStarted;
@@ -249,7 +249,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
         }
         catch (Exception ex)
         {
-            Tigger.Warn(ex);
+            Logger.Warn(ex);
             return 9999;
         }
     }
@@ -291,7 +291,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
         }
         catch (Exception ex)
         {
-            Tigger.Warn(ex);
+            Logger.Warn(ex);
             return false;
         }
     }
@@ -315,14 +315,14 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                 }
                 catch (Exception ex)
                 {
-                    Tigger.Warn(ex);
+                    Logger.Warn(ex);
                 }
             });
             return result;
         }
         catch (Exception ex)
         {
-            Tigger.Warn(ex);
+            Logger.Warn(ex);
             return false;
         }
     }
@@ -348,7 +348,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
         }
         catch (Exception ex)
         {
-            Tigger.Error(ex);
+            Logger.Error(ex);
         }
     }
 }

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using System;
 using System.Threading.Tasks;
 using System.Timers;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities.ControlTower;
@@ -11,7 +12,6 @@ using WinClient.Messages;
 using WinClient.Providers;
 using WinClient.Services.Snowplow;
 using WinClient.Services.VPN;
-using WinClient.Tiger;
 using WinClient.VPN;
 
 namespace WinClient.Services.ControlTower;
@@ -26,7 +26,7 @@ public class ControlTowerExternalAddressUpdater : IDisposable
     private readonly CustomerInfoProvider _customerInfo;
     private readonly IServiceVPN _serviceVpn;
     private readonly ISnowplowService _snowplowService;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private readonly object _syncObject = new();
     private string _deviceId;
     private Timer _timerDnsChecker;
@@ -93,7 +93,7 @@ public class ControlTowerExternalAddressUpdater : IDisposable
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
         finally
         {
@@ -141,7 +141,7 @@ public class ControlTowerExternalAddressUpdater : IDisposable
             // authorized.
             if (dnsStatus.DnsSet && !dnsStatus.UserAuthorized)
             {
-                _tigger.Trace("[Control Tower] Updating DNS external address");
+                _logger.Trace("[Control Tower] Updating DNS external address");
                 var ipGeo = await _backendService.IpGeo().ConfigureAwait(false);
                 if (ipGeo is null || string.IsNullOrEmpty(ipGeo.Ip))
                 {
@@ -150,13 +150,13 @@ public class ControlTowerExternalAddressUpdater : IDisposable
 
                 if (!await _backendService.UpdateCustomerExternalAddress(GetDeviceId(), ipGeo.Ip).ConfigureAwait(false))
                 {
-                    _tigger.Warn("Customer external address update has failed");
+                    _logger.Warn("Customer external address update has failed");
                 }
             }
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
         finally
         {
@@ -186,7 +186,7 @@ public class ControlTowerExternalAddressUpdater : IDisposable
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             return null;
@@ -202,7 +202,7 @@ public class ControlTowerExternalAddressUpdater : IDisposable
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             return null;

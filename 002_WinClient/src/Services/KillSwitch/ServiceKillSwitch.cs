@@ -1,5 +1,6 @@
 using System;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Exceptions;
@@ -10,7 +11,6 @@ using WinClient.Helpers.Pipe;
 using WinClient.KillSwitch;
 using WinClient.Models.Caches;
 using WinClient.Services.KillSwitch;
-using WinClient.Tiger;
 
 namespace WinClient.Services.KillSwitch;
 
@@ -22,7 +22,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
     private readonly IPipeServer _pipeServer;
     private readonly IPipeClient _pipeClient;
 
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public ServiceKillSwitch(IConfig config, KillSwitchCache killSwitchSettings, IPipeClient pipeClient, IPipeServer pipeServer)
     {
@@ -67,11 +67,11 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
         }
         catch (ServiceNotStartedException e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -98,7 +98,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -124,7 +124,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -146,7 +146,7 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
     }

@@ -3,12 +3,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Common.Entities.Customer;
 using WinClient.Common.Interfaces;
 using WinClient.Providers;
-using WinClient.Tiger;
 
 namespace WinClient.Services.Location;
 
@@ -21,7 +21,7 @@ public class BestLocation : IBestLocation
     private readonly CustomerInfoProvider _customerInfoProvider;
     private readonly IGeoData _geoData;
     private readonly IConfig _config;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public BestLocation(CustomerInfoProvider customerInfoProvider, IGeoData geoData, IConfig config)
     {
@@ -85,7 +85,7 @@ public class BestLocation : IBestLocation
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
 
         return null;
@@ -95,7 +95,7 @@ public class BestLocation : IBestLocation
         {
             if (!currentAlgorithm.HasValue)
             {
-                _tigger.Warn($"Current BL algorithm is NULL, default [{BestLocationAlgorithm.Geo}]. " +
+                _logger.Warn($"Current BL algorithm is NULL, default [{BestLocationAlgorithm.Geo}]. " +
                                $"Automatic [{_config.BestLocationAutomaticallyLogic}] " +
                                $"User: [{_config.BestLocationAlgorithm}] " +
                                $"Backend: [{_customerInfoProvider.GetBestLocationAlgorithm()}] ");
@@ -107,7 +107,7 @@ public class BestLocation : IBestLocation
             // Geo needs the client location; without it, ping ordering is the only usable measure.
             if (algorithm == BestLocationAlgorithm.Geo && _geoData.ClientIpGeo is null)
             {
-                _tigger.Warn("[BL] Geo cannot be calculated because IpGeo is NULL");
+                _logger.Warn("[BL] Geo cannot be calculated because IpGeo is NULL");
                 algorithm = BestLocationAlgorithm.Ping;
             }
 
@@ -160,11 +160,11 @@ public class BestLocation : IBestLocation
     {
         if (servers == null)
         {
-            _tigger.Warn("Servers null. Cancel operation");
+            _logger.Warn("Servers null. Cancel operation");
             return null;
         }
 
-        _tigger.Info($"Start calculate best location. Servers: {servers.Count}, client type: {currentCustomerType}");
+        _logger.Info($"Start calculate best location. Servers: {servers.Count}, client type: {currentCustomerType}");
 
         VpnServer bestLocationServer = null;
         try
@@ -192,12 +192,12 @@ public class BestLocation : IBestLocation
             if (serverByLatency is not null)
             {
                 bestLocationServer = GenerateBestLocationServer(serverByLatency);
-                _tigger.Trace($"Finally best location is {bestLocationServer.Name} in {bestLocationServer.City} (latency {bestLocationServer.RoundtripTime})");
+                _logger.Trace($"Finally best location is {bestLocationServer.Name} in {bestLocationServer.City} (latency {bestLocationServer.RoundtripTime})");
             }
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
 
         return bestLocationServer;
@@ -213,7 +213,7 @@ public class BestLocation : IBestLocation
         // on the equator or prime meridian is excluded.
         if (servers == null || servers.Count == 0 || currentIpGeo == null || currentIpGeo.Latitude.Equals(0D) || currentIpGeo.Longitude.Equals(0D))
         {
-            _tigger.Warn("One of the necessary variables is zero. Cancel operation");
+            _logger.Warn("One of the necessary variables is zero. Cancel operation");
             return null;
         }
 
@@ -246,7 +246,7 @@ public class BestLocation : IBestLocation
 
         if (result is not null)
         {
-            _tigger.Info($"Finally best location is {result.Name} in {result.City}");
+            _logger.Info($"Finally best location is {result.Name} in {result.City}");
         }
 
         return result;

@@ -1,10 +1,10 @@
 using System;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Services.VPN;
-using WinClient.Tiger;
 using WinClient.VPN;
 
 namespace WinClient.Services.Location
@@ -16,7 +16,7 @@ namespace WinClient.Services.Location
     {
         private readonly IServiceVPN _serviceVpn;
         private readonly IBackendService _backendService;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public GeoData(IServiceVPN serviceVpn, IBackendSynchronousRequestsService backendService)
         {
@@ -55,7 +55,7 @@ namespace WinClient.Services.Location
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
     }

@@ -2,8 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Windows;
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 using Icon = System.Drawing.Icon;
 
 namespace WinClient.Services.Notification
@@ -13,7 +13,7 @@ namespace WinClient.Services.Notification
     /// </summary>
     public static class ConnectionIcons
     {
-        private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         /// <summary>
         /// Not synchronized; callers are expected to advance the animation from a single thread.
         /// </summary>
@@ -66,7 +66,7 @@ namespace WinClient.Services.Notification
                 var resourceStream = Application.GetResourceStream(new Uri($"pack://application:,,,/Resources/AnimationIcons/{fileName}"));
                 if (resourceStream == null)
                 {
-                    _tigger.Warn($"Resource file {fileName} not found");
+                    _logger.Warn($"Resource file {fileName} not found");
                     return ARM.Properties.Resources.Disconnected;
                 }
                 using (var stream = resourceStream.Stream)
@@ -78,7 +78,7 @@ namespace WinClient.Services.Notification
             }
             catch (Exception e)
             {
-                _tigger.Warn(e);
+                _logger.Warn(e);
                 return ARM.Properties.Resources.Disconnected;
             }
         }

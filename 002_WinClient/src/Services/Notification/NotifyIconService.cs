@@ -8,12 +8,12 @@ using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using WinClient.ARM.Properties;
 using WinClient.Common;
 using WinClient.Messages;
 using WinClient.Resources;
 using WinClient.Services.TrayApp;
-using WinClient.Tiger;
 using WinClient.ThreadExecuters;
 using Executers = WinClient.ThreadExecuters.Executers;
 
@@ -33,7 +33,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         }
     }
 
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private static NotifyIconWpf.TaskbarIcon NotifyIcon;
 
@@ -72,7 +72,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         SetToolTip("TorneriaVPN");
         SystemTrayHelper.Refresh().ContinueWith(delegate (Task t)
         {
-            _tigger.Error(t.Exception);
+            _logger.Error(t.Exception);
         }, TaskContinuationOptions.OnlyOnFaulted);
     }
 
@@ -122,7 +122,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -134,7 +134,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -156,7 +156,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 
@@ -174,7 +174,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
     }
@@ -194,7 +194,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
         }
     }
 

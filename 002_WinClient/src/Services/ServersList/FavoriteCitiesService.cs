@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using NLog;
 using Newtonsoft.Json;
 using WinClient.Common;
 using WinClient.Common.Entities;
 using WinClient.Common.Interfaces;
-using WinClient.Tiger;
 
 namespace WinClient.Services.ServersList
 {
@@ -16,7 +16,7 @@ namespace WinClient.Services.ServersList
     public class FavoriteCitiesService : IFavoriteCitiesService
     {
         private readonly IConfig _config;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         /// <summary>
         /// Static lock, so every instance shares it and the read-modify-write on the config string
         /// is serialized across all of them.
@@ -63,7 +63,7 @@ namespace WinClient.Services.ServersList
                 }
                 catch (Exception e)
                 {
-                    _tigger.Warn(e);
+                    _logger.Warn(e);
                 }
             }
         }
@@ -85,7 +85,7 @@ namespace WinClient.Services.ServersList
                 }
                 catch (Exception e)
                 {
-                    _tigger.Warn(e);
+                    _logger.Warn(e);
                 }
             }
         }
@@ -107,7 +107,7 @@ namespace WinClient.Services.ServersList
                 }
                 catch (Exception e)
                 {
-                    _tigger.Warn(e);
+                    _logger.Warn(e);
                 }
 
                 return false;
@@ -130,7 +130,7 @@ namespace WinClient.Services.ServersList
                 }
                 catch (Exception e)
                 {
-                    _tigger.Warn(e);
+                    _logger.Warn(e);
                 }
 
                 return vpnServers;

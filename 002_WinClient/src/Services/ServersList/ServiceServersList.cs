@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
+using NLog;
 using WinClient.API.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -13,7 +14,6 @@ using WinClient.Extensions;
 using WinClient.Resources;
 using WinClient.Services.TrayApp;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 using WinClient.Messages;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Globalization;
@@ -29,7 +29,7 @@ namespace WinClient.Services.ServersList
         private readonly IFavoriteCitiesService _favoriteCitiesService;
         private readonly IWindowHelper _windowHelper;
         private List<VpnServer> _servers = new();
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public ServiceServersList(IConfig config, IBackendSynchronousRequestsService backendService, ICommandLine commandLine,
             IFavoriteCitiesService favoriteCitiesService, IWindowHelper windowHelper)
@@ -140,7 +140,7 @@ namespace WinClient.Services.ServersList
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 return serversList;
             }
         }
@@ -243,7 +243,7 @@ namespace WinClient.Services.ServersList
                             }
                             break;
                         default:
-                            _tigger.Warn($"Unknown option in AutoConnectType {_config.AutoConnectType}");
+                            _logger.Warn($"Unknown option in AutoConnectType {_config.AutoConnectType}");
                             break;
                     }
                 }
@@ -278,13 +278,13 @@ namespace WinClient.Services.ServersList
 
                         serverForConnect = bestLocationServer;
 
-                        _tigger.Warn("City is no longer available. Please pick another location.");
+                        _logger.Warn("City is no longer available. Please pick another location.");
                     }
                 }
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
             return serverForConnect;
         }

@@ -3,11 +3,11 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Interfaces;
 using WinClient.ThreadExecuters;
 using WinClient.View;
-using Tigger = WinClient.Tiger.Tigger;
 
 namespace WinClient.Services.Session
 {
@@ -17,7 +17,7 @@ namespace WinClient.Services.Session
     public class Session : ISession
     {
         private readonly IConfig _config;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Constructs <see cref="Session"/> instance.

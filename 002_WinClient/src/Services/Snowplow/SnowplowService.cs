@@ -1,3 +1,4 @@
+using NLog;
 using Snowplow;
 using Snowplow.Emitters;
 using Snowplow.Endpoints;
@@ -15,7 +16,6 @@ using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Helpers;
 using WinClient.Common.Interfaces;
-using WinClient.Tiger;
 
 namespace WinClient.Services.Snowplow
 {
@@ -25,7 +25,7 @@ namespace WinClient.Services.Snowplow
     public class SnowplowService : ISnowplowService, IDisposable
     {
         private readonly IConfig _config;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         private AsyncEmitter _emitter;
         private MemoryDBStorage _storage;
         private Subject _subject;
@@ -38,7 +38,7 @@ namespace WinClient.Services.Snowplow
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -60,12 +60,12 @@ namespace WinClient.Services.Snowplow
                 }
 
                 var eventData = new SelfDescribingJson("iglu:io.torneria/apps-controltower/jsonschema/1-0-0", data);
-                TrackAsync(eventData).ContinueWith(t => { _tigger.Warn(t.Exception); },
+                TrackAsync(eventData).ContinueWith(t => { _logger.Warn(t.Exception); },
                     TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
-                _tigger.Warn(e);
+                _logger.Warn(e);
             }
         }
 
@@ -82,12 +82,12 @@ namespace WinClient.Services.Snowplow
                     { "timestamp", DateTime.UtcNow.ToString("o") },
                 };
                 var eventData = new SelfDescribingJson("iglu:io.torneria/apps-application/jsonschema/1-0-0", data);
-                TrackAsync(eventData).ContinueWith(t => { _tigger.Warn(t.Exception); },
+                TrackAsync(eventData).ContinueWith(t => { _logger.Warn(t.Exception); },
                     TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
-                _tigger.Warn(e);
+                _logger.Warn(e);
             }
         }
 
@@ -112,12 +112,12 @@ namespace WinClient.Services.Snowplow
                     { "source",  source},
                 };
                 var eventData = new SelfDescribingJson("iglu:io.torneria/apps-vpnconnection/jsonschema/1-0-1", data);
-                TrackAsync(eventData).ContinueWith(t => { _tigger.Warn(t.Exception); },
+                TrackAsync(eventData).ContinueWith(t => { _logger.Warn(t.Exception); },
                     TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
-                _tigger.Warn(e);
+                _logger.Warn(e);
             }
         }
 
@@ -135,12 +135,12 @@ namespace WinClient.Services.Snowplow
                 };
                 var eventData = new SelfDescribingJson("iglu:io.torneria/apps-account/jsonschema/1-0-0", data);
 
-                TrackAsync(eventData).ContinueWith(t => { _tigger.Warn(t.Exception); },
+                TrackAsync(eventData).ContinueWith(t => { _logger.Warn(t.Exception); },
                     TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception e)
             {
-                _tigger.Warn(e);
+                _logger.Warn(e);
             }
         }
 

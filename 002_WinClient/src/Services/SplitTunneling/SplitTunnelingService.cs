@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using NLog;
 using WinClient.Common.Enums;
 using WinClient.Common.Interfaces;
 using WinClient.SplitTunneling;
@@ -14,7 +15,6 @@ using WinClient.Common.InterProcess;
 using WinClient.Helpers.Pipe;
 using WinClient.Models.Caches;
 using WinClient.Services.VPN;
-using Tigger = WinClient.Tiger.Tigger;
 
 namespace WinClient.Services.SplitTunneling
 {
@@ -25,7 +25,7 @@ namespace WinClient.Services.SplitTunneling
         private readonly IPipeClient _pipeClient;
         private readonly IPipeServer _pipeServer;
         private readonly IServiceVPN _serviceVpn;
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public SplitTunnelingService(IConfig config,
                                      SplitTunnelingCache splitTunnelingSettings,
@@ -70,7 +70,7 @@ namespace WinClient.Services.SplitTunneling
 
                 if (!SystemServiceHelper.IsRunning("CalroNex.Service"))
                 {
-                    _tigger.Warn("Service is not running, split tunneling is not changed");
+                    _logger.Warn("Service is not running, split tunneling is not changed");
                     return false;
                 }
 
@@ -82,7 +82,7 @@ namespace WinClient.Services.SplitTunneling
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 return false;
             }
         }

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Enums;
 using WinClient.Common.Interfaces;
@@ -25,7 +26,7 @@ namespace WinClient.Services.TrayApp
         private readonly ICommandLine _commandLine;
         private bool _runMinimized;
 
-        private readonly Tiger.Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         /// <summary>
         /// Constructs <see cref="WindowHelper"/> instance.
@@ -141,7 +142,7 @@ namespace WinClient.Services.TrayApp
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -195,7 +196,7 @@ namespace WinClient.Services.TrayApp
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -241,7 +242,7 @@ namespace WinClient.Services.TrayApp
                                                 }
                                                 catch (Exception ex)
                                                 {
-                                                    _tigger.Error(ex);
+                                                    _logger.Error(ex);
                                                 }
                                             });
         }
@@ -295,7 +296,7 @@ namespace WinClient.Services.TrayApp
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        _tigger.Error(ex);
+                                                        _logger.Error(ex);
                                                         // If the custom message window fails, a plain system
                                                         // message box with an OK button is shown instead, so
                                                         // the user still sees the text.
@@ -355,7 +356,7 @@ namespace WinClient.Services.TrayApp
                                                     }
                                                     catch (Exception ex)
                                                     {
-                                                        _tigger.Error(ex);
+                                                        _logger.Error(ex);
                                                         res = false;
                                                     }
                                                     finally
@@ -399,7 +400,7 @@ namespace WinClient.Services.TrayApp
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
                 appWindows = new List<Window>();
             }
 
@@ -452,7 +453,7 @@ namespace WinClient.Services.TrayApp
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return new Point(x, y);
@@ -473,7 +474,7 @@ namespace WinClient.Services.TrayApp
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return new Point(x, y);

@@ -1,10 +1,10 @@
 using System;
 using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
+using NLog;
 using NetSparkle.Interfaces;
 using WinClient.Common;
 using WinClient.Common.Exceptions;
-using WinClient.Tiger;
 
 namespace WinClient.Services.Update;
 
@@ -14,7 +14,7 @@ namespace WinClient.Services.Update;
 /// </summary>
 public class CertificateVerifier : ISignatureVerifier
 {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public bool VerifySignature(string signature, string filePath)
     {
@@ -38,7 +38,7 @@ public class CertificateVerifier : ISignatureVerifier
         }
         catch (Exception e)
         {
-            _tigger.Warn(e);
+            _logger.Warn(e);
             return false;
         }
     }

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.Messaging;
+using NLog;
 using NetSparkle;
 using NetSparkle.Enums;
 using NetSparkle.Interfaces;
@@ -22,7 +23,6 @@ using WinClient.Messages;
 using WinClient.Resources;
 using WinClient.Services.TrayApp;
 using WinClient.ThreadExecuters;
-using WinClient.Tiger;
 
 namespace WinClient.Services.Update;
 
@@ -34,7 +34,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
     private readonly ICommandLine _commandLine;
     private readonly IWindowHelper _windowHelper;
 
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     private readonly ISignatureVerifier _signatureVerifier;
     private readonly IUIFactory _uiFactory;
@@ -100,12 +100,12 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         {
             foreach (Exception ex in exAggregate.InnerExceptions)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
     }
 
@@ -123,12 +123,12 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         {
             foreach (Exception ex in exAggregate.InnerExceptions)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
     }
 
@@ -146,12 +146,12 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         {
             foreach (Exception ex in exAggregate.InnerExceptions)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
     }
 
@@ -169,7 +169,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
                 UpdateInfo updateInfo = await _updateSparkle.CheckForUpdatesQuietly().ConfigureAwait(false);
                 if (CheckIfInstallerRun())
                 {
-                    _tigger.Trace("Skips auto update: Another installer is running");
+                    _logger.Trace("Skips auto update: Another installer is running");
                 }
                 else if (updateInfo.Status == UpdateStatus.UpdateAvailable)
                 {
@@ -177,13 +177,13 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
                 }
                 else
                 {
-                    _tigger.Trace($"Skips auto update: {updateInfo.Status}");
+                    _logger.Trace($"Skips auto update: {updateInfo.Status}");
                 }
             }
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
         }
     }
 
@@ -193,13 +193,13 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         {
             if (!_config.AutoUpdate || !_commandLine.Autostart)
             {
-                _tigger.Trace($"Skips silent update: AutoUpdate [{_config.AutoUpdate}], Autostart [{_commandLine.Autostart}]");
+                _logger.Trace($"Skips silent update: AutoUpdate [{_config.AutoUpdate}], Autostart [{_commandLine.Autostart}]");
                 return;
             }
 
             if (!SystemServiceHelper.IsRunning("CalroNex.Service"))
             {
-                _tigger.Warn("Service is not running, unable to apply update");
+                _logger.Warn("Service is not running, unable to apply update");
                 return;
             }
 
@@ -209,7 +209,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
                 return;
             }
 
-            _tigger.Info("Application hotfix has been downloaded");
+            _logger.Info("Application hotfix has been downloaded");
 
             _pipeServer.TokenSource?.Cancel();
             _pipeServer.TokenSource = new();
@@ -220,7 +220,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
     }
 
@@ -253,7 +253,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
             if (item == null || string.IsNullOrEmpty(item.Version))
                 return null;
             Version curVersion = Assembly.GetExecutingAssembly().GetName().Version!;
-            _tigger.Info($"AppUpdate available: {curVersion} -> {item.Version}, NeedNotify: {item.NeedNotify}");
+            _logger.Info($"AppUpdate available: {curVersion} -> {item.Version}, NeedNotify: {item.NeedNotify}");
             if (item.NeedNotify)
                 return null;
             Version updVersion = new(item.Version);
@@ -266,12 +266,12 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
             if (updVersion.Build <= curVersion.Build)
                 return null;
 
-            _tigger.Info("Download update to " + item.Version);
+            _logger.Info("Download update to " + item.Version);
             return await sparkle.DownloadHotfixUpdateFile(item).ConfigureAwait(false);
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         return null;
     }
@@ -289,7 +289,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
             CustomInstallerArguments = "UPDATELAUCH=YES /install /passive",
             UiCultureInfo = GetCurrentCultureInfo(),
         };
-        sparkle.AboutToExitForInstallerRun += (object _, System.ComponentModel.CancelEventArgs _) => _tigger.Info("AboutToExitForInstallerRun");
+        sparkle.AboutToExitForInstallerRun += (object _, System.ComponentModel.CancelEventArgs _) => _logger.Info("AboutToExitForInstallerRun");
         sparkle.CloseApplication += Sparkle_CloseApplication;
 
         return sparkle;
@@ -307,7 +307,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
             const string installerProcess = "Setup_CalroNex_latest";
             if (Process.GetProcessesByName(installerProcess).Length > 0)
             {
-                _tigger.Info("Installer process founded");
+                _logger.Info("Installer process founded");
                 Executers.ExecuteInUiThreadSync(() =>
                 {
                     if (_windowHelper.Message(
@@ -323,7 +323,7 @@ public class ServiceUpdate : IServiceUpdate, IDisposable
         }
         catch (Exception ex)
         {
-            _tigger.Error(ex);
+            _logger.Error(ex);
         }
         return false;
     }

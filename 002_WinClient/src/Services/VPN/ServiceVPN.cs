@@ -10,6 +10,7 @@ using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
+using NLog;
 using WinClient.API;
 using WinClient.Common;
 using WinClient.Common.Entities;
@@ -26,7 +27,6 @@ using WinClient.Providers;
 using WinClient.Resources;
 using WinClient.Services.KillSwitch;
 using WinClient.Services.TrayApp;
-using WinClient.Tiger;
 using WinClient.ThreadExecuters;
 using WinClient.VPN;
 using WinClient.VPN.Wrappers;
@@ -39,7 +39,7 @@ namespace WinClient.Services.VPN
 {
     public class ServiceVPN : IServiceVPN, IDisposable
     {
-        private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
         
         private readonly int _openVpnManagementPort;
         private IVPN? _vpnWrapper;
@@ -119,7 +119,7 @@ namespace WinClient.Services.VPN
 
         public async Task Connect(VpnServer vpnServer, CancellationToken reconnectToken)
         {
-            _tigger.Trace($"Start connect: to {_config.VPNType}");
+            _logger.Trace($"Start connect: to {_config.VPNType}");
             CurrentState = VPNState.Connecting;
 
             await DisconnectInternal().ConfigureAwait(false);
@@ -150,7 +150,7 @@ namespace WinClient.Services.VPN
 
             if (reconnectToken.IsCancellationRequested)
             {
-                _tigger.Trace("Break reconnect by customer");
+                _logger.Trace("Break reconnect by customer");
 
                 await DisconnectInternal().ConfigureAwait(false);
                 CurrentState = VPNState.Disconnected;
@@ -176,7 +176,7 @@ namespace WinClient.Services.VPN
 
         public async Task<bool> IsConnected()
         {
-            _tigger.Info("Check Is Connected");
+            _logger.Info("Check Is Connected");
 
             try
             {
@@ -191,7 +191,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
                 return false;
             }
         }
@@ -218,7 +218,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
             
             return true;
@@ -232,13 +232,13 @@ namespace WinClient.Services.VPN
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
         public async Task RemoveAdapters()
         {
-            _tigger.Info("RemoveAdapters");
+            _logger.Info("RemoveAdapters");
 
             await RemoveAdapterIKEv2().ConfigureAwait(false);
             await RemoveAdapterOpenVpn().ConfigureAwait(false);
@@ -277,7 +277,7 @@ namespace WinClient.Services.VPN
         {
             if (!HardDriveUtils.HasVpnDriveFreeSpace())
             {
-                _tigger.Warn(Localization.NotEnoughDiskSpace);
+                _logger.Warn(Localization.NotEnoughDiskSpace);
                 _windowHelper.Message(Localization.NotEnoughDiskSpace, Localization.Warning, MessageBoxButton.OK, MessageBoxImage.Information);
 
                 CurrentState = VPNState.Disconnected;
@@ -289,7 +289,7 @@ namespace WinClient.Services.VPN
         {
             if (_config == null || String.IsNullOrEmpty(_config.Username) || string.IsNullOrEmpty(_config.Password) || string.IsNullOrEmpty(_config.AccessToken))
             {
-                _tigger.Warn("In ConnectExecute is null username or password!!!");
+                _logger.Warn("In ConnectExecute is null username or password!!!");
                 WeakReferenceMessenger.Default.Send(new LoginMessage());
                 return false;
             }
@@ -303,14 +303,14 @@ namespace WinClient.Services.VPN
             {
                 if (!SystemServiceHelper.IsExist("IKEEXT") || SystemServiceHelper.IsDisabled("IKEEXT"))
                 {
-                    _tigger.Warn("Service IKEEXT not exist OR disabled");
+                    _logger.Warn("Service IKEEXT not exist OR disabled");
                     ShowConnectionMessage(string.Format(Localization.NoNeedToIkev2Service, "CalroNex"), Localization.Warning);
                     return false;
                 }
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return true;
@@ -329,7 +329,7 @@ namespace WinClient.Services.VPN
                     protocols.AddRange(_customerInfo.ProtocolsPriority.Win);
                 }
 
-                _tigger.Trace($"Automatic. Protocols priority: {String.Join(", ", protocols)}");
+                _logger.Trace($"Automatic. Protocols priority: {String.Join(", ", protocols)}");
 
                 foreach (var protocol in protocols)
                 {
@@ -347,13 +347,13 @@ namespace WinClient.Services.VPN
                             break;
                         }
 
-                        _tigger.Warn($"Automatic. Connection to {vpnServer.Name} over |{protocol}| FAILED");
+                        _logger.Warn($"Automatic. Connection to {vpnServer.Name} over |{protocol}| FAILED");
                     }
                 }
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
         }
 
@@ -361,7 +361,7 @@ namespace WinClient.Services.VPN
         {
             var type = protocol.StartsWith("IKEV2") ? VPNType.IKEv2 : protocol.StartsWith("WIREGUARD") ? VPNType.Wireguard : VPNType.OpenVPN;
 
-            _tigger.Trace($"Automatic. Connecting to {vpnServer.Name} protocol: {type} (In: {protocol})");
+            _logger.Trace($"Automatic. Connecting to {vpnServer.Name} protocol: {type} (In: {protocol})");
 
             switch (type)
             {
@@ -484,7 +484,7 @@ namespace WinClient.Services.VPN
                 {
                     if (_config.VPNType == VPNType.Automatic)
                     {
-                        _tigger.Warn("OpenVPN error: service is not running!");
+                        _logger.Warn("OpenVPN error: service is not running!");
                         return;
                     }
                     
@@ -516,7 +516,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -539,7 +539,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             _vpnWrapper = null;
@@ -588,7 +588,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             _vpnWrapper = null;
@@ -616,7 +616,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             _vpnWrapper = null;
@@ -668,7 +668,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
 
             _vpnWrapper = null;
@@ -682,7 +682,7 @@ namespace WinClient.Services.VPN
                 {
                     if (!_vpnWrapper.CheckExist())
                     {
-                        _tigger.Trace("Is need OpenVPN TAP Driver Install Confirm");
+                        _logger.Trace("Is need OpenVPN TAP Driver Install Confirm");
 
                         ShowConnectionMessage(Localization.NeedToInstallTapDriver, Localization.Warning);
 
@@ -701,7 +701,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
 
@@ -731,8 +731,8 @@ namespace WinClient.Services.VPN
                 return true;
             }
 
-            _tigger.Warn("Windows 7 require security update");
-            _tigger.Error(new NotSupportedException("Windows 7 Wireguard connect require security update"));
+            _logger.Warn("Windows 7 require security update");
+            _logger.Error(new NotSupportedException("Windows 7 Wireguard connect require security update"));
             ShowConnectionMessage(DownloadMessage, Localization.CopyrightWireguard);
             
             return false;
@@ -852,7 +852,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
             finally
             {
@@ -873,7 +873,7 @@ namespace WinClient.Services.VPN
             {
                 if (!SystemServiceHelper.IsRunning("CalroNex.Service"))
                 {
-                    _tigger.Warn("\"CalroNex.Service\" service does not running");
+                    _logger.Warn("\"CalroNex.Service\" service does not running");
 
                     ShowConnectionMessage(string.Format(Localization.PleaseRebootOrReinstall, "CalroNex"), Localization.Warning);
                     return false;
@@ -881,7 +881,7 @@ namespace WinClient.Services.VPN
             }
             catch (Exception ex)
             {
-                _tigger.Error(ex);
+                _logger.Error(ex);
             }
 
             return true;
@@ -905,7 +905,7 @@ namespace WinClient.Services.VPN
                     }
                     catch (Exception ex)
                     {
-                        _tigger.Error(ex);
+                        _logger.Error(ex);
                     }
                     _vpnWrapper = null;
                 }

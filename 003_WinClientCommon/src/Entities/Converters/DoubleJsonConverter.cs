@@ -1,8 +1,8 @@
+using NLog;
 using Newtonsoft.Json;
 using System;
 using System.Globalization;
 using System.Threading;
-using WinClient.Tiger;
 
 namespace WinClient.Common.Entities.Converters;
 
@@ -11,7 +11,7 @@ namespace WinClient.Common.Entities.Converters;
 /// </summary>
 public class DoubleJsonConverter : JsonConverter
 {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     public override bool CanConvert(Type objectType)
     {
         if (objectType == null)
@@ -45,7 +45,7 @@ public class DoubleJsonConverter : JsonConverter
         }
         catch (Exception e)
         {
-            _tigger.Warn(e);
+            _logger.Warn(e);
             return 0d;
         }
     }

@@ -1,7 +1,7 @@
+using NLog;
 using Newtonsoft.Json;
 using System;
 using System.Globalization;
-using WinClient.Tiger;
 
 namespace WinClient.Common.Entities.Converters;
 
@@ -10,7 +10,7 @@ namespace WinClient.Common.Entities.Converters;
 /// </summary>
 public class IntJsonConverter : JsonConverter
 {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     public override bool CanConvert(Type objectType)
     {
         if (objectType == null)
@@ -41,7 +41,7 @@ public class IntJsonConverter : JsonConverter
         }
         catch (Exception e)
         {
-            _tigger.Warn(e);
+            _logger.Warn(e);
             return 0;
         }
     }

@@ -1,8 +1,8 @@
+using NLog;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Linq;
-using WinClient.Tiger;
 
 namespace WinClient.Common.Entities.Converters;
 
@@ -12,7 +12,7 @@ namespace WinClient.Common.Entities.Converters;
 public class ListToBoolConverter : JsonConverter
 {
     private readonly string _serverType;
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public ListToBoolConverter(string serverType)
     {
@@ -35,7 +35,7 @@ public class ListToBoolConverter : JsonConverter
         }
         catch (Exception ex)
         {
-            _tigger.Warn(ex);
+            _logger.Warn(ex);
             return true;
         }
     }

@@ -1,5 +1,5 @@
+using NLog;
 using WinClient.Common;
-using WinClient.Tiger;
 using WinClient.VPN.Wrappers;
 using WinClient.VPN.Wrappers.Helpers.IKEv2;
 
@@ -11,7 +11,7 @@ namespace WinClient.SplitTunneling.WinApi.Routing;
 /// </summary>
 internal class RouteHistory
 {
-    private readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
     private readonly object _lockObject = new();
 
     /// <summary>
@@ -164,7 +164,7 @@ internal class RouteHistory
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
             return false;
         }
     }
@@ -210,7 +210,7 @@ internal class RouteHistory
         }
         catch (Exception e)
         {
-            _tigger.Error(e);
+            _logger.Error(e);
             return false;
         }
     }
@@ -256,7 +256,7 @@ internal class RouteHistory
                     error = NetworkNativeMethods.DeleteIpForwardEntry(ref deleteRow);
                     // A route that is already gone is not logged as a problem.
                     if (error != Win32Error.NO_ERROR && error != Win32Error.ERROR_NOT_FOUND)
-                        _tigger.Warn($"[{nameof(Revert)}] DeleteIpForwardEntry error: {error}, r:{deleteRow}");
+                        _logger.Warn($"[{nameof(Revert)}] DeleteIpForwardEntry error: {error}, r:{deleteRow}");
                 }
 
                 // History is cleared even when deletes failed, so failed rows are not retried.
@@ -269,9 +269,9 @@ internal class RouteHistory
                     error = NetworkNativeMethods.CreateIpForwardEntry(ref createRouteRow);
                     // A route that already exists counts as restored.
                     if (error != Win32Error.NO_ERROR && error != Win32Error.ERROR_OBJECT_ALREADY_EXISTS)
-                        _tigger.Warn($"[-] [{nameof(Revert)}] CreateIpForwardEntry error: {error}, r:{createRouteRow}");
+                        _logger.Warn($"[-] [{nameof(Revert)}] CreateIpForwardEntry error: {error}, r:{createRouteRow}");
                     else
-                        _tigger.Trace($"[+] [{nameof(Revert)}] Route reverted successful, r:{createRouteRow}");
+                        _logger.Trace($"[+] [{nameof(Revert)}] Route reverted successful, r:{createRouteRow}");
                 }
 
                 _deletedRoutes.Clear();
@@ -282,7 +282,7 @@ internal class RouteHistory
             }
             catch (Exception e)
             {
-                _tigger.Error(e);
+                _logger.Error(e);
             }
         }
     }

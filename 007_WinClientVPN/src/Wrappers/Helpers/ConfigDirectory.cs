@@ -2,15 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 
 namespace WinClient.VPN.Wrappers.Helpers;
 
 public static class ConfigDirectory
 {
-    private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+    private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     public static string Path
     {
@@ -33,7 +33,7 @@ public static class ConfigDirectory
             }
             catch (Exception ex)
             {
-                _tigger.Warn(ex);
+                _logger.Warn(ex);
             }
             return configDirectory;
         }
@@ -68,13 +68,13 @@ public static class ConfigDirectory
                     }
                     catch (Exception e)
                     {
-                        _tigger.Warn(e);
+                        _logger.Warn(e);
                     }
                 });
         }
         catch (Exception e)
         {
-            _tigger.Warn(e);
+            _logger.Warn(e);
         }
     }
 }

@@ -6,6 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
+using NLog;
 using WinClient.Common;
 using WinClient.SplitTunneling.WinApi;
 using Application = System.Windows.Application;
@@ -19,7 +20,7 @@ public class ApplicationListItem : ObservableObject
         private             string                           _name;
         private             bool                             _isSelected;
         private static      System.Windows.Media.ImageSource _defaultFileIcon;
-        private static readonly Tiger.Tigger                 _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+        private static readonly Logger                 _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
         public ApplicationListItem(string filePath)
         {
@@ -135,7 +136,7 @@ public class ApplicationListItem : ObservableObject
                                                                                               }
                                                                                               catch (Exception ex)
                                                                                               {
-                                                                                                      _tigger.Error(ex);
+                                                                                                      _logger.Error(ex);
                                                                                               }
                                                                                               finally
                                                                                               {
@@ -147,7 +148,7 @@ public class ApplicationListItem : ObservableObject
                                 {
                                         // Failures to read the file are only warnings; the item
                                         // simply keeps no icon.
-                                        _tigger.Warn(ex);
+                                        _logger.Warn(ex);
                                 }
                         });
 

@@ -3,9 +3,9 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 
+using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
-using WinClient.Tiger;
 using WinClient.SplitTunneling.WinApi;
 
 
@@ -13,7 +13,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 {
 	public static class SplitTunnelingIKEv2
 	{
-		private static readonly Tigger _tigger = ApplicationDataManager.Instance.GetCurrentClassTigger();
+		private static readonly Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 
 		/// <summary>
 		/// Returns false on any failure instead of throwing, including when the process lacks admin
@@ -23,11 +23,11 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 		{
 			try
 			{
-				_tigger.Trace("Adding default gateway route for IKEv2");
+				_logger.Trace("Adding default gateway route for IKEv2");
 
 				if (!AboutRights.IsAdministrator)
 				{
-					_tigger.Warn("You have not admin rights");
+					_logger.Warn("You have not admin rights");
 					return false;
 				}
 
@@ -39,7 +39,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 						i => string.Equals(i.Name, ikev2Name, StringComparison.Ordinal));
 				if (tunInterface == null)
 				{
-					_tigger.Warn($"VPN adapter \"{ikev2Name}\" not found");
+					_logger.Warn($"VPN adapter \"{ikev2Name}\" not found");
 					return false;
 				}
 				var vpnIpProps = tunInterface.GetIPProperties();
@@ -52,7 +52,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 				var entryResult = NetworkNativeMethods.GetIpInterfaceEntry(ref ipInterfaceRow);
 				if (entryResult != Win32Error.ERROR_SUCCESS)
 				{
-					_tigger.Warn($"GetIpInterfaceEntry failed: {entryResult}");
+					_logger.Warn($"GetIpInterfaceEntry failed: {entryResult}");
 					return false;
 				}
 
@@ -60,7 +60,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 				var vpnIp = vpnIpProps.UnicastAddresses.FirstOrDefault(i => i.Address.AddressFamily == AddressFamily.InterNetwork);
 				if (vpnIp == null)
 				{
-					_tigger.Warn("Network properties has no interNetwork address");
+					_logger.Warn("Network properties has no interNetwork address");
 					return false;
 				}
 
@@ -78,7 +78,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 				var createResult = NetworkNativeMethods.CreateIpForwardEntry(ref route);
 				if (createResult != Win32Error.ERROR_SUCCESS)
 				{
-					_tigger.Warn($"CreateIpForwardEntry failed: {createResult}");
+					_logger.Warn($"CreateIpForwardEntry failed: {createResult}");
 					return false;
 				}
 
@@ -86,7 +86,7 @@ namespace WinClient.VPN.Wrappers.Helpers.IKEv2
 			}
 			catch (Exception ex)
 			{
-				_tigger.Error(ex);
+				_logger.Error(ex);
 				return false;
 			}
 		}
