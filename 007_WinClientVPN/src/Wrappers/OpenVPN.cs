@@ -330,9 +330,7 @@ namespace WinClient.VPN.Wrappers
         {
             string adapterName = UseDcoDevice.GetValueOrDefault() ? VPNNAMEDCO : VPNNAMETAP;
             var networks = ApplicationNetwork.GetAllNetworkInterfaces(true);
-            var tapOpenVpn = networks.Any(networkInterface => networkInterface != null && !string.IsNullOrEmpty(networkInterface.Name) && networkInterface.Name.Contains(adapterName));
-
-            return tapOpenVpn;
+            return networks.Any(networkInterface => networkInterface != null && !string.IsNullOrEmpty(networkInterface.Name) && networkInterface.Name.Contains(adapterName));
         }
 
         public bool CreateDevice()
@@ -451,15 +449,13 @@ namespace WinClient.VPN.Wrappers
 
                     if (isOpenVpnRoute || isOpenVpnWan)
                     {
-                        Helpers.IKEv2.MIB_IPFORWARDROW entry = interfaceRoute;
-                        Win32Error error = NetworkNativeMethods.DeleteIpForwardEntry(ref entry);
-                        Win32Error err = error;
+                        Win32Error error = NetworkNativeMethods.DeleteIpForwardEntry(ref interfaceRoute);
 
                         // ERROR_NOT_FOUND is not logged. A route can already be gone, for example
                         // one that was removed together with an earlier entry.
-                        if (error != Win32Error.NO_ERROR && err != Win32Error.ERROR_NOT_FOUND)
+                        if (error != Win32Error.NO_ERROR && error != Win32Error.ERROR_NOT_FOUND)
                         {
-                            _logger.Warn("OpenVPN route delete error [" + err + "] route: " + entry);
+                            _logger.Warn("OpenVPN route delete error [" + error + "] route: " + interfaceRoute);
                         }
                     }
                 }
