@@ -254,28 +254,28 @@ namespace WinClient.VPN.Wrappers
             {
                 _logger.Trace($"[{_pid}] EXE: {e.Data}");
 
-                string datum = e.Data;
+                string line = e.Data;
 
                 // Any of these lines means the attempt has failed or OpenVPN is about to retry on
                 // its own. The process is stopped through the management interface first and only
                 // then is the state set to Error, so that the Connect wait loop ends with the
                 // process already gone.
-                if (datum.IndexOf("fatal", StringComparison.OrdinalIgnoreCase) >= 0||
-                    datum.IndexOf("TLS handshake failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("Options error", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("AEAD Decrypt error", StringComparison.OrdinalIgnoreCase) >= 0 || 
-                    datum.IndexOf("No such host is known", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("Restart pause, 10 second(s)", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("Inactivity timeout (--ping-restart), restarting", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("Initialization Sequence Completed With Errors", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("dco connect error", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                    datum.IndexOf("dco connect timeout", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (line.IndexOf("fatal", StringComparison.OrdinalIgnoreCase) >= 0||
+                    line.IndexOf("TLS handshake failed", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("Options error", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("AEAD Decrypt error", StringComparison.OrdinalIgnoreCase) >= 0 || 
+                    line.IndexOf("No such host is known", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("Restart pause, 10 second(s)", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("Inactivity timeout (--ping-restart), restarting", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("Initialization Sequence Completed With Errors", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("dco connect error", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                    line.IndexOf("dco connect timeout", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // OpenVpn process will waits for INPUT "SIGTERM", and we can not use cancelPendingConnect()
                     InternalDisconnect().Wait();
                     CurrentState = VPNState.Error;
                 }
-                else if (datum.IndexOf("AUTH: Received control message: AUTH_FAILED", StringComparison.OrdinalIgnoreCase) >= 0)
+                else if (line.IndexOf("AUTH: Received control message: AUTH_FAILED", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
                     // Set first: the process exit that InternalDisconnect causes can end the Connect wait.
                     ErrorReason = Common.Entities.ErrorReason.WrongLogin;
@@ -283,7 +283,7 @@ namespace WinClient.VPN.Wrappers
                     InternalDisconnect().Wait();
                     CurrentState = VPNState.Error;
                 }
-                else if (datum.Contains("MANAGEMENT: TCP Socket listening on"))
+                else if (line.Contains("MANAGEMENT: TCP Socket listening on"))
                 {
                     try
                     {
@@ -297,15 +297,15 @@ namespace WinClient.VPN.Wrappers
                         CurrentState = VPNState.Error;
                     }
                 }
-                else if (datum.Contains("MANAGEMENT: Client connected from") && CurrentState == VPNState.Connecting)
+                else if (line.Contains("MANAGEMENT: Client connected from") && CurrentState == VPNState.Connecting)
                 {
                     _client.WriteLine($"username 'Auth' {ManagementQuote(Username)}").Wait();
                 }
-                else if (datum.Contains("MANAGEMENT: CMD 'username 'Auth'"))
+                else if (line.Contains("MANAGEMENT: CMD 'username 'Auth'"))
                 {
                     _client.WriteLine($"password 'Auth' {ManagementQuote(Password)}").Wait();
                 }
-                else if (datum.Contains("Initialization Sequence Completed"))
+                else if (line.Contains("Initialization Sequence Completed"))
                 {
                     CurrentState = VPNState.Connected;
                     // The management connection is needed only during authentication, so it is
