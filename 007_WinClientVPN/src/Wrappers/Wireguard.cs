@@ -34,8 +34,8 @@ public class Wireguard : IVPN
             var systemRootPath = Path.Combine($"{Environment.SystemDirectory}", @"DriverStore\FileRepository");
             if (Directory.Exists(systemRootPath))
             {
-                var wiredridir = Directory.GetDirectories(systemRootPath, "WIREGUARD.inf*");
-                return wiredridir.Length > 0;
+                var driverDirectories = Directory.GetDirectories(systemRootPath, "WIREGUARD.inf*");
+                return driverDirectories.Length > 0;
             }
         }
         catch (Exception ex)
@@ -176,8 +176,8 @@ public class Wireguard : IVPN
                 var isConnected = await CheckIsConnected().ConfigureAwait(false);
                 if (isConnected)
                 {
-                    var accessible = isDnsAccessible = CheckDnsServersAccessible();
-                    if (accessible)
+                    isDnsAccessible = CheckDnsServersAccessible();
+                    if (isDnsAccessible)
                     {
                         CurrentState = VPNState.Connected;
                         return ConnectResult.Success;
@@ -187,9 +187,9 @@ public class Wireguard : IVPN
                 await Task.Delay(500).ConfigureAwait(false);
             }
         }
-        var status2 = (service != null)
+        var serviceStatus = (service != null)
             ? $"Service: [{GetFreshServiceStatus(service)}]": "[Service not installed]";
-        _logger.Warn($"[Error] Wireguard startup service failed, connection unusable. {status2}");
+        _logger.Warn($"[Error] Wireguard startup service failed, connection unusable. {serviceStatus}");
         CurrentState = VPNState.Error;
         return new ConnectResult(ErrorReason.WireguardServiceBroken);
     }
