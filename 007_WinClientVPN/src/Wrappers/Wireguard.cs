@@ -85,7 +85,7 @@ public class Wireguard : IVPN
                 tries--;
                 try
                 {
-                    var host = (tries %2 == 0) ? "198.18.0.1" : "198.18.0.2";
+                    var host = (tries %2 == 0) ? Constants.DNS1 : Constants.DNS2;
                     var pingReply = ping.Send(host, 750);
                     if (pingReply != null && pingReply.Status == IPStatus.Success)
                         return true;
@@ -387,7 +387,7 @@ public class Wireguard : IVPN
             "[Interface]",
             $"PrivateKey = {_privateKey}",
             $"Address = {_clientAddress}/32",
-            "DNS = 198.18.0.1,198.18.0.2",
+            $"DNS = {Constants.DNS1},{Constants.DNS2}",
             "",
             "[Peer]",
             $"PublicKey = {_publicKey}",
