@@ -50,8 +50,7 @@ public class WireguardIntegration
 
             while (tries > 0)
             {
-                var serverInfo = await GetRemoteServerClientConfiguration(vpnServer).ConfigureAwait(false);
-                _serverInfo = serverInfo;
+                _serverInfo = await GetRemoteServerClientConfiguration(vpnServer).ConfigureAwait(false);
                 if (_serverInfo == null)
                     return null;
 
