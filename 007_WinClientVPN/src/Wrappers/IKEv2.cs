@@ -229,11 +229,11 @@ namespace WinClient.VPN.Wrappers
         {
             _logger.Trace("Start Disconnect in IKEv2 wrapper");
 
-            var currentRasConnection = RasConnection.ActiveConnections
+            var activeConnections = RasConnection.ActiveConnections
                 .Where(x => x?.EntryName != null && x.EntryName == VPNNAME)
                 .ToList();
 
-            foreach (var connection in currentRasConnection)
+            foreach (var connection in activeConnections)
             {
                 try
                 {
