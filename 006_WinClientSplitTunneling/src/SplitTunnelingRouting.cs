@@ -115,7 +115,7 @@ namespace WinClient.SplitTunneling
 
         private static void AddDnsServers(string[] gateways, uint interfaceIndex)
         {
-            string[] ourDnsSecurePublicProtectionServers = { "198.18.0.1", "198.18.0.2" };
+            string[] ourDnsSecurePublicProtectionServers = { Constants.DNS1, Constants.DNS2 };
 
             foreach (var ourDnsServer in ourDnsSecurePublicProtectionServers)
             {

@@ -30,7 +30,7 @@ internal class FilterEngine
         }
 
         var applicationFolderPath = AboutApp.ExeFolder;
-        DllHelper.InitDll(applicationFolderPath, "TorneriaVPN.KillSwitch.Library.dll");
+        DllHelper.InitDll(applicationFolderPath, NativeMethods.KillSwitchLibrary);
         
         var result = NativeMethods.FilterEngineOpen(ref _engineHandle);
         _logger.Trace($"OpenEngine result {result}: engineHandle {_engineHandle}");

@@ -20,8 +20,8 @@ internal class FilterManager : FilterEngine
     /// addresses.
     /// </summary>
     private static readonly NameServer[] DnsAddresses = [
-        new IPAddress((long)IpHelper.Ip4ToUInt32("198.18.0.1", false)),
-        new IPAddress((long)IpHelper.Ip4ToUInt32("198.18.0.2", false)),
+        new IPAddress((long)IpHelper.Ip4ToUInt32(Constants.DNS1, false)),
+        new IPAddress((long)IpHelper.Ip4ToUInt32(Constants.DNS2, false)),
     ];
 
     private static readonly List<string> _filesToAllow = [
@@ -321,8 +321,8 @@ internal class FilterManager : FilterEngine
 
     internal void AllowOurDnsServers()
     {
-        AllowServerByIp("198.18.0.1");
-        AllowServerByIp("198.18.0.2");
+        AllowServerByIp(Constants.DNS1);
+        AllowServerByIp(Constants.DNS2);
     }
 
     internal void AllowServers(IEnumerable<string> hostNames)
@@ -345,7 +345,7 @@ internal class FilterManager : FilterEngine
             // Each host gets temporary allow rules for the resolvers, removed after lookup so only
             // the host's addresses stay open.
             var nameServers = NameServer.ResolveNameServers(true, true).ToArray();
-            if (nameServers.Any(s => s.Address is "198.18.0.1" or "198.18.0.2"))
+            if (nameServers.Any(s => s.Address is Constants.DNS1 or Constants.DNS2))
             {
                 nameServers = DnsAddresses;
             }

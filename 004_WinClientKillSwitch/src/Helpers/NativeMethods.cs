@@ -8,7 +8,7 @@ namespace WinClient.KillSwitch.Helpers;
 /// </summary>
 internal static class NativeMethods
 {
-    private const string KillSwitchLibrary = "TorneriaVPN.KillSwitch.Library.dll";
+    internal const string KillSwitchLibrary = "TorneriaVPN.KillSwitch.Library.dll";
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
     public static extern IntPtr LoadLibrary(string fileName);

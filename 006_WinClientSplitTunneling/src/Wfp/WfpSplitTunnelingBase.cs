@@ -298,8 +298,8 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
     {
         return new FWPM_DISPLAY_DATA0
         {
-            name = "TorneriaVPN",
-            description = $"{"TorneriaVPN"} spit tunneling {name} for {applyTo}"
+            name = Constants.PRODUCTNAME,
+            description = $"{Constants.PRODUCTNAME} spit tunneling {name} for {applyTo}"
         };
     }
 }
