@@ -236,8 +236,7 @@ namespace WinClient.SplitTunneling
                 if (gatewayAddresses.Count == 0)
                 {
                     // In case we're unable to determine gateway address, we use the VPN connection address
-                    var address = tunnelAddress.ToString();
-                    gatewayAddresses.Add(address);
+                    gatewayAddresses.Add(tunnelAddress.ToString());
                 }
 
                 tunnelIp = tunnelAddress.ToString();

@@ -82,7 +82,7 @@ namespace WinClient.SplitTunneling
                 {
                     var tcpRow2 = (MIB_TCPROW2)Marshal.PtrToStructure(tableRowPtr, typeof(MIB_TCPROW2))!;
                     TCPconnections.Add(tcpRow2);
-                    tableRowPtr = (IntPtr)((long)tableRowPtr + tableRowSize);
+                    tableRowPtr += tableRowSize;
                 }
 
                 if (!TCPconnections.Any())

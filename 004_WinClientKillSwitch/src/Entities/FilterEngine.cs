@@ -29,8 +29,7 @@ internal class FilterEngine
             return;
         }
 
-        var applicationFolderPath = AboutApp.ExeFolder;
-        DllHelper.InitDll(applicationFolderPath, NativeMethods.KillSwitchLibrary);
+        DllHelper.InitDll(AboutApp.ExeFolder, NativeMethods.KillSwitchLibrary);
         
         var result = NativeMethods.FilterEngineOpen(ref _engineHandle);
         _logger.Trace($"OpenEngine result {result}: engineHandle {_engineHandle}");

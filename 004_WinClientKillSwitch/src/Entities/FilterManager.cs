@@ -20,8 +20,8 @@ internal class FilterManager : FilterEngine
     /// addresses.
     /// </summary>
     private static readonly NameServer[] DnsAddresses = [
-        new IPAddress((long)IpHelper.Ip4ToUInt32(Constants.DNS1, false)),
-        new IPAddress((long)IpHelper.Ip4ToUInt32(Constants.DNS2, false)),
+        new IPAddress(IpHelper.Ip4ToUInt32(Constants.DNS1, false)),
+        new IPAddress(IpHelper.Ip4ToUInt32(Constants.DNS2, false)),
     ];
 
     private static readonly List<string> _filesToAllow = [
@@ -70,8 +70,7 @@ internal class FilterManager : FilterEngine
                 return [];
             }
 
-            var files = Directory.GetFiles(dirName, fileName);
-            return files;
+            return Directory.GetFiles(dirName, fileName);
         }
 
         return [path];

@@ -13,8 +13,7 @@ internal static class RegistryHelper
     {
         try
         {
-            var valueName = "SYSTEM\\CurrentControlSet\\Services\\RasMan\\Parameters";
-            using var key = Registry.LocalMachine.CreateSubKey(valueName);
+            using var key = Registry.LocalMachine.CreateSubKey("SYSTEM\\CurrentControlSet\\Services\\RasMan\\Parameters");
             key?.SetValue("DisableIKENameEkuCheck", 1);
         }
         catch (Exception ex)

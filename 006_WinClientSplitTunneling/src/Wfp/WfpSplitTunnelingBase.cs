@@ -149,7 +149,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
                                 apiResult));
                     }
                 }
-            } while (num >= 2147483647U);
+            } while (num >= int.MaxValue);
         }
         finally
         {
@@ -237,7 +237,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         };
 
         var i = FirewallMethods.FwpmProviderContextAdd1(_engine, in providerContext, SafeHGlobalBuffer.Null,
-            out var id);
+            out _);
         if (i != Win32Error.ERROR_SUCCESS)
             _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextAdd1)}", i));
     }
@@ -287,7 +287,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             displayData = GetDisplayData("callout", ApplyName)
         };
 
-        var i = FirewallMethods.FwpmCalloutAdd0(_engine, callout, SafeHGlobalBuffer.Null, out var id32);
+        var i = FirewallMethods.FwpmCalloutAdd0(_engine, callout, SafeHGlobalBuffer.Null, out _);
 
 
         if (i != Win32Error.ERROR_SUCCESS)
