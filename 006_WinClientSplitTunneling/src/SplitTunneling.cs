@@ -195,11 +195,11 @@ namespace WinClient.SplitTunneling
 
                     var engine = transaction.Engine;
 
-                    bool CheckActive(Guid calloutId)
+                    bool CheckActive(Guid calloutKey)
                     {
                         // The buffer is disposed even when the lookup fails, so nothing is leaked
                         // whatever the result.
-                        var active = FirewallMethods.FwpmCalloutGetByKey0(engine, in calloutId, out SafeFwpmMemoryBuffer calloutByKey) ==
+                        var active = FirewallMethods.FwpmCalloutGetByKey0(engine, in calloutKey, out SafeFwpmMemoryBuffer calloutByKey) ==
                                Win32Error.Success;
                         calloutByKey.Dispose();
                         return active;

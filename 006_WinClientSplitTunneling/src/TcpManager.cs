@@ -77,15 +77,15 @@ namespace WinClient.SplitTunneling
                 // Rows start right after the 4-byte dwNumEntries count, so row i is at tablePtr +
                 // 4 + i * tableRowSize.
                 var tableRowPtr = tablePtr + 4;
-                ICollection<MIB_TCPROW2> TCPconnections = new List<MIB_TCPROW2>();
+                ICollection<MIB_TCPROW2> tcpConnections = new List<MIB_TCPROW2>();
                 for (var i = 0; i < tcpTable.dwNumEntries; i++)
                 {
                     var tcpRow2 = (MIB_TCPROW2)Marshal.PtrToStructure(tableRowPtr, typeof(MIB_TCPROW2))!;
-                    TCPconnections.Add(tcpRow2);
+                    tcpConnections.Add(tcpRow2);
                     tableRowPtr += tableRowSize;
                 }
 
-                if (!TCPconnections.Any())
+                if (!tcpConnections.Any())
                 {
                     return;
                 }
@@ -99,7 +99,7 @@ namespace WinClient.SplitTunneling
                 // Caches owner paths per PID, including empty results, so each process is looked
                 // up only once.
                 var processPaths = new Dictionary<uint /*pid*/, string /*filePath*/>();
-                foreach (var tcpRow2 in TCPconnections)
+                foreach (var tcpRow2 in tcpConnections)
                 {
                     void CloseTcp()
                     {

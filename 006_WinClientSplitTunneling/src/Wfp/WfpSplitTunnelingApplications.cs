@@ -88,11 +88,11 @@ internal class WfpSplitTunnelingApplications : WfpSplitTunnelingBase
         DisposeOnRelease.Add(buffer);
 
         condition.conditionValue.type = FirewallDataType.ByteBlob;
-        condition.conditionValue.value.byteBlob = SplitTunnelingUtils.CreateGlobal<FWP_BYTE_BLOB>((ref FWP_BYTE_BLOB i) =>
+        condition.conditionValue.value.byteBlob = SplitTunnelingUtils.CreateGlobal<FWP_BYTE_BLOB>((ref FWP_BYTE_BLOB blob) =>
         {
             // The blob size is the byte count of the UTF-16 string, with no terminator added.
-            i.size = buffer.Length;
-            i.data = buffer.DangerousGetHandle();
+            blob.size = buffer.Length;
+            blob.data = buffer.DangerousGetHandle();
         }, DisposeOnRelease);
 
         return condition;

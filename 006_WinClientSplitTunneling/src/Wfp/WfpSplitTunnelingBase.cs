@@ -98,10 +98,10 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
     {
         var apiResult = Win32Error.ERROR_SUCCESS;
         var enumPtr = IntPtr.Zero;
-        var inOutTemplateConditions = new SafeStructureInOutBuffer<FWPM_FILTER_ENUM_TEMPLATE0>();
+        var enumTemplate = new SafeStructureInOutBuffer<FWPM_FILTER_ENUM_TEMPLATE0>();
         // Held until Dispose, not freed when the method returns.
-        DisposeOnRelease.Add(inOutTemplateConditions);
-        inOutTemplateConditions.Result = new FWPM_FILTER_ENUM_TEMPLATE0
+        DisposeOnRelease.Add(enumTemplate);
+        enumTemplate.Result = new FWPM_FILTER_ENUM_TEMPLATE0
         {
             layerKey = LayerKey,
             actionMask = FirewallActionType.All
@@ -109,7 +109,7 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
         try
         {
-            apiResult = FirewallMethods.FwpmFilterCreateEnumHandle0(_engine, inOutTemplateConditions, out enumPtr);
+            apiResult = FirewallMethods.FwpmFilterCreateEnumHandle0(_engine, enumTemplate, out enumPtr);
             // FWP_E_FLTENUM_POST_IKEEXT_METHOD is accepted like success, and enumeration goes
             // ahead.
             if (apiResult != Win32Error.ERROR_SUCCESS && apiResult != Win32Error.FWP_E_FLTENUM_POST_IKEEXT_METHOD)
@@ -120,36 +120,36 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             }
 
             SafeFwpmMemoryBuffer buffer;
-            uint num;
+            uint numEntriesReturned;
             do
             {
-                if (FirewallMethods.FwpmFilterEnum0(_engine, enumPtr, int.MaxValue, out buffer, out num) !=
+                if (FirewallMethods.FwpmFilterEnum0(_engine, enumPtr, int.MaxValue, out buffer, out numEntriesReturned) !=
                     Win32Error.ERROR_SUCCESS)
                     break;
 
                 DisposeOnRelease.Add(buffer);
 
                 // No filters left on the layer; the finally block still destroys the enum handle.
-                if (num == 0U)
+                if (numEntriesReturned == 0U)
                     return;
 
-                buffer.Initialize<IntPtr>(num);
-                var pointerArray = buffer.ReadArray<IntPtr>(0U, (int)num);
+                buffer.Initialize<IntPtr>(numEntriesReturned);
+                var pointerArray = buffer.ReadArray<IntPtr>(0U, (int)numEntriesReturned);
 
                 for (var i = 0; i < pointerArray.Length; ++i)
                 {
-                    var structure = Marshal.PtrToStructure<FWPM_FILTER0>(pointerArray[i]);
+                    var filter = Marshal.PtrToStructure<FWPM_FILTER0>(pointerArray[i]);
                     // Only filters in this sublayer are deleted; other filters on the shared layer
                     // are left alone.
-                    if (structure.subLayerKey == SubLayerKey)
+                    if (filter.subLayerKey == SubLayerKey)
                     {
-                        apiResult = FirewallMethods.FwpmFilterDeleteById0(_engine, structure.filterId);
+                        apiResult = FirewallMethods.FwpmFilterDeleteById0(_engine, filter.filterId);
                         if (apiResult != Win32Error.ERROR_SUCCESS)
                             _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}",
                                 apiResult));
                     }
                 }
-            } while (num >= int.MaxValue);
+            } while (numEntriesReturned >= int.MaxValue);
         }
         finally
         {
@@ -165,9 +165,9 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
     private void DeleteSublayer()
     {
-        var i = FirewallMethods.FwpmSubLayerDeleteByKey0(_engine, SubLayerKey);
-        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_SUBLAYER_NOT_FOUND)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerDeleteByKey0)}", i));
+        var result = FirewallMethods.FwpmSubLayerDeleteByKey0(_engine, SubLayerKey);
+        if (result != Win32Error.ERROR_SUCCESS && result != Win32Error.FWP_E_SUBLAYER_NOT_FOUND)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerDeleteByKey0)}", result));
     }
 
     private void FwpmFilterDeleteById()
@@ -175,9 +175,9 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         // Iterates over a copy so ids can be removed from the shared collection during the loop.
         foreach (var historyFilter in _historyFilters.ToArray())
         {
-            var i = FirewallMethods.FwpmFilterDeleteById0(_engine, historyFilter);
-            if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_FILTER_NOT_FOUND)
-                _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}", i));
+            var result = FirewallMethods.FwpmFilterDeleteById0(_engine, historyFilter);
+            if (result != Win32Error.ERROR_SUCCESS && result != Win32Error.FWP_E_FILTER_NOT_FOUND)
+                _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmFilterDeleteById0)}", result));
 
             _logger.Trace($"* Filter [{historyFilter}] has removed");
             // The id is dropped even after a failed delete, so it is not retried.
@@ -187,9 +187,9 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
 
     private void FwpmProviderContextDeleteByKey()
     {
-        var i = FirewallMethods.FwpmProviderContextDeleteByKey0(_engine, ProviderContextKey);
-        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_CONTEXT_NOT_FOUND)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextDeleteByKey0)}", i));
+        var result = FirewallMethods.FwpmProviderContextDeleteByKey0(_engine, ProviderContextKey);
+        if (result != Win32Error.ERROR_SUCCESS && result != Win32Error.FWP_E_CONTEXT_NOT_FOUND)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextDeleteByKey0)}", result));
     }
 
     private void FwpmCalloutDeleteByKey()
@@ -198,9 +198,9 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
         if (!CheckCalloutExists(_engine, CalloutKey))
             return;
 
-        var i = FirewallMethods.FwpmCalloutDeleteByKey0(_engine, CalloutKey);
-        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_CALLOUT_NOT_FOUND)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutDeleteByKey0)}", i));
+        var result = FirewallMethods.FwpmCalloutDeleteByKey0(_engine, CalloutKey);
+        if (result != Win32Error.ERROR_SUCCESS && result != Win32Error.FWP_E_CALLOUT_NOT_FOUND)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutDeleteByKey0)}", result));
     }
 
     private void FwpmSubLayerAdd()
@@ -212,10 +212,10 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             weight = 1024
         };
 
-        var i = FirewallMethods.FwpmSubLayerAdd0(_engine, in subLayer, SafeHGlobalBuffer.Null);
+        var result = FirewallMethods.FwpmSubLayerAdd0(_engine, in subLayer, SafeHGlobalBuffer.Null);
         // A sublayer that already exists is accepted as well as success.
-        if (i != Win32Error.ERROR_SUCCESS && i != Win32Error.FWP_E_ALREADY_EXISTS)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerAdd0)}", i));
+        if (result != Win32Error.ERROR_SUCCESS && result != Win32Error.FWP_E_ALREADY_EXISTS)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmSubLayerAdd0)}", result));
     }
 
     private void FwpmProviderContextAdd()
@@ -227,19 +227,19 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             type = FirewallProviderContextType.FWPM_GENERAL_CONTEXT,
             data = new FWPM_PROVIDER_CONTEXT1_UNION
             {
-                dataBuffer = SplitTunnelingUtils.CreateByteBlob<ST_CALLOUT_DATA>((ref ST_CALLOUT_DATA i) =>
+                dataBuffer = SplitTunnelingUtils.CreateByteBlob<ST_CALLOUT_DATA>((ref ST_CALLOUT_DATA calloutData) =>
                 {
                     // The context carries the internet interface address as a uint32 for the
                     // callout to read.
-                    i.BestGateway = Settings.InternetInterface.Ip4ToUInt32(false);
+                    calloutData.BestGateway = Settings.InternetInterface.Ip4ToUInt32(false);
                 }, DisposeOnRelease)
             }
         };
 
-        var i = FirewallMethods.FwpmProviderContextAdd1(_engine, in providerContext, SafeHGlobalBuffer.Null,
+        var result = FirewallMethods.FwpmProviderContextAdd1(_engine, in providerContext, SafeHGlobalBuffer.Null,
             out _);
-        if (i != Win32Error.ERROR_SUCCESS)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextAdd1)}", i));
+        if (result != Win32Error.ERROR_SUCCESS)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmProviderContextAdd1)}", result));
     }
 
     private void FwpmFilterAdd()
@@ -287,11 +287,11 @@ internal abstract class WfpSplitTunnelingBase : IDisposable
             displayData = GetDisplayData("callout", ApplyName)
         };
 
-        var i = FirewallMethods.FwpmCalloutAdd0(_engine, callout, SafeHGlobalBuffer.Null, out _);
+        var result = FirewallMethods.FwpmCalloutAdd0(_engine, callout, SafeHGlobalBuffer.Null, out _);
 
 
-        if (i != Win32Error.ERROR_SUCCESS)
-            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutAdd0)}", i));
+        if (result != Win32Error.ERROR_SUCCESS)
+            _logger.Error(new SplitTunnelingException($"[ST] {nameof(FirewallMethods.FwpmCalloutAdd0)}", result));
     }
 
     private static FWPM_DISPLAY_DATA0 GetDisplayData(string name, string applyTo)
