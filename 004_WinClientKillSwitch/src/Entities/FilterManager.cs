@@ -91,7 +91,7 @@ internal class FilterManager : FilterEngine
 
         // Deduplicates paths with case-sensitive comparison, so differing case still yields two
         // rules.
-        var hashSet = new HashSet<string>(appsList);
+        var uniqueApps = new HashSet<string>(appsList);
 
         // get tunnel info
         var appPermittedNics = ApplicationNetwork.GetAllNetworkInterfaces()
@@ -132,7 +132,7 @@ internal class FilterManager : FilterEngine
                     continue;
                 }
             
-                foreach (var file in hashSet)
+                foreach (var file in uniqueApps)
                 {
                     // Adds one rule per file per tunnel adapter; these rules are not recorded and
                     // are removed by ClearBlockedApps.
@@ -143,7 +143,7 @@ internal class FilterManager : FilterEngine
         }
         
         // block all traffic for blocked apps
-        foreach (var file in hashSet)
+        foreach (var file in uniqueApps)
         {
             // Without a tunnel, blocked apps get no permitted addresses and no adapter.
             BlockSpecificExe(file, [], Guid.Empty);
@@ -352,7 +352,7 @@ internal class FilterManager : FilterEngine
             var savedGuids = new List<Guid>();
             foreach (var dnsServer in nameServers)
             {
-                var savedGuid = AllowServerByWithoutSaveGuid(dnsServer.Address);
+                var savedGuid = AllowServerByIpWithoutSavingGuid(dnsServer.Address);
                 if (savedGuid != Guid.Empty)
                 {
                     savedGuids.Add(savedGuid);
@@ -415,25 +415,25 @@ internal class FilterManager : FilterEngine
     /// The returned GUID is not recorded; the caller must delete it or record it. An empty or
     /// non-IPv4 address or a native failure gives Guid.Empty.
     /// </summary>
-    internal Guid AllowServerByWithoutSaveGuid(string serverIp)
+    internal Guid AllowServerByIpWithoutSavingGuid(string serverIp)
     {
-        var savedGuid = Guid.Empty;
+        var filterGuid = Guid.Empty;
         if (IPAddress.TryParse(serverIp, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
         {
             Open();
-            var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref savedGuid);
+            var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref filterGuid);
             if (result != 0)
             {
-                savedGuid = Guid.Empty;
+                filterGuid = Guid.Empty;
             }
         }
 
-        return savedGuid;
+        return filterGuid;
     }
 
     internal void AllowServerByIp(string serverIp)
     {
-        var guid = AllowServerByWithoutSaveGuid(serverIp);
+        var guid = AllowServerByIpWithoutSavingGuid(serverIp);
         if (guid != Guid.Empty)
         {
             lock (_listFilterGuidWithoutBlock)
