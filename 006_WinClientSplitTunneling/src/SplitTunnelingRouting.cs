@@ -115,7 +115,7 @@ namespace WinClient.SplitTunneling
 
         private static void AddDnsServers(string[] gateways, uint interfaceIndex)
         {
-            string[] ourDnsSecurePublicProtectionServers = { "198.18.0.1", "198.18.0.2" };
+            string[] ourDnsSecurePublicProtectionServers = { Constants.DNS1, Constants.DNS2 };
 
             foreach (var ourDnsServer in ourDnsSecurePublicProtectionServers)
             {
@@ -236,8 +236,7 @@ namespace WinClient.SplitTunneling
                 if (gatewayAddresses.Count == 0)
                 {
                     // In case we're unable to determine gateway address, we use the VPN connection address
-                    var address = tunnelAddress.ToString();
-                    gatewayAddresses.Add(address);
+                    gatewayAddresses.Add(tunnelAddress.ToString());
                 }
 
                 tunnelIp = tunnelAddress.ToString();

@@ -20,8 +20,8 @@ internal class FilterManager : FilterEngine
     /// addresses.
     /// </summary>
     private static readonly NameServer[] DnsAddresses = [
-        new IPAddress((long)IpHelper.Ip4ToUInt32("198.18.0.1", false)),
-        new IPAddress((long)IpHelper.Ip4ToUInt32("198.18.0.2", false)),
+        new IPAddress(IpHelper.Ip4ToUInt32(Constants.DNS1, false)),
+        new IPAddress(IpHelper.Ip4ToUInt32(Constants.DNS2, false)),
     ];
 
     private static readonly List<string> _filesToAllow = [
@@ -70,8 +70,7 @@ internal class FilterManager : FilterEngine
                 return [];
             }
 
-            var files = Directory.GetFiles(dirName, fileName);
-            return files;
+            return Directory.GetFiles(dirName, fileName);
         }
 
         return [path];
@@ -92,7 +91,7 @@ internal class FilterManager : FilterEngine
 
         // Deduplicates paths with case-sensitive comparison, so differing case still yields two
         // rules.
-        var hashSet = new HashSet<string>(appsList);
+        var uniqueApps = new HashSet<string>(appsList);
 
         // get tunnel info
         var appPermittedNics = ApplicationNetwork.GetAllNetworkInterfaces()
@@ -133,7 +132,7 @@ internal class FilterManager : FilterEngine
                     continue;
                 }
             
-                foreach (var file in hashSet)
+                foreach (var file in uniqueApps)
                 {
                     // Adds one rule per file per tunnel adapter; these rules are not recorded and
                     // are removed by ClearBlockedApps.
@@ -144,7 +143,7 @@ internal class FilterManager : FilterEngine
         }
         
         // block all traffic for blocked apps
-        foreach (var file in hashSet)
+        foreach (var file in uniqueApps)
         {
             // Without a tunnel, blocked apps get no permitted addresses and no adapter.
             BlockSpecificExe(file, [], Guid.Empty);
@@ -321,8 +320,8 @@ internal class FilterManager : FilterEngine
 
     internal void AllowOurDnsServers()
     {
-        AllowServerByIp("198.18.0.1");
-        AllowServerByIp("198.18.0.2");
+        AllowServerByIp(Constants.DNS1);
+        AllowServerByIp(Constants.DNS2);
     }
 
     internal void AllowServers(IEnumerable<string> hostNames)
@@ -345,7 +344,7 @@ internal class FilterManager : FilterEngine
             // Each host gets temporary allow rules for the resolvers, removed after lookup so only
             // the host's addresses stay open.
             var nameServers = NameServer.ResolveNameServers(true, true).ToArray();
-            if (nameServers.Any(s => s.Address is "198.18.0.1" or "198.18.0.2"))
+            if (nameServers.Any(s => s.Address is Constants.DNS1 or Constants.DNS2))
             {
                 nameServers = DnsAddresses;
             }
@@ -353,7 +352,7 @@ internal class FilterManager : FilterEngine
             var savedGuids = new List<Guid>();
             foreach (var dnsServer in nameServers)
             {
-                var savedGuid = AllowServerByWithoutSaveGuid(dnsServer.Address);
+                var savedGuid = AllowServerByIpWithoutSavingGuid(dnsServer.Address);
                 if (savedGuid != Guid.Empty)
                 {
                     savedGuids.Add(savedGuid);
@@ -416,25 +415,25 @@ internal class FilterManager : FilterEngine
     /// The returned GUID is not recorded; the caller must delete it or record it. An empty or
     /// non-IPv4 address or a native failure gives Guid.Empty.
     /// </summary>
-    internal Guid AllowServerByWithoutSaveGuid(string serverIp)
+    internal Guid AllowServerByIpWithoutSavingGuid(string serverIp)
     {
-        var savedGuid = Guid.Empty;
+        var filterGuid = Guid.Empty;
         if (IPAddress.TryParse(serverIp, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
         {
             Open();
-            var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref savedGuid);
+            var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref filterGuid);
             if (result != 0)
             {
-                savedGuid = Guid.Empty;
+                filterGuid = Guid.Empty;
             }
         }
 
-        return savedGuid;
+        return filterGuid;
     }
 
     internal void AllowServerByIp(string serverIp)
     {
-        var guid = AllowServerByWithoutSaveGuid(serverIp);
+        var guid = AllowServerByIpWithoutSavingGuid(serverIp);
         if (guid != Guid.Empty)
         {
             lock (_listFilterGuidWithoutBlock)
