@@ -35,15 +35,15 @@ public partial class ArrowRoute
 
         bool newValue = (bool)e.NewValue;
 
-        ArrowRoute me = (ArrowRoute)d;
+        ArrowRoute arrowRoute = (ArrowRoute)d;
 
         if (newValue == true)
         {
-            me.Subscribe();
+            arrowRoute.Subscribe();
         }
         else
         {
-            me.Unsubscribe();
+            arrowRoute.Unsubscribe();
         }
     }
     #endregion

@@ -10,7 +10,7 @@ public partial class NotificationPanel : UserControl
 {
     public static readonly DependencyProperty ClickableProperty = DependencyProperty.Register(nameof(Clickable), typeof(bool),
         typeof(NotificationPanel), new FrameworkPropertyMetadata(false, ClickableChanged) { BindsTwoWayByDefault = false });
-    public static readonly DependencyProperty ActionProperty = DependencyProperty.Register(nameof(ClickAction), typeof(Action),
+    public static readonly DependencyProperty ClickActionProperty = DependencyProperty.Register(nameof(ClickAction), typeof(Action),
         typeof(NotificationPanel), new FrameworkPropertyMetadata(null) { BindsTwoWayByDefault = false });
 
     public NotificationPanel()
@@ -30,8 +30,8 @@ public partial class NotificationPanel : UserControl
 
     public Action ClickAction
     {
-        get => (Action)GetValue(ActionProperty);
-        set => SetValue(ActionProperty, value);
+        get => (Action)GetValue(ClickActionProperty);
+        set => SetValue(ClickActionProperty, value);
     }
 
     public bool Clickable

@@ -75,10 +75,10 @@ public partial class ToggleSwitch : UserControl
         var control = src as ToggleSwitch;
         if (control != null)
         {
-            var bynew = (bool?)e.NewValue;
-            if (bynew != control.Toggled)
+            var newValue = (bool?)e.NewValue;
+            if (newValue != control.Toggled)
             {
-                control.Toggled = bynew;
+                control.Toggled = newValue;
             }
 
             control.Changed();
