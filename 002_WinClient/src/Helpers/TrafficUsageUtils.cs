@@ -14,13 +14,13 @@ namespace WinClient.Helpers {
             var suffix = new[] { "B", "KB", "MB", "GB", "TB" };
 
             int i;
-            double dblSByte = bytes;
+            double size = bytes;
 
-            for (i = 0; i < suffix.Length - 1 && bytes >= 1000; i++, bytes /= 1000) {
-                dblSByte = bytes / 1000.0;
+            for (i = 0; i < suffix.Length - 1 && bytes >= KILOBYTE; i++, bytes /= KILOBYTE) {
+                size = (double)bytes / KILOBYTE;
             }
 
-            return $"{dblSByte:0.##} {suffix[i]}";
+            return $"{size:0.##} {suffix[i]}";
         }
 
         public static double GetGigabytes(long bytes) {
@@ -37,21 +37,21 @@ namespace WinClient.Helpers {
             var diff = (trafficTotal - trafficUsage) / (double)GIGABYTE;
             var truncated = Math.Truncate(diff * MEGABYTE) / MEGABYTE;
             // Cut to one decimal so the 0.6 check works on tenths: 2.69 becomes 2.6.
-            var truncated0_1 = Math.Truncate(diff * 10) / 10;
+            var truncatedToTenths = Math.Truncate(diff * 10) / 10;
 
-            var truncLeftZeros = truncated0_1 * GIGABYTE - Math.Truncate(truncated0_1) * GIGABYTE;
+            var fractionBytes = truncatedToTenths * GIGABYTE - Math.Truncate(truncatedToTenths) * GIGABYTE;
 
-            var gb = (int)Math.Truncate(truncated0_1);
+            var gb = (int)Math.Truncate(truncatedToTenths);
 
-            if (truncLeftZeros - mb600 >= 0) {
+            if (fractionBytes - mb600 >= 0) {
                 return gb + 1;
             }
 
             if (gb == 0 && truncated > 0) {
-                return (int)gb + 1;
+                return gb + 1;
             }
 
-            return (int)gb;
+            return gb;
         }
 
     }
