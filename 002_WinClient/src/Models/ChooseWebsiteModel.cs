@@ -27,7 +27,7 @@ namespace WinClient.Models
 		private readonly static Logger _logger = ApplicationDataManager.Instance.GetCurrentClassLogger();
 		private string _addressInput;
 		private bool _hasError;
-		private bool _savedBeforeSave;
+		private bool _savedBeforeClose;
 
 		/// <summary>
 		/// A new command instance is created on every read of this property.
@@ -36,7 +36,7 @@ namespace WinClient.Models
 		{
 			// Keeps the error only while some input remains. Clearing the field on focus loss
 			// drops the error.
-			HasError = (HasError && !string.IsNullOrEmpty(UserAddressInput)) && HasError;
+			HasError = HasError && !string.IsNullOrEmpty(UserAddressInput);
 		});
 
 		public RelayCommand AddPlusCommand => new RelayCommand(AddPlusHandler);
@@ -134,17 +134,17 @@ namespace WinClient.Models
 		public void WindowClosed()
 		{
 			// Closing without a prior save restores the stored list and discards unsaved edits.
-			if (!_savedBeforeSave)
+			if (!_savedBeforeClose)
 			{
 				LoadWebsitesFromSettings();
 			}
 			HasChanges = false;
-			_savedBeforeSave = false;
+			_savedBeforeClose = false;
 		}
 
 		protected override void SaveChanges(Window window)
 		{
-			_savedBeforeSave = true;
+			_savedBeforeClose = true;
 			SaveSettings();
 			base.SaveChanges(window);
 		}
@@ -174,19 +174,18 @@ namespace WinClient.Models
 					// and anything in selectedItems that is not stored is ignored.
 					LoadWebsitesFromSettings();
 					ClearUserInput();
-					WebsiteListItem[] array = CheckedWebsites.ToArray();
+					WebsiteListItem[] items = CheckedWebsites.ToArray();
 					CheckedWebsites.Clear();
-					WebsiteListItem[] array2 = array;
-					foreach (WebsiteListItem item in array2)
+					foreach (WebsiteListItem item in items)
 					{
 						item.IsSelected = selectedItems.Any((WebsiteListItem i) => i.CompareToAddress(item.Address));
 						CheckedWebsites.Add(item);
 					}
 					SortWebsites();
 				}
-				catch (Exception input)
+				catch (Exception exception)
 				{
-					_logger.Error(input);
+					_logger.Error(exception);
 				}
 			}, DispatcherPriority.Normal);
 		}
@@ -202,32 +201,32 @@ namespace WinClient.Models
 				address = address.Trim().ToLowerInvariant();
 				if (address.All((char i) => i == '.' || char.IsDigit(i)) && address.Contains("."))
 				{
-					string[] array = address.Split('.');
-					if (array.Length != 4)
+					string[] octets = address.Split('.');
+					if (octets.Length != 4)
 					{
 						return string.Empty;
 					}
-					return (array.All((string r) => byte.TryParse(r, out var _)) ? address : string.Empty);
+					return (octets.All((string r) => byte.TryParse(r, out var _)) ? address : string.Empty);
 				}
 				// Never reached, since input without a dot already returned empty above.
 				if (address.All(char.IsDigit))
 				{
 					return string.Empty;
 				}
-				string text = address;
+				string uriText = address;
 				if (!Uri.TryCreate(address, UriKind.Absolute, out var _) && !address.StartsWith(Uri.UriSchemeHttps) && !address.StartsWith(Uri.UriSchemeHttp))
 				{
-					text = $"{Uri.UriSchemeHttps}://{address}";
+					uriText = $"{Uri.UriSchemeHttps}://{address}";
 				}
-				if (Uri.TryCreate(text, UriKind.Absolute, out Uri result))
+				if (Uri.TryCreate(uriText, UriKind.Absolute, out Uri result))
 				{
 					return (!string.IsNullOrEmpty(result.Host)) ? result.Host : string.Empty;
 				}
 				return ((Uri.CheckHostName(address) == UriHostNameType.Unknown) ? string.Empty : address);
 			}
-			catch (Exception input)
+			catch (Exception exception)
 			{
-				_logger.Warn(input);
+				_logger.Warn(exception);
 				return string.Empty;
 			}
 		}
@@ -256,13 +255,13 @@ namespace WinClient.Models
 
 		private void SortWebsites()
 		{
-			WebsiteListItem[] array = CheckedWebsites.ToArray();
+			WebsiteListItem[] items = CheckedWebsites.ToArray();
 			CheckedWebsites.Clear();
 			// Ticked entries come first, then alphabetical by address within each group.
-			WebsiteListItem[] array2 = (from i in array
+			WebsiteListItem[] sorted = (from i in items
 										orderby i.IsSelected descending, i.Address
 										select i).ToArray();
-			foreach (WebsiteListItem item in array2)
+			foreach (WebsiteListItem item in sorted)
 			{
 				CheckedWebsites.Add(item);
 			}
