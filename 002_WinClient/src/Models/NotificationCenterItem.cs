@@ -10,12 +10,12 @@ namespace WinClient.Models
 	public class NotificationCenterItem
 	{
 
-		public NotificationCenterItem(string messageId, string subject, string body, DateTime expireTime)
+		public NotificationCenterItem(string messageId, string subject, string body, DateTime sentAt)
 		{
 			MessageId = messageId;
 			Subject = subject;
 			Body = body;
-			ExpireTime = expireTime;
+			SentAt = sentAt;
 		}
 
 		public string MessageId { get; }
@@ -24,6 +24,6 @@ namespace WinClient.Models
 
 		public string Body { get; }
 
-		public DateTime ExpireTime { get; }
+		public DateTime SentAt { get; }
 	}
 }

@@ -45,11 +45,11 @@ namespace WinClient.Models
 			}
 			set
 			{
-				bool showNotificationCenterOverlay = _showNotificationCenterOverlay;
-				bool showOverlayStatus = (_showNotificationCenterOverlay = value);
+				bool wasShown = _showNotificationCenterOverlay;
+				_showNotificationCenterOverlay = value;
 				OnPropertyChanged("ShowNotificationCenterOverlay");
 				// Called after the new value is stored, with the old and new values compared.
-				ShowOverlayChanged(showNotificationCenterOverlay, showOverlayStatus);
+				ShowOverlayChanged(wasShown, value);
 			}
 		}
 
@@ -81,16 +81,13 @@ namespace WinClient.Models
 		{
 			RunDispatcher(delegate
 			{
-				string subject = eventPart.Subject;
-				string body = eventPart.Body;
-				// The message type is stored as the item's MessageId, and the event time is stored
-				// as its ExpireTime.
-				NotificationCenterItem item = new NotificationCenterItem(messageType, subject, body, time);
+				// The message type is stored as the item's MessageId.
+				NotificationCenterItem item = new NotificationCenterItem(messageType, eventPart.Subject, eventPart.Body, time);
 				// Inserting at index 0 keeps the newest item on top.
 				NotificationItems.Insert(0, item);
 				// Old notifications loaded with newNotification false never clear an existing
 				// flag. They only skip setting it.
-				if (!HasNewNotifications & newNotification)
+				if (!HasNewNotifications && newNotification)
 				{
 					HasNewNotifications = true;
 				}
