@@ -51,18 +51,18 @@ namespace WinClient.Models
         public void Update()
         {
             var appLanguageKey = _config.AppLanguage;
-            var isExists = false;
-            foreach (var serverInformationViewModel in Languages)
+            var found = false;
+            foreach (var language in Languages)
             {
-                serverInformationViewModel.IsChecked = false;
-                if (serverInformationViewModel.CountryKey == appLanguageKey)
+                language.IsChecked = false;
+                if (language.CountryKey == appLanguageKey)
                 {
-                    serverInformationViewModel.IsChecked = true;
-                    isExists = true;
+                    language.IsChecked = true;
+                    found = true;
                 }
             }
 
-            if (!isExists)
+            if (!found)
             {
                 var first = Languages.FirstOrDefault(l => l.Equals(LanguageItem.DefaultEnglish));
                 if (first != null)
