@@ -19,8 +19,6 @@ namespace WinClient.Converters
                 return new GridLength(20);
             }
 
-            GridLength defaultValue = new GridLength(20);
-
             try
             {
                 // A non-bool value makes the cast throw, and the catch falls through to the
@@ -31,7 +29,7 @@ namespace WinClient.Converters
             {
             }
 
-            return defaultValue;
+            return new GridLength(20);
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -22,7 +22,7 @@ namespace WinClient.Helpers {
                 return null;
             }
 
-            return obj.GetValue(IconProperty) as DrawingImage ?? null;
+            return obj.GetValue(IconProperty) as DrawingImage;
         }
 
         public static void SetIcon(DependencyObject obj, DrawingImage value) {

@@ -10,7 +10,6 @@ using NLog;
 using WinClient.Common.Helpers;
 using WinClient.Controls.SmartRoute.AppList;
 using WinClient.ThreadExecuters;
-using Executers = WinClient.ThreadExecuters.Executers;
 using System.Runtime.CompilerServices;
 using WinClient.Resources;
 
