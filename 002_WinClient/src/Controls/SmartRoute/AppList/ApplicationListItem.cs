@@ -83,9 +83,9 @@ public class ApplicationListItem : ObservableObject
                         return false;
                 }
 
-                var path1 = System.IO.Path.GetFullPath(path);
-                var path2 = System.IO.Path.GetFullPath(FilePath);
-                return string.Equals(path1, path2, StringComparison.OrdinalIgnoreCase);
+                var fullPath = System.IO.Path.GetFullPath(path);
+                var ownFullPath = System.IO.Path.GetFullPath(FilePath);
+                return string.Equals(fullPath, ownFullPath, StringComparison.OrdinalIgnoreCase);
         }
 
 
