@@ -107,15 +107,15 @@ namespace WinClient.Models
                         {
                             continue;
                         }
-                        var exists = CheckedApps.FirstOrDefault(i => i.CompareToPath(filePath));
-                        if (exists == null)
+                        var existing = CheckedApps.FirstOrDefault(i => i.CompareToPath(filePath));
+                        if (existing == null)
                         {
                             var item = new ApplicationListItem(filePath) { IsSelected = true };
                             CheckedApps.Add(item);
                         }
                         else
                         {
-                            exists.IsSelected = true;
+                            existing.IsSelected = true;
                         }
                     }
 
