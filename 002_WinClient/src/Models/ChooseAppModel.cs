@@ -10,7 +10,6 @@ using NLog;
 using WinClient.Common.Helpers;
 using WinClient.Controls.SmartRoute.AppList;
 using WinClient.ThreadExecuters;
-using Executers = WinClient.ThreadExecuters.Executers;
 using System.Runtime.CompilerServices;
 using WinClient.Resources;
 
@@ -108,15 +107,15 @@ namespace WinClient.Models
                         {
                             continue;
                         }
-                        var exists = CheckedApps.FirstOrDefault(i => i.CompareToPath(filePath));
-                        if (exists == null)
+                        var existing = CheckedApps.FirstOrDefault(i => i.CompareToPath(filePath));
+                        if (existing == null)
                         {
                             var item = new ApplicationListItem(filePath) { IsSelected = true };
                             CheckedApps.Add(item);
                         }
                         else
                         {
-                            exists.IsSelected = true;
+                            existing.IsSelected = true;
                         }
                     }
 
