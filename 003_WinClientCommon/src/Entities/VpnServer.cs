@@ -112,11 +112,11 @@ public class VpnServer
     [JsonProperty("latitude")]
     [JsonConverter(typeof(DoubleJsonConverter))]
     public double Latitude { get; set; }
-    [JsonProperty("longitude")]
-    [JsonConverter(typeof(DoubleJsonConverter))]
     /// <summary>
     /// Geographic longitude of the server
     /// </summary>
+    [JsonProperty("longitude")]
+    [JsonConverter(typeof(DoubleJsonConverter))]
     public double Longitude { get; set; }
 
     /// <summary>
