@@ -7,9 +7,6 @@ namespace WinClient.Common.Entities.Customer;
 /// </summary>
 public class CustomerMessage : BaseModel
 {
-    [JsonProperty("status")]
-    public string Status { get; set; }
-
     [JsonProperty("data")]
     public CustomerData Data { get; set; }
 } 
