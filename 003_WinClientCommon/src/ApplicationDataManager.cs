@@ -151,16 +151,16 @@ namespace WinClient.Common
 
         private static LogFactory BuildLogFactory()
         {
-            var rs = new RegistryService();
+            var registry = new RegistryService();
             // Crash reporting stays on unless the registry value reads exactly "False". A missing
             // or empty value counts as on.
-            object value = rs.GetValue("CrashReports");
+            object value = registry.GetValue("CrashReports");
             var crashReport =
-                string.IsNullOrEmpty(value?.ToString()) == true || value.ToString() != "False";
+                string.IsNullOrEmpty(value?.ToString()) || value.ToString() != "False";
             return new LogFactory().Setup().LoadConfiguration(Configure(crashReport)).LogFactory;
         }
 
-        public static LoggingConfiguration Configure(bool CrashReport)
+        public static LoggingConfiguration Configure(bool crashReport)
         {
             var config = new LoggingConfiguration();
             CommandLine commandLine = new CommandLine();
@@ -171,11 +171,11 @@ namespace WinClient.Common
 
             Target fileTarget = FileLogging.Target();
             config.AddTarget("fileTarget", fileTarget); // to capture logs from NLog into an NLog Target
-            config.LoggingRules.Add(FileLogging.Rule()); // then to register that NLog Target to handle all logs log level from Info
+            config.LoggingRules.Add(FileLogging.Rule()); // then to register that NLog Target to handle all logs log level from Trace
 
             // The Sentry rule handles only Error and above, and its target also drops events that
             // carry no exception.
-            if (CrashReport)
+            if (crashReport)
             {
                 using Target sentryTarget = SentryLogging.Target();
                 config.AddTarget("sentryTarget", sentryTarget);
