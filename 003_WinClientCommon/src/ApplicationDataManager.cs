@@ -55,17 +55,16 @@ namespace WinClient.Common
             }
         }
 
-        private static class SentinelTarget
+        private static class SentinelLogging
         {
             public static Target Target()
             {
-                var target = new NLogViewerTarget
+                return new NLogViewerTarget
                 {
                     Name = "SentinelTarget",
                     IncludeSourceInfo = true,
                     Address = "udp://127.0.0.1:9999"
                 };
-                return target;
             }
 
             public static LoggingRule Rule()
@@ -79,11 +78,10 @@ namespace WinClient.Common
         {
             public static Target Target()
             {
-                var target = new ConsoleTarget
+                return new ConsoleTarget
                 {
                     Layout = "${longdate}|${pad:padding=5:inner=${level:uppercase=true}}| ${message}"
                 };
-                return target;
             }
 
             public static LoggingRule Rule()
