@@ -193,7 +193,7 @@ namespace WinClient.API
 				var requestBody = JsonConvert.SerializeObject(request);
 
 				var jsonResponse = await _baseWebService.SendRequestToServer(
-					$"{address}:31121"
+					$"{address}:{Constants.DEFAULT_START_PORT}"
 					, "api/1.0/start", HttpMethod.Post, requestBody, false).ConfigureAwait(false);
 
 				return Answer<BaseModel>(jsonResponse);
@@ -219,7 +219,7 @@ namespace WinClient.API
 			var requestBody = JsonConvert.SerializeObject(request);
 
 			var jsonResponse = await _baseWebService.SendRequestToServer(
-				$"{address}:31121"
+				$"{address}:{Constants.DEFAULTWIREGUARDPORT}"
 				, "api/1.0/login", HttpMethod.Post, requestBody, true)
 				.ConfigureAwait(false);
 
@@ -240,7 +240,7 @@ namespace WinClient.API
 			var requestBody = JsonConvert.SerializeObject(request);
 
 			var jsonResponse = await _baseWebService.SendRequestToServer(
-				$"{address}:31121"
+				$"{address}:{Constants.DEFAULTWIREGUARDPORT}"
 				, "api/1.0/logout", HttpMethod.Post, requestBody, true)
 				.ConfigureAwait(false);
 
