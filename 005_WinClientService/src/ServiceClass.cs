@@ -431,7 +431,7 @@ namespace WinClient.Service
         {
             try
             {
-                if (message.Command == "Wireguard:Connect")
+                if (message.Command == IPCMessageWireguard.ConnectCommand)
                 {
                     await ConnectToWireguard(message, executionTimeout).ConfigureAwait(false);
                 }
