@@ -144,8 +144,7 @@ namespace WinClient.Service
                 return;
             }
 
-            int ms = message.GetMillisecondsTimeout();
-            DateTime? executionTimeout = DateTime.Now.AddMilliseconds(ms);
+            DateTime? executionTimeout = DateTime.Now.AddMilliseconds(message.GetMillisecondsTimeout());
             switch (message)
             {
                 case IPCMessageAppUpdate updateMessage:
