@@ -348,9 +348,9 @@ namespace WinClient.Service
                 _logger.Error(e);
             }
 
-            var connected = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
-            _logger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
-            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
+            var result = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
+            _logger.Trace("OpenVPN.RemoveAdapter result: " + result.ErrorReason);
+            await SendResultToUI(result, executionTimeout).ConfigureAwait(false);
         }
 
         private async Task KillSwitchExecute(IPCMessageKillSwitch message, DateTime? executionTimeout)
