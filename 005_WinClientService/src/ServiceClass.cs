@@ -144,8 +144,7 @@ namespace WinClient.Service
                 return;
             }
 
-            int ms = message.GetMillisecondsTimeout();
-            DateTime? executionTimeout = DateTime.Now.AddMilliseconds(ms);
+            DateTime? executionTimeout = DateTime.Now.AddMilliseconds(message.GetMillisecondsTimeout());
             switch (message)
             {
                 case IPCMessageAppUpdate updateMessage:
@@ -349,9 +348,9 @@ namespace WinClient.Service
                 _logger.Error(e);
             }
 
-            var connected = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
-            _logger.Trace("OpenVPN.RemoveAdapter result: " + connected.ErrorReason);
-            await SendResultToUI(connected, executionTimeout).ConfigureAwait(false);
+            var result = new IPCMessageConnectResult("OpenVPN.RemoveAdapter", removed ? ErrorReason.None : ErrorReason.CantRemoveVPNAdapter);
+            _logger.Trace("OpenVPN.RemoveAdapter result: " + result.ErrorReason);
+            await SendResultToUI(result, executionTimeout).ConfigureAwait(false);
         }
 
         private async Task KillSwitchExecute(IPCMessageKillSwitch message, DateTime? executionTimeout)
@@ -431,7 +430,7 @@ namespace WinClient.Service
         {
             try
             {
-                if (message.Command == "Wireguard:Connect")
+                if (message.Command == IPCMessageWireguard.ConnectCommand)
                 {
                     await ConnectToWireguard(message, executionTimeout).ConfigureAwait(false);
                 }
