@@ -265,7 +265,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                 return true;
             }
 
-            await Task.Delay(2500 + 50, pingToken.Token).ContinueWith(_ => { }).ConfigureAwait(false);
+            await Task.Delay(DelayPing + 50, pingToken.Token).ContinueWith(_ => { }).ConfigureAwait(false);
 
             if ((pingToken?.IsCancellationRequested ?? true) || reply?.Status == IPStatus.Success)
             {

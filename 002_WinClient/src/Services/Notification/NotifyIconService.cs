@@ -66,7 +66,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         NotifyIcon.TrayBalloonTipClicked += NotifyIconOnTrayBalloonTipClicked;
         _trayIconAnimationTimer = new System.Timers.Timer
         {
-            Interval = 41.0
+            Interval = ConnectionIcons.FrameRateMilliseconds
         };
         _trayIconAnimationTimer.Elapsed += UpdateTrayIcon;
         SetToolTip("TorneriaVPN");
