@@ -34,7 +34,7 @@ namespace WinClient.ViewModel
     private bool _isEmailSent;
     private readonly IBackendService _backendService;
     private readonly ISnowplowService _snowplowService;
-    private readonly IClientColors _clientColors = (IClientColors) new ClientColors(Application.Current?.Resources, ApplicationDataManager.Instance.GetCurrentClassLogger());
+    private readonly IClientColors _clientColors = new ClientColors(Application.Current?.Resources, ApplicationDataManager.Instance.GetCurrentClassLogger());
     /// <summary>
     /// Ticks once per second while the resend wait is active. IsEnabled is the test for "still
     /// waiting".
@@ -62,7 +62,7 @@ namespace WinClient.ViewModel
       get => this._email;
       set
       {
-        if (!(this._email != value))
+        if (this._email == value)
           return;
         this._email = value;
         this.OnPropertyChanged(nameof (Email));
@@ -76,7 +76,7 @@ namespace WinClient.ViewModel
       // visibility and colour whenever the text changes.
       set
       {
-        if (!(this._error != value))
+        if (this._error == value)
           return;
         this._error = value;
         this.OnPropertyChanged(nameof (Error));
@@ -115,26 +115,26 @@ namespace WinClient.ViewModel
     {
       this._backendService = backendService;
       this._snowplowService = snowplowService;
-      this._emailSentLess30secondsTimer.Tick += new EventHandler(this.EmailSentLess30secondsTimer_Tick);
+      this._emailSentLess30secondsTimer.Tick += this.EmailSentLess30secondsTimer_Tick;
       this._emailSentLess30secondsTimer.Interval = new TimeSpan(0, 0, 1);
     }
 
     /// <summary>
     /// Each read builds a new RelayCommand instance.
     /// </summary>
-    public ICommand CreateFreeAccountCommand => (ICommand) new RelayCommand(new System.Action(this.CreateFreeAccountExecute));
+    public ICommand CreateFreeAccountCommand => new RelayCommand(this.CreateFreeAccountExecute);
 
-    public ICommand CreatePremiumAccountCommand => (ICommand) new RelayCommand(new System.Action(this.CreatePremiumAccountExecute));
+    public ICommand CreatePremiumAccountCommand => new RelayCommand(this.CreatePremiumAccountExecute);
 
-    public ICommand ChangeEmailCommand => (ICommand) new RelayCommand(new System.Action(this.ChangeEmailExecute));
+    public ICommand ChangeEmailCommand => new RelayCommand(this.ChangeEmailExecute);
 
-    public ICommand ResendEmailCommand => (ICommand) new RelayCommand(new System.Action(this.ResendEmailExecute));
+    public ICommand ResendEmailCommand => new RelayCommand(this.ResendEmailExecute);
 
-    public ICommand LoginCommand => (ICommand) new RelayCommand(new System.Action(this.LoginExecute));
+    public ICommand LoginCommand => new RelayCommand(this.LoginExecute);
 
-    public static ICommand TermsOfServiceCommand => (ICommand) new RelayCommand((System.Action) (() => ProcessUtils.StartBrowser("https://company.example/terms-of-service/")));
+    public static ICommand TermsOfServiceCommand => new RelayCommand(() => ProcessUtils.StartBrowser("https://company.example/terms-of-service/"));
 
-    public static ICommand PrivacyPolicyCommand => (ICommand) new RelayCommand((System.Action) (() => ProcessUtils.StartBrowser("https://company.example/privacy-policy/")));
+    public static ICommand PrivacyPolicyCommand => new RelayCommand(() => ProcessUtils.StartBrowser("https://company.example/privacy-policy/"));
 
     /// <summary>
     /// async void: failures have to be handled inside, because callers cannot await this method.
@@ -167,7 +167,7 @@ namespace WinClient.ViewModel
             this._logger.Warn("Email resend available in 30 seconds");
             // Format arguments: {0} is the fixed 30-second wait and {1} is the seconds remaining,
             // e.g. 30 and 12.
-            this.Error = string.Format(Localization.EmailResendAvailable30seconds, (object) 30, (object) this._left);
+            this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
             this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
           }
           else
@@ -189,10 +189,10 @@ namespace WinClient.ViewModel
                 this._left = 30;
                 this._emailSentLess30secondsTimer.Start();
               }
-              else if (!string.IsNullOrEmpty(((BaseModel) createFreemium).Error))
+              else if (!string.IsNullOrEmpty(createFreemium.Error))
               {
-                this._logger.Warn(((BaseModel) createFreemium).Error);
-                this.Error = ((BaseModel) createFreemium).Error;
+                this._logger.Warn(createFreemium.Error);
+                this.Error = createFreemium.Error;
               }
               else
                 this.Error = Localization.UnfortunatelyWeCannotRegisterThisEmail;
@@ -202,7 +202,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._logger.Error<Exception>(ex);
+        this._logger.Error(ex);
         this.Error = Localization.UnfortunatelyWeCannotRegisterThisEmail;
       }
       finally
@@ -218,7 +218,7 @@ namespace WinClient.ViewModel
       string uri = "https://signup.company.example/cart?utm_campaign=signup&utm_content=premium&utm_medium=app&utm_source=button";
       if (this.IsValidEmail(this.Email))
         uri = $"{uri}&email={Uri.EscapeDataString(this.Email)}";
-      this._snowplowService.TrackApplication("CTAButtonClick", string.Empty, JsonConvert.SerializeObject((object) new { source = "createAccount" }));
+      this._snowplowService.TrackApplication("CTAButtonClick", string.Empty, JsonConvert.SerializeObject(new { source = "createAccount" }));
       ProcessUtils.StartBrowser(uri);
     }
 
@@ -241,7 +241,7 @@ namespace WinClient.ViewModel
       }
       if (string.IsNullOrEmpty(this.Error))
         return;
-      this.Error = string.Format(Localization.EmailResendAvailable30seconds, (object) 30, (object) this._left);
+      this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
       this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
     }
 
@@ -252,7 +252,7 @@ namespace WinClient.ViewModel
         if (this._emailSentLess30secondsTimer.IsEnabled)
         {
           this._logger.Warn("Email resend available in 30 seconds");
-          this.Error = string.Format(Localization.EmailResendAvailable30seconds, (object) 30, (object) this._left);
+          this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
           this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
         }
         else
@@ -265,7 +265,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._logger.Error<Exception>(ex);
+        this._logger.Error(ex);
         this.Error = Localization.UnfortunatelyWeCannotRegisterThisEmail;
       }
     }
@@ -290,7 +290,7 @@ namespace WinClient.ViewModel
       }
       catch (Exception ex)
       {
-        this._logger.Warn<Exception>(ex);
+        this._logger.Warn(ex);
       }
       return false;
     }
@@ -301,7 +301,7 @@ namespace WinClient.ViewModel
     private void LoginExecute()
     {
       this.Error = string.Empty;
-      ((IMessenger) WeakReferenceMessenger.Default).Send<LoginMessage>();
+      WeakReferenceMessenger.Default.Send<LoginMessage>();
     }
   }
 }
