@@ -12,7 +12,7 @@ namespace WinClient.View.Pages
     /// </summary>
     public ApplicationDataPage()
     {
-      this.DataContext = (object) ViewModelLocator.SettingsViewModel;
+      this.DataContext = ViewModelLocator.SettingsViewModel;
       this.InitializeComponent();
     }
   }

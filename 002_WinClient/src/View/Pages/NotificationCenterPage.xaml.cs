@@ -12,7 +12,7 @@ namespace WinClient.View.Pages
     /// </summary>
     public NotificationCenterPage()
     {
-      this.DataContext = (object) ViewModelLocator.CurrentStateViewModel;
+      this.DataContext = ViewModelLocator.CurrentStateViewModel;
       this.InitializeComponent();
     }
   }

@@ -16,7 +16,7 @@ namespace WinClient.View.SplitTunneling
     private ChooseWebsiteWindow()
     {
       this.InitializeComponent();
-      this.IsVisibleChanged += new DependencyPropertyChangedEventHandler(this.WindowVisibilityChanged);
+      this.IsVisibleChanged += this.WindowVisibilityChanged;
     }
 
     /// <summary>
@@ -45,12 +45,11 @@ namespace WinClient.View.SplitTunneling
       if (ChooseWebsiteWindow._chooseWebsiteWindow != null)
         ChooseWebsiteWindow._chooseWebsiteWindow.Close();
       ChooseWebsiteWindow chooseWebsiteWindow = new ChooseWebsiteWindow();
-      chooseWebsiteWindow.DataContext = (object) dataContext;
+      chooseWebsiteWindow.DataContext = dataContext;
       chooseWebsiteWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
       // The owner is the first open SettingsWindow, or null if none is open. The dialog then
       // centres on that window.
-      SettingsWindow settingsWindow1 = Application.Current?.Windows?.OfType<SettingsWindow>()?.FirstOrDefault<SettingsWindow>();
-      chooseWebsiteWindow.Owner = (Window) settingsWindow1;
+      chooseWebsiteWindow.Owner = Application.Current?.Windows?.OfType<SettingsWindow>()?.FirstOrDefault();
       ChooseWebsiteWindow._chooseWebsiteWindow = chooseWebsiteWindow;
       // The owner is disabled while the modal dialog runs. The finally block re-enables it even if
       // ShowDialog throws.
