@@ -131,16 +131,16 @@ public class ResetIkevViewModel : ObservableObject
         _notifyIconService.TrayIconVisibility(true);
 
         // ReSharper disable once StringLiteralTypo
-        const string cSWName = "CurrentStateWindow";
+        const string currentStateWindowTag = "CurrentStateWindow";
 
         Application.Current.Windows.OfType<Window>().ToList()
-            .Find(window => ((FrameworkElement)window)?.Tag != null && ((FrameworkElement)window).Tag.ToString() == nameof(ResetIkevWindow))
+            .Find(window => window?.Tag != null && window.Tag.ToString() == nameof(ResetIkevWindow))
             .Close();
 
         // ReSharper disable once PossibleNullReferenceException
         // ReSharper disable once StringCompareIsCultureSpecific.1
         Application.Current.MainWindow = Application.Current.Windows.OfType<Window>().ToList()
-            .Find(window => ((FrameworkElement)window)?.Tag != null && ((FrameworkElement)window).Tag.ToString() == cSWName);
+            .Find(window => window?.Tag != null && window.Tag.ToString() == currentStateWindowTag);
     }
 
     /// <summary>

@@ -96,13 +96,13 @@ namespace WinClient.Services.TrayApp
                     // While the minimized start is pending, the login window shows minimized and
                     // the flag stays set, so the current state window that follows also starts
                     // minimized.
-                    if (_runMinimized && (window as FrameworkElement)?.Name == "loginWindow")
+                    if (_runMinimized && window.Name == "loginWindow")
                     {
                         window.WindowState = WindowState.Minimized;
                         window.ShowInTaskbar = true;
                         window.Show();
                     }
-                    else if (_runMinimized && (window as FrameworkElement)?.Name == "currentStateWindow")
+                    else if (_runMinimized && window.Name == "currentStateWindow")
                     {
                         window.WindowState = WindowState.Minimized;
                         window.ShowInTaskbar = true;
