@@ -20,7 +20,6 @@ using WinClient.VPN;
 using WinClient.ViewModel;
 using static WinClient.Helpers.VisualTreeHelper;
 
-using TinyMessengerHub = CommunityToolkit.Mvvm.Messaging.WeakReferenceMessenger;
 using WinClient.Controls;
 
 namespace WinClient.View
@@ -75,14 +74,14 @@ namespace WinClient.View
 
         private void RegisterMessage()
         {
-            TinyMessengerHub.Default.UnregisterAll(CurrentStateWindowRecipient);
+            WeakReferenceMessenger.Default.UnregisterAll(CurrentStateWindowRecipient);
 
-            TinyMessengerHub.Default.Register<LogoutMessage>(CurrentStateWindowRecipient, (_, _) => Logout());
+            WeakReferenceMessenger.Default.Register<LogoutMessage>(CurrentStateWindowRecipient, (_, _) => Logout());
 
-            TinyMessengerHub.Default.Register<SortingChangedMessage>(CurrentStateWindowRecipient,
+            WeakReferenceMessenger.Default.Register<SortingChangedMessage>(CurrentStateWindowRecipient,
                 (_, _) => ChangeSorting());
 
-            TinyMessengerHub.Default.Register<CloseServerListMessage>(CurrentStateWindowRecipient, (_, _) =>
+            WeakReferenceMessenger.Default.Register<CloseServerListMessage>(CurrentStateWindowRecipient, (_, _) =>
             {
                 Executers.ExecuteInUiThreadSync(() =>
                 {
@@ -617,12 +616,12 @@ namespace WinClient.View
         private void OnCloseButtonClick(object sender, MouseButtonEventArgs e)
         {
             TutorialPanelStep1.Visibility = Visibility.Collapsed;
-            TinyMessengerHub.Default.Send(new CloseTutorialMessage());
+            WeakReferenceMessenger.Default.Send(new CloseTutorialMessage());
         }
 
         private void OnTutorialPanelCloseButtonClick(object sender, RoutedEventArgs e)
         {
-            TinyMessengerHub.Default.Send(new CloseTutorialMessage());
+            WeakReferenceMessenger.Default.Send(new CloseTutorialMessage());
             if (this.TutorialPanelStep4.Visibility == Visibility.Visible ||
                 this.TutorialPanelStep5.Visibility == Visibility.Visible ||
                 this.TutorialPanelStep6.Visibility == Visibility.Visible)
