@@ -3,6 +3,7 @@ using System.Windows.Threading;
 using WinClient.Common.Entities.Customer;
 using WinClient.Helpers;
 using WinClient.Providers;
+using WinClient.Services.Notification;
 using WinClient.ThreadExecuters;
 
 namespace WinClient.Services

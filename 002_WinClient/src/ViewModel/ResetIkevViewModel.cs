@@ -11,6 +11,7 @@ using System.Windows.Input;
 using NLog;
 using WinClient.Common;
 using WinClient.Common.Helpers;
+using WinClient.Services.Notification;
 using WinClient.View;
 
 namespace WinClient.ViewModel;

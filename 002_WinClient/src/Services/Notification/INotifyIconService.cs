@@ -1,7 +1,6 @@
 using System.Drawing;
-using WinClient.Services.Notification;
 
-namespace WinClient
+namespace WinClient.Services.Notification
 {
     public interface INotifyIconService
     {
