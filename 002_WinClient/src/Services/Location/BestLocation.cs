@@ -146,8 +146,7 @@ public class BestLocation : IBestLocation
 
                     // Can be any server regardless of customer type, and is returned as is, not
                     // copied into a best-location server.
-                    var firstServer = servers.FirstOrDefault();
-                    return firstServer;
+                    return servers.FirstOrDefault();
             }
         }
     }

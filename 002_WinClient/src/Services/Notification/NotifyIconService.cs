@@ -189,8 +189,7 @@ public class NotifyIconService : ObservableObject, INotifyIconService, IDisposab
         try
         {
             SystemTrayHelper.CloseOverflow();
-            WeakReferenceMessenger @default = WeakReferenceMessenger.Default;
-            @default.Send<ShowMainWindowMessage>();
+            WeakReferenceMessenger.Default.Send<ShowMainWindowMessage>();
         }
         catch (Exception e)
         {
