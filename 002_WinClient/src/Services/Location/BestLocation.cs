@@ -41,7 +41,7 @@ public class BestLocation : IBestLocation
             var bestCountry = _customerInfoProvider.BestCountry?.Trim();
             var bestCity = _customerInfoProvider.BestCity?.Trim();
 
-            VpnServer? bl = null;
+            VpnServer? preferredServer = null;
 
             if (!string.IsNullOrEmpty(bestCountry))
             {
@@ -52,23 +52,23 @@ public class BestLocation : IBestLocation
                 {
                     if (string.IsNullOrEmpty(bestCity))
                     {
-                        bl = ByPingLatency(matched, currentCustomerType);
+                        preferredServer = ByPingLatency(matched, currentCustomerType);
                     }
                     else
                     {
                         var byCity = matched.Where(s => string.Equals(s.City?.Trim(), bestCity, StringComparison.OrdinalIgnoreCase)).ToArray();
                         // An unknown preferred city falls back to the whole country instead of
                         // skipping the preference.
-                        bl = byCity.Length > 0 ? ByPingLatency(byCity, currentCustomerType) : ByPingLatency(matched, currentCustomerType);
+                        preferredServer = byCity.Length > 0 ? ByPingLatency(byCity, currentCustomerType) : ByPingLatency(matched, currentCustomerType);
                     }
                 }
             }
 
             // A preferred country with no usable server (no measured ping for this customer type)
             // also ends up here and falls through to the algorithm.
-            if (bl is not null)
+            if (preferredServer is not null)
             {
-                return bl;
+                return preferredServer;
             }
 
             BestLocationAlgorithm? currentAlgorithm;

@@ -101,11 +101,11 @@ namespace WinClient.Services.ServersList
                 {
                     Filter(vpnServers.Where((s) => s.IsOverquota == true)).ForEach(server =>
                     {
-                        var overQouta = Copy(server);
+                        var overquota = Copy(server);
                         // One trailing space marks overquota entries, two spaces freemium ones, so
                         // their country codes differ from the premium copies of the same country.
-                        overQouta.CountryCode += " ";
-                        serversList.Add(overQouta);
+                        overquota.CountryCode += " ";
+                        serversList.Add(overquota);
                     });
                 }
 
@@ -113,9 +113,9 @@ namespace WinClient.Services.ServersList
                 {
                     Filter(vpnServers.Where((s) => s.IsFreemium == true)).ForEach(server =>
                     {
-                        var overQouta = Copy(server);
-                        overQouta.CountryCode += "  ";
-                        serversList.Add(overQouta);
+                        var freemium = Copy(server);
+                        freemium.CountryCode += "  ";
+                        serversList.Add(freemium);
                     });
                 }
 

@@ -48,20 +48,20 @@ namespace WinClient.Services.Session
                                                             var isNameExists = !String.IsNullOrEmpty(_config.Username);
                                                             var isPasswordExists = !String.IsNullOrEmpty(_config.Password);
                                                             var isAccessTokenExists = !String.IsNullOrEmpty(_config.AccessToken);
-                                                            // Despite the name, each of these flags is true when
+                                                            // Each of these flags is true when
                                                             // no window of that type exists; a missing
                                                             // application also counts as no window.
-                                                            var isWelcomeWindowVisible = Application.Current?.Windows?.OfType<WelcomeWindow>().Any() != true;
-                                                            var isCreateAccountWindowVisible = Application.Current?.Windows?.OfType<CreateAccountWindow>()
+                                                            var noWelcomeWindow = Application.Current?.Windows?.OfType<WelcomeWindow>().Any() != true;
+                                                            var noCreateAccountWindow = Application.Current?.Windows?.OfType<CreateAccountWindow>()
                                                                                                               .Any() != true;
-                                                            var isLoginWindowVisible = Application.Current?.Windows?.OfType<LoginWindow>().Any() != true;
+                                                            var noLoginWindow = Application.Current?.Windows?.OfType<LoginWindow>().Any() != true;
                                                             result = isNameExists
                                                                      && isPasswordExists
                                                                      && isAccessTokenExists
                                                                      // this part checks if the window is not displayed then returns true.
-                                                                     && isWelcomeWindowVisible
-                                                                     && isCreateAccountWindowVisible
-                                                                     && isLoginWindowVisible;
+                                                                     && noWelcomeWindow
+                                                                     && noCreateAccountWindow
+                                                                     && noLoginWindow;
                                                         }
                                                         finally
                                                         {
