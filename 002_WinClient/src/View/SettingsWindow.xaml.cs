@@ -18,10 +18,10 @@ public partial class SettingsWindow : AppWindow
     private readonly Logger _logger = Common.ApplicationDataManager.Instance.GetCurrentClassLogger();
 
     /// <summary>
-    /// curr is -1 until the first selection; prev starts at 0, so selecting tab 0 first plays no
-    /// animation.
+    /// _currentTab is -1 until the first selection; _previousTab starts at 0, so selecting tab 0
+    /// first plays no animation.
     /// </summary>
-    private int curr = -1, prev;
+    private int _currentTab = -1, _previousTab;
 
     public SettingsWindow()
     {
@@ -57,17 +57,17 @@ public partial class SettingsWindow : AppWindow
     {
         // SelectionChanged also bubbles up from nested selectors such as combo boxes; a
         // non-TabControl sender maps to 0.
-        curr = (sender as TabControl)?.SelectedIndex ?? 0;
+        _currentTab = (sender as TabControl)?.SelectedIndex ?? 0;
 
-        if (curr != -1)
+        if (_currentTab != -1)
         {
-            if (prev != curr)
+            if (_previousTab != _currentTab)
             {
                 DoubleAnimation anim;
 
                 // Moving to a later tab slides content up from 400 px below; an earlier tab slides
                 // down from 400 px above.
-                if (prev <= curr)
+                if (_previousTab <= _currentTab)
                 {
                     anim = new DoubleAnimation
                     {
@@ -88,7 +88,7 @@ public partial class SettingsWindow : AppWindow
 
                 // Indices follow the TabItem order in the XAML; reordering tabs there must be
                 // mirrored here.
-                var childToAnim = curr switch
+                var childToAnim = _currentTab switch
                 {
                     0 => TabItemVpn,
                     1 => TabItemLocations,
@@ -100,13 +100,13 @@ public partial class SettingsWindow : AppWindow
                     _ => TabItemVpn,
                 };
 
-                var trsl = new TranslateTransform();
+                var transform = new TranslateTransform();
 
-                trsl.BeginAnimation(TranslateTransform.YProperty, anim);
+                transform.BeginAnimation(TranslateTransform.YProperty, anim);
 
-                childToAnim.RenderTransform = trsl;
+                childToAnim.RenderTransform = transform;
 
-                prev = curr;
+                _previousTab = _currentTab;
             }
         }
     }

@@ -431,10 +431,10 @@ public class CurrentStateViewModel : ObservableObject
             await _serviceComet.Subscribe().ConfigureAwait(false);
 
             // The /AutoConnectToCity switch names a city of the user's plan to connect to.
-            var city = _servers.ServersUserCanConnect(_customerInfo.GetCustomerType())
+            var autoConnectServer = _servers.ServersUserCanConnect(_customerInfo.GetCustomerType())
                 .Find(s => string.Equals(s.City, _commandLine.AutoConnectToCity, StringComparison.OrdinalIgnoreCase));
-            SelectedServer = city ?? SelectedServer;
-            if (_config.ApplicationAutoConnect || city != null)
+            SelectedServer = autoConnectServer ?? SelectedServer;
+            if (_config.ApplicationAutoConnect || autoConnectServer != null)
             {
                 await ConnectAsync(SelectedServer).ConfigureAwait(false);
             }

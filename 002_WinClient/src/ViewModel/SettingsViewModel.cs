@@ -55,7 +55,7 @@ namespace WinClient.ViewModel
         private bool _appDataVisible;
         private bool? _applicationAutoStart;
         private bool? _crashReports;
-        public bool _dataLoading;
+        private bool _dataLoading;
 
         private bool _typeAutomatic;
         private bool _typeWireguard;
