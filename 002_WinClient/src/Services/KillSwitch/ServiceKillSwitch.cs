@@ -10,7 +10,6 @@ using WinClient.Common.Interfaces;
 using WinClient.Helpers.Pipe;
 using WinClient.KillSwitch;
 using WinClient.Models.Caches;
-using WinClient.Services.KillSwitch;
 
 namespace WinClient.Services.KillSwitch;
 
@@ -27,10 +26,10 @@ public class ServiceKillSwitch : IServiceKillSwitch, IDisposable
     public ServiceKillSwitch(IConfig config, KillSwitchCache killSwitchSettings, IPipeClient pipeClient, IPipeServer pipeServer)
     {
         _config = config;
-            _killSwitchSettings = killSwitchSettings;
-            _pipeServer = pipeServer;
-            _pipeClient = pipeClient;
-        }
+        _killSwitchSettings = killSwitchSettings;
+        _pipeServer = pipeServer;
+        _pipeClient = pipeClient;
+    }
 
     public async Task Start(string[] serversToAllow)
     {
