@@ -43,7 +43,7 @@ namespace WinClient.ViewModel
     /// <summary>
     /// Seconds left before a resend is allowed. It is set to 30 on success and counts down to 0.
     /// </summary>
-    private int _left;
+    private int _secondsLeft;
 
     public bool IsLoading
     {
@@ -167,7 +167,7 @@ namespace WinClient.ViewModel
             this._logger.Warn("Email resend available in 30 seconds");
             // Format arguments: {0} is the fixed 30-second wait and {1} is the seconds remaining,
             // e.g. 30 and 12.
-            this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
+            this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._secondsLeft);
             this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
           }
           else
@@ -185,8 +185,8 @@ namespace WinClient.ViewModel
               {
                 this.Error = string.Empty;
                 this.IsEmailSent = true;
-                // _left is reset before Start, so the first tick shows 29.
-                this._left = 30;
+                // _secondsLeft is reset before Start, so the first tick shows 29.
+                this._secondsLeft = 30;
                 this._emailSentLess30secondsTimer.Start();
               }
               else if (!string.IsNullOrEmpty(createFreemium.Error))
@@ -229,8 +229,8 @@ namespace WinClient.ViewModel
     /// </summary>
     private void EmailSentLess30secondsTimer_Tick(object sender, EventArgs e)
     {
-      --this._left;
-      if (this._left <= 0)
+      --this._secondsLeft;
+      if (this._secondsLeft <= 0)
       {
         if (sender is DispatcherTimer dispatcherTimer)
         {
@@ -241,7 +241,7 @@ namespace WinClient.ViewModel
       }
       if (string.IsNullOrEmpty(this.Error))
         return;
-      this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
+      this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._secondsLeft);
       this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
     }
 
@@ -252,7 +252,7 @@ namespace WinClient.ViewModel
         if (this._emailSentLess30secondsTimer.IsEnabled)
         {
           this._logger.Warn("Email resend available in 30 seconds");
-          this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._left);
+          this.Error = string.Format(Localization.EmailResendAvailable30seconds, 30, this._secondsLeft);
           this.ErrorBackground = this._clientColors.GetByName("NotificationPanel.Info.Background");
         }
         else
