@@ -402,9 +402,9 @@ namespace WinClient.View
                                             vpnServer.IsPremium));
                 e.Handled = true;
             }
-            catch (Exception e1)
+            catch (Exception exception)
             {
-                _logger.Warn(e1);
+                _logger.Warn(exception);
             }
         }
 
