@@ -1,10 +1,9 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Windows.Media;
 using NLog;
 using WinClient.Common;
-using SysColors = System.Windows.Media.Brushes;
-using Brush = System.Windows.Media.SolidColorBrush;
 
 namespace WinClient.Services.ClientColors;
 
@@ -12,13 +11,13 @@ public class ClientColors(IDictionary resources, ILogger logger) : IClientColors
 {
     private readonly IDictionary _resources = resources;
     private readonly ILogger _logger = logger;
-    private readonly Brush DefaultColor = SysColors.Gray;
+    private readonly SolidColorBrush DefaultColor = Brushes.Gray;
     
     /// <summary>
     /// Returns the brush stored under colorName; a null dictionary, empty name, missing key or
     /// non-brush value all yield gray, and only the last two are logged.
     /// </summary>
-    public Brush GetByName(string colorName)
+    public SolidColorBrush GetByName(string colorName)
     {
         try
         {
@@ -27,7 +26,7 @@ public class ClientColors(IDictionary resources, ILogger logger) : IClientColors
 
             // A missing key becomes an exception so it is logged like a wrong-typed entry rather
             // than silently returning gray.
-            if ((_resources[colorName] ?? throw new KeyNotFoundException(colorName)) is not Brush color)
+            if ((_resources[colorName] ?? throw new KeyNotFoundException(colorName)) is not SolidColorBrush color)
                 throw new Exception("'" + colorName + "' resource is not of type SolidColorBrush");
             
             return color;
