@@ -690,8 +690,8 @@ namespace WinClient.Services.VPN
 
                         await Task.Run(() =>
                         {
-                            using var p = Process.Start(Path.Combine(AboutApp.ExeFolder, fileName), "create");
-                            p?.WaitForExit();
+                            using var process = Process.Start(Path.Combine(AboutApp.ExeFolder, fileName), "create");
+                            process?.WaitForExit();
                             resetEvent.Set();
                         }).ConfigureAwait(false);
 
