@@ -1,10 +1,8 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
+using System.Windows.Controls;
 using WinClient.ViewModel;
 namespace WinClient.View.Pages
 {
-  public partial class ApplicationDataPage : global::System.Windows.Controls.Page
+  public partial class ApplicationDataPage : Page
   {
     /// <summary>
     /// The DataContext is set before InitializeComponent, so bindings in the XAML resolve against

@@ -1,10 +1,8 @@
-using System.CodeDom.Compiler;
-using System.ComponentModel;
-using System.Diagnostics;
+using System.Windows.Controls;
 using WinClient.ViewModel;
 namespace WinClient.View.Pages
 {
-  public partial class NotificationCenterPage : global::System.Windows.Controls.Page
+  public partial class NotificationCenterPage : Page
   {
     /// <summary>
     /// The DataContext is assigned before the XAML loads, so bindings attach to the current-state
