@@ -53,14 +53,14 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
     public async Task<bool> CheckOverPing()
     {
         using var token = new CancellationTokenSource();
-        if (await Ping2Attempts("198.18.0.1", token).ConfigureAwait(false))
+        if (await Ping2Attempts(Constants.DNS1, token).ConfigureAwait(false))
         {
             return true;
         }
 
         await Task.Delay(DelayPing).ConfigureAwait(false);
 
-        if (await Ping2Attempts("198.18.0.2", token).ConfigureAwait(false))
+        if (await Ping2Attempts(Constants.DNS2, token).ConfigureAwait(false))
         {
             return true;
         }
@@ -172,10 +172,10 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
                 break;
             }
 
-            var result = await Ping2Attempts("198.18.0.1", token).ConfigureAwait(false);
+            var result = await Ping2Attempts(Constants.DNS1, token).ConfigureAwait(false);
             if (!result)
             {
-                result = await Ping2Attempts("198.18.0.2", token).ConfigureAwait(false);
+                result = await Ping2Attempts(Constants.DNS2, token).ConfigureAwait(false);
             }
 
             if (result)
@@ -185,7 +185,7 @@ public class ServiceConnectChecker : IServiceConnectChecker, IDisposable
             }
 
             //Second chance for ping
-            if (Ping10Attempts("198.18.0.1") || Ping10Attempts("198.18.0.2"))
+            if (Ping10Attempts(Constants.DNS1) || Ping10Attempts(Constants.DNS2))
             {
                 pingResult = PingResult.Started;
                 continue;
