@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Security.Authentication;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -52,7 +53,8 @@ namespace BackendStandIn
                 while (true)
                 {
                     var connection = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                    _ = Task.Run(() => Serve(connection, certificate, handler));
+                    // A thread of its own per connection: the blocking TLS handshake must not wait for the pool to grow.
+                    new Thread(() => Serve(connection, certificate, handler)) { IsBackground = true }.Start();
                 }
             });
             return listener;

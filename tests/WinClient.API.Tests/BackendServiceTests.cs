@@ -217,6 +217,10 @@ namespace WinClient.API.Tests
             await _standIn.LogIn(Premium, PremiumPassword);
             IBackendSynchronousRequestsService prefetch = new BackendSynchronousRequestsService(new BaseWebService(_standIn.Config), _standIn.Config, new CommandLine());
 
+            // Each prefetch task blocks a pool thread until its request ends; with few cores the pool
+            // would grow too slowly for the requests' 3 s timeout.
+            System.Threading.ThreadPool.GetMinThreads(out var workers, out var completionPorts);
+            System.Threading.ThreadPool.SetMinThreads(Math.Max(workers, 8), completionPorts);
             prefetch.StartupStart();
             var (servers, customer, geo) = (await prefetch.Servers(), await prefetch.GetCustomerData(), await prefetch.IpGeo());
             var mark = _standIn.Mark;
