@@ -171,7 +171,7 @@ internal class FilterManager : FilterEngine
         foreach (var item in serversToAllow)
         {
             // Only literal IPv4 addresses are kept; host names are ignored here.
-            if (IPAddress.TryParse(item, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
+            if (IsIp4Address(item))
             {
                 serversHashSet.Add(item);
             }
@@ -418,7 +418,7 @@ internal class FilterManager : FilterEngine
     internal Guid AllowServerByIpWithoutSavingGuid(string serverIp)
     {
         var filterGuid = Guid.Empty;
-        if (IPAddress.TryParse(serverIp, out var address) && address.AddressFamily == AddressFamily.InterNetwork)
+        if (IsIp4Address(serverIp))
         {
             Open();
             var result = NativeMethods.FilterAllowVPNServer(Handle, IpHelper.Ip4ToUInt32(serverIp, true), ref filterGuid);
@@ -429,6 +429,12 @@ internal class FilterManager : FilterEngine
         }
 
         return filterGuid;
+    }
+
+    // The only addresses Ip4ToUInt32 and the native filters take.
+    private static bool IsIp4Address(string value)
+    {
+        return IPAddress.TryParse(value, out var address) && address.AddressFamily == AddressFamily.InterNetwork;
     }
 
     internal void AllowServerByIp(string serverIp)
