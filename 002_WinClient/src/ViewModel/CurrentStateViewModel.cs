@@ -476,7 +476,8 @@ public class CurrentStateViewModel : ObservableObject
 
     private async Task LoadServers(bool isInitialLoading)
     {
-        var servers = await _serversList.Get(_customerInfo.GetCustomerType()).ConfigureAwait(false);
+        var customerType = _customerInfo.GetCustomerType();
+        var servers = await _serversList.Get(customerType).ConfigureAwait(false);
         if (servers == null)
         {
             _logger.Warn("Servers list is empty");
@@ -490,8 +491,8 @@ public class CurrentStateViewModel : ObservableObject
                 server => server.RoundtripTime = _connectChecker.GetLatency(server.IpAddress));
         }
 
-        BestLocationServer = await _bestLocation.Calculate(servers, _customerInfo.GetCustomerType()).ConfigureAwait(false);
-        var selected = _serversList.SelectingServerAfterLoad(isInitialLoading, _customerInfo.GetCustomerType(), servers, BestLocationServer, SelectedServer);
+        BestLocationServer = await _bestLocation.Calculate(servers, customerType).ConfigureAwait(false);
+        var selected = _serversList.SelectingServerAfterLoad(isInitialLoading, customerType, servers, BestLocationServer, SelectedServer);
 
         Executers.ExecuteInUiThreadSync(() =>
         {
